@@ -1,0 +1,12 @@
+namespace MelreRix.Services
+{
+    public enum ReplyType
+    {
+        /// <summary>
+        /// The kind of content a reply carries: text, image or voice.
+        /// </summary>
+        Text,
+        Image,
+        Voice
+    }
+}
