@@ -1,0 +1,10 @@
+// Placeholder: filled in by a later change.
+using Microsoft.AspNetCore.Builder;
+
+namespace StandIns
+{
+    public static class AiProviders
+    {
+        public static void Map(WebApplication app) { }
+    }
+}

@@ -1,0 +1,11 @@
+using MelreRix.Models;
+using Xunit;
+
+namespace MelreRix.Tests
+{
+    public class GomokuStateTests
+    {
+        [Fact]
+        public void Placeholder() { Assert.NotNull(typeof(GomokuState)); }
+    }
+}
