@@ -1,0 +1,36 @@
+using System.Runtime.CompilerServices;
+
+namespace MelreRix.Tests
+{
+    /// <summary>
+    /// 测试环境：%AppData%（Linux 上即 XDG_CONFIG_HOME）指向临时目录，替身服务在进程内只启动一次。
+    /// </summary>
+    public static class TestEnv
+    {
+        public static string ConfigHome { get; private set; } = "";
+        private static Task<string>? _standIn;
+        private static readonly object Gate = new();
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            // Runs before any test, so no program class can read the real %AppData%.
+            ConfigHome = Path.Combine(Path.GetTempPath(), "melrerix-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigHome);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        }
+
+        /// <summary>启动（仅一次）进程内替身服务，返回它的根地址。</summary>
+        public static Task<string> StandInAsync()
+        {
+            lock (Gate)
+                return _standIn ??= StartAsync();
+        }
+
+        private static async Task<string> StartAsync()
+        {
+            var (_, baseUrl) = await StandIns.StandInHost.StartAsync();
+            return baseUrl;
+        }
+    }
+}
