@@ -501,7 +501,7 @@ public partial class MonitorService : IDisposable
                 AddLog(LogType.Info, $"转发消息: 检测到{nodes.Count}条嵌套消息，开始逐一审核", groupId, userId);
                 // URLs in all nested text are checked together before the per-node review, and a
                 // media hit ends the check early.
-                var textUrlHit = await CheckTextMediaUrlsAsync(string.Join("\n", GetForwardUrlTexts(nodes, 0, maxDepth)), include图片: true, groupId, userId, urlSeen);
+                var textUrlHit = await CheckTextMediaUrlsAsync(string.Join("\n", GetForwardUrlTexts(nodes, 0, maxDepth)), isForward: true, groupId, userId, urlSeen);
                 if (textUrlHit != null) return textUrlHit;
                 return await CheckForwardNodesAsync(nodes, groupId, userId, "转发", 0, maxDepth);
             }
@@ -523,7 +523,7 @@ public partial class MonitorService : IDisposable
     /// </summary>
     private async Task<string?> CheckForwardTextAsync(string text, string groupId, string userId, HashSet<string> urlSeen)
     {
-        var forwardUrlHit = await CheckTextMediaUrlsAsync(text, include图片: true, groupId, userId, urlSeen);
+        var forwardUrlHit = await CheckTextMediaUrlsAsync(text, isForward: true, groupId, userId, urlSeen);
         if (forwardUrlHit != null) return forwardUrlHit;
 
         if (_config.ForwardWordLibraryEnabled && !string.IsNullOrWhiteSpace(_config.ForwardRecallKeywords))
@@ -540,7 +540,7 @@ public partial class MonitorService : IDisposable
         }
         if (_config.ForwardTextMonitorEnabled)
         {
-            bool aiHit = await CheckTextViolationAsync(text, recallFactor: _config.ForwardTextRecallFactor);
+            bool aiHit = await CheckTextViolationAsync(text, thresholdOverride: _config.ForwardTextRecallFactor);
             AddLog(LogType.Info, "转发文字检测: AI判定=" + (aiHit ? "违规" : "安全"), groupId, userId);
             if (aiHit) return "文字";
         }

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using MelreRix.Data;
 using MelreRix.Infrastructure;
 using MelreRix.Models;
 using Newtonsoft.Json;
@@ -40,7 +39,7 @@ public partial class MonitorService : IDisposable
 	{
 		// FormKC folds full-width characters from OCR into their ASCII forms before pattern
 		// matching.
-		string ocrText = (await ExtractTextByOcrAsync(imagePath, groupId, userId, notParsePlainText: true)).Normalize(NormalizationForm.FormKC);
+		string ocrText = (await ExtractTextByOcrAsync(imagePath, groupId, userId, compactLines: true)).Normalize(NormalizationForm.FormKC);
 		MatchCollection matches = OcrTextUrlPattern.Matches(ocrText);
 		// Duplicates are removed ignoring case, and only the first 3 are kept.
 		string[] urls = matches.Select(match => match.Value).Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToArray();

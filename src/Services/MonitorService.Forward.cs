@@ -319,7 +319,7 @@ namespace MelreRix.Services
                                     // The downloaded video is shared by the frame check and the QR
                                     // check. It is deleted only after both have finished, and only
                                     // when it is temporary.
-                                    if (videoDownload.Value.IsTemp) { try { File.Delete(videoDownload.Value.LocalPath); } catch { } }
+                                    if (videoDownload.Value.isTempFile) { try { File.Delete(videoDownload.Value.localPath); } catch { } }
                                 }
                             }
                         }

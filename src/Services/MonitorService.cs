@@ -4,8 +4,6 @@ using System.Windows;
 using Newtonsoft.Json.Linq;
 using OpenCvSharp;
 using MelreRix.Models;
-using MelreRix.Services.Audit;
-using ZXing.Windows.Compatibility;
 
 namespace MelreRix.Services;
 
@@ -481,7 +479,7 @@ public partial class MonitorService : IDisposable
                         var qrHit = qrTask.Result;
 
                         // 清理临时文件
-                        if (videoDownload.Value.isTemp) try { File.Delete(videoDownload.Value.path); } catch { }
+                        if (videoDownload.Value.isTempFile) try { File.Delete(videoDownload.Value.localPath); } catch { }
 
                         var videoActions = new List<(string, string)>();
                         if (nsfwHit)
