@@ -1,0 +1,1403 @@
+using System.Globalization;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace MelreRix.Services
+{
+    /// <summary>问一问题库条目：群内消息命中关键词时回复问题与答案。</summary>
+    public class WenYiWenItem
+    {
+        public string Question { get; set; } = "";
+        public string Answer { get; set; } = "";
+        /// <summary>多个关键词用逗号分隔</summary>
+        public string Keywords { get; set; } = "";
+        /// <summary>限定的群（逗号分隔）；空 = 所有群</summary>
+        public string GroupIds { get; set; } = "";
+    }
+
+    /// <summary>入群答题题库条目。</summary>
+    public class JoinQuizItem
+    {
+        public string Question { get; set; } = "";
+        public string Answer { get; set; } = "";
+        /// <summary>限定的群（逗号分隔）；空 = 所有群</summary>
+        public string GroupIds { get; set; } = "";
+    }
+
+    /// <summary>分群精华关键词规则。</summary>
+    public class EssenceKeywordItem
+    {
+        /// <summary>多个关键词用逗号分隔</summary>
+        public string Keywords { get; set; } = "";
+        /// <summary>限定的群（逗号分隔）；空 = 所有群</summary>
+        public string GroupIds { get; set; } = "";
+    }
+
+    /// <summary>定时消息条目：每天 Time（HH:mm）向目标群发送 Content。</summary>
+    public class TimerMessageItem
+    {
+        public string Time { get; set; } = "";
+        public string Content { get; set; } = "";
+        /// <summary>目标群（逗号分隔）；空 = 沿用全局目标群</summary>
+        public string GroupIds { get; set; } = "";
+    }
+
+    /// <summary>功能设置弹窗里的一行：标签、编辑方式、绑定的 AppConfig 属性名及可选的提示、选项、范围与测试动作。</summary>
+    public record SettingField(
+        string Label,
+        SettingFieldType Type,
+        string Prop,
+        string? Hint = null,
+        string[]? Options = null,
+        double? Min = null,
+        double? Max = null,
+        double? Step = null,
+        string? Unit = null,
+        string? ButtonText = null,
+        Func<AppConfig, Task<string>>? TestAction = null);
+
+    /// <summary>一套主题色（十六进制颜色串）：浅色三色、背景、深色三色与名称。</summary>
+    public record ThemeColors(
+        string Primary,
+        string PrimaryLight,
+        string PrimaryDark,
+        string Background,
+        string DarkPrimary,
+        string DarkPrimaryLight,
+        string DarkPrimaryDark,
+        string Name);
+
+    /// <summary>
+    /// 程序设置：%AppData%\MelreRix\config.json（与 coins.json 同目录），Newtonsoft 读写。
+    /// 读不到或损坏时给出默认值；保存后触发 LocalSaved（云同步据此推送）。
+    /// </summary>
+    public partial class AppConfig
+    {
+        /// <summary>存储路径：%AppData%\MelreRix\config.json。</summary>
+        private static string ConfigPath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "MelreRix", "config.json");
+
+        private static readonly object _saveLock = new();
+
+        // Replace keeps a saved list from being appended to the default items; missing members
+        // keep their defaults, so files from older versions still load.
+        private static readonly JsonSerializerSettings ReadSettings = new()
+        {
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
+            NullValueHandling = NullValueHandling.Ignore,
+            MissingMemberHandling = MissingMemberHandling.Ignore,
+        };
+
+        /// <summary>本地保存完成（云同步在此之后延时推送）。</summary>
+        public static event Action? LocalSaved;
+        /// <summary>云端配置已合并到本地。</summary>
+        public static event Action? RemoteConfigApplied;
+        /// <summary>控件透明度变化（各窗口跟随）。</summary>
+        public static event Action<double>? OnControlOpacityChanged;
+        /// <summary>配置被整体改动（如清空重置）。</summary>
+        public static event Action? ConfigChanged;
+        /// <summary>色调已应用。</summary>
+        public static event Action? ColorTintApplied;
+        /// <summary>色调已恢复默认。</summary>
+        public static event Action? ColorTintReset;
+
+        public static void NotifyConfigChanged() => ConfigChanged?.Invoke();
+        public static void NotifyColorTintApplied() => ColorTintApplied?.Invoke();
+        public static void NotifyColorTintReset() => ColorTintReset?.Invoke();
+        public static void NotifyControlOpacityChanged(double opacity) => OnControlOpacityChanged?.Invoke(opacity);
+
+        #region 设置项
+
+        // —— 其他 ——
+        public string AIApiBaseUrl { get; set; } = "";
+        public string AIAtVoicePolicy { get; set; } = "";
+        /// <summary>上下文携带图片</summary>
+        public bool AIContextIncludeImages { get; set; }
+        /// <summary>上下文携带文本</summary>
+        public bool AIContextIncludeText { get; set; }
+        /// <summary>上下文携带视频</summary>
+        public bool AIContextIncludeVideos { get; set; }
+        /// <summary>上下文记忆条数（按条数模式生效）</summary>
+        public int AIContextMaxEntries { get; set; }
+        /// <summary>记忆轮数（按轮数模式生效）</summary>
+        public int AIContextMaxRounds { get; set; }
+        public bool AIContextMemoryEnabled { get; set; }
+        /// <summary>记忆模式</summary>
+        public string AIContextMemoryMode { get; set; } = "";
+        /// <summary>上下文视频总抽帧次数</summary>
+        public int AIContextVideoExtractCount { get; set; }
+        /// <summary>上下文视频抽帧间隔（秒）</summary>
+        public int AIContextVideoExtractIntervalSeconds { get; set; }
+        /// <summary>上下文视频抽帧方式</summary>
+        public string AIContextVideoExtractMode { get; set; } = "";
+        public string AIGroupExtraPrompts { get; set; } = "";
+        /// <summary>【硅基流动】Base URL</summary>
+        public string AIImageApiBaseUrl { get; set; } = "";
+        /// <summary>【硅基流动】API Key</summary>
+        public string AIImageApiKey { get; set; } = "";
+        /// <summary>默认张数（1~4）</summary>
+        public int AIImageDefaultCount { get; set; }
+        /// <summary>默认尺寸（统一 宽x高，各家自动映射档位）</summary>
+        public string AIImageDefaultSize { get; set; } = "";
+        /// <summary>【Gemini】API Key</summary>
+        public string AIImageGeminiApiKey { get; set; } = "";
+        /// <summary>【Gemini】宽高比</summary>
+        public string AIImageGeminiAspectRatio { get; set; } = "";
+        /// <summary>【Gemini】Base URL</summary>
+        public string AIImageGeminiBaseUrl { get; set; } = "";
+        /// <summary>【Gemini】图像尺寸档</summary>
+        public string AIImageGeminiImageSize { get; set; } = "";
+        /// <summary>【Gemini】模型 ID</summary>
+        public string AIImageGeminiModelId { get; set; } = "";
+        /// <summary>分群覆盖（每行：群号|开关|尺寸|张数，留空跟随全局）</summary>
+        public string AIImageGroupSettings { get; set; } = "";
+        /// <summary>引导系数（仅硅基流动，越高越贴合描述词）</summary>
+        public double AIImageGuidanceScale { get; set; }
+        /// <summary>【硅基流动】模型 ID</summary>
+        public string AIImageModelId { get; set; } = "";
+        /// <summary>负面提示词（不想出现的元素，仅硅基流动支持）</summary>
+        public string AIImageNegativePrompt { get; set; } = "";
+        /// <summary>【OpenAI】API Key</summary>
+        public string AIImageOpenaiApiKey { get; set; } = "";
+        /// <summary>【OpenAI】背景</summary>
+        public string AIImageOpenaiBackground { get; set; } = "";
+        /// <summary>【OpenAI】Base URL</summary>
+        public string AIImageOpenaiBaseUrl { get; set; } = "";
+        /// <summary>【OpenAI】模型 ID</summary>
+        public string AIImageOpenaiModelId { get; set; } = "";
+        /// <summary>【OpenAI】输出格式</summary>
+        public string AIImageOpenaiOutputFormat { get; set; } = "";
+        /// <summary>【OpenAI】质量</summary>
+        public string AIImageOpenaiQuality { get; set; } = "";
+        /// <summary>【OpenAI】尺寸</summary>
+        public string AIImageOpenaiSize { get; set; } = "";
+        /// <summary>润色指令（留空用内置默认）</summary>
+        public string AIImagePolishPrompt { get; set; } = "";
+        /// <summary>生成中状态提示</summary>
+        public bool AIImageProgressHintEnabled { get; set; }
+        /// <summary>生成中提示文案（留空用内置默认）</summary>
+        public string AIImageProgressHintText { get; set; } = "";
+        /// <summary>AI 提示词润色</summary>
+        public bool AIImagePromptPolishEnabled { get; set; }
+        /// <summary>生图服务商</summary>
+        public string AIImageProvider { get; set; } = "";
+        /// <summary>参考图（图生图）</summary>
+        public bool AIImageRefEnabled { get; set; }
+        /// <summary>参考图重绘强度（%，仅硅基流动）</summary>
+        public int AIImageRefStrengthPercent { get; set; }
+        public bool AIImageReplyEnabled { get; set; }
+        /// <summary>推理步数（仅硅基流动，越大越精细越慢）</summary>
+        public int AIImageSteps { get; set; }
+        /// <summary>风格后缀（每行一条，随机选用拼接）</summary>
+        public string AIImageStyleSuffixes { get; set; } = "";
+        public bool AIMemoryEnabled { get; set; }
+        public string AIMemoryFactPrefix { get; set; } = "";
+        public string AIMemoryHeaderText { get; set; } = "";
+        public int AIMemorySummarizeEvery { get; set; }
+        public string AIMemorySummaryPrefix { get; set; } = "";
+        public int AIMoodDecayMinutes { get; set; }
+        public bool AIMoodEngineEnabled { get; set; }
+        public string AIMoodManualMode { get; set; } = "";
+        public string AIPersonaCache { get; set; } = "";
+        public bool AIPersonaFollowCloud { get; set; }
+        public bool AIPersonaGuardEnabled { get; set; }
+        public string AIPersonaId { get; set; } = "";
+        public int AIProactiveChatCooldownMinutes { get; set; }
+        public bool AIProactiveChatEnabled { get; set; }
+        public int AIProactiveChatProbability { get; set; }
+        public int AIProactiveChatQuietMinutes { get; set; }
+        public int AIReplyAtProbOthers { get; set; }
+        public int AIReplyAtProbWhenAtMentioned { get; set; }
+        public string AIReplyBlockedUsers { get; set; } = "";
+        public bool AIReplyEnabled { get; set; }
+        public bool AIReplyLinkFilterEnabled { get; set; }
+        public int AIReplyLinkRetryCount { get; set; }
+        public bool AIReplyLinkRetryEnabled { get; set; }
+        public int AIReplyProbAtMentioned { get; set; }
+        public string AIReplyProbGroupSettings { get; set; } = "";
+        public int AIReplyProbNotMentioned { get; set; }
+        public string AIReplyQuietHours { get; set; } = "";
+        public bool AIReplySmoothingEnabled { get; set; }
+        public int AIReplySmoothingSkipCount { get; set; }
+        public bool AITextReplyEnabled { get; set; }
+        public string AIToolApiKey { get; set; } = "";
+        public string AIToolBaseUrl { get; set; } = "";
+        public string AIToolModel { get; set; } = "";
+        public string AIToolSearchKeywords { get; set; } = "";
+        public bool AIToolTime { get; set; }
+        public string AIToolTimeKeywords { get; set; } = "";
+        public bool AIToolWeather { get; set; }
+        public string AIToolWeatherApiKey { get; set; } = "";
+        public bool AIToolWeatherCustom { get; set; }
+        public string AIToolWeatherFormat { get; set; } = "";
+        public string AIToolWeatherKeywords { get; set; } = "";
+        public string AIToolWeatherUrl { get; set; } = "";
+        public bool AIToolWebSearch { get; set; }
+        public string AIToolWebSearchApiKey { get; set; } = "";
+        public string AIToolWebSearchModel { get; set; } = "";
+        public string AIToolWebSearchUrl { get; set; } = "";
+        public bool AIToolsEnabled { get; set; }
+        public bool AIVoiceAsrEnabled { get; set; }
+        public int AIVoiceMaxStreak { get; set; }
+        public int AIVoiceMaxTextLength { get; set; }
+        public string AIVoiceNightHours { get; set; } = "";
+        public bool AIVoiceNightTextEnabled { get; set; }
+        public string AIVoiceProbGroupSettings { get; set; } = "";
+        public int AIVoiceProbPercent { get; set; }
+        public bool AIVoiceProbSmartPriority { get; set; }
+        public bool AIVoiceReplyEnabled { get; set; }
+        public int AIVoiceShortMsgMaxLength { get; set; }
+        public int AIVoiceShortMsgProbPercent { get; set; }
+        public string AccountApiBaseUrl { get; set; } = "";
+        /// <summary>AllQrCode 监控：发现后踢出群聊</summary>
+        public bool AllQrCodeKick { get; set; }
+        /// <summary>AllQrCode 监控：踢出提示文案（留空不提示）</summary>
+        public string AllQrCodeKickText { get; set; } = "";
+        /// <summary>AllQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool AllQrCodeMute { get; set; }
+        /// <summary>AllQrCode 监控：禁言提示文案（留空不提示）</summary>
+        public string AllQrCodeMuteText { get; set; } = "";
+        /// <summary>AllQrCode 监控：发现后撤回</summary>
+        public bool AllQrCodeRecall { get; set; }
+        public bool AllQrCodeRecallEnabled { get; set; }
+        /// <summary>AllQrCode 监控：撤回提示文案（留空不提示）</summary>
+        public string AllQrCodeRecallText { get; set; } = "";
+        /// <summary>AllQrCode 监控：发现后提醒</summary>
+        public bool AllQrCodeRemind { get; set; }
+        /// <summary>AllQrCodeVideo 监控：总抽帧次数</summary>
+        public int AllQrCodeVideoExtractCount { get; set; }
+        /// <summary>AllQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        public int AllQrCodeVideoExtractIntervalSeconds { get; set; }
+        /// <summary>AllQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        public string AllQrCodeVideoExtractMode { get; set; } = "";
+        /// <summary>AllQrCode 监控：提醒文案</summary>
+        public string AllQrCodeWarningText { get; set; } = "";
+        public bool AmnesiaEnabled { get; set; }
+        public string AsrModel { get; set; } = "";
+        public string AudioModBizType { get; set; } = "";
+        public string AudioModRegion { get; set; } = "";
+        public string AudioModSecretId { get; set; } = "";
+        public string AudioModSecretKey { get; set; } = "";
+        public double BackgroundBrightness { get; set; }
+        public string BackgroundImagePath { get; set; } = "";
+        /// <summary>存入成功文案（{amount}=积分, {total}=总额）</summary>
+        public string BankDepositText { get; set; } = "";
+        /// <summary>存入触发词（对外可见）</summary>
+        public string BankDepositTriggerWord { get; set; } = "";
+        public bool BankEnabled { get; set; }
+        /// <summary>没有积分可存时的文案</summary>
+        public string BankNoMoneyText { get; set; } = "";
+        /// <summary>查询触发词（对外可见）</summary>
+        public string BankQueryTriggerWord { get; set; } = "";
+        /// <summary>金额输入错误时文案</summary>
+        public string BankWithdrawInvalidText { get; set; } = "";
+        /// <summary>小金库余额不足文案（{amount}=积分）</summary>
+        public string BankWithdrawNoMoneyText { get; set; } = "";
+        /// <summary>取出成功文案（{amount}=积分, {total}=总额）</summary>
+        public string BankWithdrawText { get; set; } = "";
+        /// <summary>取出触发词（对外可见，后接金额）</summary>
+        public string BankWithdrawTriggerWord { get; set; } = "";
+        public double BgHue { get; set; }
+        public double BgSaturation { get; set; }
+        /// <summary>语速调节</summary>
+        public int BridavexTTSRate { get; set; }
+        /// <summary>音色</summary>
+        public string BridavexTTSVoiceName { get; set; } = "";
+        public string CachedGroupList { get; set; } = "";
+        /// <summary>活跃时间阈值（分钟）</summary>
+        public int ChatPointsActiveMinutes { get; set; }
+        public bool ChatPointsEnabled { get; set; }
+        /// <summary>奖励积分数</summary>
+        public long ChatPointsReward { get; set; }
+        /// <summary>发放积分提示语（{user}=用户QQ, {threshold}=阈值分钟, {reward}=积分数, {balance}=当前积分）</summary>
+        public string ChatPointsRewardText { get; set; } = "";
+        public bool CheckInEnabled { get; set; }
+        /// <summary>触发词（对外可见，默认低风险说法）</summary>
+        public string CheckInTriggerWord { get; set; } = "";
+        public int CloudRevision { get; set; }
+        public bool ColorTintEnabled { get; set; }
+        public double ControlHue { get; set; }
+        public double ControlLightness { get; set; }
+        public double ControlOpacity { get; set; }
+        public double ControlSaturation { get; set; }
+        public string CustomModelApiKey { get; set; } = "";
+        public string CustomModelId { get; set; } = "";
+        public string CustomModerationApiKey { get; set; } = "";
+        public string CustomModerationModelId { get; set; } = "";
+        /// <summary>启用自动切换</summary>
+        public bool DarkModeAutoEnabled { get; set; }
+        /// <summary>深色结束时间（HH:mm）</summary>
+        public string DarkModeAutoEnd { get; set; } = "";
+        /// <summary>深色开始时间（HH:mm）</summary>
+        public string DarkModeAutoStart { get; set; } = "";
+        public string DarkModeState { get; set; } = "";
+        public string DeviceId { get; set; } = "";
+        public string EdgeTtsUrl { get; set; } = "";
+        /// <summary>自动发送日报</summary>
+        public bool EssenceDailyReportEnabled { get; set; }
+        /// <summary>分群关键词（每行一条：[群号|]关键词）</summary>
+        public List<EssenceKeywordItem> EssenceGroupKeywords { get; set; } = new();
+        /// <summary>收藏触发关键词（全局默认，多个用逗号分隔）</summary>
+        public string EssenceKeywords { get; set; } = "";
+        public bool EssenceManagerEnabled { get; set; }
+        /// <summary>日报触发指令</summary>
+        public string EssenceReportCommand { get; set; } = "";
+        /// <summary>日报最多展示条数</summary>
+        public int EssenceReportMaxCount { get; set; }
+        /// <summary>日报目标群（多个用逗号分隔；留空→所有监控群）</summary>
+        public string EssenceReportTargetGroups { get; set; } = "";
+        /// <summary>日报发送时间（HH:mm）</summary>
+        public string EssenceReportTime { get; set; } = "";
+        /// <summary>ForwardAllQrCode 监控：发现后踢出群聊</summary>
+        public bool ForwardAllQrCodeKick { get; set; }
+        /// <summary>ForwardAllQrCode 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardAllQrCodeKickText { get; set; } = "";
+        /// <summary>ForwardAllQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardAllQrCodeMute { get; set; }
+        /// <summary>ForwardAllQrCode 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardAllQrCodeMuteText { get; set; } = "";
+        /// <summary>ForwardAllQrCode 监控：发现后撤回</summary>
+        public bool ForwardAllQrCodeRecall { get; set; }
+        public bool ForwardAllQrCodeRecallEnabled { get; set; }
+        /// <summary>ForwardAllQrCode 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardAllQrCodeRecallText { get; set; } = "";
+        /// <summary>ForwardAllQrCode 监控：发现后提醒</summary>
+        public bool ForwardAllQrCodeRemind { get; set; }
+        /// <summary>ForwardAllQrCodeVideo 监控：总抽帧次数</summary>
+        public int ForwardAllQrCodeVideoExtractCount { get; set; }
+        /// <summary>ForwardAllQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        public int ForwardAllQrCodeVideoExtractIntervalSeconds { get; set; }
+        /// <summary>ForwardAllQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        public string ForwardAllQrCodeVideoExtractMode { get; set; } = "";
+        /// <summary>ForwardAllQrCode 监控：提醒文案</summary>
+        public string ForwardAllQrCodeWarningText { get; set; } = "";
+        /// <summary>ForwardGroupCard 监控：发现后踢出群聊</summary>
+        public bool ForwardGroupCardKick { get; set; }
+        /// <summary>ForwardGroupCard 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardGroupCardKickText { get; set; } = "";
+        /// <summary>ForwardGroupCard 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardGroupCardMute { get; set; }
+        /// <summary>ForwardGroupCard 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardGroupCardMuteText { get; set; } = "";
+        /// <summary>ForwardGroupCard 监控：发现后撤回</summary>
+        public bool ForwardGroupCardRecall { get; set; }
+        public bool ForwardGroupCardRecallEnabled { get; set; }
+        /// <summary>ForwardGroupCard 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardGroupCardRecallText { get; set; } = "";
+        /// <summary>ForwardGroupCard 监控：发现后提醒</summary>
+        public bool ForwardGroupCardRemind { get; set; }
+        /// <summary>ForwardGroupCard 监控：提醒文案</summary>
+        public string ForwardGroupCardWarningText { get; set; } = "";
+        /// <summary>ForwardImage 监控：发现后踢出群聊</summary>
+        public bool ForwardImageKick { get; set; }
+        /// <summary>ForwardImage 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardImageKickText { get; set; } = "";
+        public bool ForwardImageMonitorEnabled { get; set; }
+        /// <summary>ForwardImage 监控：AI 审核文本中的 URL</summary>
+        public bool ForwardImageMonitorUrlEnabled { get; set; }
+        /// <summary>ForwardImage 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardImageMute { get; set; }
+        /// <summary>ForwardImage 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardImageMuteText { get; set; } = "";
+        /// <summary>ForwardImage 监控：发现后撤回</summary>
+        public bool ForwardImageRecall { get; set; }
+        /// <summary>转发图片撤回阈值（违规概率达到此值则处理）</summary>
+        public float ForwardImageRecallFactor { get; set; }
+        /// <summary>ForwardImage 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardImageRecallText { get; set; } = "";
+        /// <summary>ForwardImage 监控：发现后提醒</summary>
+        public bool ForwardImageRemind { get; set; }
+        /// <summary>ForwardImageText 监控：发现后踢出群聊</summary>
+        public bool ForwardImageTextKick { get; set; }
+        /// <summary>ForwardImageText 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardImageTextKickText { get; set; } = "";
+        public bool ForwardImageTextMonitorEnabled { get; set; }
+        /// <summary>ForwardImageText 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardImageTextMute { get; set; }
+        /// <summary>ForwardImageText 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardImageTextMuteText { get; set; } = "";
+        /// <summary>ForwardImageText 监控：发现后撤回</summary>
+        public bool ForwardImageTextRecall { get; set; }
+        /// <summary>ForwardImageText 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardImageTextRecallText { get; set; } = "";
+        /// <summary>ForwardImageText 监控：发现后提醒</summary>
+        public bool ForwardImageTextRemind { get; set; }
+        /// <summary>ForwardImageText 监控：提醒文案</summary>
+        public string ForwardImageTextWarningText { get; set; } = "";
+        /// <summary>ForwardImage 监控：提醒文案</summary>
+        public string ForwardImageWarningText { get; set; } = "";
+        public int ForwardMonitorMaxDepth { get; set; }
+        /// <summary>ForwardQrCode 监控：发现后踢出群聊</summary>
+        public bool ForwardQrCodeKick { get; set; }
+        /// <summary>ForwardQrCode 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardQrCodeKickText { get; set; } = "";
+        /// <summary>ForwardQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardQrCodeMute { get; set; }
+        /// <summary>ForwardQrCode 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardQrCodeMuteText { get; set; } = "";
+        /// <summary>ForwardQrCode 监控：发现后撤回</summary>
+        public bool ForwardQrCodeRecall { get; set; }
+        public bool ForwardQrCodeRecallEnabled { get; set; }
+        /// <summary>ForwardQrCode 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardQrCodeRecallText { get; set; } = "";
+        /// <summary>ForwardQrCode 监控：发现后提醒</summary>
+        public bool ForwardQrCodeRemind { get; set; }
+        /// <summary>ForwardQrCodeVideo 监控：总抽帧次数</summary>
+        public int ForwardQrCodeVideoExtractCount { get; set; }
+        /// <summary>ForwardQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        public int ForwardQrCodeVideoExtractIntervalSeconds { get; set; }
+        /// <summary>ForwardQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        public string ForwardQrCodeVideoExtractMode { get; set; } = "";
+        /// <summary>ForwardQrCode 监控：提醒文案</summary>
+        public string ForwardQrCodeWarningText { get; set; } = "";
+        /// <summary>转发词库关键词（空格分隔，匹配后触发）</summary>
+        public string ForwardRecallKeywords { get; set; } = "";
+        /// <summary>ForwardText 监控：发现后踢出群聊</summary>
+        public bool ForwardTextKick { get; set; }
+        /// <summary>ForwardText 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardTextKickText { get; set; } = "";
+        public bool ForwardTextMonitorEnabled { get; set; }
+        /// <summary>ForwardText 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardTextMute { get; set; }
+        /// <summary>ForwardText 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardTextMuteText { get; set; } = "";
+        /// <summary>ForwardText 监控：发现后撤回</summary>
+        public bool ForwardTextRecall { get; set; }
+        /// <summary>转发文字撤回阈值（违规概率达到此值则处理）</summary>
+        public float ForwardTextRecallFactor { get; set; }
+        /// <summary>ForwardText 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardTextRecallText { get; set; } = "";
+        /// <summary>ForwardText 监控：发现后提醒</summary>
+        public bool ForwardTextRemind { get; set; }
+        /// <summary>ForwardText 监控：提醒文案</summary>
+        public string ForwardTextWarningText { get; set; } = "";
+        /// <summary>ForwardVideo 监控：总抽帧次数</summary>
+        public int ForwardVideoExtractCount { get; set; }
+        /// <summary>ForwardVideo 监控：抽帧间隔（秒）</summary>
+        public int ForwardVideoExtractIntervalSeconds { get; set; }
+        /// <summary>ForwardVideo 监控：抽帧方式（count / seconds）</summary>
+        public string ForwardVideoExtractMode { get; set; } = "";
+        /// <summary>ForwardVideo 监控：发现后踢出群聊</summary>
+        public bool ForwardVideoKick { get; set; }
+        /// <summary>ForwardVideo 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardVideoKickText { get; set; } = "";
+        public bool ForwardVideoMonitorEnabled { get; set; }
+        /// <summary>ForwardVideo 监控：AI 审核文本中的 URL</summary>
+        public bool ForwardVideoMonitorUrlEnabled { get; set; }
+        /// <summary>ForwardVideo 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardVideoMute { get; set; }
+        /// <summary>ForwardVideo 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardVideoMuteText { get; set; } = "";
+        /// <summary>ForwardVideo 监控：发现后撤回</summary>
+        public bool ForwardVideoRecall { get; set; }
+        /// <summary>转发视频撤回阈值（违规概率达到此值则处理）</summary>
+        public float ForwardVideoRecallFactor { get; set; }
+        /// <summary>ForwardVideo 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardVideoRecallText { get; set; } = "";
+        /// <summary>ForwardVideo 监控：发现后提醒</summary>
+        public bool ForwardVideoRemind { get; set; }
+        /// <summary>ForwardVideo 监控：提醒文案</summary>
+        public string ForwardVideoWarningText { get; set; } = "";
+        /// <summary>ForwardVoice 监控：发现后踢出群聊</summary>
+        public bool ForwardVoiceKick { get; set; }
+        /// <summary>ForwardVoice 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardVoiceKickText { get; set; } = "";
+        public bool ForwardVoiceMonitorEnabled { get; set; }
+        /// <summary>ForwardVoice 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardVoiceMute { get; set; }
+        /// <summary>ForwardVoice 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardVoiceMuteText { get; set; } = "";
+        /// <summary>ForwardVoice 监控：发现后撤回</summary>
+        public bool ForwardVoiceRecall { get; set; }
+        /// <summary>转发语音撤回阈值（违规概率达到此值则处理）</summary>
+        public float ForwardVoiceRecallFactor { get; set; }
+        /// <summary>ForwardVoice 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardVoiceRecallText { get; set; } = "";
+        /// <summary>ForwardVoice 监控：发现后提醒</summary>
+        public bool ForwardVoiceRemind { get; set; }
+        /// <summary>ForwardVoice 监控：提醒文案</summary>
+        public string ForwardVoiceWarningText { get; set; } = "";
+        public bool ForwardWordLibraryEnabled { get; set; }
+        /// <summary>ForwardWordLibrary 监控：发现后踢出群聊</summary>
+        public bool ForwardWordLibraryKick { get; set; }
+        /// <summary>ForwardWordLibrary 监控：踢出提示文案（留空不提示）</summary>
+        public string ForwardWordLibraryKickText { get; set; } = "";
+        /// <summary>ForwardWordLibrary 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ForwardWordLibraryMute { get; set; }
+        /// <summary>ForwardWordLibrary 监控：禁言提示文案（留空不提示）</summary>
+        public string ForwardWordLibraryMuteText { get; set; } = "";
+        /// <summary>ForwardWordLibrary 监控：发现后撤回</summary>
+        public bool ForwardWordLibraryRecall { get; set; }
+        /// <summary>ForwardWordLibrary 监控：撤回提示文案（留空不提示）</summary>
+        public string ForwardWordLibraryRecallText { get; set; } = "";
+        /// <summary>ForwardWordLibrary 监控：发现后提醒</summary>
+        public bool ForwardWordLibraryRemind { get; set; }
+        /// <summary>ForwardWordLibrary 监控：提醒文案</summary>
+        public string ForwardWordLibraryWarningText { get; set; } = "";
+        /// <summary>人机对战难度</summary>
+        public int GomokuAiDifficulty { get; set; }
+        /// <summary>对局积分</summary>
+        public long GomokuBet { get; set; }
+        /// <summary>棋盘路数（5~10）</summary>
+        public int GomokuBoardSize { get; set; }
+        /// <summary>对战进行中提示语</summary>
+        public string GomokuBusyText { get; set; } = "";
+        /// <summary>平局提示语</summary>
+        public string GomokuDrawText { get; set; } = "";
+        public bool GomokuEnabled { get; set; }
+        /// <summary>用法提示语</summary>
+        public string GomokuHintText { get; set; } = "";
+        /// <summary>无效坐标提示语</summary>
+        public string GomokuInvalidMoveText { get; set; } = "";
+        /// <summary>积分不足提示语（{bet}=对局积分）</summary>
+        public string GomokuNoMoneyText { get; set; } = "";
+        /// <summary>未找到目标提示语</summary>
+        public string GomokuNoTargetText { get; set; } = "";
+        /// <summary>不能自己对战提示语</summary>
+        public string GomokuSelfText { get; set; } = "";
+        /// <summary>游戏开始提示语（{black},{white},{bet},{current}）</summary>
+        public string GomokuStartText { get; set; } = "";
+        /// <summary>非当前回合提示语（{current}=当前回合QQ）</summary>
+        public string GomokuWaitTurnText { get; set; } = "";
+        /// <summary>获胜提示语（{winner},{loser},{bet}）</summary>
+        public string GomokuWinText { get; set; } = "";
+        /// <summary>GroupCard 监控：发现后踢出群聊</summary>
+        public bool GroupCardKick { get; set; }
+        /// <summary>GroupCard 监控：踢出提示文案（留空不提示）</summary>
+        public string GroupCardKickText { get; set; } = "";
+        /// <summary>GroupCard 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool GroupCardMute { get; set; }
+        /// <summary>GroupCard 监控：禁言提示文案（留空不提示）</summary>
+        public string GroupCardMuteText { get; set; } = "";
+        /// <summary>GroupCard 监控：发现后撤回</summary>
+        public bool GroupCardRecall { get; set; }
+        public bool GroupCardRecallEnabled { get; set; }
+        /// <summary>GroupCard 监控：撤回提示文案（留空不提示）</summary>
+        public string GroupCardRecallText { get; set; } = "";
+        /// <summary>GroupCard 监控：发现后提醒</summary>
+        public bool GroupCardRemind { get; set; }
+        /// <summary>GroupCard 监控：提醒文案</summary>
+        public string GroupCardWarningText { get; set; } = "";
+        /// <summary>每次消耗积分（0=免费，官方版强制0）</summary>
+        public long GroupHandsomeCost { get; set; }
+        public bool GroupHandsomeEnabled { get; set; }
+        /// <summary>图片库文件夹</summary>
+        public string GroupHandsomeImageFolder { get; set; } = "";
+        /// <summary>结果提示消息</summary>
+        public string GroupHandsomeMessage { get; set; } = "";
+        /// <summary>积分不足文案（{cost}=消耗）</summary>
+        public string GroupHandsomeNoMoneyText { get; set; } = "";
+        /// <summary>成功附加文案</summary>
+        public string GroupHandsomeSuccessText { get; set; } = "";
+        /// <summary>触发词（对外可见，默认低风险说法）</summary>
+        public string GroupHandsomeTriggerWord { get; set; } = "";
+        public Dictionary<string, string> GroupNumberMap { get; set; } = new();
+        /// <summary>每次消耗积分（0=免费，官方版强制0）</summary>
+        public long GroupWifeCost { get; set; }
+        public bool GroupWifeEnabled { get; set; }
+        /// <summary>图片库文件夹</summary>
+        public string GroupWifeImageFolder { get; set; } = "";
+        /// <summary>结果提示消息</summary>
+        public string GroupWifeMessage { get; set; } = "";
+        /// <summary>积分不足文案（{cost}=消耗）</summary>
+        public string GroupWifeNoMoneyText { get; set; } = "";
+        /// <summary>成功附加文案</summary>
+        public string GroupWifeSuccessText { get; set; } = "";
+        /// <summary>触发词（对外可见，默认低风险说法）</summary>
+        public string GroupWifeTriggerWord { get; set; } = "";
+        public bool HourlyChimeEnabled { get; set; }
+        /// <summary>目标群（多个用逗号分隔；留空→所有监控群）</summary>
+        public string HourlyChimeTargetGroups { get; set; } = "";
+        /// <summary>报时文案（每行一条，报时图片随机选用）</summary>
+        public List<string> HourlyChimeTexts { get; set; } = new();
+        /// <summary>Image 监控：发现后踢出群聊</summary>
+        public bool ImageKick { get; set; }
+        /// <summary>Image 监控：踢出提示文案（留空不提示）</summary>
+        public string ImageKickText { get; set; } = "";
+        public bool ImageMonitorEnabled { get; set; }
+        /// <summary>Image 监控：AI 审核文本中的 URL</summary>
+        public bool ImageMonitorUrlEnabled { get; set; }
+        /// <summary>Image 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ImageMute { get; set; }
+        /// <summary>Image 监控：禁言提示文案（留空不提示）</summary>
+        public string ImageMuteText { get; set; } = "";
+        /// <summary>Image 监控：发现后撤回</summary>
+        public bool ImageRecall { get; set; }
+        /// <summary>图片撤回阈值（违规概率达到此值则撤回）</summary>
+        public float ImageRecallFactor { get; set; }
+        /// <summary>Image 监控：撤回提示文案（留空不提示）</summary>
+        public string ImageRecallText { get; set; } = "";
+        /// <summary>Image 监控：发现后提醒</summary>
+        public bool ImageRemind { get; set; }
+        /// <summary>ImageText 监控：发现后踢出群聊</summary>
+        public bool ImageTextKick { get; set; }
+        /// <summary>ImageText 监控：踢出提示文案（留空不提示）</summary>
+        public string ImageTextKickText { get; set; } = "";
+        public bool ImageTextMonitorEnabled { get; set; }
+        /// <summary>ImageText 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool ImageTextMute { get; set; }
+        /// <summary>ImageText 监控：禁言提示文案（留空不提示）</summary>
+        public string ImageTextMuteText { get; set; } = "";
+        /// <summary>ImageText 监控：发现后撤回</summary>
+        public bool ImageTextRecall { get; set; }
+        /// <summary>ImageText 监控：撤回提示文案（留空不提示）</summary>
+        public string ImageTextRecallText { get; set; } = "";
+        /// <summary>ImageText 监控：发现后提醒</summary>
+        public bool ImageTextRemind { get; set; }
+        /// <summary>ImageText 监控：提醒文案</summary>
+        public string ImageTextWarningText { get; set; } = "";
+        /// <summary>Image 监控：提醒文案</summary>
+        public string ImageWarningText { get; set; } = "";
+        public bool JoinCardEnabled { get; set; }
+        /// <summary>显示加入方式</summary>
+        public bool JoinCardShowJoinMethod { get; set; }
+        /// <summary>显示入群时间</summary>
+        public bool JoinCardShowJoinTime { get; set; }
+        /// <summary>显示昵称</summary>
+        public bool JoinCardShowNickname { get; set; }
+        /// <summary>显示QQ号</summary>
+        public bool JoinCardShowQQ { get; set; }
+        /// <summary>显示分隔线</summary>
+        public bool JoinCardShowSeparator { get; set; }
+        /// <summary>显示标题行（新成员入群资料）</summary>
+        public bool JoinCardShowTitle { get; set; }
+        public bool JoinNotifyEnabled { get; set; }
+        /// <summary>回答正确提示</summary>
+        public string JoinQuizCorrectText { get; set; } = "";
+        public bool JoinQuizEnabled { get; set; }
+        /// <summary>答题期间退群提示（留空不提示）</summary>
+        public string JoinQuizLeaveText { get; set; } = "";
+        /// <summary>最大重试次数</summary>
+        public int JoinQuizMaxAttempts { get; set; }
+        /// <summary>超过最大重试次数后踢出提示</summary>
+        public string JoinQuizMaxAttemptsText { get; set; } = "";
+        /// <summary>禁言时长（分钟）</summary>
+        public int JoinQuizMuteDurationMinutes { get; set; }
+        /// <summary>禁言中收到答案提示（高级）</summary>
+        public string JoinQuizMutedHintText { get; set; } = "";
+        /// <summary>答题提示语（{0} 表示超时秒数）</summary>
+        public string JoinQuizPromptText { get; set; } = "";
+        /// <summary>题库（每行一条：[群号|]问题|答案）</summary>
+        public List<JoinQuizItem> JoinQuizQuestions { get; set; } = new();
+        /// <summary>剩余次数提示（{0} 表示剩余次数）</summary>
+        public string JoinQuizRemainingAttemptsText { get; set; } = "";
+        /// <summary>答题超时时间（秒）</summary>
+        public int JoinQuizTimeoutSeconds { get; set; }
+        /// <summary>答题超时提示</summary>
+        public string JoinQuizTimeoutText { get; set; } = "";
+        /// <summary>答错或超时处理方式</summary>
+        public string JoinQuizWrongAction { get; set; } = "";
+        /// <summary>回答错误提示</summary>
+        public string JoinQuizWrongText { get; set; } = "";
+        /// <summary>疑似风控/接口异常时的兜底消息</summary>
+        public string LikeMeFailText { get; set; } = "";
+        /// <summary>点赞失败时发送的提示（对方赞满/非好友受限）</summary>
+        public string LikeMeLimitText { get; set; } = "";
+        /// <summary>今日已赞过时发送的提示（机器人自己记录）</summary>
+        public string LikeMeReplyText { get; set; } = "";
+        /// <summary>点赞成功后发送的庆祝消息</summary>
+        public string LikeMeSuccessText { get; set; } = "";
+        /// <summary>触发词（多个用逗号或换行分隔）</summary>
+        public string LikeMeTriggers { get; set; } = "";
+        /// <summary>积分奖品数量</summary>
+        public long LotteryCoinPrize { get; set; }
+        /// <summary>每次消耗积分</summary>
+        public long LotteryCost { get; set; }
+        /// <summary>积分不足文案（{cost}=消耗, {balance}=当前余额）</summary>
+        public string LotteryNoMoneyText { get; set; } = "";
+        /// <summary>未中奖时文案</summary>
+        public string LotteryNoPrizeText { get; set; } = "";
+        /// <summary>中奖文案（{prize}=奖品, {cost}=消耗）</summary>
+        public string LotteryPrizeText { get; set; } = "";
+        public List<string> MasterQQList { get; set; } = new();
+        public bool MasterSwitch { get; set; }
+        public bool MemeCaptionEnabled { get; set; }
+        /// <summary>失败提示</summary>
+        public string MemeCaptionErrorText { get; set; } = "";
+        /// <summary>字体名称</summary>
+        public string MemeCaptionFontName { get; set; } = "";
+        /// <summary>字体大小（像素）</summary>
+        public int MemeCaptionFontSize { get; set; }
+        /// <summary>文字位置</summary>
+        public string MemeCaptionPosition { get; set; } = "";
+        /// <summary>触发后引导语</summary>
+        public string MemeCaptionPromptText { get; set; } = "";
+        /// <summary>描边颜色（如 #000000）</summary>
+        public string MemeCaptionStrokeColor { get; set; } = "";
+        /// <summary>描边大小（像素，0 表示不描边）</summary>
+        public float MemeCaptionStrokeWidth { get; set; }
+        /// <summary>文字颜色（如 #FFFFFF）</summary>
+        public string MemeCaptionTextColor { get; set; } = "";
+        /// <summary>流程超时时间（分钟）</summary>
+        public int MemeCaptionTimeoutMinutes { get; set; }
+        /// <summary>超时提示</summary>
+        public string MemeCaptionTimeoutText { get; set; } = "";
+        /// <summary>触发词（群内发送该词进入配文流程）</summary>
+        public string MemeCaptionTriggerWord { get; set; } = "";
+        /// <summary>收到图片后提示输入文字</summary>
+        public string MemeCaptionWaitingTextText { get; set; } = "";
+        public bool MenuEnabled { get; set; }
+        /// <summary>分群覆盖（每行一条：群号|on 或 群号|off）</summary>
+        public string MenuGroupSettings { get; set; } = "";
+        /// <summary>自动发送到群</summary>
+        public bool MessageStatsAutoSendEnabled { get; set; }
+        public bool MessageStatsEnabled { get; set; }
+        /// <summary>自动发送目标群（多个用逗号分隔；留空→所有监控群）</summary>
+        public string MessageStatsReportTargetGroups { get; set; } = "";
+        /// <summary>自动发送时间（HH:mm）</summary>
+        public string MessageStatsReportTime { get; set; } = "";
+        /// <summary>默认展示条数</summary>
+        public int MessageStatsTopN { get; set; }
+        /// <summary>触发指令</summary>
+        public string MessageStatsTriggerCommand { get; set; } = "";
+        public string ModerationApiKey { get; set; } = "";
+        public string ModerationBaseUrl { get; set; } = "";
+        public string ModerationProvider { get; set; } = "";
+        /// <summary>撤回失败提示文案（所有监控共用，留空不提示）</summary>
+        public string MonitorRecallFailureText { get; set; } = "";
+        public List<string> MonitoredGroups { get; set; } = new();
+        /// <summary>自定义 Meting 接口地址（选「自定义 Meting 接口」时必填）</summary>
+        public string MusicApiBaseUrl { get; set; } = "";
+        /// <summary>Token / Cookie（需要鉴权的接口填写，一般留空）</summary>
+        public string MusicApiToken { get; set; } = "";
+        /// <summary>音乐接口</summary>
+        public string MusicProvider { get; set; } = "";
+        /// <summary>禁言时长（分钟）</summary>
+        public int MuteDurationMinutes { get; set; }
+        /// <summary>触发禁言次数</summary>
+        public int MuteThreshold { get; set; }
+        public string OpenAiModerationApiKey { get; set; } = "";
+        public string OpenAiModerationBaseUrl { get; set; } = "";
+        public string OpenAiModerationExtraBaseUrls { get; set; } = "";
+        public string OpenAiModerationModel { get; set; } = "";
+        public string QQOfficialApiBaseUrl { get; set; } = "";
+        public string QQOfficialAppId { get; set; } = "";
+        public string QQOfficialAppSecret { get; set; } = "";
+        public bool QQOfficialContentFilterEnabled { get; set; }
+        public bool QQOfficialEnabled { get; set; }
+        public string QQOfficialFilterWords { get; set; } = "";
+        public string QQOfficialTokenUrl { get; set; } = "";
+        public List<string> QQOfficialUrlWhitelist { get; set; } = new();
+        /// <summary>QrCode 监控：发现后踢出群聊</summary>
+        public bool QrCodeKick { get; set; }
+        /// <summary>QrCode 监控：踢出提示文案（留空不提示）</summary>
+        public string QrCodeKickText { get; set; } = "";
+        /// <summary>QrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool QrCodeMute { get; set; }
+        /// <summary>QrCode 监控：禁言提示文案（留空不提示）</summary>
+        public string QrCodeMuteText { get; set; } = "";
+        /// <summary>QrCode 监控：发现后撤回</summary>
+        public bool QrCodeRecall { get; set; }
+        public bool QrCodeRecallEnabled { get; set; }
+        /// <summary>QrCode 监控：撤回提示文案（留空不提示）</summary>
+        public string QrCodeRecallText { get; set; } = "";
+        /// <summary>QrCode 监控：发现后提醒</summary>
+        public bool QrCodeRemind { get; set; }
+        /// <summary>QrCodeVideo 监控：总抽帧次数</summary>
+        public int QrCodeVideoExtractCount { get; set; }
+        /// <summary>QrCodeVideo 监控：抽帧间隔（秒）</summary>
+        public int QrCodeVideoExtractIntervalSeconds { get; set; }
+        /// <summary>QrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        public string QrCodeVideoExtractMode { get; set; } = "";
+        /// <summary>QrCode 监控：提醒文案</summary>
+        public string QrCodeWarningText { get; set; } = "";
+        /// <summary>词库关键词（空格分隔，匹配后触发）</summary>
+        public string RecallKeywords { get; set; } = "";
+        /// <summary>最大回复延迟（秒）</summary>
+        public int ReplyDelayMaxSec { get; set; }
+        /// <summary>最小回复延迟（秒）</summary>
+        public int ReplyDelayMinSec { get; set; }
+        /// <summary>目标身上没有可赢积分时的提示</summary>
+        public string RobberyBrokeText { get; set; } = "";
+        public bool RobberyEnabled { get; set; }
+        /// <summary>只发送触发词时的用法提示</summary>
+        public string RobberyHintText { get; set; } = "";
+        /// <summary>消息包含触发词但没有@目标时的提示</summary>
+        public string RobberyNoTargetText { get; set; } = "";
+        /// <summary>@自己时文案</summary>
+        public string RobberySelfText { get; set; } = "";
+        /// <summary>切磋胜利文案（{target}=目标, {amount}=积分）</summary>
+        public string RobberySuccessText { get; set; } = "";
+        /// <summary>触发词（对外可见，默认低风险说法）</summary>
+        public string RobberyTriggerWord { get; set; } = "";
+        public string SiliconFlowApiKey { get; set; } = "";
+        public bool StickerAvoidRepeat { get; set; }
+        public int StickerAvoidRepeatCount { get; set; }
+        public int StickerCooldownSeconds { get; set; }
+        public bool StickerDebugLog { get; set; }
+        public int StickerDelayMaxSeconds { get; set; }
+        public int StickerDelayMinSeconds { get; set; }
+        /// <summary>表情包图片文件夹</summary>
+        public string StickerFolder { get; set; } = "";
+        public bool StickerLearnEnabled { get; set; }
+        public int StickerLearnMax { get; set; }
+        public int StickerLearnThreshold { get; set; }
+        public bool StickerMatchAiReply { get; set; }
+        public bool StickerMatchUserMessage { get; set; }
+        public bool StickerOnlyGif { get; set; }
+        public int StickerProbabilityPercent { get; set; }
+        public bool StickerRandomDelay { get; set; }
+        public bool StickerReplyEnabled { get; set; }
+        public string SystemPrompt { get; set; } = "";
+        public string TencentCmsRegion { get; set; } = "";
+        public string TencentCmsSecretId { get; set; } = "";
+        public string TencentCmsSecretKey { get; set; } = "";
+        /// <summary>Text 监控：发现后踢出群聊</summary>
+        public bool TextKick { get; set; }
+        /// <summary>Text 监控：踢出提示文案（留空不提示）</summary>
+        public string TextKickText { get; set; } = "";
+        public string TextModerationModel { get; set; } = "";
+        public bool TextMonitorEnabled { get; set; }
+        /// <summary>Text 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool TextMute { get; set; }
+        /// <summary>Text 监控：禁言提示文案（留空不提示）</summary>
+        public string TextMuteText { get; set; } = "";
+        /// <summary>Text 监控：发现后撤回</summary>
+        public bool TextRecall { get; set; }
+        /// <summary>文字撤回阈值（违规概率达到此值则撤回）</summary>
+        public float TextRecallFactor { get; set; }
+        /// <summary>Text 监控：撤回提示文案（留空不提示）</summary>
+        public string TextRecallText { get; set; } = "";
+        /// <summary>Text 监控：发现后提醒</summary>
+        public bool TextRemind { get; set; }
+        public string TextReplyModel { get; set; } = "";
+        /// <summary>取消生图指令（留空禁用）</summary>
+        public string TextToImageCancelCommand { get; set; } = "";
+        /// <summary>文生图引导语（群内发送'文生图'后回复的提示文字）</summary>
+        public string TextToImageGuideText { get; set; } = "";
+        /// <summary>Text 监控：提醒文案</summary>
+        public string TextWarningText { get; set; } = "";
+        public string ThemeColor { get; set; } = "";
+        public string ThemeColorState { get; set; } = "";
+        /// <summary>定时消息条目（每行：HH:mm|||群号|||内容）</summary>
+        public List<TimerMessageItem> TimerMessages { get; set; } = new();
+        public bool TimerSystemEnabled { get; set; }
+        /// <summary>全局目标群（多个用逗号分隔；留空→所有监控群；旧版兼容）</summary>
+        public string TimerTargetGroups { get; set; } = "";
+        /// <summary>定时文字内容（旧版兼容，留空即可）</summary>
+        public string TimerTextContent { get; set; } = "";
+        public bool UiDarkMode { get; set; }
+        public string UnregisteredNickText { get; set; } = "";
+        public bool UseCustomModelId { get; set; }
+        public bool UseCustomModerationModelId { get; set; }
+        public bool UseOpenAiModeration { get; set; }
+        public string UserToken { get; set; } = "";
+        public string Username { get; set; } = "";
+        /// <summary>Video 监控：总抽帧次数</summary>
+        public int VideoExtractCount { get; set; }
+        /// <summary>Video 监控：抽帧间隔（秒）</summary>
+        public int VideoExtractIntervalSeconds { get; set; }
+        /// <summary>Video 监控：抽帧方式（count / seconds）</summary>
+        public string VideoExtractMode { get; set; } = "";
+        /// <summary>Video 监控：发现后踢出群聊</summary>
+        public bool VideoKick { get; set; }
+        /// <summary>Video 监控：踢出提示文案（留空不提示）</summary>
+        public string VideoKickText { get; set; } = "";
+        public bool VideoMonitorEnabled { get; set; }
+        /// <summary>Video 监控：AI 审核文本中的 URL</summary>
+        public bool VideoMonitorUrlEnabled { get; set; }
+        /// <summary>Video 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool VideoMute { get; set; }
+        /// <summary>Video 监控：禁言提示文案（留空不提示）</summary>
+        public string VideoMuteText { get; set; } = "";
+        /// <summary>Video 监控：发现后撤回</summary>
+        public bool VideoRecall { get; set; }
+        /// <summary>视频撤回阈值（违规概率达到此值则撤回）</summary>
+        public float VideoRecallFactor { get; set; }
+        /// <summary>Video 监控：撤回提示文案（留空不提示）</summary>
+        public string VideoRecallText { get; set; } = "";
+        /// <summary>Video 监控：发现后提醒</summary>
+        public bool VideoRemind { get; set; }
+        /// <summary>Video 监控：提醒文案</summary>
+        public string VideoWarningText { get; set; } = "";
+        /// <summary>Voice 监控：发现后踢出群聊</summary>
+        public bool VoiceKick { get; set; }
+        /// <summary>Voice 监控：踢出提示文案（留空不提示）</summary>
+        public string VoiceKickText { get; set; } = "";
+        public bool VoiceMonitorEnabled { get; set; }
+        /// <summary>Voice 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool VoiceMute { get; set; }
+        /// <summary>Voice 监控：禁言提示文案（留空不提示）</summary>
+        public string VoiceMuteText { get; set; } = "";
+        /// <summary>Voice 监控：发现后撤回</summary>
+        public bool VoiceRecall { get; set; }
+        /// <summary>语音撤回阈值（违规概率达到此值则处理）</summary>
+        public float VoiceRecallFactor { get; set; }
+        /// <summary>Voice 监控：撤回提示文案（留空不提示）</summary>
+        public string VoiceRecallText { get; set; } = "";
+        /// <summary>Voice 监控：发现后提醒</summary>
+        public bool VoiceRemind { get; set; }
+        public int VoiceReplyDelayMaxSec { get; set; }
+        public int VoiceReplyDelayMinSec { get; set; }
+        /// <summary>Voice 监控：提醒文案</summary>
+        public string VoiceWarningText { get; set; } = "";
+        public bool WelcomeEnabled { get; set; }
+        /// <summary>欢迎语（支持 {nickname}=昵称, {group}=群名称）</summary>
+        public string WelcomeMessage { get; set; } = "";
+        /// <summary>答案标签文案</summary>
+        public string WenYiWenAnswerText { get; set; } = "";
+        public bool WenYiWenEnabled { get; set; }
+        /// <summary>题库（每行一条：[群号|]问题|关键词|答案）</summary>
+        public List<WenYiWenItem> WenYiWenQuestions { get; set; } = new();
+        /// <summary>标题文案（回复开头的标识文字）</summary>
+        public string WenYiWenTitleText { get; set; } = "";
+        public bool WordLibraryEnabled { get; set; }
+        /// <summary>WordLibrary 监控：发现后踢出群聊</summary>
+        public bool WordLibraryKick { get; set; }
+        /// <summary>WordLibrary 监控：踢出提示文案（留空不提示）</summary>
+        public string WordLibraryKickText { get; set; } = "";
+        /// <summary>WordLibrary 监控：发现后禁言（累计达阈值后执行）</summary>
+        public bool WordLibraryMute { get; set; }
+        /// <summary>WordLibrary 监控：禁言提示文案（留空不提示）</summary>
+        public string WordLibraryMuteText { get; set; } = "";
+        /// <summary>WordLibrary 监控：发现后撤回</summary>
+        public bool WordLibraryRecall { get; set; }
+        /// <summary>WordLibrary 监控：撤回提示文案（留空不提示）</summary>
+        public string WordLibraryRecallText { get; set; } = "";
+        /// <summary>WordLibrary 监控：发现后提醒</summary>
+        public bool WordLibraryRemind { get; set; }
+        /// <summary>WordLibrary 监控：提醒文案</summary>
+        public string WordLibraryWarningText { get; set; } = "";
+        public string ZhipuAIApiKey { get; set; } = "";
+
+        // Trigger words as the handlers use them: a blank setting falls back to the default word.
+        /// <summary>存入小金库的触发词（留空回退「存积分」）</summary>
+        [JsonIgnore] public string TriggerBankDeposit => Word(BankDepositTriggerWord, "存积分");
+        /// <summary>取出小金库的触发词（留空回退「取积分」）</summary>
+        [JsonIgnore] public string TriggerBankWithdraw => Word(BankWithdrawTriggerWord, "取积分");
+        /// <summary>查询小金库的触发词（留空回退「小金库」）</summary>
+        [JsonIgnore] public string TriggerBankQuery => Word(BankQueryTriggerWord, "小金库");
+        /// <summary>切磋的触发词（留空回退「切磋」）</summary>
+        [JsonIgnore] public string TriggerRobbery => Word(RobberyTriggerWord, "切磋");
+
+        private static string Word(string? configured, string fallback) =>
+            string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();
+
+        #endregion
+
+        #region 读写
+
+        /// <summary>读取配置；文件缺失或损坏时返回默认配置（损坏文件另存为 .corrupt-时间戳）。</summary>
+        public static AppConfig Load()
+        {
+            var path = ConfigPath;
+            AppConfig? cfg = null;
+            if (File.Exists(path))
+            {
+                try
+                {
+                    cfg = JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(path), ReadSettings);
+                }
+                catch
+                {
+                    // Keep the broken file so a later Save does not silently destroy what the user had.
+                    try { File.Copy(path, path + ".corrupt-" + DateTime.Now.ToString("yyyyMMddHHmmss"), true); } catch { }
+                }
+            }
+            cfg ??= new AppConfig();
+            // Cloud sync identifies this machine by DeviceId; nothing else creates one.
+            if (string.IsNullOrWhiteSpace(cfg.DeviceId))
+            {
+                cfg.DeviceId = Guid.NewGuid().ToString("N");
+                try { cfg.WriteFile(); } catch { }
+            }
+            return cfg;
+        }
+
+        /// <summary>保存到磁盘并触发 LocalSaved。</summary>
+        public void Save()
+        {
+            WriteFile();
+            LocalSaved?.Invoke();
+        }
+
+        private void WriteFile()
+        {
+            var path = ConfigPath;
+            string json;
+            lock (_saveLock)
+            {
+                json = JsonConvert.SerializeObject(this, Formatting.Indented);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                // Write to a temp file first, so a crash mid-write leaves the old complete file.
+                var tempPath = path + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
+                try
+                {
+                    File.WriteAllText(tempPath, json);
+                    if (File.Exists(path))
+                        File.Replace(tempPath, path, null);
+                    else
+                        File.Move(tempPath, path);
+                }
+                finally
+                {
+                    try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
+                }
+            }
+        }
+
+        #endregion
+
+        #region 导出 / 导入 / 云同步
+
+        // Machine identity and sync bookkeeping: never taken from a backup file or the cloud.
+        private static readonly string[] MachineLocalProps = { nameof(DeviceId), nameof(CloudRevision) };
+
+        // Login state and the addresses this machine talks to: not pushed to or taken from the cloud.
+        private static readonly string[] NotSyncedProps =
+        {
+            nameof(DeviceId), nameof(CloudRevision), nameof(UserToken), nameof(Username),
+            nameof(AccountApiBaseUrl), nameof(QQOfficialTokenUrl), nameof(QQOfficialApiBaseUrl), nameof(EdgeTtsUrl),
+        };
+
+        private static IEnumerable<PropertyInfo> SettingProps() =>
+            typeof(AppConfig).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0
+                            && p.GetCustomAttribute<JsonIgnoreAttribute>() == null);
+
+        private JObject Snapshot(IEnumerable<string> skip)
+        {
+            var all = JObject.FromObject(this);
+            foreach (var name in skip) all.Remove(name);
+            return all;
+        }
+
+        /// <summary>导出全部设置（含账号凭据与 API Key；不含设备 ID 与云端修订号）。</summary>
+        public JObject ExportToJson() => Snapshot(MachineLocalProps);
+
+        /// <summary>导入导出文件：应用文件里能识别的设置并保存，返回应用的项数。设备 ID 与修订号保持本机值。</summary>
+        public int ApplyExportJson(JObject root)
+        {
+            int applied = ApplyJson(root, MachineLocalProps, countOnlyChanges: false);
+            Save();
+            return applied;
+        }
+
+        /// <summary>云端同步用的配置快照（不含登录态、设备 ID、修订号和本机服务地址）。</summary>
+        public JObject ToSyncableSnapshot() => Snapshot(NotSyncedProps);
+
+        /// <summary>合并云端配置：本机登录态、设备 ID、修订号与服务地址不变；保存并返回实际改动的项数。</summary>
+        public int ApplyRemoteJson(JObject remote)
+        {
+            int changed = ApplyJson(remote, NotSyncedProps, countOnlyChanges: true);
+            // Saved even without changes: the caller has just stored the server's revision.
+            Save();
+            if (changed > 0) RemoteConfigApplied?.Invoke();
+            return changed;
+        }
+
+        private int ApplyJson(JObject source, IEnumerable<string> skip, bool countOnlyChanges)
+        {
+            if (source == null) return 0;
+            var skipSet = new HashSet<string>(skip, StringComparer.Ordinal);
+            var serializer = JsonSerializer.Create(ReadSettings);
+            int count = 0;
+            foreach (var p in SettingProps())
+            {
+                if (skipSet.Contains(p.Name)) continue;
+                var token = source[p.Name];
+                if (token == null || token.Type == JTokenType.Null) continue;
+                object? value;
+                // A value of the wrong shape is skipped alone; the rest of the file still applies.
+                try { value = token.ToObject(p.PropertyType, serializer); }
+                catch { continue; }
+                if (countOnlyChanges)
+                {
+                    var before = JToken.FromObject(p.GetValue(this) ?? "");
+                    if (JToken.DeepEquals(before, JToken.FromObject(value ?? ""))) continue;
+                }
+                p.SetValue(this, value);
+                count++;
+            }
+            return count;
+        }
+
+        /// <summary>恢复全部默认值，只保留账号登录态（账号、Token、设备 ID）与云端修订号。</summary>
+        public void ResetToDefaultsPreservingCredentials()
+        {
+            var keep = new[] { nameof(Username), nameof(UserToken), nameof(DeviceId), nameof(CloudRevision) };
+            var defaults = new AppConfig();
+            foreach (var p in SettingProps())
+            {
+                if (keep.Contains(p.Name)) continue;
+                p.SetValue(this, p.GetValue(defaults));
+            }
+        }
+
+        #endregion
+
+        #region 群 ID：QQ 群号 / 备注 / 群 openid
+
+        private static readonly Regex OpenIdRegex = new(@"^[0-9A-Fa-f]{32}$", RegexOptions.Compiled);
+        private static readonly Regex OpenIdInTextRegex = new(@"(?<![0-9A-Fa-f])[0-9A-Fa-f]{32}(?![0-9A-Fa-f])", RegexOptions.Compiled);
+        private static readonly Regex QqGroupNumberRegex = new(@"^\d{5,12}$", RegexOptions.Compiled);
+        private static readonly Regex NumberAliasRegex = new(@"^(\d{5,12})[/／](.*)$", RegexOptions.Compiled);
+
+        /// <summary>群 openid（官方通道的群 ID）：恰好 32 位十六进制。</summary>
+        public static bool LooksLikeGroupOpenId(string? s) => !string.IsNullOrEmpty(s) && OpenIdRegex.IsMatch(s.Trim());
+
+        /// <summary>QQ 群号：5~12 位数字。</summary>
+        public static bool LooksLikeQqGroupNumber(string? s) => !string.IsNullOrEmpty(s) && QqGroupNumberRegex.IsMatch(s.Trim());
+
+        /// <summary>规范化用户填写的群标识：去空白、全角数字转半角，旧的「群号/备注」别名只取群号。</summary>
+        public static string NormalizeGroupId(string? s)
+        {
+            if (string.IsNullOrWhiteSpace(s)) return "";
+            var t = new string(s.Trim().Select(c => c >= '０' && c <= '９' ? (char)(c - '０' + '0') : c).ToArray());
+            var m = NumberAliasRegex.Match(t);
+            return m.Success ? m.Groups[1].Value : t;
+        }
+
+        /// <summary>分群设置行（「群号|…」）里的群标识；没有分隔符时整行即群标识。</summary>
+        public static string GetGroupSettingId(string? line)
+        {
+            if (string.IsNullOrWhiteSpace(line)) return "";
+            int sep = line.IndexOfAny(new[] { '|', '｜' });
+            return NormalizeGroupId(sep >= 0 ? line[..sep] : line);
+        }
+
+        /// <summary>群备注（群选择器里起的名字，存在 CachedGroupList 的「openid|备注」行里）。</summary>
+        private Dictionary<string, string> GroupAliases()
+        {
+            var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var raw in (CachedGroupList ?? "").Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int sep = raw.IndexOf('|');
+                if (sep <= 0) continue;
+                var id = raw[..sep].Trim();
+                var name = raw[(sep + 1)..].Trim();
+                if (LooksLikeGroupOpenId(id) && name.Length > 0) dict[id] = name;
+            }
+            return dict;
+        }
+
+        /// <summary>这个 QQ 群号是否已配对到某个群 openid。</summary>
+        public bool IsMappedGroupNumber(string? number)
+        {
+            var n = NormalizeGroupId(number);
+            return n.Length > 0 && (GroupNumberMap?.Values.Any(v => v == n) ?? false);
+        }
+
+        /// <summary>取群 openid 已配对的 QQ 群号。</summary>
+        public bool TryGetPairedNumber(string? groupOpenId, out string number)
+        {
+            number = "";
+            if (string.IsNullOrWhiteSpace(groupOpenId) || GroupNumberMap == null) return false;
+            var key = GroupNumberMap.Keys.FirstOrDefault(k => string.Equals(k, groupOpenId.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (key == null || string.IsNullOrEmpty(GroupNumberMap[key])) return false;
+            number = GroupNumberMap[key];
+            return true;
+        }
+
+        /// <summary>给群 openid 配对 QQ 群号；空串清除配对。一个群号只属于一个群，旧的配对随之解除。</summary>
+        public void SetGroupNumber(string groupOpenId, string? number)
+        {
+            if (string.IsNullOrWhiteSpace(groupOpenId)) return;
+            GroupNumberMap ??= new Dictionary<string, string>();
+            var id = groupOpenId.Trim();
+            foreach (var k in GroupNumberMap.Keys.Where(k => string.Equals(k, id, StringComparison.OrdinalIgnoreCase)).ToList())
+                GroupNumberMap.Remove(k);
+            var n = NormalizeGroupId(number);
+            if (n.Length == 0) return;
+            foreach (var k in GroupNumberMap.Where(kv => kv.Value == n).Select(kv => kv.Key).ToList())
+                GroupNumberMap.Remove(k);
+            GroupNumberMap[id] = n;
+        }
+
+        /// <summary>群备注；没有时返回 null。</summary>
+        public string? TryGetGroupAlias(string? groupOpenId)
+        {
+            if (string.IsNullOrWhiteSpace(groupOpenId)) return null;
+            return GroupAliases().TryGetValue(groupOpenId.Trim(), out var name) ? name : null;
+        }
+
+        /// <summary>
+        /// 把设置里填的群标识（openid / 已配对的 QQ 群号 / 群备注）解析成群 openid；解析不了时原样返回。
+        /// 给了 validOpenIds 时只解析到其中的群（不把号码或备注映射到已失效的群）。
+        /// </summary>
+        public string ResolveGroupId(string? configured, IEnumerable<string>? validOpenIds = null)
+        {
+            var raw = (configured ?? "").Trim();
+            var id = NormalizeGroupId(raw);
+            if (id.Length == 0 || LooksLikeGroupOpenId(id)) return id;
+            var valid = validOpenIds == null ? null : new HashSet<string>(validOpenIds, StringComparer.OrdinalIgnoreCase);
+            bool Usable(string openId) => valid == null || valid.Contains(openId);
+            if (LooksLikeQqGroupNumber(id))
+            {
+                var hit = GroupNumberMap?.FirstOrDefault(kv => kv.Value == id).Key;
+                return hit != null && Usable(hit) ? hit : id;
+            }
+            var byAlias = GroupAliases().Where(kv => kv.Value == raw && Usable(kv.Key)).Select(kv => kv.Key).ToList();
+            // Two groups with the same remark are ambiguous, so neither is picked.
+            return byAlias.Count == 1 ? byAlias[0] : raw;
+        }
+
+        /// <summary>设置里填的群标识是否指向这个群（openid 不分大小写；QQ 群号走配对；备注走群选择器里的备注）。</summary>
+        public bool GroupMatches(string? configured, string? groupId)
+        {
+            if (string.IsNullOrWhiteSpace(configured) || string.IsNullOrWhiteSpace(groupId)) return false;
+            var target = groupId.Trim();
+            if (string.Equals(NormalizeGroupId(configured), NormalizeGroupId(target), StringComparison.OrdinalIgnoreCase)) return true;
+            return string.Equals(ResolveGroupId(configured), target, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>把文本里的群 openid 换成群备注（没有备注时换成已配对的群号），用于日志显示与上传。</summary>
+        public string ReplaceGroupIdsWithAlias(string? text)
+        {
+            if (string.IsNullOrEmpty(text)) return text ?? "";
+            var aliases = GroupAliases();
+            return OpenIdInTextRegex.Replace(text, m =>
+            {
+                if (aliases.TryGetValue(m.Value, out var alias)) return alias;
+                return TryGetPairedNumber(m.Value, out var n) ? n : m.Value;
+            });
+        }
+
+        #endregion
+
+        #region 分群概率 / 时段 / 其他规则
+
+        /// <summary>分群设置里第一条指向该群的行，拆成「|」分隔的字段（不含群标识）。</summary>
+        private string[]? FindGroupLine(string? settings, string? groupId, Func<string[], bool> valid)
+        {
+            if (string.IsNullOrWhiteSpace(settings) || string.IsNullOrWhiteSpace(groupId)) return null;
+            foreach (var raw in settings.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = raw.Split(new[] { '|', '｜' }).Select(p => p.Trim()).ToArray();
+                if (parts.Length < 2 || !GroupMatches(parts[0], groupId)) continue;
+                var fields = parts.Skip(1).ToArray();
+                // A malformed line is passed over, so a typo falls back to the next line or the global value.
+                if (valid(fields)) return fields;
+            }
+            return null;
+        }
+
+        private static bool TryPercent(string s, out int v)
+        {
+            var ok = int.TryParse(s.TrimEnd('%', '％'), NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+            v = Math.Clamp(v, 0, 100);
+            return ok;
+        }
+
+        /// <summary>该群的 AI 回复概率（被@，未被@）：分群行「群号|被@概率|非@概率」，否则取全局。</summary>
+        public (int at, int unat) GetAIReplyProb(string? groupId)
+        {
+            var f = FindGroupLine(AIReplyProbGroupSettings, groupId, x => x.Length >= 2 && TryPercent(x[0], out _) && TryPercent(x[1], out _));
+            if (f != null && TryPercent(f[0], out var at) && TryPercent(f[1], out var unat)) return (at, unat);
+            return (Math.Clamp(AIReplyProbAtMentioned, 0, 100), Math.Clamp(AIReplyProbNotMentioned, 0, 100));
+        }
+
+        /// <summary>该群的语音回复概率：分群行「群号|概率」，否则取全局。</summary>
+        public int GetVoiceReplyProb(string? groupId)
+        {
+            var f = FindGroupLine(AIVoiceProbGroupSettings, groupId, x => x.Length >= 1 && TryPercent(x[0], out _));
+            if (f != null && TryPercent(f[0], out var p)) return p;
+            return Math.Clamp(AIVoiceProbPercent, 0, 100);
+        }
+
+        /// <summary>文生图分群覆盖「群号|开关|尺寸|张数」：该群是否允许文生图，以及是否来自分群行。</summary>
+        public (bool enabled, bool overridden) GetAIImageGroupOverride(string? groupId)
+        {
+            var f = FindGroupLine(AIImageGroupSettings, groupId, x => x.Length >= 1 && (x[0] == "1" || x[0] == "0"));
+            return f != null ? (f[0] == "1", true) : (AIImageReplyEnabled, false);
+        }
+
+        /// <summary>该群文生图的默认尺寸与张数（分群覆盖里留空的项跟随全局）。</summary>
+        public (string size, int count) GetAIImageDefaults(string? groupId)
+        {
+            var size = string.IsNullOrWhiteSpace(AIImageDefaultSize) ? "1024x1024" : AIImageDefaultSize.Trim();
+            var count = Math.Clamp(AIImageDefaultCount, 1, 4);
+            var f = FindGroupLine(AIImageGroupSettings, groupId, _ => true);
+            if (f != null)
+            {
+                if (f.Length >= 2 && Regex.IsMatch(f[1], @"^\d+[xX×]\d+$")) size = f[1].Replace('X', 'x').Replace('×', 'x');
+                if (f.Length >= 3 && int.TryParse(f[2], out var c) && c > 0) count = Math.Clamp(c, 1, 4);
+            }
+            return (size, count);
+        }
+
+        /// <summary>
+        /// 时段是否包含 t：「23-7」或「23:00-07:30」，多个用逗号分隔；开始晚于结束即跨零点，开始=结束视为无效。
+        /// </summary>
+        private static bool InTimeRanges(string? ranges, DateTime t)
+        {
+            if (string.IsNullOrWhiteSpace(ranges)) return false;
+            var now = t.TimeOfDay;
+            foreach (var part in ranges.Split(new[] { ',', '，', ';', '；' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var ends = part.Split(new[] { '-', '~', '～', '－', '—' }, StringSplitOptions.RemoveEmptyEntries);
+                if (ends.Length != 2 || !TryParseClock(ends[0], out var start) || !TryParseClock(ends[1], out var end)) continue;
+                if (start == end) continue;
+                bool inside = start < end ? now >= start && now < end : now >= start || now < end;
+                if (inside) return true;
+            }
+            return false;
+        }
+
+        private static bool TryParseClock(string s, out TimeSpan v)
+        {
+            s = s.Trim().Replace('：', ':');
+            v = default;
+            if (int.TryParse(s, out var h)) { if (h < 0 || h > 24) return false; v = TimeSpan.FromHours(h % 24); return true; }
+            return TimeSpan.TryParseExact(s, new[] { @"h\:mm", @"hh\:mm" }, CultureInfo.InvariantCulture, out v) && v < TimeSpan.FromDays(1);
+        }
+
+        /// <summary>当前是否在 AI 回复免打扰时段（AIReplyQuietHours）。</summary>
+        public bool IsInAIReplyQuietHours(DateTime t) => InTimeRanges(AIReplyQuietHours, t);
+
+        /// <summary>当前是否在语音夜间时段（AIVoiceNightHours）。</summary>
+        public bool IsInVoiceNightHours(DateTime t) => InTimeRanges(AIVoiceNightHours, t);
+
+        /// <summary>发送语音回复前的随机延迟（VoiceReplyDelayMinSec~VoiceReplyDelayMaxSec 秒）。</summary>
+        public Task ApplyVoiceReplyDelayAsync()
+        {
+            int min = Math.Max(0, VoiceReplyDelayMinSec);
+            int max = Math.Max(min, VoiceReplyDelayMaxSec);
+            if (max <= 0) return Task.CompletedTask;
+            return Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(min, max + 1)));
+        }
+
+        /// <summary>监控动作开关：{key}{action}，如 ImageRecall。</summary>
+        public bool GetMonitorAction(string key, string action) =>
+            typeof(AppConfig).GetProperty(key + action)?.GetValue(this) as bool? ?? false;
+
+        /// <summary>监控动作文案：提醒取 {key}WarningText，其余取 {key}{kind}Text。</summary>
+        public string GetMonitorText(string key, string kind)
+        {
+            var prop = kind == "Remind" ? key + "WarningText" : key + kind + "Text";
+            return typeof(AppConfig).GetProperty(prop)?.GetValue(this) as string ?? "";
+        }
+
+        /// <summary>消息是否包含任一「赞我」触发词（逗号或换行分隔）。</summary>
+        public bool IsLikeMeTrigger(string? message)
+        {
+            if (string.IsNullOrWhiteSpace(message)) return false;
+            var triggers = (LikeMeTriggers ?? "").Split(new[] { ',', '，', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
+            if (triggers.Count == 0) triggers.Add("赞我");
+            return triggers.Any(t => message.Contains(t, StringComparison.Ordinal));
+        }
+
+        /// <summary>当前审核服务商：openai / custom / tencent_cms；旧配置没有 ModerationProvider 时按旧开关推断。</summary>
+        public string ResolveModerationProvider()
+        {
+            var p = (ModerationProvider ?? "").Trim().ToLowerInvariant();
+            if (p is "openai" or "custom" or "tencent_cms") return p;
+            if (UseCustomModerationModelId) return "custom";
+            return "openai";
+        }
+
+        /// <summary>从风格后缀（每行一条）里随机取一条；没有时返回空串。</summary>
+        public string GetRandomAIImageStyleSuffix()
+        {
+            var list = (AIImageStyleSuffixes ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            return list.Count == 0 ? "" : list[Random.Shared.Next(list.Count)];
+        }
+
+        #endregion
+    }
+}
