@@ -120,6 +120,7 @@ namespace StandIns
                 catch (ArgumentException ex) { return Error(400, 40000000, ex.Message); }
             });
             app.MapGet("/_test/qq/sent", (string appId) => Json(new JArray(Sent(appId))));
+            app.MapPost("/_test/qq/drop", (string appId) => { Drop(appId); return Results.Ok(); });
         }
 
         #region Test API
@@ -145,6 +146,17 @@ namespace StandIns
         {
             lock (Gate)
                 return SentLog.Where(e => e.Value<string>("app_id") == appId).Select(e => (JObject)e.DeepClone()).ToList();
+        }
+
+        /// <summary>断开该应用的全部网关连接；会话保留，机器人可 Resume 并收到断开期间的事件。</summary>
+        public static void Drop(string appId)
+        {
+            lock (Gate)
+                foreach (var s in Sessions.Values.Where(s => s.AppId == appId))
+                {
+                    s.Socket?.Abort();
+                    s.Socket = null;
+                }
         }
 
         /// <summary>
@@ -331,7 +343,7 @@ namespace StandIns
                     }
                 }
             }
-            catch (WebSocketException) { }
+            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException) { }
             finally
             {
                 if (session != null && session.Socket == ws) session.Socket = null;
@@ -366,7 +378,7 @@ namespace StandIns
                 if (s.Log.Count > 500) s.Log.RemoveAt(0);
                 if (s.Socket is not { State: WebSocketState.Open } ws) return false;
                 try { await ws.SendAsync(Encoding.UTF8.GetBytes(frame.ToString(Formatting.None)), WebSocketMessageType.Text, true, default); }
-                catch (WebSocketException) { return false; }
+                catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException) { return false; }
                 return true;
             }
             finally { s.SendLock.Release(); }
