@@ -442,8 +442,14 @@ namespace StandIns
                     default:
                         return Error(400, 40034004, "不支持的 msg_type");
                 }
-                if (b["keyboard"] is { } kb && kb["content"]?["rows"] is not JArray)
-                    return Error(400, 40034005, "keyboard.content.rows 缺失");
+                if (b["keyboard"] is { } kb)
+                {
+                    // Custom keyboards: at most 5 rows of at most 5 buttons, each with a label and an action.
+                    if (kb["content"]?["rows"] is not JArray rows || rows.Count is 0 or > 5
+                        || rows.Any(r => r["buttons"] is not JArray bs || bs.Count is 0 or > 5
+                                         || bs.Any(x => string.IsNullOrEmpty(x["render_data"]?.Value<string>("label")) || x["action"] is not JObject)))
+                        return Error(400, 40034005, "keyboard 格式错误（1-5 行，每行 1-5 个带 label 与 action 的按钮）");
+                }
 
                 var msgId = b.Value<string>("msg_id");
                 if (!string.IsNullOrEmpty(msgId))
