@@ -154,227 +154,227 @@ namespace MelreRix.Services
         public List<string> MonitoredGroups { get; set; } = new();
 
         // —— 转发内监控 ——
-        /// <summary>ForwardAllQrCode 监控：发现后踢出群聊</summary>
+        /// <summary>转发所有二维码监控：发现后踢出群聊</summary>
         public bool ForwardAllQrCodeKick { get; set; }
-        /// <summary>ForwardAllQrCode 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发所有二维码监控：踢出提示文案（留空不提示）</summary>
         public string ForwardAllQrCodeKickText { get; set; } = "";
-        /// <summary>ForwardAllQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发所有二维码监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardAllQrCodeMute { get; set; }
-        /// <summary>ForwardAllQrCode 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发所有二维码监控：禁言提示文案（留空不提示）</summary>
         public string ForwardAllQrCodeMuteText { get; set; } = "";
-        /// <summary>ForwardAllQrCode 监控：发现后撤回</summary>
+        /// <summary>转发所有二维码监控：发现后撤回</summary>
         public bool ForwardAllQrCodeRecall { get; set; } = true;
         /// <summary>监控所有转发二维码</summary>
         public bool ForwardAllQrCodeRecallEnabled { get; set; }
-        /// <summary>ForwardAllQrCode 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发所有二维码监控：撤回提示文案（留空不提示）</summary>
         public string ForwardAllQrCodeRecallText { get; set; } = "";
-        /// <summary>ForwardAllQrCode 监控：发现后提醒</summary>
+        /// <summary>转发所有二维码监控：发现后提醒</summary>
         public bool ForwardAllQrCodeRemind { get; set; } = true;
-        /// <summary>ForwardAllQrCodeVideo 监控：总抽帧次数</summary>
+        /// <summary>转发所有二维码视频监控：总抽帧次数</summary>
         public int ForwardAllQrCodeVideoExtractCount { get; set; } = 5;
-        /// <summary>ForwardAllQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        /// <summary>转发所有二维码视频监控：抽帧间隔（秒）</summary>
         public int ForwardAllQrCodeVideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>ForwardAllQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>转发所有二维码视频监控：抽帧方式（count / seconds）</summary>
         public string ForwardAllQrCodeVideoExtractMode { get; set; } = "count";
-        /// <summary>ForwardAllQrCode 监控：提醒文案</summary>
+        /// <summary>转发所有二维码监控：提醒文案</summary>
         public string ForwardAllQrCodeWarningText { get; set; } = "请勿转发含二维码的内容";
-        /// <summary>ForwardGroupCard 监控：发现后踢出群聊</summary>
+        /// <summary>转发群卡片监控：发现后踢出群聊</summary>
         public bool ForwardGroupCardKick { get; set; }
-        /// <summary>ForwardGroupCard 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发群卡片监控：踢出提示文案（留空不提示）</summary>
         public string ForwardGroupCardKickText { get; set; } = "";
-        /// <summary>ForwardGroupCard 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发群卡片监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardGroupCardMute { get; set; }
-        /// <summary>ForwardGroupCard 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发群卡片监控：禁言提示文案（留空不提示）</summary>
         public string ForwardGroupCardMuteText { get; set; } = "";
-        /// <summary>ForwardGroupCard 监控：发现后撤回</summary>
+        /// <summary>转发群卡片监控：发现后撤回</summary>
         public bool ForwardGroupCardRecall { get; set; } = true;
         /// <summary>转发群卡片监控</summary>
         public bool ForwardGroupCardRecallEnabled { get; set; }
-        /// <summary>ForwardGroupCard 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发群卡片监控：撤回提示文案（留空不提示）</summary>
         public string ForwardGroupCardRecallText { get; set; } = "";
-        /// <summary>ForwardGroupCard 监控：发现后提醒</summary>
+        /// <summary>转发群卡片监控：发现后提醒</summary>
         public bool ForwardGroupCardRemind { get; set; } = true;
-        /// <summary>ForwardGroupCard 监控：提醒文案</summary>
+        /// <summary>转发群卡片监控：提醒文案</summary>
         public string ForwardGroupCardWarningText { get; set; } = "请勿转发含群卡片的内容";
-        /// <summary>ForwardImage 监控：发现后踢出群聊</summary>
+        /// <summary>转发图片监控：发现后踢出群聊</summary>
         public bool ForwardImageKick { get; set; }
-        /// <summary>ForwardImage 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发图片监控：踢出提示文案（留空不提示）</summary>
         public string ForwardImageKickText { get; set; } = "";
         /// <summary>转发图片监控</summary>
         public bool ForwardImageMonitorEnabled { get; set; }
-        /// <summary>ForwardImage 监控：AI 审核文本中的 URL</summary>
+        /// <summary>转发图片监控：AI 审核文本中的 URL</summary>
         public bool ForwardImageMonitorUrlEnabled { get; set; }
-        /// <summary>ForwardImage 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发图片监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardImageMute { get; set; }
-        /// <summary>ForwardImage 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发图片监控：禁言提示文案（留空不提示）</summary>
         public string ForwardImageMuteText { get; set; } = "";
-        /// <summary>ForwardImage 监控：发现后撤回</summary>
+        /// <summary>转发图片监控：发现后撤回</summary>
         public bool ForwardImageRecall { get; set; } = true;
         /// <summary>转发图片撤回阈值（违规概率达到此值则处理）</summary>
         public float ForwardImageRecallFactor { get; set; } = 0.6f;
-        /// <summary>ForwardImage 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发图片监控：撤回提示文案（留空不提示）</summary>
         public string ForwardImageRecallText { get; set; } = "";
-        /// <summary>ForwardImage 监控：发现后提醒</summary>
+        /// <summary>转发图片监控：发现后提醒</summary>
         public bool ForwardImageRemind { get; set; } = true;
-        /// <summary>ForwardImageText 监控：发现后踢出群聊</summary>
+        /// <summary>转发图片文字监控：发现后踢出群聊</summary>
         public bool ForwardImageTextKick { get; set; }
-        /// <summary>ForwardImageText 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发图片文字监控：踢出提示文案（留空不提示）</summary>
         public string ForwardImageTextKickText { get; set; } = "";
         /// <summary>转发图片文字监控</summary>
         public bool ForwardImageTextMonitorEnabled { get; set; }
-        /// <summary>ForwardImageText 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发图片文字监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardImageTextMute { get; set; }
-        /// <summary>ForwardImageText 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发图片文字监控：禁言提示文案（留空不提示）</summary>
         public string ForwardImageTextMuteText { get; set; } = "";
-        /// <summary>ForwardImageText 监控：发现后撤回</summary>
+        /// <summary>转发图片文字监控：发现后撤回</summary>
         public bool ForwardImageTextRecall { get; set; } = true;
-        /// <summary>ForwardImageText 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发图片文字监控：撤回提示文案（留空不提示）</summary>
         public string ForwardImageTextRecallText { get; set; } = "";
-        /// <summary>ForwardImageText 监控：发现后提醒</summary>
+        /// <summary>转发图片文字监控：发现后提醒</summary>
         public bool ForwardImageTextRemind { get; set; } = true;
-        /// <summary>ForwardImageText 监控：提醒文案</summary>
+        /// <summary>转发图片文字监控：提醒文案</summary>
         public string ForwardImageTextWarningText { get; set; } = "请勿转发含违规图片文字的内容";
-        /// <summary>ForwardImage 监控：提醒文案</summary>
+        /// <summary>转发图片监控：提醒文案</summary>
         public string ForwardImageWarningText { get; set; } = "请勿转发含违规图片的内容";
         /// <summary>转发嵌套最大检查层数</summary>
         public int ForwardMonitorMaxDepth { get; set; } = 5;
-        /// <summary>ForwardQrCode 监控：发现后踢出群聊</summary>
+        /// <summary>转发群二维码监控：发现后踢出群聊</summary>
         public bool ForwardQrCodeKick { get; set; }
-        /// <summary>ForwardQrCode 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发群二维码监控：踢出提示文案（留空不提示）</summary>
         public string ForwardQrCodeKickText { get; set; } = "";
-        /// <summary>ForwardQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发群二维码监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardQrCodeMute { get; set; }
-        /// <summary>ForwardQrCode 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发群二维码监控：禁言提示文案（留空不提示）</summary>
         public string ForwardQrCodeMuteText { get; set; } = "";
-        /// <summary>ForwardQrCode 监控：发现后撤回</summary>
+        /// <summary>转发群二维码监控：发现后撤回</summary>
         public bool ForwardQrCodeRecall { get; set; } = true;
         /// <summary>转发群二维码监控</summary>
         public bool ForwardQrCodeRecallEnabled { get; set; }
-        /// <summary>ForwardQrCode 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发群二维码监控：撤回提示文案（留空不提示）</summary>
         public string ForwardQrCodeRecallText { get; set; } = "";
-        /// <summary>ForwardQrCode 监控：发现后提醒</summary>
+        /// <summary>转发群二维码监控：发现后提醒</summary>
         public bool ForwardQrCodeRemind { get; set; } = true;
-        /// <summary>ForwardQrCodeVideo 监控：总抽帧次数</summary>
+        /// <summary>转发群二维码视频监控：总抽帧次数</summary>
         public int ForwardQrCodeVideoExtractCount { get; set; } = 5;
-        /// <summary>ForwardQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        /// <summary>转发群二维码视频监控：抽帧间隔（秒）</summary>
         public int ForwardQrCodeVideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>ForwardQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>转发群二维码视频监控：抽帧方式（count / seconds）</summary>
         public string ForwardQrCodeVideoExtractMode { get; set; } = "count";
-        /// <summary>ForwardQrCode 监控：提醒文案</summary>
+        /// <summary>转发群二维码监控：提醒文案</summary>
         public string ForwardQrCodeWarningText { get; set; } = "请勿转发含群推广二维码的内容";
         /// <summary>转发词库关键词（空格分隔，匹配后触发）</summary>
         public string ForwardRecallKeywords { get; set; } = "";
-        /// <summary>ForwardText 监控：发现后踢出群聊</summary>
+        /// <summary>转发文字监控：发现后踢出群聊</summary>
         public bool ForwardTextKick { get; set; }
-        /// <summary>ForwardText 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发文字监控：踢出提示文案（留空不提示）</summary>
         public string ForwardTextKickText { get; set; } = "";
         /// <summary>转发文字监控</summary>
         public bool ForwardTextMonitorEnabled { get; set; }
-        /// <summary>ForwardText 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发文字监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardTextMute { get; set; }
-        /// <summary>ForwardText 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发文字监控：禁言提示文案（留空不提示）</summary>
         public string ForwardTextMuteText { get; set; } = "";
-        /// <summary>ForwardText 监控：发现后撤回</summary>
+        /// <summary>转发文字监控：发现后撤回</summary>
         public bool ForwardTextRecall { get; set; } = true;
         /// <summary>转发文字撤回阈值（违规概率达到此值则处理）</summary>
         public float ForwardTextRecallFactor { get; set; } = 0.7f;
-        /// <summary>ForwardText 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发文字监控：撤回提示文案（留空不提示）</summary>
         public string ForwardTextRecallText { get; set; } = "";
-        /// <summary>ForwardText 监控：发现后提醒</summary>
+        /// <summary>转发文字监控：发现后提醒</summary>
         public bool ForwardTextRemind { get; set; } = true;
-        /// <summary>ForwardText 监控：提醒文案</summary>
+        /// <summary>转发文字监控：提醒文案</summary>
         public string ForwardTextWarningText { get; set; } = "请勿转发含违规文字的内容";
-        /// <summary>ForwardVideo 监控：总抽帧次数</summary>
+        /// <summary>转发视频监控：总抽帧次数</summary>
         public int ForwardVideoExtractCount { get; set; } = 5;
-        /// <summary>ForwardVideo 监控：抽帧间隔（秒）</summary>
+        /// <summary>转发视频监控：抽帧间隔（秒）</summary>
         public int ForwardVideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>ForwardVideo 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>转发视频监控：抽帧方式（count / seconds）</summary>
         public string ForwardVideoExtractMode { get; set; } = "count";
-        /// <summary>ForwardVideo 监控：发现后踢出群聊</summary>
+        /// <summary>转发视频监控：发现后踢出群聊</summary>
         public bool ForwardVideoKick { get; set; }
-        /// <summary>ForwardVideo 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发视频监控：踢出提示文案（留空不提示）</summary>
         public string ForwardVideoKickText { get; set; } = "";
         /// <summary>转发视频监控</summary>
         public bool ForwardVideoMonitorEnabled { get; set; }
-        /// <summary>ForwardVideo 监控：AI 审核文本中的 URL</summary>
+        /// <summary>转发视频监控：AI 审核文本中的 URL</summary>
         public bool ForwardVideoMonitorUrlEnabled { get; set; }
-        /// <summary>ForwardVideo 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发视频监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardVideoMute { get; set; }
-        /// <summary>ForwardVideo 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发视频监控：禁言提示文案（留空不提示）</summary>
         public string ForwardVideoMuteText { get; set; } = "";
-        /// <summary>ForwardVideo 监控：发现后撤回</summary>
+        /// <summary>转发视频监控：发现后撤回</summary>
         public bool ForwardVideoRecall { get; set; } = true;
         /// <summary>转发视频撤回阈值（违规概率达到此值则处理）</summary>
         public float ForwardVideoRecallFactor { get; set; } = 0.6f;
-        /// <summary>ForwardVideo 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发视频监控：撤回提示文案（留空不提示）</summary>
         public string ForwardVideoRecallText { get; set; } = "";
-        /// <summary>ForwardVideo 监控：发现后提醒</summary>
+        /// <summary>转发视频监控：发现后提醒</summary>
         public bool ForwardVideoRemind { get; set; } = true;
-        /// <summary>ForwardVideo 监控：提醒文案</summary>
+        /// <summary>转发视频监控：提醒文案</summary>
         public string ForwardVideoWarningText { get; set; } = "请勿转发含违规视频的内容";
-        /// <summary>ForwardVoice 监控：发现后踢出群聊</summary>
+        /// <summary>转发语音监控：发现后踢出群聊</summary>
         public bool ForwardVoiceKick { get; set; }
-        /// <summary>ForwardVoice 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发语音监控：踢出提示文案（留空不提示）</summary>
         public string ForwardVoiceKickText { get; set; } = "";
         /// <summary>转发语音监控</summary>
         public bool ForwardVoiceMonitorEnabled { get; set; }
-        /// <summary>ForwardVoice 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发语音监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardVoiceMute { get; set; }
-        /// <summary>ForwardVoice 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发语音监控：禁言提示文案（留空不提示）</summary>
         public string ForwardVoiceMuteText { get; set; } = "";
-        /// <summary>ForwardVoice 监控：发现后撤回</summary>
+        /// <summary>转发语音监控：发现后撤回</summary>
         public bool ForwardVoiceRecall { get; set; } = true;
         /// <summary>转发语音撤回阈值（违规概率达到此值则处理）</summary>
         public float ForwardVoiceRecallFactor { get; set; } = 0.6f;
-        /// <summary>ForwardVoice 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发语音监控：撤回提示文案（留空不提示）</summary>
         public string ForwardVoiceRecallText { get; set; } = "";
-        /// <summary>ForwardVoice 监控：发现后提醒</summary>
+        /// <summary>转发语音监控：发现后提醒</summary>
         public bool ForwardVoiceRemind { get; set; } = true;
-        /// <summary>ForwardVoice 监控：提醒文案</summary>
+        /// <summary>转发语音监控：提醒文案</summary>
         public string ForwardVoiceWarningText { get; set; } = "请勿转发含违规语音的内容";
         /// <summary>转发词库监控</summary>
         public bool ForwardWordLibraryEnabled { get; set; }
-        /// <summary>ForwardWordLibrary 监控：发现后踢出群聊</summary>
+        /// <summary>转发词库监控：发现后踢出群聊</summary>
         public bool ForwardWordLibraryKick { get; set; }
-        /// <summary>ForwardWordLibrary 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>转发词库监控：踢出提示文案（留空不提示）</summary>
         public string ForwardWordLibraryKickText { get; set; } = "";
-        /// <summary>ForwardWordLibrary 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>转发词库监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ForwardWordLibraryMute { get; set; }
-        /// <summary>ForwardWordLibrary 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>转发词库监控：禁言提示文案（留空不提示）</summary>
         public string ForwardWordLibraryMuteText { get; set; } = "";
-        /// <summary>ForwardWordLibrary 监控：发现后撤回</summary>
+        /// <summary>转发词库监控：发现后撤回</summary>
         public bool ForwardWordLibraryRecall { get; set; } = true;
-        /// <summary>ForwardWordLibrary 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>转发词库监控：撤回提示文案（留空不提示）</summary>
         public string ForwardWordLibraryRecallText { get; set; } = "";
-        /// <summary>ForwardWordLibrary 监控：发现后提醒</summary>
+        /// <summary>转发词库监控：发现后提醒</summary>
         public bool ForwardWordLibraryRemind { get; set; } = true;
-        /// <summary>ForwardWordLibrary 监控：提醒文案</summary>
+        /// <summary>转发词库监控：提醒文案</summary>
         public string ForwardWordLibraryWarningText { get; set; } = "请勿转发含违规词的内容";
 
         // —— 监控与审核 ——
-        /// <summary>AllQrCode 监控：发现后踢出群聊</summary>
+        /// <summary>所有二维码监控：发现后踢出群聊</summary>
         public bool AllQrCodeKick { get; set; }
-        /// <summary>AllQrCode 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>所有二维码监控：踢出提示文案（留空不提示）</summary>
         public string AllQrCodeKickText { get; set; } = "";
-        /// <summary>AllQrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>所有二维码监控：发现后禁言（累计达阈值后执行）</summary>
         public bool AllQrCodeMute { get; set; }
-        /// <summary>AllQrCode 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>所有二维码监控：禁言提示文案（留空不提示）</summary>
         public string AllQrCodeMuteText { get; set; } = "";
-        /// <summary>AllQrCode 监控：发现后撤回</summary>
+        /// <summary>所有二维码监控：发现后撤回</summary>
         public bool AllQrCodeRecall { get; set; } = true;
         /// <summary>监控所有二维码</summary>
         public bool AllQrCodeRecallEnabled { get; set; }
-        /// <summary>AllQrCode 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>所有二维码监控：撤回提示文案（留空不提示）</summary>
         public string AllQrCodeRecallText { get; set; } = "";
-        /// <summary>AllQrCode 监控：发现后提醒</summary>
+        /// <summary>所有二维码监控：发现后提醒</summary>
         public bool AllQrCodeRemind { get; set; } = true;
-        /// <summary>AllQrCodeVideo 监控：总抽帧次数</summary>
+        /// <summary>所有二维码视频监控：总抽帧次数</summary>
         public int AllQrCodeVideoExtractCount { get; set; } = 5;
-        /// <summary>AllQrCodeVideo 监控：抽帧间隔（秒）</summary>
+        /// <summary>所有二维码视频监控：抽帧间隔（秒）</summary>
         public int AllQrCodeVideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>AllQrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>所有二维码视频监控：抽帧方式（count / seconds）</summary>
         public string AllQrCodeVideoExtractMode { get; set; } = "count";
-        /// <summary>AllQrCode 监控：提醒文案</summary>
+        /// <summary>所有二维码监控：提醒文案</summary>
         public string AllQrCodeWarningText { get; set; } = "请勿发送二维码";
         /// <summary>腾讯云音频审核 BizType</summary>
         public string AudioModBizType { get; set; } = "melrerix";
@@ -388,63 +388,63 @@ namespace MelreRix.Services
         public string CustomModerationApiKey { get; set; } = "";
         /// <summary>自定义审核模型 ID</summary>
         public string CustomModerationModelId { get; set; } = "";
-        /// <summary>GroupCard 监控：发现后踢出群聊</summary>
+        /// <summary>群卡片监控：发现后踢出群聊</summary>
         public bool GroupCardKick { get; set; }
-        /// <summary>GroupCard 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>群卡片监控：踢出提示文案（留空不提示）</summary>
         public string GroupCardKickText { get; set; } = "";
-        /// <summary>GroupCard 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>群卡片监控：发现后禁言（累计达阈值后执行）</summary>
         public bool GroupCardMute { get; set; }
-        /// <summary>GroupCard 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>群卡片监控：禁言提示文案（留空不提示）</summary>
         public string GroupCardMuteText { get; set; } = "";
-        /// <summary>GroupCard 监控：发现后撤回</summary>
+        /// <summary>群卡片监控：发现后撤回</summary>
         public bool GroupCardRecall { get; set; } = true;
         /// <summary>群卡片监控</summary>
         public bool GroupCardRecallEnabled { get; set; }
-        /// <summary>GroupCard 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>群卡片监控：撤回提示文案（留空不提示）</summary>
         public string GroupCardRecallText { get; set; } = "";
-        /// <summary>GroupCard 监控：发现后提醒</summary>
+        /// <summary>群卡片监控：发现后提醒</summary>
         public bool GroupCardRemind { get; set; } = true;
-        /// <summary>GroupCard 监控：提醒文案</summary>
+        /// <summary>群卡片监控：提醒文案</summary>
         public string GroupCardWarningText { get; set; } = "请勿发送群卡片";
-        /// <summary>Image 监控：发现后踢出群聊</summary>
+        /// <summary>图片监控：发现后踢出群聊</summary>
         public bool ImageKick { get; set; }
-        /// <summary>Image 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>图片监控：踢出提示文案（留空不提示）</summary>
         public string ImageKickText { get; set; } = "";
         /// <summary>图片监控</summary>
         public bool ImageMonitorEnabled { get; set; }
-        /// <summary>Image 监控：AI 审核文本中的 URL</summary>
+        /// <summary>图片监控：AI 审核文本中的 URL</summary>
         public bool ImageMonitorUrlEnabled { get; set; }
-        /// <summary>Image 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>图片监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ImageMute { get; set; }
-        /// <summary>Image 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>图片监控：禁言提示文案（留空不提示）</summary>
         public string ImageMuteText { get; set; } = "";
-        /// <summary>Image 监控：发现后撤回</summary>
+        /// <summary>图片监控：发现后撤回</summary>
         public bool ImageRecall { get; set; } = true;
         /// <summary>图片撤回阈值（违规概率达到此值则撤回）</summary>
         public float ImageRecallFactor { get; set; } = 0.6f;
-        /// <summary>Image 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>图片监控：撤回提示文案（留空不提示）</summary>
         public string ImageRecallText { get; set; } = "";
-        /// <summary>Image 监控：发现后提醒</summary>
+        /// <summary>图片监控：发现后提醒</summary>
         public bool ImageRemind { get; set; } = true;
-        /// <summary>ImageText 监控：发现后踢出群聊</summary>
+        /// <summary>图片文字监控：发现后踢出群聊</summary>
         public bool ImageTextKick { get; set; }
-        /// <summary>ImageText 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>图片文字监控：踢出提示文案（留空不提示）</summary>
         public string ImageTextKickText { get; set; } = "";
         /// <summary>图片文字监控</summary>
         public bool ImageTextMonitorEnabled { get; set; }
-        /// <summary>ImageText 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>图片文字监控：发现后禁言（累计达阈值后执行）</summary>
         public bool ImageTextMute { get; set; }
-        /// <summary>ImageText 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>图片文字监控：禁言提示文案（留空不提示）</summary>
         public string ImageTextMuteText { get; set; } = "";
-        /// <summary>ImageText 监控：发现后撤回</summary>
+        /// <summary>图片文字监控：发现后撤回</summary>
         public bool ImageTextRecall { get; set; } = true;
-        /// <summary>ImageText 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>图片文字监控：撤回提示文案（留空不提示）</summary>
         public string ImageTextRecallText { get; set; } = "";
-        /// <summary>ImageText 监控：发现后提醒</summary>
+        /// <summary>图片文字监控：发现后提醒</summary>
         public bool ImageTextRemind { get; set; } = true;
-        /// <summary>ImageText 监控：提醒文案</summary>
+        /// <summary>图片文字监控：提醒文案</summary>
         public string ImageTextWarningText { get; set; } = "请勿发送违规图片文字";
-        /// <summary>Image 监控：提醒文案</summary>
+        /// <summary>图片监控：提醒文案</summary>
         public string ImageWarningText { get; set; } = "请勿发送违规图片";
         /// <summary>审核接口 API Key</summary>
         public string ModerationApiKey { get; set; } = "";
@@ -466,29 +466,29 @@ namespace MelreRix.Services
         public string OpenAiModerationExtraBaseUrls { get; set; } = "";
         /// <summary>OpenAI 审核模型</summary>
         public string OpenAiModerationModel { get; set; } = "omni-moderation-latest";
-        /// <summary>QrCode 监控：发现后踢出群聊</summary>
+        /// <summary>群二维码监控：发现后踢出群聊</summary>
         public bool QrCodeKick { get; set; }
-        /// <summary>QrCode 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>群二维码监控：踢出提示文案（留空不提示）</summary>
         public string QrCodeKickText { get; set; } = "";
-        /// <summary>QrCode 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>群二维码监控：发现后禁言（累计达阈值后执行）</summary>
         public bool QrCodeMute { get; set; }
-        /// <summary>QrCode 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>群二维码监控：禁言提示文案（留空不提示）</summary>
         public string QrCodeMuteText { get; set; } = "";
-        /// <summary>QrCode 监控：发现后撤回</summary>
+        /// <summary>群二维码监控：发现后撤回</summary>
         public bool QrCodeRecall { get; set; } = true;
         /// <summary>群二维码监控</summary>
         public bool QrCodeRecallEnabled { get; set; }
-        /// <summary>QrCode 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>群二维码监控：撤回提示文案（留空不提示）</summary>
         public string QrCodeRecallText { get; set; } = "";
-        /// <summary>QrCode 监控：发现后提醒</summary>
+        /// <summary>群二维码监控：发现后提醒</summary>
         public bool QrCodeRemind { get; set; } = true;
-        /// <summary>QrCodeVideo 监控：总抽帧次数</summary>
+        /// <summary>群二维码视频监控：总抽帧次数</summary>
         public int QrCodeVideoExtractCount { get; set; } = 5;
-        /// <summary>QrCodeVideo 监控：抽帧间隔（秒）</summary>
+        /// <summary>群二维码视频监控：抽帧间隔（秒）</summary>
         public int QrCodeVideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>QrCodeVideo 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>群二维码视频监控：抽帧方式（count / seconds）</summary>
         public string QrCodeVideoExtractMode { get; set; } = "count";
-        /// <summary>QrCode 监控：提醒文案</summary>
+        /// <summary>群二维码监控：提醒文案</summary>
         public string QrCodeWarningText { get; set; } = "请勿发送群推广二维码";
         /// <summary>词库关键词（空格分隔，匹配后触发）</summary>
         public string RecallKeywords { get; set; } = "";
@@ -498,97 +498,97 @@ namespace MelreRix.Services
         public string TencentCmsSecretId { get; set; } = "";
         /// <summary>腾讯云内容审核 SecretKey</summary>
         public string TencentCmsSecretKey { get; set; } = "";
-        /// <summary>Text 监控：发现后踢出群聊</summary>
+        /// <summary>文字监控：发现后踢出群聊</summary>
         public bool TextKick { get; set; }
-        /// <summary>Text 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>文字监控：踢出提示文案（留空不提示）</summary>
         public string TextKickText { get; set; } = "";
         /// <summary>文字审核模型</summary>
         public string TextModerationModel { get; set; } = "glm-4v-flash";
         /// <summary>文字监控</summary>
         public bool TextMonitorEnabled { get; set; }
-        /// <summary>Text 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>文字监控：发现后禁言（累计达阈值后执行）</summary>
         public bool TextMute { get; set; }
-        /// <summary>Text 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>文字监控：禁言提示文案（留空不提示）</summary>
         public string TextMuteText { get; set; } = "";
-        /// <summary>Text 监控：发现后撤回</summary>
+        /// <summary>文字监控：发现后撤回</summary>
         public bool TextRecall { get; set; } = true;
         /// <summary>文字撤回阈值（违规概率达到此值则撤回）</summary>
         public float TextRecallFactor { get; set; } = 0.7f;
-        /// <summary>Text 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>文字监控：撤回提示文案（留空不提示）</summary>
         public string TextRecallText { get; set; } = "";
-        /// <summary>Text 监控：发现后提醒</summary>
+        /// <summary>文字监控：发现后提醒</summary>
         public bool TextRemind { get; set; } = true;
-        /// <summary>Text 监控：提醒文案</summary>
+        /// <summary>文字监控：提醒文案</summary>
         public string TextWarningText { get; set; } = "请勿发送违规文字";
         /// <summary>旧开关：使用自定义审核模型</summary>
         public bool UseCustomModerationModelId { get; set; }
         /// <summary>旧开关：使用 OpenAI 审核</summary>
         public bool UseOpenAiModeration { get; set; }
-        /// <summary>Video 监控：总抽帧次数</summary>
+        /// <summary>视频监控：总抽帧次数</summary>
         public int VideoExtractCount { get; set; } = 5;
-        /// <summary>Video 监控：抽帧间隔（秒）</summary>
+        /// <summary>视频监控：抽帧间隔（秒）</summary>
         public int VideoExtractIntervalSeconds { get; set; } = 5;
-        /// <summary>Video 监控：抽帧方式（count / seconds）</summary>
+        /// <summary>视频监控：抽帧方式（count / seconds）</summary>
         public string VideoExtractMode { get; set; } = "count";
-        /// <summary>Video 监控：发现后踢出群聊</summary>
+        /// <summary>视频监控：发现后踢出群聊</summary>
         public bool VideoKick { get; set; }
-        /// <summary>Video 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>视频监控：踢出提示文案（留空不提示）</summary>
         public string VideoKickText { get; set; } = "";
         /// <summary>视频监控</summary>
         public bool VideoMonitorEnabled { get; set; }
-        /// <summary>Video 监控：AI 审核文本中的 URL</summary>
+        /// <summary>视频监控：AI 审核文本中的 URL</summary>
         public bool VideoMonitorUrlEnabled { get; set; }
-        /// <summary>Video 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>视频监控：发现后禁言（累计达阈值后执行）</summary>
         public bool VideoMute { get; set; }
-        /// <summary>Video 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>视频监控：禁言提示文案（留空不提示）</summary>
         public string VideoMuteText { get; set; } = "";
-        /// <summary>Video 监控：发现后撤回</summary>
+        /// <summary>视频监控：发现后撤回</summary>
         public bool VideoRecall { get; set; } = true;
         /// <summary>视频撤回阈值（违规概率达到此值则撤回）</summary>
         public float VideoRecallFactor { get; set; } = 0.6f;
-        /// <summary>Video 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>视频监控：撤回提示文案（留空不提示）</summary>
         public string VideoRecallText { get; set; } = "";
-        /// <summary>Video 监控：发现后提醒</summary>
+        /// <summary>视频监控：发现后提醒</summary>
         public bool VideoRemind { get; set; } = true;
-        /// <summary>Video 监控：提醒文案</summary>
+        /// <summary>视频监控：提醒文案</summary>
         public string VideoWarningText { get; set; } = "请勿发送违规视频";
-        /// <summary>Voice 监控：发现后踢出群聊</summary>
+        /// <summary>语音监控：发现后踢出群聊</summary>
         public bool VoiceKick { get; set; }
-        /// <summary>Voice 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>语音监控：踢出提示文案（留空不提示）</summary>
         public string VoiceKickText { get; set; } = "";
         /// <summary>语音监控</summary>
         public bool VoiceMonitorEnabled { get; set; }
-        /// <summary>Voice 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>语音监控：发现后禁言（累计达阈值后执行）</summary>
         public bool VoiceMute { get; set; }
-        /// <summary>Voice 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>语音监控：禁言提示文案（留空不提示）</summary>
         public string VoiceMuteText { get; set; } = "";
-        /// <summary>Voice 监控：发现后撤回</summary>
+        /// <summary>语音监控：发现后撤回</summary>
         public bool VoiceRecall { get; set; } = true;
         /// <summary>语音撤回阈值（违规概率达到此值则处理）</summary>
         public float VoiceRecallFactor { get; set; } = 0.6f;
-        /// <summary>Voice 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>语音监控：撤回提示文案（留空不提示）</summary>
         public string VoiceRecallText { get; set; } = "";
-        /// <summary>Voice 监控：发现后提醒</summary>
+        /// <summary>语音监控：发现后提醒</summary>
         public bool VoiceRemind { get; set; } = true;
-        /// <summary>Voice 监控：提醒文案</summary>
+        /// <summary>语音监控：提醒文案</summary>
         public string VoiceWarningText { get; set; } = "请勿发送违规语音";
         /// <summary>词库监控</summary>
         public bool WordLibraryEnabled { get; set; }
-        /// <summary>WordLibrary 监控：发现后踢出群聊</summary>
+        /// <summary>词库监控：发现后踢出群聊</summary>
         public bool WordLibraryKick { get; set; }
-        /// <summary>WordLibrary 监控：踢出提示文案（留空不提示）</summary>
+        /// <summary>词库监控：踢出提示文案（留空不提示）</summary>
         public string WordLibraryKickText { get; set; } = "";
-        /// <summary>WordLibrary 监控：发现后禁言（累计达阈值后执行）</summary>
+        /// <summary>词库监控：发现后禁言（累计达阈值后执行）</summary>
         public bool WordLibraryMute { get; set; }
-        /// <summary>WordLibrary 监控：禁言提示文案（留空不提示）</summary>
+        /// <summary>词库监控：禁言提示文案（留空不提示）</summary>
         public string WordLibraryMuteText { get; set; } = "";
-        /// <summary>WordLibrary 监控：发现后撤回</summary>
+        /// <summary>词库监控：发现后撤回</summary>
         public bool WordLibraryRecall { get; set; } = true;
-        /// <summary>WordLibrary 监控：撤回提示文案（留空不提示）</summary>
+        /// <summary>词库监控：撤回提示文案（留空不提示）</summary>
         public string WordLibraryRecallText { get; set; } = "";
-        /// <summary>WordLibrary 监控：发现后提醒</summary>
+        /// <summary>词库监控：发现后提醒</summary>
         public bool WordLibraryRemind { get; set; } = true;
-        /// <summary>WordLibrary 监控：提醒文案</summary>
+        /// <summary>词库监控：提醒文案</summary>
         public string WordLibraryWarningText { get; set; } = "请勿发送违规词";
 
         // —— AI 文生图 ——
@@ -873,7 +873,7 @@ namespace MelreRix.Services
         /// <summary>分群关键词（每行一条：[群号|]关键词）</summary>
         public List<EssenceKeywordItem> EssenceGroupKeywords { get; set; } = new();
         /// <summary>收藏触发关键词（全局默认，多个用逗号分隔）</summary>
-        public string EssenceKeywords { get; set; } = "精华,收藏";
+        public string EssenceKeywords { get; set; } = "";
         /// <summary>精华消息开关</summary>
         public bool EssenceManagerEnabled { get; set; }
         /// <summary>日报触发指令</summary>
