@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// Tests share one AppData folder (config.json, coins.json) and a once-read ApiService address, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelreRix.Tests
 {
     /// <summary>
