@@ -77,11 +77,7 @@ namespace MelreRix.Services
             _config = config;
         }
 
-        // A blank setting means the public hosts.
-        private string ApiBase => (string.IsNullOrWhiteSpace(_config.QQOfficialApiBaseUrl)
-            ? "https://api.sgroup.qq.com" : _config.QQOfficialApiBaseUrl).TrimEnd('/');
-        private string TokenUrl => string.IsNullOrWhiteSpace(_config.QQOfficialTokenUrl)
-            ? "https://bots.qq.com/app/getAppAccessToken" : _config.QQOfficialTokenUrl;
+        private string ApiBase => (_config.QQOfficialApiBaseUrl ?? "").TrimEnd('/');
 
         #region 静态缓存
 
@@ -171,7 +167,7 @@ namespace MelreRix.Services
                     throw new InvalidOperationException("未填写 QQ 官方机器人 AppID / AppSecret");
 
                 var body = new JObject { ["appId"] = _config.QQOfficialAppId, ["clientSecret"] = _config.QQOfficialAppSecret };
-                using var resp = await Http.PostAsync(TokenUrl,
+                using var resp = await Http.PostAsync(_config.QQOfficialTokenUrl,
                     new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json"));
                 var text = await resp.Content.ReadAsStringAsync();
                 var json = TryParse(text);
