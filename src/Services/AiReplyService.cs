@@ -80,7 +80,7 @@ public partial class AiReplyService : IDisposable
             _geminiImage = new GeminiImageService(config.AIImageGeminiApiKey, config.AIImageGeminiBaseUrl);
         }
 
-        _BridavexTts = new BridavexTTSService();
+        _BridavexTts = new BridavexTTSService(config.EdgeTtsUrl);
     }
 
     /// <summary>纯文字问答：用调用方给出的 system prompt 直接请求文字模型（不带人设/记忆/工具，独立会话）。</summary>
@@ -229,12 +229,12 @@ public partial class AiReplyService : IDisposable
             var (ok, reply, _) = await toolAi.ChatWithToolsAsync(
                 WithSuffix(userMessage, curVideoDisclaimer), systemPrompt ?? "", toolModel, toolHistory,
                 wantSearch, wantWeather, wantTime,
-                webSearchUrl: _config.AIToolWebSearchUrl?.Trim(),
-                webSearchApiKey: _config.AIToolWebSearchApiKey,
-                webSearchModel: _config.AIToolWebSearchModel,
-                weatherUrl: _config.AIToolWeatherCustom ? _config.AIToolWeatherUrl?.Trim() : null,
-                weatherApiKey: _config.AIToolWeatherApiKey,
-                weatherFormat: string.IsNullOrWhiteSpace(_config.AIToolWeatherFormat) ? "wttr" : _config.AIToolWeatherFormat.Trim());
+                customSearchUrl: _config.AIToolWebSearchUrl?.Trim(),
+                customSearchKey: _config.AIToolWebSearchApiKey,
+                customSearchModel: _config.AIToolWebSearchModel,
+                customWeatherUrl: _config.AIToolWeatherCustom ? _config.AIToolWeatherUrl?.Trim() : null,
+                customWeatherKey: _config.AIToolWeatherApiKey,
+                customWeatherFormat: string.IsNullOrWhiteSpace(_config.AIToolWeatherFormat) ? "wttr" : _config.AIToolWeatherFormat.Trim());
             if (ok && !string.IsNullOrWhiteSpace(reply))
             {
                 var toolSafe = FilterLinks(reply!);
@@ -951,6 +951,34 @@ public partial class AiReplyService : IDisposable
     private static readonly Regex LinkUrlRegex = new(
         @"(?:https?://|www\.)\S+|[\w\-]+(?:\.[\w\-]+)*\.(?:com|cn|net|org|top|xyz|cc|io|vip|club|shop|site|online|fun|info|biz|store|ltd|pub|link|icu|name|tech|city|cloud|live|world|zone|plus|app|dev)\b",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
+
+    /// <summary>链接拦截：回复里出现任何链接/域名即整体作废（返回空串，调用方据此重试或拦截），否则原样返回（去首尾空白）。</summary>
+    public static string FilterLinks(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return "";
+        return LinkUrlRegex.IsMatch(text) ? "" : text.Trim();
+    }
+
+    /// <summary>去除 Markdown 格式（标题/粗斜体/删除线/行内代码/代码块围栏/引用/列表符号/图片与链接语法），保留文字内容，让回复像真人聊天。</summary>
+    public static string StripMarkdownFormatting(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return "";
+        var s = text.Replace("\r\n", "\n");
+        s = Regex.Replace(s, @"^[ \t]*```[^\n]*$", "", RegexOptions.Multiline);               // code fences
+        s = Regex.Replace(s, @"!\[([^\]]*)\]\([^)]*\)", "$1");                              // ![alt](src) → alt
+        s = Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");                               // [text](href) → text
+        s = Regex.Replace(s, @"^[ \t]*(?:[-*_][ \t]*){3,}$", "", RegexOptions.Multiline);     // horizontal rules
+        s = Regex.Replace(s, @"^[ \t]{0,3}#{1,6}[ \t]+", "", RegexOptions.Multiline);         // headings
+        s = Regex.Replace(s, @"^[ \t]{0,3}>[ \t]?", "", RegexOptions.Multiline);              // quotes
+        s = Regex.Replace(s, @"^[ \t]*(?:[-*+]|\d+[.)])[ \t]+", "", RegexOptions.Multiline); // list markers
+        s = Regex.Replace(s, @"(\*\*|__)(.+?)\1", "$2");                                     // bold
+        s = Regex.Replace(s, @"(?<!\*)\*(?![\s*])(.+?)(?<![\s*])\*(?!\*)", "$1");            // *italic*
+        s = Regex.Replace(s, @"(?<!\w)_(?!\s)(.+?)(?<!\s)_(?!\w)", "$1");                   // _italic_
+        s = Regex.Replace(s, @"~~(.+?)~~", "$1");                                            // strikethrough
+        s = Regex.Replace(s, @"`([^`]*)`", "$1");                                            // inline code
+        s = Regex.Replace(s, @"\n{3,}", "\n\n");
+        return s.Trim();
+    }
 
     public void Dispose()
     {

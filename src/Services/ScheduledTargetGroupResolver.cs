@@ -66,6 +66,13 @@ public static partial class ScheduledTargetGroupResolver
         return result;
     }
 
+    /// <summary>是否像真实 QQ 群号（5~11 位纯数字）；官方 openid 是 32 位十六进制串，不会被误判。</summary>
+    public static bool LooksLikeRealGroupNumber(string? group)
+    {
+        var g = group?.Trim() ?? "";
+        return g.Length is >= 5 and <= 11 && g.All(char.IsAsciiDigit);
+    }
+
     private static bool TryAccept(
         TargetGroupResolution result,
         List<string> candidates,

@@ -18,6 +18,7 @@ namespace StandIns
             AccountServer.Map(app);
             AiProviders.Map(app);
             ReadAloudTts.Map(app);
+            PersonaServer.Map(app);
             return app;
         }
 
