@@ -98,8 +98,9 @@ namespace MelreRix.Services
         /// <summary>POST {账号服务器}/persona.php {action:list, token}，code 0 时返回 data，否则 null。</summary>
         private static async Task<JObject?> RequestListAsync(AppConfig config)
         {
-            var baseUrl = config.AccountApiBaseUrl?.Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(baseUrl) || string.IsNullOrWhiteSpace(config.UserToken)) return null;
+            // Same address rule as ApiService: the AccountApiBaseUrl setting, else the default server.
+            var baseUrl = config.AccountApiBaseUrl is { Length: > 0 } url ? url.Trim().TrimEnd('/') : "https://www.cloud-service.example/api";
+            if (string.IsNullOrWhiteSpace(config.UserToken)) return null;
             try
             {
                 var payload = new JObject { ["action"] = "list", ["token"] = config.UserToken };
