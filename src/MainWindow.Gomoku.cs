@@ -826,7 +826,7 @@ namespace MelreRix
                 Title = "五子棋对战",
                 HeadRight = stoneCount > 0 ? $"第 {stoneCount} 手" : "开局"
             };
-            page.Blocks.Add(new BodyBlock($"⚫ {blackName}（黑）\n⚪ {whiteName}（白）", boxed: false));
+            page.Blocks.Add(new BodyBlock($"⚫ {blackName}（黑）\n⚪ {whiteName}（白）", bold: false));
             page.Blocks.Add(board);
             page.Blocks.Add(new BadgeLineBlock(statusText, footerText));
             var keyboard = CardKeyboard.Of(new CardButton("五子棋结束", "五子棋结束", false));
