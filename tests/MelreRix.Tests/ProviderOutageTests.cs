@@ -47,6 +47,9 @@ namespace MelreRix.Tests
 
             var weather = await WeatherToolInvoker.ExecuteAsync(new JObject { ["city"] = "北京" }, down + "/weather/{city}");
             Assert.StartsWith("天气查询异常", weather);
+
+            var search = await WebSearchInvoker.ExecuteAsync(new JObject { ["query"] = "新闻" }, down.Replace("/v1", "/search"), "");
+            Assert.StartsWith("联网搜索异常", search);
         }
     }
 }
