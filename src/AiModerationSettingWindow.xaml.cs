@@ -185,7 +185,7 @@ namespace MelreRix
                     // Must match the default that Save_Click writes, so the test uses the model
                     // that would be saved.
                     var model = string.IsNullOrWhiteSpace(OpenAiModelBox.Text) ? "omni-moderation-latest" : OpenAiModelBox.Text.Trim();
-                    var result = await svc.ModerateTextWithDetailsAsync(TestViolationSample, model);
+                    (bool available, int? score, string reply, string error) result = await svc.ModerateTextWithDetailsAsync(TestViolationSample, model);
                     if (result.available && result.score.HasValue)
                         ShowTestResult(true, $"✅ 审核接口连通成功，测试样例违规概率：{result.score.Value}%\n{result.reply}");
                     else
@@ -201,7 +201,7 @@ namespace MelreRix
                         return;
                     }
                     using var svc = new TencentCmsModerationService(secretId, secretKey, TencentRegionBox.Text.Trim());
-                    var result = await svc.ModerateTextAsync(TestViolationSample);
+                    (bool available, float? score, string reply, string error) result = await svc.ModerateTextAsync(TestViolationSample);
                     if (result.available && result.score.HasValue)
                         ShowTestResult(true, $"✅ 审核接口连通成功，测试样例违规概率：{(int)Math.Round(result.score.Value * 100)}%\n{result.reply}");
                     else
@@ -227,7 +227,7 @@ namespace MelreRix
                         ? CustomModelBox.Text.Trim()
                         : throw new System.InvalidOperationException("请先填写自定义审核模型 ID");
                     using var svc = new ZhipuAIService(apiKey, apiBase);
-                    var result = await svc.ModerateTextWithDetailsAsync(TestViolationSample, model);
+                    (bool available, int? score, string reply, string error) result = await svc.ModerateTextWithDetailsAsync(TestViolationSample, model);
                     if (result.available && result.score.HasValue)
                         ShowTestResult(true, $"✅ 审核接口连通成功，测试样例违规概率：{result.score.Value}%\n{result.reply}");
                     else
@@ -312,7 +312,7 @@ namespace MelreRix
                     secretId, secretKey,
                     AudioRegionBox.Text.Trim(),
                     string.IsNullOrWhiteSpace(AudioBizTypeBox.Text) ? "melrerix" : AudioBizTypeBox.Text.Trim());
-                var result = await svc.ModerateAudioBytesAsync(BuildSilentWav());
+                (bool available, float? score, string reply, string error) result = await svc.ModerateAudioBytesAsync(BuildSilentWav());
                 if (result.available && result.score.HasValue)
                     ShowTestResult(true, $"✅ 语音审核接口连通成功，静音测试音频违规概率：{(int)Math.Round(result.score.Value * 100)}%\n{result.reply}");
                 else

@@ -18,7 +18,7 @@ public partial class RechargeVerifyWindow : Window
 {
     private readonly ApiService _api;
     private string? _selectedPlan;
-    private Dictionary<string, (string name, int months, double sale)> _plans = new();
+    private Dictionary<string, (string name, int days, double sale)> _plans = new();
     private System.Windows.Threading.DispatcherTimer? _sendCodeTimer;
     private int _sendCodeCountdown;
 
@@ -61,7 +61,7 @@ public partial class RechargeVerifyWindow : Window
     {
         try
         {
-            var (ok, plans) = await _api.GetPricesAsync();
+            (bool ok, Dictionary<string, (string name, int days, double sale)>? plans) = await _api.GetPricesAsync();
             // On failure the plan prices keep showing "¥--" and no plan is preselected, so Confirm
             // reports that a duration must be chosen.
             if (ok && plans != null)
@@ -236,12 +236,12 @@ public partial class RechargeVerifyWindow : Window
         try
         {
             // 服务端按 用户名 + 邮箱 + 邮箱验证码 校验身份，并创建支付订单
-            var (ok, msg, uid, planName, paymentToken) =
+            var (ok, msg, payUrl, orderNo, paymentToken) =
                 await _api.CreatePaymentByUserAsync(username, email, _selectedPlan, code);
 
-            // An empty uid counts as failure even when ok is true, since the payment window needs
-            // it. The button is re-enabled so the user can correct the code and retry.
-            if (!ok || string.IsNullOrEmpty(uid))
+            // An empty payment URL counts as failure even when ok is true, since the payment window
+            // needs it. The button is re-enabled so the user can correct the code and retry.
+            if (!ok || string.IsNullOrEmpty(payUrl))
             {
                 VerifyMessage.Text = msg;
                 ConfirmButton.IsEnabled = true;
@@ -255,7 +255,7 @@ public partial class RechargeVerifyWindow : Window
             // The price loader is passed as a delegate so the payment window can fetch current
             // prices itself. _selectedPlan is non-null here because the checks above returned
             // early otherwise.
-            var paymentWindow = new PaymentWindow(paymentToken, uid, planName, _selectedPlan!, _api.GetPricesAsync);
+            var paymentWindow = new PaymentWindow(paymentToken, payUrl, orderNo, _selectedPlan!, _api.GetPricesAsync);
             paymentWindow.Owner = this;
             paymentWindow.ShowDialog();
 

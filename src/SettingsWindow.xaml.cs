@@ -134,7 +134,7 @@ namespace MelreRix
         private void PickMasterMembers_Click(object sender, RoutedEventArgs e)
         {
             var picker = new MemberPickerWindow(
-                onAdd: text =>
+                onInsert: text =>
                 {
                     // Adds a line break only when the text is non-empty and lacks one, so the new
                     // entries start on their own line without leaving a blank first line.
@@ -145,7 +145,7 @@ namespace MelreRix
                     MasterQQBox.Focus();
                     MasterQQBox.ScrollToEnd();
                 },
-                hintText: "勾选发过言的成员，点「添加为主人」自动填入下方主人列表（按最近活跃排序，支持搜索）"
+                intro: "勾选发过言的成员，点「添加为主人」自动填入下方主人列表（按最近活跃排序，支持搜索）"
             );
             picker.Owner = this;
             picker.ShowDialog();
@@ -160,7 +160,7 @@ namespace MelreRix
         {
             var picker = new GroupPickerWindow(
                 _config,
-                onAdd: (text) =>
+                onInsert: (text) =>
                 {
                     var current = GroupsBox.Text;
                     if (!string.IsNullOrWhiteSpace(current) && !current.EndsWith("\n")) current += "\n";
@@ -169,7 +169,7 @@ namespace MelreRix
                     GroupsBox.Focus();
                     GroupsBox.ScrollToEnd();
                 },
-                hintText: "选择群后点「插入群号」，群号会追加到监控群列表"
+                intro: "选择群后点「插入群号」，群号会追加到监控群列表"
             );
             picker.Owner = this;
             picker.ShowDialog();
@@ -312,7 +312,7 @@ namespace MelreRix
                     if (hasCloudLogin && !cloudOk)
                     {
                         // 已登录却没清成（含会话失效）：不清本机，本机/云端一律保持原状
-                        if (!sessionLost) _cloudSync.Start(asyncDownload: false); // 恢复同步
+                        if (!sessionLost) _cloudSync.Start(skipInitialPush: false); // 恢复同步
                         // This exact server error string is shown as a server-version hint; any
                         // other error is shown as returned.
                         var reason = string.Equals(cloudError, "未知操作", StringComparison.Ordinal)
@@ -349,7 +349,7 @@ namespace MelreRix
                 AppConfig.NotifyConfigChanged();
 
                 // 已登录时重启云同步
-                if (hasCloudLogin) _cloudSync?.Start(asyncDownload: true);
+                if (hasCloudLogin) _cloudSync?.Start(skipInitialPush: true);
 
                 LoadSettings();
                 // Failure is detected by matching substrings in the summary text, so these phrases
