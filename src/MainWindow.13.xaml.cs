@@ -32,9 +32,7 @@ using System.Drawing.Imaging;
 using WinFormsTimer = System.Windows.Forms.Timer;
 using WinFormsPanel = System.Windows.Forms.Panel;
 using WinFormsSplitter = System.Windows.Forms.SplitContainer;
-using MelreRix.Config;
 using MelreRix.Services;
-using MelreRix.Utils;
 using MelreRix.Models;
 
 namespace MelreRix;
@@ -42,7 +40,7 @@ namespace MelreRix;
 public partial class MainWindow : Window
 {
     // 缓冲区在 offset 处是否以指定字节签名开头
-    private static bool StartsWithBytesAt(int offset, byte[] sig, ref ds buffer)
+    private static bool StartsWithBytesAt(int offset, byte[] sig, ref LengthPrefixedBuffer buffer)
     {
         // Compares against buffer.len, the filled length, not the array size. A signature that
         // would run past the data counts as no match and never throws.
@@ -51,7 +49,7 @@ public partial class MainWindow : Window
     }
 
     // 缓冲区在 offset 处是否以指定 ASCII 文本开头
-    private static bool StartsWithAsciiAt(int offset, string s, ref ds buffer)
+    private static bool StartsWithAsciiAt(int offset, string s, ref LengthPrefixedBuffer buffer)
     {
         // Same length guard as the byte version, so decoding never reads past the filled part of
         // the buffer.

@@ -166,11 +166,13 @@ public partial class MainWindow : Window
             });
             _cloudSync.MasterSwitchChanged += enabled => Dispatcher.Invoke(() => _ = HandleRemoteMasterSwitchAsync(enabled));
             // 远程主控台「一键更新」下发 → 以非交互模式检查并安装更新
-            _cloudSync.UpdateTriggered += _ => Dispatcher.Invoke(() => _ = CheckAndInstallUpdateAsync(interactive: false));
+            _cloudSync.UpdateTriggered += revision => Dispatcher.Invoke(() => _ = CheckAndInstallUpdateAsync(interactive: false));
             // 远程主控台「暗色模式」下发 → 同步应用到本地界面 + 按钮文字
             _cloudSync.DarkModeCommandReceived += dark => Dispatcher.Invoke(() => ApplyRemoteDarkMode(dark));
             // 远程主控台「主题配色」下发 → 同步应用到本地界面
             _cloudSync.ThemeColorCommandReceived += key => Dispatcher.Invoke(() => ApplyRemoteThemeColor(key));
+            // 远程主控台「换号」下发
+            _cloudSync.QqSwitchCommandReceived += cmd => Dispatcher.Invoke(() => _ = HandleQqSwitchAsync(cmd));
             _cloudSync.Start(false);
 
             // 暗色模式自动切换：每30秒评估一次
@@ -588,7 +590,7 @@ public partial class MainWindow : Window
     // 记录每群最后一次 AI 主动发言的时间
     private readonly ConcurrentDictionary<string, DateTime> _lastProactiveChatTime = new();
     // 进群验证：记录待审批的进群申请
-    private readonly ConcurrentDictionary<string, (string UserId, string GroupId)> _pendingJoinRequests = new();
+    private readonly ConcurrentDictionary<string, (string userId, string flag)> _pendingJoinRequests = new();
 
     // 已记录到 AI 对话历史的消息 id，防止重复记录
     private readonly ConcurrentDictionary<string, byte> _aiContextRecordedMsgIds = new();

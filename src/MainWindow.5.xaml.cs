@@ -115,8 +115,8 @@ namespace MelreRix
                 // become 0.
                 var avoidRepeatCount = _config.StickerAvoidRepeat ? Math.Max(0, _config.StickerAvoidRepeatCount) : 0;
                 var picked = await _stickerReply.FindBestMatchAsync(aiText, _config.StickerOnlyGif, avoidRepeatCount);
-                var filePath = picked.filePath;
-                var fileName = picked.fileName;
+                var filePath = picked.MatchedFile;
+                var fileName = picked.MatchedName;
                 if (_config.StickerDebugLog)
                 {
                     Dispatcher.Invoke(() => AddLogEntry(new MonitorLog
@@ -582,7 +582,7 @@ namespace MelreRix
 
             bool cardSent = (await _sender.SendCardAsync(
                     new SendContext { MsgId = msgId, GroupId = groupId, UserId = userId },
-                    page, "joincard", keyboard, summary)).Sent;
+                    page, "joincard", keyboard, summary)).Success;
 
             Dispatcher.Invoke(() => AddLogEntry(new MonitorLog
             {
@@ -660,7 +660,7 @@ namespace MelreRix
         }
 
         // 随机抽题并发送，随后启动超时任务
-        private async Task SendJoinQuizQuestionAsync(JoinQuizPendingState state, List<JoinQuizItem> availableQuestions, string displayName)
+        private async Task SendJoinQuizQuestionAsync(JoinQuizPendingState state, List<JoinQuizItem> availableQuestions, string? displayName = null)
         {
             var question = availableQuestions[System.Random.Shared.Next(availableQuestions.Count)];
 

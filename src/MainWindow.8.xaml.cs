@@ -1,5 +1,3 @@
-using MelreRix.Data;
-using MelreRix.Agent;
 using MelreRix.Models;
 using MelreRix.Services;
 using Newtonsoft.Json.Linq;

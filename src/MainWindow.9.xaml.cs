@@ -324,7 +324,7 @@ namespace MelreRix
                     }
                     var imageSeg = $"[CQ:image,file={renderResult.OutputPath}]";
                     var sent = await _sender.SendAsync(new SendContext { MsgId = msgId, GroupId = groupId, UserId = userId }, $"[CQ:at,qq={userId}] {imageSeg}");
-                    AddLogEntry(new MonitorLog { Type = sent.success ? LogType.Info : LogType.Warning, Message = sent.success ? $"[表情包配文] {userId} 配文完成：{renderResult.OutputPath}" : $"[表情包配文] {userId} 配文图片发送失败", Timestamp = DateTime.Now, GroupId = groupId, UserId = userId });
+                    AddLogEntry(new MonitorLog { Type = sent.Success ? LogType.Info : LogType.Warning, Message = sent.Success ? $"[表情包配文] {userId} 配文完成：{renderResult.OutputPath}" : $"[表情包配文] {userId} 配文图片发送失败", Timestamp = DateTime.Now, GroupId = groupId, UserId = userId });
                     return true;
                 }
             }

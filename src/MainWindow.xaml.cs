@@ -287,17 +287,17 @@ namespace MelreRix
 
         private async Task<bool> HandleGroupWifeAsync(string groupId, string userId, string msgId = null)
             => await HandleGroupImageDrawAsync(groupId, userId,
-                imageFolder: _config.GroupWifeImageFolder, coinCost: 0,
-                titleTemplate: _config.GroupWifeMessage,
-                successTemplate: _config.GroupWifeSuccessText, noMoneyTemplate: _config.GroupWifeNoMoneyText,
-                titleLabel: "今日缘分", resultLabel: "今天的缘分是这一位~", msgId: msgId);
+                folderPath: _config.GroupWifeImageFolder, cost: 0,
+                message: _config.GroupWifeMessage,
+                successText: _config.GroupWifeSuccessText, noMoneyText: _config.GroupWifeNoMoneyText,
+                featureName: "今日缘分", defaultMessage: "今天的缘分是这一位~", msgId: msgId);
 
         private async Task<bool> HandleGroupHandsomeAsync(string groupId, string userId, string msgId = null)
             => await HandleGroupImageDrawAsync(groupId, userId,
-                imageFolder: _config.GroupHandsomeImageFolder, coinCost: 0,
-                titleTemplate: _config.GroupHandsomeMessage,
-                successTemplate: _config.GroupHandsomeSuccessText, noMoneyTemplate: _config.GroupHandsomeNoMoneyText,
-                titleLabel: "今日男神", resultLabel: "今日男神是这一位~", msgId: msgId);
+                folderPath: _config.GroupHandsomeImageFolder, cost: 0,
+                message: _config.GroupHandsomeMessage,
+                successText: _config.GroupHandsomeSuccessText, noMoneyText: _config.GroupHandsomeNoMoneyText,
+                featureName: "今日男神", defaultMessage: "今日男神是这一位~", msgId: msgId);
 
         // 积分账户可能以 openid 与 union_openid 两种口径写入。为避免余额丢失，读写前先把 openid
         // 键下的余额迁移到 union_openid 键。

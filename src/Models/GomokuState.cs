@@ -48,7 +48,7 @@ namespace MelreRix.Models
         /// <summary>
         /// 最后一手棋的位置
         /// </summary>
-        public (int, int)? LastMove { get; set; }
+        public (int x, int y)? LastMove { get; set; }
 
         /// <summary>
         /// 是否为AI模式（与机器人下棋）
@@ -118,6 +118,8 @@ namespace MelreRix.Models
         /// </summary>
         Empty = 0,
         Black = 1,
-        White = 2
+        White = 2,
+        /// <summary>Empty 的别名，对局代码用它判断空位。</summary>
+        None = Empty
     }
 }

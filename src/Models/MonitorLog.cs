@@ -46,6 +46,8 @@ namespace MelreRix.Models
             LogType.Success => "OK",
             LogType.Recall => "RECALL",
             LogType.Mute => "MUTE",
+            LogType.ForwardSuccess => "SENT",
+            LogType.ForwardFailed => "FAILED",
             _ => "INFO"
         };
 
@@ -102,6 +104,8 @@ namespace MelreRix.Models
         Error,
         Success,
         Recall,
-        Mute
+        Mute,
+        ForwardSuccess,
+        ForwardFailed
     }
 }

@@ -31,16 +31,21 @@ public class StickerReplyService
         _lastScanTime = DateTime.MinValue;
     }
 
+    /// <summary>最近一次选图的来源说明（调试日志用）：文字匹配 / 放宽防重复后匹配 / 无匹配。</summary>
+    public string LastSelectSource { get; private set; } = "";
+
     /// <summary>根据AI回复文字匹配最佳表情包（支持模糊匹配）</summary>
     public async Task<(string? MatchedFile, string MatchedName)> FindBestMatchAsync(
         string aiText, bool onlyGif = false, int avoidRepeatCount = 0)
     {
         var result = await FindBestMatchCoreAsync(aiText, onlyGif, avoidRepeatCount);
+        LastSelectSource = result.MatchedFile != null ? "文字匹配" : "无匹配";
         // If excluding recent stickers left no match, a retry without exclusion is made, so repeat
         // avoidance never blocks a reply on its own.
         if (result.MatchedFile == null && avoidRepeatCount > 0 && _recentUsed.Count > 0)
         {
             result = await FindBestMatchCoreAsync(aiText, onlyGif, 0);
+            if (result.MatchedFile != null) LastSelectSource = "放宽防重复后匹配";
         }
         if (result.MatchedFile != null)
             RecordUsed(result.MatchedFile, avoidRepeatCount);

@@ -1,0 +1,204 @@
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Threading;
+using MelreRix.Models;
+using MelreRix.Services;
+
+namespace MelreRix;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// 群消息分发：监控群先记发言统计、聊天积分、精华与最后发言时间，再按触发词交给各功能处理，
+    /// 都不接手时最后交给 AI 回复。内容审核由 MonitorService 自己订阅 OnMessage 完成。
+    /// </summary>
+    private async Task HandleOfficialGroupMessageAsync(QQOfficialMessageEventArgs args)
+    {
+        if (!_botRunning) return;
+        var groupId = args.GroupId;
+        var userId = args.UserId;
+        if (string.IsNullOrEmpty(groupId) || string.IsNullOrEmpty(userId)) return;
+        var msgId = args.MessageId;
+        var raw = args.Content ?? "";
+        var msg = CleanCqCodes(raw).Trim();
+
+        if (IsGroupMonitored(groupId))
+        {
+            _lastGroupMessageTime[groupId] = DateTime.Now;
+            if (_config.MessageStatsEnabled) RecordMessageStat(groupId, userId);
+            if (_config.EssenceManagerEnabled) TryCollectEssence(groupId, userId, msgId, raw);
+            if (_config.ChatPointsEnabled)
+            {
+                var reward = RecordChatActivity(groupId, userId);
+                if (reward > 0) await SendChatPointsRewardAsync(groupId, userId, reward, msgId);
+            }
+            // A join card waiting for the member's nickname goes out on their first message.
+            if (_joinCardPending.TryRemove(groupId + "_" + userId, out var pendingCard))
+                await SendJoinCardAsync(groupId, userId, msgId, args.NickName, pendingCard.GroupId, pendingCard.UniqueId);
+        }
+
+        // A member in the join quiz answers first; their messages reach nothing else until it ends.
+        if (await HandleJoinQuizAnswerAsync(groupId, userId, msg, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), msgId)) return;
+        if (await HandleMasterCommandAsync(groupId, userId, raw, msgId)) return;
+
+        if (msg == "菜单" || msg.StartsWith("菜单 "))
+        {
+            if (IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
+        }
+        if (_config.CheckInEnabled && msg == Word(_config.CheckInTriggerWord, "签到")) { await HandleCheckInAsync(groupId, userId, msgId); return; }
+        if (_config.RobberyEnabled && msg.StartsWith(_config.TriggerRobbery) && await HandleRobberyAsync(groupId, userId, args, msgId)) return;
+        if (_config.BankEnabled)
+        {
+            if (msg == _config.TriggerBankDeposit && await HandleBankDepositAsync(groupId, userId, args, msgId)) return;
+            if (msg.StartsWith(_config.TriggerBankWithdraw) && await HandleBankWithdrawAsync(groupId, userId, msg, msgId)) return;
+            if (msg == _config.TriggerBankQuery) { await HandleBankQueryAsync(groupId, userId, msgId); return; }
+        }
+        if (msg.StartsWith("合并账号") && await HandleAccountMergeAsync(groupId, userId, args, msgId)) return;
+        if (await HandleQQBindCommandAsync(args.NickName, userId, groupId, msg, msgId)) return;
+        if (_config.GroupWifeEnabled && msg == Word(_config.GroupWifeTriggerWord, "缘分") && await HandleGroupWifeAsync(groupId, userId, msgId)) return;
+        if (_config.GroupHandsomeEnabled && msg == Word(_config.GroupHandsomeTriggerWord, "男神") && await HandleGroupHandsomeAsync(groupId, userId, msgId)) return;
+
+        if (await HandleGomokuMoveAsync(args)) return;
+        if (IsGomokuEndCommand(msg) && await HandleGomokuEndAsync(args)) return;
+        if (msg.StartsWith("五子棋难度") && await HandleGomokuDifficultyCommandAsync(args)) return;
+        if (msg.StartsWith("五子棋") && await HandleGomokuStartAsync(args)) return;
+
+        if (_config.MessageStatsEnabled && TryParseStatsCommand(msg, out var topN)
+            && await HandleMessageStatsAsync(groupId, topN, msgId, isTimerReport: false)) return;
+        if (_config.EssenceManagerEnabled && msg == Word(_config.EssenceReportCommand, "精华日报") && IsGroupMonitored(groupId))
+        {
+            await PublishDailyEssenceReportAsync(groupId, userId, msgId);
+            return;
+        }
+        if (_config.WenYiWenEnabled && IsGroupMonitored(groupId) && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
+        if (_config.MemeCaptionEnabled && IsGroupMonitored(groupId) && await HandleMemeCaptionAsync(args)) return;
+        if (_config.AIImageReplyEnabled && IsGroupMonitored(groupId) && await HandleTextToImageCommandAsync(args)) return;
+
+        // Images and videos go into the AI context (and sticker learning) before the reply, which
+        // then skips re-adding the same message. The sticker reply rides on the AI text reply.
+        await HandleGroupAIMessage(args);
+        await HandleGroupMessageForAIAsync(args);
+    }
+
+    private static string Word(string? configured, string fallback)
+        => string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();
+
+    /// <summary>解析「发言排行」指令：可带 +N 或 N 指定名次数，未指定时取默认条数。</summary>
+    private bool TryParseStatsCommand(string msg, out int topN)
+    {
+        topN = Math.Max(1, _config.MessageStatsTopN);
+        var word = Word(_config.MessageStatsTriggerCommand, "发言排行");
+        if (!msg.StartsWith(word)) return false;
+        var rest = msg[word.Length..].Trim().TrimStart('+', '＋').Trim();
+        if (rest.Length == 0) return true;
+        if (!int.TryParse(rest, out var n) || n <= 0) return false;
+        topN = n;
+        return true;
+    }
+
+    /// <summary>菜单开关按群覆盖：MenuGroupSettings 每行「群号|on」或「群号|off」，未配置的群跟随全局。</summary>
+    private bool IsMenuEnabledFor(string groupId)
+    {
+        foreach (var line in (_config.MenuGroupSettings ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var parts = line.Split('|', StringSplitOptions.TrimEntries);
+            if (parts.Length == 2 && _config.GroupMatches(parts[0], groupId))
+                return parts[1].Equals("on", StringComparison.OrdinalIgnoreCase);
+        }
+        return _config.MenuEnabled;
+    }
+
+    /// <summary>发言排行榜：指令与定时发送共用；定时发送时当日无记录的群静默跳过。</summary>
+    private Task<bool> HandleMessageStatsAsync(string groupId, int topN, string? msgId, bool isTimerReport)
+        => SendTodayMessageRankingAsync(groupId, isTimerReport, msgId, topN);
+
+    /// <summary>定时器发送精华日报（不 @ 任何人，主动消息）。</summary>
+    private Task SendEssenceDailyReportAsync(string groupId)
+        => PublishDailyEssenceReportAsync(groupId, null, null);
+
+    /// <summary>
+    /// 已被登记为失效的群（机器人被踢或群解散）从本地运行时群登记里移除，
+    /// 定时推送的兜底目标群列表就不再包含它。
+    /// </summary>
+    private void MarkGroupGoneLocally(string groupId, string featureLabel)
+    {
+        if (!ScheduledGoneGroups.ContainsKey(groupId)) return;
+        RuntimeGroupRegistry.Remove(groupId);
+        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = $"[{featureLabel}] 已从本地群列表移除失效群 {groupId}", GroupId = groupId, Timestamp = DateTime.Now });
+    }
+
+    /// <summary>积分数据变动后刷新界面：主窗口不列出积分，只在日志里记下当前账户数。</summary>
+    private void RefreshCoinList()
+        => AddLogEntry(new MonitorLog { Type = LogType.Info, Message = $"[积分] 积分数据已更新（{_coinData.Coins.Count} 个账户）", Timestamp = DateTime.Now });
+
+    /// <summary>探测媒体类型用的 HttpClient：短超时，只读响应头。</summary>
+    private static HttpClient CreateMediaSniffHttp()
+        => new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+
+    /// <summary>构造函数里接好的服务事件：监控日志与统计、资源占用。</summary>
+    private void SetupEventHandlers()
+    {
+        _monitor.OnLogAdded += (_, log) => Dispatcher.Invoke(() => AddLogEntry(log));
+        _monitor.OnStatsUpdated += (_, stats) => Dispatcher.Invoke(() => UpdateStats(stats));
+        _resourceMonitor.OnResourceUpdated += (_, _) => Dispatcher.Invoke(() =>
+            StatResource.Text = $"{_resourceMonitor.CpuUsage:0}% / {_resourceMonitor.MemoryPercent:0}%");
+    }
+
+    /// <summary>停止 Bot：断开官方通道，停掉运行期定时器，状态与界面复位。</summary>
+    private void StopBotCore()
+    {
+        _botRunning = false;
+        try { _qqOfficial.Stop(); } catch (Exception ex) { LogError(ex); }
+        try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
+        try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
+        try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
+        BotButton.Content = "启动 Bot";
+        UpdateBotStatusVisual();
+        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
+    }
+
+    /// <summary>会员定时复检：每 10 分钟查一次，到期前提醒，会员失效时停止 Bot。</summary>
+    private void StartVipCheckTimer()
+    {
+        _vipCheckTimer?.Stop();
+        _vipCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
+        _vipCheckTimer.Tick += async (_, _) => await CheckVipAsync();
+        _vipCheckTimer.Start();
+    }
+
+    private async Task CheckVipAsync()
+    {
+        if (_autoReloginBusy || string.IsNullOrEmpty(_config.UserToken)) return;
+        _autoReloginBusy = true;
+        try
+        {
+            var (ok, isVip, remaining, message, _) = await new ApiService().CheckMembershipDetailedAsync(_config.UserToken);
+            // A network failure says nothing about the membership, so the current state stands.
+            if (!ok) return;
+            if (isVip)
+            {
+                _wasVipValid = true;
+                // 1 = under 3 days left, 2 = under 1 day; each level is announced once.
+                int level = remaining <= 1 ? 2 : remaining <= 3 ? 1 : 0;
+                if (level > _vipWarningShown)
+                    ToastService.Show($"会员剩余 {ApiService.FormatRemaining(remaining)}，请及时续费", ToastType.Warning);
+                _vipWarningShown = level;
+                return;
+            }
+            _wasVipValid = false;
+            _vipWarningShown = 0;
+            LoadVipStatusAsync();
+            if (_botRunning || _isBotStarting)
+            {
+                _config.MasterSwitch = false;
+                _config.Save();
+                if (_botRunning) StopBotCore(); else RequestCancelBotStartup();
+                var reason = string.IsNullOrEmpty(message) ? "会员已到期" : message;
+                AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = $"[会员] {reason}，Bot 已停止", Timestamp = DateTime.Now });
+                ToastService.Show($"{reason}，Bot 已停止", ToastType.Error);
+            }
+        }
+        finally { _autoReloginBusy = false; }
+    }
+}
