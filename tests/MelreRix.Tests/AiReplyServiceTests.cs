@@ -46,5 +46,44 @@ namespace MelreRix.Tests
             Assert.Null(audio);
             Assert.Contains("未返回音频", error);
         }
+
+        [Fact]
+        public async Task GetReplyAsyncRunsTheWeatherToolThroughZhipuAIService()
+        {
+            var baseUrl = await TestEnv.StandInAsync();
+            using var ai = new AiReplyService(new AppConfig
+            {
+                ZhipuAIApiKey = "test-key",
+                AIApiBaseUrl = baseUrl + "/v1",
+                AIToolsEnabled = true,
+                AIToolWeather = true,
+                AIToolWeatherCustom = true,
+                AIToolWeatherUrl = baseUrl + "/weather/{city}?format=j1&lang=zh"
+            });
+            var reply = await ai.GetReplyAsync("北京今天天气怎么样", enableImage: false, enableVoice: false);
+            Assert.True(reply.Success, reply.Error);
+            // WeatherToolInvoker's own wording, so the answer came from the tool round.
+            Assert.Contains("北京 当前天气：", reply.Content);
+        }
+
+        [Fact]
+        public async Task GenerateImageSetAsyncReturnsAPngFromEitherProvider()
+        {
+            var baseUrl = await TestEnv.StandInAsync();
+            foreach (var provider in new[] { "siliconflow", "openai" })
+            {
+                using var ai = new AiReplyService(new AppConfig
+                {
+                    AIImageProvider = provider,
+                    AIImageApiKey = "test-key",
+                    AIImageApiBaseUrl = baseUrl + "/v1",
+                    AIImageOpenaiApiKey = "test-key",
+                    AIImageOpenaiBaseUrl = baseUrl + "/v1"
+                });
+                var set = await ai.GenerateImageSetAsync("一只在窗台上晒太阳的橘猫");
+                Assert.True(set.Success, provider + ": " + set.Error);
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, set.Datas[0][..4]);
+            }
+        }
     }
 }

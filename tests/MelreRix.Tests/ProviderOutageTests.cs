@@ -24,6 +24,11 @@ namespace MelreRix.Tests
         {
             var down = DownUrl();
 
+            using var chat = new ZhipuAIService("k", down);
+            var c = await chat.ChatAsync("你好");
+            Assert.False(c.success);
+            Assert.StartsWith("网络请求失败", c.errorMessage);
+
             using var mod = new OpenAiModerationService("k", down);
             var m = await mod.ModerateTextWithDetailsAsync("hello");
             Assert.False(m.Success);
