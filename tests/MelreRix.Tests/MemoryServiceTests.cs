@@ -10,7 +10,7 @@ namespace MelreRix.Tests
         {
             var baseUrl = await AccountTestEnv.EnsureAsync();
             var (_, token) = await AccountTestEnv.LoginAsync("dev-mem");
-            var cfg = new AppConfig { AIMemoryEnabled = true, UserToken = token, ZhipuAIApiKey = "test-key", AIApiBaseUrl = baseUrl + "/v1" };
+            var cfg = new AppConfig { AIMemoryEnabled = true, AIMemorySummarizeEvery = 10, UserToken = token, ZhipuAIApiKey = "test-key", AIApiBaseUrl = baseUrl + "/v1" };
             MemoryService.Init(cfg, () => new AiReplyService(cfg));
 
             var session = "group-" + Guid.NewGuid().ToString("N")[..8];
