@@ -37,5 +37,16 @@ namespace MelreRix
                 args.SetObserved();
             };
         }
+
+        /// <summary>启动：读取配置；没有保存的登录令牌时先登录，否则直接打开主窗口。</summary>
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            var config = AppConfig.Load();
+            if (string.IsNullOrEmpty(config.UserToken))
+                new LoginWindow(config).Show();
+            else
+                new MainWindow(config).Show();
+        }
     }
 }
