@@ -219,6 +219,15 @@ namespace MelreRix.Services
             }
         }
 
+        /// <summary>断开网关会话并停止重连（停止 Bot 时调用）。</summary>
+        public void Stop()
+        {
+            // Cancelling the session token ends the receive loop, which disposes the socket.
+            _cts?.Cancel();
+            _cts = null;
+            OnStatusChanged?.Invoke(this, "已断开");
+        }
+
         private async Task<ClientWebSocket> OpenSocketAsync(CancellationToken ct)
         {
             var (ok, json, err) = await CallAsync(HttpMethod.Get, "/gateway");
