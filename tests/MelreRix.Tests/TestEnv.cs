@@ -21,6 +21,10 @@ namespace MelreRix.Tests
             ConfigHome = Path.Combine(Path.GetTempPath(), "melrerix-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigHome);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                try { Directory.Delete(ConfigHome, true); } catch { }
+            };
         }
 
         /// <summary>启动（仅一次）进程内替身服务，返回它的根地址。</summary>
