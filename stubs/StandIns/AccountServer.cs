@@ -34,7 +34,6 @@ namespace StandIns
         private static readonly Dictionary<string, string> Tokens = new();
         private static readonly Dictionary<string, Order> Orders = new();
         private static readonly Dictionary<string, (string Code, DateTime Sent)> VerifyCodes = new();
-        private static (string Version, string Notes, byte[] File)? _release;
         private static int _orderSeq;
 
         private static readonly Dictionary<string, (string Name, int Days, double Price)> Plans = new()
@@ -61,7 +60,6 @@ namespace StandIns
             app.MapGet("/api/announcement.php", Announcement);
             app.MapGet("/api/avatar.php", Avatar);
             app.MapGet("/api/check_update.php", CheckUpdate);
-            app.MapGet("/api/update_file.php", () => _release is { } r ? Results.Bytes(r.File, "application/octet-stream") : Results.NotFound());
         }
 
         /// <summary>仅供测试代码调用：把一笔订单标为已支付。程序能发出的任何请求都不会让订单变成已支付。</summary>
@@ -73,12 +71,6 @@ namespace StandIns
                 order.Status = "paid";
                 return true;
             }
-        }
-
-        /// <summary>发布一个更新包：check_update.php 随后报告它的版本、下载地址与 SHA-256。</summary>
-        public static void PublishUpdate(string version, string notes, byte[] file)
-        {
-            lock (Gate) _release = (version, notes, file);
         }
 
         private static IResult Reply(int code, string msg, JToken? data = null, JObject? extra = null)
@@ -290,21 +282,8 @@ namespace StandIns
             return Results.Bytes(png, "image/png");
         }
 
-        /// <summary>检查更新：发布过更新包时报告其版本、地址与 SHA-256，否则版本为空（无可用更新）。</summary>
-        private static IResult CheckUpdate(HttpRequest request)
-        {
-            lock (Gate)
-            {
-                var data = new JObject { ["entry_enabled"] = 1, ["version"] = "", ["url"] = "", ["notes"] = "", ["sha256"] = "" };
-                if (_release is { } r)
-                {
-                    data["version"] = r.Version;
-                    data["notes"] = r.Notes;
-                    data["url"] = $"{request.Scheme}://{request.Host}/api/update_file.php?v={Uri.EscapeDataString(r.Version)}";
-                    data["sha256"] = Convert.ToHexString(SHA256.HashData(r.File)).ToLowerInvariant();
-                }
-                return Reply(0, "ok", data);
-            }
-        }
+        /// <summary>检查更新：替身没有更新包可发，更新入口开着、版本为空（程序读作已是最新版本）。</summary>
+        private static IResult CheckUpdate()
+            => Reply(0, "ok", new JObject { ["entry_enabled"] = 1, ["version"] = "", ["url"] = "", ["notes"] = "", ["sha256"] = "" });
     }
 }

@@ -68,8 +68,10 @@ namespace StandIns
             else if (ToolCallFor(userText, offered) is { } call)
                 message = new JObject { ["role"] = "assistant", ["content"] = null, ["tool_calls"] = new JArray { call } };
             else if (system.Contains("违规概率") || userText.Contains("违规概率"))
-                // Moderation prompts ask for a bare 0-100 number; images can't be looked at here, so they score 0.
-                message = Assistant(system.Contains("违规概率") ? ((int)Math.Round(Scores(userText).Values.Max() * 100)).ToString() : "0");
+                // Moderation prompts ask for a bare 0-100 number. A text prompt is the system message and the user
+                // message is under review; an image prompt rides with the image, which is judged by its text blocks.
+                message = Assistant(((int)Math.Round(Scores(system.Contains("违规概率") ? userText
+                    : string.Join("\n", (lastUser?["content"] as JArray ?? new JArray()).Select(ImageText))).Values.Max() * 100)).ToString());
             else if (system.Contains("\"summary\""))
                 message = Assistant(Summarize(userText));
             else
@@ -305,8 +307,8 @@ namespace StandIns
             if (!Authorized(ctx)) { await Unauthorized(ctx); return; }
             var body = await ReadJsonAsync(ctx.Request);
             var input = body["input"];
-            // Image parts can't be judged here, so only the text of the input counts.
-            string text = input is JArray parts ? string.Join("\n", parts.Select(p => p.Type == JTokenType.String ? p.ToString() : p["text"]?.ToString() ?? "")) : input?.ToString() ?? "";
+            // Image parts can't be looked at here, so an image counts by the text blocks its file carries.
+            string text = input is JArray parts ? string.Join("\n", parts.Select(p => p.Type == JTokenType.String ? p.ToString() : p["text"]?.ToString() ?? ImageText(p))) : input?.ToString() ?? "";
             var scores = Scores(text);
             await WriteJsonAsync(ctx, new JObject
             {
@@ -333,6 +335,29 @@ namespace StandIns
                 int hits = c.Words.Sum(w => Regex.Matches(lower, Regex.Escape(w)).Count);
                 return hits == 0 ? 0.0 : Math.Min(0.99, 0.6 + 0.15 * (hits - 1));
             });
+        }
+
+        /// <summary>data URI 图片里的文字块（PNG 的 tEXt/iTXt、JPEG 的注释段），供按词打分；不是这类图片时为空。</summary>
+        private static string ImageText(JToken? part)
+        {
+            var url = part?["image_url"]?["url"]?.ToString() ?? "";
+            int at = url.IndexOf(";base64,", StringComparison.Ordinal);
+            byte[] b;
+            try { b = at < 0 ? Array.Empty<byte>() : Convert.FromBase64String(url[(at + 8)..]); }
+            catch (FormatException) { return ""; }
+            var sb = new StringBuilder();
+            if (b.Length > 8 && b[0] == 0x89 && b[1] == (byte)'P')
+                for (int o = 8, len; o + 12 <= b.Length && (len = BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(o))) >= 0 && o + 12 + len <= b.Length; o += 12 + len)
+                {
+                    if (Encoding.ASCII.GetString(b, o + 4, 4) is "tEXt" or "iTXt") sb.AppendLine(Encoding.UTF8.GetString(b, o + 8, len));
+                }
+            else if (b.Length > 4 && b[0] == 0xFF && b[1] == 0xD8)
+                // Segments up to the start of scan; 0xFFFE is a comment.
+                for (int o = 2, len; o + 4 <= b.Length && b[o] == 0xFF && b[o + 1] != 0xDA && (len = (b[o + 2] << 8) | b[o + 3]) >= 2 && o + 2 + len <= b.Length; o += 2 + len)
+                {
+                    if (b[o + 1] == 0xFE) sb.AppendLine(Encoding.UTF8.GetString(b, o + 4, len - 2));
+                }
+            return sb.ToString();
         }
 
         // ===== tools: web search and weather =====

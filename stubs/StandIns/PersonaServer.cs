@@ -1,7 +1,7 @@
-// Stands in for the account server's cloud-persona endpoint (persona.php): per user token a persona
-// book the web console edits ("save", "delete", "select") and the bot reads ("list"). Replies use
-// the account server's {code, msg, data} shape; "list" answers data = {current, personas:[{id,
-// name, description, prompt}]}. A new token starts with one persona written for its account.
+// Stands in for the account server's cloud-persona endpoint (persona.php), which PersonaService reads
+// with action "list". Replies use the account server's {code, msg, data} shape; "list" answers
+// data = {current, personas:[{id, name, description, prompt}]}. A token's book holds one persona
+// written for that token, which is also the current one.
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -28,39 +28,9 @@ namespace StandIns
                 catch { return Reply(400, "请求不是 JSON"); }
                 string token = req.Value<string>("token") ?? "";
                 if (string.IsNullOrWhiteSpace(token)) return Reply(401, "未登录");
+                if ((req.Value<string>("action") ?? "list") != "list") return Reply(400, "未知 action");
                 var book = Books.GetOrAdd(token, NewBook);
-                lock (book)
-                {
-                    string id = req.Value<string>("id") ?? "";
-                    switch (req.Value<string>("action") ?? "list")
-                    {
-                        case "list":
-                            return Reply(0, "ok", new JObject { ["current"] = book.Current, ["personas"] = new JArray(book.Personas.Select(p => p.DeepClone())) });
-                        case "save":
-                            string name = (req.Value<string>("name") ?? "").Trim();
-                            if (name.Length == 0) return Reply(422, "人设名称不能为空");
-                            var existing = book.Personas.FirstOrDefault(p => p.Value<string>("id") == id);
-                            if (existing == null)
-                            {
-                                id = "p_" + Guid.NewGuid().ToString("N")[..8];
-                                book.Personas.Add(existing = new JObject { ["id"] = id });
-                            }
-                            existing["name"] = name;
-                            existing["description"] = req.Value<string>("description") ?? "";
-                            existing["prompt"] = req.Value<string>("prompt") ?? "";
-                            return Reply(0, "已保存", new JObject { ["id"] = id });
-                        case "delete":
-                            if (book.Personas.RemoveAll(p => p.Value<string>("id") == id) == 0) return Reply(404, "人设不存在");
-                            if (book.Current == id) book.Current = "";
-                            return Reply(0, "已删除");
-                        case "select":
-                            if (id.Length > 0 && !book.Personas.Any(p => p.Value<string>("id") == id)) return Reply(404, "人设不存在");
-                            book.Current = id;
-                            return Reply(0, "已指定");
-                        default:
-                            return Reply(400, "未知 action");
-                    }
-                }
+                return Reply(0, "ok", new JObject { ["current"] = book.Current, ["personas"] = new JArray(book.Personas.Select(p => p.DeepClone())) });
             });
         }
 

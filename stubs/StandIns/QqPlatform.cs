@@ -3,8 +3,9 @@
 // registered apps, runs the gateway (Hello, Identify, Resume, heartbeat, dispatch), accepts the REST
 // calls the program makes and keeps the platform's bookkeeping: message ids, the passive-reply rules
 // (msg_id within 5 minutes, msg_seq unique, at most 5 replies), uploaded files and their file_info,
-// groups and members. Apps come from configuration (--QqPlatform:Apps:<appId>=<secret>) or the test
-// hooks under /_test/qq, which also push events to the connected bot and list what the bot sent.
+// groups and members. Apps come from configuration (--QqPlatform:Apps:<appId>=<secret>), from
+// POST /_test/qq/apps or from RegisterApp; tests push events to the connected bot with PushAsync,
+// read what the bot sent with Sent and drop its connection with Drop.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -114,13 +115,6 @@ namespace StandIns
                 RegisterApp(b.Value<string>("appId") ?? "", b.Value<string>("clientSecret") ?? "", b.Value<string>("name") ?? "");
                 return Results.Ok();
             });
-            app.MapPost("/_test/qq/events", async (HttpContext c) =>
-            {
-                try { return Json(await PushAsync(await ReadJsonAsync(c) ?? new JObject())); }
-                catch (ArgumentException ex) { return Error(400, 40000000, ex.Message); }
-            });
-            app.MapGet("/_test/qq/sent", (string appId) => Json(new JArray(Sent(appId))));
-            app.MapPost("/_test/qq/drop", (string appId) => { Drop(appId); return Results.Ok(); });
         }
 
         #region Test API

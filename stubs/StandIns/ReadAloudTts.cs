@@ -20,7 +20,6 @@ namespace StandIns
         private const string TrustedClientToken = "6A5AA1D4EAFF4E9FB37E23D68491D6F4";
         private const string Mp3Format = "audio-24khz-48kbitrate-mono-mp3";
         private static readonly Regex ShortVoice = new(@"^[a-z]{2}-[A-Z]{2}(-[a-z]+)?-[A-Za-z]+Neural$");
-        private static readonly Regex LongVoice = new(@"^Microsoft Server Speech Text to Speech Voice \([a-z]{2}-[A-Z]{2}(-[a-z]+)?, [A-Za-z]+Neural\)$");
 
         public static void Map(WebApplication app)
         {
@@ -95,7 +94,7 @@ namespace StandIns
 
                 // An unknown voice gets no audio, only the end of the turn, as with the real service.
                 string voiceName = voice.Attribute("name")?.Value ?? "";
-                if (ShortVoice.IsMatch(voiceName) || LongVoice.IsMatch(voiceName))
+                if (ShortVoice.IsMatch(voiceName))
                 {
                     var prosody = voice.Descendants().FirstOrDefault(e => e.Name.LocalName == "prosody");
                     int rate = int.TryParse(Regex.Match(prosody?.Attribute("rate")?.Value ?? "", @"^[+-]?\d+").Value, out var rv) ? rv : 0;
