@@ -11,7 +11,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// 群消息分发：监控群先记发言统计、聊天积分、精华与最后发言时间，再按触发词交给各功能处理，
-    /// 都不接手时最后交给 AI 回复。内容审核由 MonitorService 自己订阅 OnMessage 完成。
+    /// 都不接手时最后交给 AI 回复（受免打扰时段、不回复用户与回复概率约束）。内容审核由 MonitorService 自己订阅 OnMessage 完成。
     /// </summary>
     private async Task HandleOfficialGroupMessageAsync(QQOfficialMessageEventArgs args)
     {
@@ -47,7 +47,6 @@ public partial class MainWindow : Window
             if (IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
         }
         if (_config.CheckInEnabled && msg == Word(_config.CheckInTriggerWord, "签到")) { await HandleCheckInAsync(groupId, userId, msgId); return; }
-        if (_config.RobberyEnabled && msg.StartsWith(_config.TriggerRobbery) && await HandleRobberyAsync(groupId, userId, args, msgId)) return;
         if (_config.BankEnabled)
         {
             if (msg == _config.TriggerBankDeposit && await HandleBankDepositAsync(groupId, userId, args, msgId)) return;
@@ -71,14 +70,34 @@ public partial class MainWindow : Window
             await PublishDailyEssenceReportAsync(groupId, userId, msgId);
             return;
         }
-        if (_config.WenYiWenEnabled && IsGroupMonitored(groupId) && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
         if (_config.MemeCaptionEnabled && IsGroupMonitored(groupId) && await HandleMemeCaptionAsync(args)) return;
-        if (_config.AIImageReplyEnabled && IsGroupMonitored(groupId) && await HandleTextToImageCommandAsync(args)) return;
+        // The handler applies the per-group override (AIImageGroupSettings) over the global switch itself.
+        if (IsGroupMonitored(groupId) && await HandleTextToImageCommandAsync(args)) return;
+        // The duel fires on any message containing its word and 问一问 on any keyword inside a message,
+        // so both come after the explicit commands and running sessions above, which they would swallow.
+        if (_config.RobberyEnabled && msg.Contains(_config.TriggerRobbery) && await HandleRobberyAsync(groupId, userId, args, msgId)) return;
+        if (_config.WenYiWenEnabled && IsGroupMonitored(groupId) && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
 
         // Images and videos go into the AI context (and sticker learning) before the reply, which
-        // then skips re-adding the same message. The sticker reply rides on the AI text reply.
+        // then skips re-adding the same message.
         await HandleGroupAIMessage(args);
+        // Gallery stickers matched on the member's own words; not awaited, so its random delay
+        // does not hold back the AI reply (which may add its own sticker matched on the reply).
+        if (_config.StickerReplyEnabled && _config.StickerMatchUserMessage && IsGroupMonitored(groupId) && msg.Length > 0)
+            _ = TrySendStickerReplyAsync(groupId, userId, msg, msgId);
+
+        if (!_config.AIReplyEnabled || msg.Length == 0 || _config.IsInAIReplyQuietHours(DateTime.Now) || IsAIReplyBlockedUser(userId, args.NickName)) return;
+        if (ShouldSkipAIReply(args, out var skipReason)) { LogAiSkip(skipReason, groupId); return; }
         await HandleGroupMessageForAIAsync(args);
+    }
+
+    /// <summary>「不回复的用户」：每行一个 QQ 号或昵称，与成员 openid、昵称或其绑定的 QQ 号比对。</summary>
+    private bool IsAIReplyBlockedUser(string userId, string? nick)
+    {
+        _coinData.QqBinds.TryGetValue(userId, out var qq);
+        foreach (var line in (_config.AIReplyBlockedUsers ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            if (line == userId || line == nick || line == qq) return true;
+        return false;
     }
 
     private static string Word(string? configured, string fallback)

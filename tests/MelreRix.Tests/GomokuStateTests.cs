@@ -5,7 +5,7 @@ namespace MelreRix.Tests
 {
     public class GomokuStateTests
     {
-        // The win check lives in MainWindow.Gomoku.cs (not in the build yet); the state holds
+        // The win check lives in MainWindow.Gomoku.cs (MainWindow can't be created on Linux); the state holds
         // seat lookup, turn switching and the draw test, exercised here as a move loop uses them.
         [Fact]
         public void MovesAlternateSeatsUntilBoardIsFull()
