@@ -97,16 +97,14 @@ namespace MelreRix.Services
         public static event Action? RemoteConfigApplied;
         /// <summary>控件透明度变化（各窗口跟随）。</summary>
         public static event Action<double>? OnControlOpacityChanged;
+        // Nothing in the program listens for a whole-config change or a tint change (the windows take
+        // the tint through their DynamicResource brushes), so these notices have no event behind them.
         /// <summary>配置被整体改动（如清空重置）。</summary>
-        public static event Action? ConfigChanged;
+        public static void NotifyConfigChanged() { }
         /// <summary>色调已应用。</summary>
-        public static event Action? ColorTintApplied;
+        public static void NotifyColorTintApplied() { }
         /// <summary>色调已恢复默认。</summary>
-        public static event Action? ColorTintReset;
-
-        public static void NotifyConfigChanged() => ConfigChanged?.Invoke();
-        public static void NotifyColorTintApplied() => ColorTintApplied?.Invoke();
-        public static void NotifyColorTintReset() => ColorTintReset?.Invoke();
+        public static void NotifyColorTintReset() { }
         public static void NotifyControlOpacityChanged(double opacity) => OnControlOpacityChanged?.Invoke(opacity);
 
         #region 设置项
@@ -522,8 +520,8 @@ namespace MelreRix.Services
         public string TextWarningText { get; set; } = "请勿发送违规文字";
         /// <summary>旧开关：使用自定义审核模型</summary>
         public bool UseCustomModerationModelId { get; set; }
-        /// <summary>旧开关：使用 OpenAI 审核</summary>
-        public bool UseOpenAiModeration { get; set; }
+        /// <summary>旧开关：使用 OpenAI 审核（与默认审核商 openai 一致）</summary>
+        public bool UseOpenAiModeration { get; set; } = true;
         /// <summary>视频监控：总抽帧次数</summary>
         public int VideoExtractCount { get; set; } = 5;
         /// <summary>视频监控：抽帧间隔（秒）</summary>
@@ -814,8 +812,8 @@ namespace MelreRix.Services
         public string CustomModelApiKey { get; set; } = "";
         /// <summary>自定义文字模型 ID</summary>
         public string CustomModelId { get; set; } = "";
-        /// <summary>朗读语音合成 WebSocket 地址</summary>
-        public string EdgeTtsUrl { get; set; } = "wss://speech.platform.bing.com/consumer/speech/synthesize/readaloud/edge/v1";
+        /// <summary>朗读语音合成 WebSocket 地址（留空用微软官方地址）</summary>
+        public string EdgeTtsUrl { get; set; } = "";
         /// <summary>最大回复延迟（秒）</summary>
         public int ReplyDelayMaxSec { get; set; } = 3;
         /// <summary>最小回复延迟（秒）</summary>
@@ -1583,13 +1581,13 @@ namespace MelreRix.Services
             return triggers.Any(t => message.Contains(t, StringComparison.Ordinal));
         }
 
-        /// <summary>当前审核服务商：openai / custom / tencent_cms；旧配置没有 ModerationProvider 时按旧开关推断。</summary>
+        /// <summary>当前审核服务商：openai / custom / tencent_cms；ModerationProvider 为空或无法识别时按旧开关推断。</summary>
         public string ResolveModerationProvider()
         {
             var p = (ModerationProvider ?? "").Trim().ToLowerInvariant();
             if (p is "openai" or "custom" or "tencent_cms") return p;
-            if (UseCustomModerationModelId) return "custom";
-            return "openai";
+            // As MonitorService's own older branch reads the switch: OpenAI when on, otherwise the custom (Zhipu-style) model.
+            return UseOpenAiModeration ? "openai" : "custom";
         }
 
         /// <summary>从风格后缀（每行一条）里随机取一条；没有时返回空串。</summary>

@@ -272,12 +272,15 @@ public partial class MonitorService : IDisposable
     /// <summary>
     /// 检测文字里的网址指向的图片/视频（每条消息最多 3 个，同一消息内已查过的跳过）。
     /// 返回违规类型：图片、视频、二维码、群推广二维码；无违规返回 null。isForward 时使用转发监控的开关与阈值。
+    /// 图片/视频的 AI 审核另需「AI 审核文本中的图片/视频 URL」开关（*MonitorUrlEnabled，默认关闭）。
     /// </summary>
     private async Task<string?> CheckTextMediaUrlsAsync(string text, bool isForward, string groupId, string userId, HashSet<string> urlSeen)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        bool imageOn = isForward ? _config.ForwardImageMonitorEnabled : _config.ImageMonitorEnabled;
-        bool videoOn = isForward ? _config.ForwardVideoMonitorEnabled : _config.VideoMonitorEnabled;
+        bool imageOn = isForward ? _config.ForwardImageMonitorEnabled && _config.ForwardImageMonitorUrlEnabled
+            : _config.ImageMonitorEnabled && _config.ImageMonitorUrlEnabled;
+        bool videoOn = isForward ? _config.ForwardVideoMonitorEnabled && _config.ForwardVideoMonitorUrlEnabled
+            : _config.VideoMonitorEnabled && _config.VideoMonitorUrlEnabled;
         bool allQr = isForward ? _config.ForwardAllQrCodeRecallEnabled : _config.AllQrCodeRecallEnabled;
         bool groupQr = isForward ? _config.ForwardQrCodeRecallEnabled : _config.QrCodeRecallEnabled;
         if (!imageOn && !videoOn && !allQr && !groupQr) return null;

@@ -117,6 +117,15 @@ namespace MelreRix.Tests
         }
 
         [Fact]
+        public void ModerationProvider_BlankFollowsTheLegacyOpenAiSwitch()
+        {
+            var cfg = new AppConfig { ModerationProvider = "" };
+            Assert.Equal("openai", cfg.ResolveModerationProvider());
+            cfg.UseOpenAiModeration = false;   // the old non-OpenAI branch is the custom model
+            Assert.Equal("custom", cfg.ResolveModerationProvider());
+        }
+
+        [Fact]
         public void ExportImport_AndRemoteApply_KeepWhatIsLocal()
         {
             var src = new AppConfig { UserToken = "tok", DeviceId = "dev-src", CloudRevision = 7, MuteThreshold = 6, SystemPrompt = "你好" };

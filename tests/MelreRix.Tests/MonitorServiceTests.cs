@@ -111,9 +111,7 @@ namespace MelreRix.Tests
             {
                 c.TextMonitorEnabled = true;
                 c.TextRecallFactor = 0.5f;
-                c.ModerationProvider = "openai";
-                c.UseOpenAiModeration = true;
-                c.OpenAiModerationApiKey = "sk-test";
+                c.OpenAiModerationApiKey = "sk-test";   // the default provider is OpenAI
                 c.OpenAiModerationBaseUrl = baseUrl;
             });
             const string g = "C5802C5802C5802C5802C5802C5802CD";
@@ -126,6 +124,33 @@ namespace MelreRix.Tests
             Assert.Contains(bot.Logs, l => l.Message.StartsWith("OpenAI文字审核：违规概率 60%（阈值 50%） → 违规"));
             Assert.Equal(bad, bot.Sent("recall")[0].Value<string>("id"));
             Assert.Contains(bot.Cfg.TextWarningText, bot.Texts()[0]);
+        }
+
+        [Fact]
+        public async Task An_image_link_in_text_is_reviewed_only_when_its_url_switch_is_on()
+        {
+            var baseUrl = await TestEnv.StandInAsync();
+            var bot = await StartAsync("5804", c =>
+            {
+                c.ImageMonitorEnabled = true;
+                c.OpenAiModerationApiKey = "sk-test";
+                c.OpenAiModerationBaseUrl = baseUrl;
+            });
+            const string g = "F5804F5804F5804F5804F5804F5804FA";
+            await bot.SayAsync(g, "U0", "hi");    // the group exists on the platform before the upload
+            var (ok, fileInfo, err) = await bot.Official.UploadGroupMediaAsync(g, 1, null,
+                Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }));
+            Assert.True(ok, err);
+            var link = "看图 " + baseUrl + "/download?file_info=" + Uri.EscapeDataString(fileInfo);
+            bool Reviewed() => bot.Logs.Any(l => l.Message.StartsWith("文字链接图片检测"));
+
+            await bot.SayAsync(g, "U1", link);
+            await UntilAsync(() => bot.Logs.Count(l => l.Message == "未检测到违规") == 2);
+            Assert.False(Reviewed());
+
+            bot.Cfg.ImageMonitorUrlEnabled = true;
+            await bot.SayAsync(g, "U1", link);
+            await UntilAsync(Reviewed);
         }
 
         /// <summary>需要 OpenCV 原生库（linux-x64 运行库及其依赖 libgtk-3）；加载不了时跳过并说明原因。</summary>
