@@ -593,7 +593,7 @@ public partial class MainWindow : Window
             if (string.IsNullOrWhiteSpace(apiKey)) return;
 
             // 复用 ContextMediaStore 的下载
-            var audioPath = await ContextMediaStore.DownloadImageAsync(audioAtt.Url);
+            var audioPath = await ContextMediaStore.DownloadAudioAsync(audioAtt.Url);
             if (audioPath == null) return;
 
             var (success, text, err) = await SiliconFlowAsrService.TranscribeFileAsync(apiKey, _config.AIImageApiBaseUrl, audioPath, _config.AsrModel);
