@@ -97,14 +97,16 @@ namespace MelreRix.Services
         public static event Action? RemoteConfigApplied;
         /// <summary>控件透明度变化（各窗口跟随）。</summary>
         public static event Action<double>? OnControlOpacityChanged;
-        // Nothing in the program listens for a whole-config change or a tint change (the windows take
-        // the tint through their DynamicResource brushes), so these notices have no event behind them.
         /// <summary>配置被整体改动（如清空重置）。</summary>
-        public static void NotifyConfigChanged() { }
-        /// <summary>色调已应用。</summary>
-        public static void NotifyColorTintApplied() { }
-        /// <summary>色调已恢复默认。</summary>
-        public static void NotifyColorTintReset() { }
+        public static event Action? OnConfigChanged;
+        /// <summary>色调已应用 / 已恢复默认。</summary>
+        public static event Action? OnColorTintApplied, OnColorTintReset;
+        /// <summary>通知配置被整体改动。</summary>
+        public static void NotifyConfigChanged() => OnConfigChanged?.Invoke();
+        /// <summary>通知色调已应用。</summary>
+        public static void NotifyColorTintApplied() => OnColorTintApplied?.Invoke();
+        /// <summary>通知色调已恢复默认。</summary>
+        public static void NotifyColorTintReset() => OnColorTintReset?.Invoke();
         public static void NotifyControlOpacityChanged(double opacity) => OnControlOpacityChanged?.Invoke(opacity);
 
         #region 设置项
