@@ -111,7 +111,7 @@ namespace MelreRix
             // The flag mutes the slider handlers while the values are set. Without it, each
             // assignment would save the config and re-tint once per slider.
             _isInitializing = true;
-            ControlOpacitySlider.Value = 1.0;
+            ControlOpacitySlider.Value = 100;
             ControlHueSlider.Value = 0;
             ControlSaturationSlider.Value = 0;
             ControlLightnessSlider.Value = 0;
