@@ -13,40 +13,7 @@ public partial class MainWindow : Window
         // Both the status map and the text fallback read UI toggles, so they are built on the UI
         // thread through the dispatcher.
         Dictionary<string, bool> status = Dispatcher.Invoke(CollectMenuStatus);
-        CardPage page;
-        CardKeyboard keyboard;
-        string pageDesc;
-
-        if (string.IsNullOrWhiteSpace(arg))
-        {
-            page = MenuCardRenderer.Home(status);
-            keyboard = MenuCardRenderer.HomeKeyboard();
-            pageDesc = "主页";
-        }
-        else
-        {
-            // Collapses runs of spaces so "a   b" matches the same category or feature as "a b".
-            arg = string.Join(' ', arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-            var category = MenuCatalog.FindCategory(arg);
-            if (category != null)
-            {
-                page = MenuCardRenderer.Category(category, status);
-                keyboard = MenuCardRenderer.CategoryKeyboard(category);
-                pageDesc = $"分类 {category.Name}";
-            }
-            else if (MenuCatalog.FindFeature(arg) != null)
-            {
-                page = MenuCardRenderer.Feature(arg, status);
-                keyboard = MenuCardRenderer.FeatureKeyboard(arg);
-                pageDesc = $"功能 {arg}";
-            }
-            else
-            {
-                page = MenuCardRenderer.Home(status);
-                keyboard = MenuCardRenderer.HomeKeyboard();
-                pageDesc = "主页（未知参数）";
-            }
-        }
+        var (page, keyboard, pageDesc) = MenuCardRenderer.ForArg(arg, status);
 
         var (sent, _) = await _sender.SendCardAsync(
             new Services.SendContext { MsgId = msgId, GroupId = groupId, UserId = userId },

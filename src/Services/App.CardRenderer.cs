@@ -65,6 +65,18 @@ public sealed class CardPalette
 /// </summary>
 public static class MenuCardRenderer
 {
+    /// <summary>「菜单 [参数]」的分派：无参数回主页，分类名/功能名到对应页，其余回主页；Desc 用于日志。</summary>
+    public static (CardPage Page, CardKeyboard Keyboard, string Desc) ForArg(string? arg, IReadOnlyDictionary<string, bool> status)
+    {
+        if (string.IsNullOrWhiteSpace(arg)) return (Home(status), HomeKeyboard(), "主页");
+        // Collapses runs of spaces so "a   b" matches the same category or feature as "a b".
+        arg = string.Join(' ', arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        var category = MenuCatalog.FindCategory(arg);
+        if (category != null) return (Category(category, status), CategoryKeyboard(category), $"分类 {category.Name}");
+        if (MenuCatalog.FindFeature(arg) != null) return (Feature(arg, status), FeatureKeyboard(arg), $"功能 {arg}");
+        return (Home(status), HomeKeyboard(), "主页（未知参数）");
+    }
+
     public static CardPage Home(IReadOnlyDictionary<string, bool> status)
     {
         // Only features listed in the catalog are counted; status keys for other names are ignored

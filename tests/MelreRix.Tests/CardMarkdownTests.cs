@@ -56,18 +56,6 @@ namespace MelreRix.Tests
             Assert.True(JToken.DeepEquals(expected, kb.ToJObject()), kb.ToJObject().ToString());
         }
 
-        // The menu command's dispatch, as MainWindow.HandleMenuAsync does it: no argument gives the
-        // home page, a category name its page, a feature name its page, anything else the home page.
-        private static (CardPage page, CardKeyboard kb) Menu(string? arg, IReadOnlyDictionary<string, bool> status)
-        {
-            if (string.IsNullOrWhiteSpace(arg)) return (MenuCardRenderer.Home(status), MenuCardRenderer.HomeKeyboard());
-            arg = string.Join(' ', arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-            var cat = MenuCatalog.FindCategory(arg);
-            if (cat != null) return (MenuCardRenderer.Category(cat, status), MenuCardRenderer.CategoryKeyboard(cat));
-            if (MenuCatalog.FindFeature(arg) != null) return (MenuCardRenderer.Feature(arg, status), MenuCardRenderer.FeatureKeyboard(arg));
-            return (MenuCardRenderer.Home(status), MenuCardRenderer.HomeKeyboard());
-        }
-
         private static IEnumerable<string> Data(CardKeyboard kb) =>
             kb.ToJObject()["content"]!["rows"]!.SelectMany(r => r["buttons"]!).Select(b => (string)b["action"]!["data"]!);
 
@@ -76,7 +64,7 @@ namespace MelreRix.Tests
         {
             var status = new Dictionary<string, bool> { ["签到"] = true, ["五子棋"] = true, ["图片监控"] = true, ["切磋"] = false, ["别的"] = true };
 
-            var (home, homeKb) = Menu(null, status);
+            var (home, homeKb, _) = MenuCardRenderer.ForArg(null, status);
             Assert.Equal(MenuCatalog.TotalCount, MenuCatalog.Categories.Sum(c => c.Features.Length));
             Assert.Equal(
                 $"# 功能菜单\n**3/{MenuCatalog.TotalCount} 开启**\n\n" +
@@ -85,7 +73,7 @@ namespace MelreRix.Tests
                 $"· 共 {MenuCatalog.TotalCount} 项功能，当前开启 3 项",
                 Md(home));
 
-            var (cat, catKb) = Menu("  娱乐功能 ", status);
+            var (cat, catKb, _) = MenuCardRenderer.ForArg("  娱乐功能 ", status);
             Assert.Equal(
                 "# 娱乐功能\n**6 项 · 开启 2**\n\n" +
                 "✓ 签到\n✕ 切磋\n✕ 小金库\n✕ 今日缘分\n✕ 今日男神\n✓ 五子棋\n\n" +
@@ -94,7 +82,7 @@ namespace MelreRix.Tests
             var catRows = (JArray)catKb.ToJObject()["content"]!["rows"]!;
             Assert.Equal(new[] { 5, 1, 1 }, catRows.Select(r => ((JArray)r["buttons"]!).Count));
 
-            var (unknown, unknownKb) = Menu("不存在的分类", status);
+            var (unknown, unknownKb, _) = MenuCardRenderer.ForArg("不存在的分类", status);
             Assert.Equal(Md(home), Md(unknown));
             Assert.True(JToken.DeepEquals(homeKb.ToJObject(), unknownKb.ToJObject()));
 
@@ -104,11 +92,11 @@ namespace MelreRix.Tests
             {
                 Assert.StartsWith("菜单", data);
                 var arg = data.Length > 2 ? data[3..] : null;
-                var (p, _) = Menu(arg, status);
+                var (p, _, _) = MenuCardRenderer.ForArg(arg, status);
                 Assert.Equal(arg ?? "功能菜单", p.Title);
             }
 
-            var (feat, featKb) = Menu("切磋", status);
+            var (feat, featKb, _) = MenuCardRenderer.ForArg("切磋", status);
             Assert.Equal(
                 "# 切磋\n**✕ 未开启**\n\n娱乐功能\n\n———\n" +
                 "> @一位成员并发送「切磋」，用战力一决高下，胜方赢得对方部分积分。\n\n" +
