@@ -515,18 +515,8 @@ namespace MelreRix
                 });
             }
 
-            var openIds = RuntimeGroupRegistry.All().Select(kv => kv.Key).ToList();
-            // Groups already marked gone are kept out of the set used for resolving ids, so a name
-            // or number is not mapped onto a dead group. The unfiltered openIds still go to the
-            // resolver as its last fallback.
-            var validOpenIds = new HashSet<string>(
-                openIds.Where(g => !ScheduledGoneGroups.ContainsKey(g)),
-                StringComparer.OrdinalIgnoreCase);
-            // Resolved ids are joined with commas because the resolver takes the explicit setting
-            // as a single string.
-            var explicitValue = string.Join(",", groups.Select(g => _config.ResolveGroupId(g, validOpenIds)));
-            var monitored = _config.MonitoredGroups?.Select(g => _config.ResolveGroupId(g, validOpenIds)).ToList();
-            var resolution = ScheduledTargetGroupResolver.Resolve(explicitValue, monitored, openIds, _config.QQOfficialEnabled);
+            var resolution = ScheduledTargetGroupResolver.Resolve(
+                _config, groupsSetting, RuntimeGroupRegistry.All().Select(kv => kv.Key), ScheduledGoneGroups.ContainsKey);
             if (resolution.RejectedLegacyGroupNumbers.Count > 0)
             {
                 AddLogEntry(new MonitorLog

@@ -32,6 +32,23 @@ public static partial class ScheduledTargetGroupResolver
     }
 
     /// <summary>
+    /// 按配置解析目标群：设置里的群与监控群先经 AppConfig.ResolveGroupId 解析为 openid（只解析到未失效的群），
+    /// 再按来源优先级挑选；运行时登记群（含已失效的）作为最后的回落。
+    /// </summary>
+    public static TargetGroupResolution Resolve(AppConfig config, string? groupsSetting, IEnumerable<string> runtimeGroups, Func<string, bool> isGone)
+    {
+        var runtime = runtimeGroups.ToList();
+        // Groups already marked gone are kept out of the set used for resolving ids, so a name
+        // or number is not mapped onto a dead group.
+        var valid = runtime.Where(g => !isGone(g)).ToList();
+        // Resolved ids are joined with commas because Resolve takes the explicit setting as a
+        // single string.
+        var explicitValue = string.Join(",", ParseGroupsSetting(groupsSetting).Select(g => config.ResolveGroupId(g, valid)));
+        var monitored = config.MonitoredGroups?.Select(g => config.ResolveGroupId(g, valid)).ToList();
+        return Resolve(explicitValue, monitored, runtime, config.QQOfficialEnabled);
+    }
+
+    /// <summary>
     /// Tries each source in order and returns at the first that yields any group; in official mode
     /// a source whose entries are all rejected falls through to the next.
     /// </summary>

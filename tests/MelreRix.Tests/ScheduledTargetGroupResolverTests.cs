@@ -8,15 +8,8 @@ namespace MelreRix.Tests
         private const string GroupA = "0123456789abcdef0123456789ABCDEF";
         private const string GroupB = "fedcba9876543210fedcba9876543210";
 
-        // As the report/chime/timer path joins them: setting and monitored groups go through
-        // AppConfig.ResolveGroupId over the live (not gone) groups, then the resolver picks a source.
-        private static TargetGroupResolution Targets(AppConfig cfg, string setting, string[] runtime, string[] gone)
-        {
-            var valid = runtime.Except(gone).ToList();
-            var explicitValue = string.Join(",", ScheduledTargetGroupResolver.ParseGroupsSetting(setting).Select(g => cfg.ResolveGroupId(g, valid)));
-            var monitored = cfg.MonitoredGroups.Select(g => cfg.ResolveGroupId(g, valid)).ToList();
-            return ScheduledTargetGroupResolver.Resolve(explicitValue, monitored, runtime, cfg.QQOfficialEnabled);
-        }
+        private static TargetGroupResolution Targets(AppConfig cfg, string setting, string[] runtime, string[] gone) =>
+            ScheduledTargetGroupResolver.Resolve(cfg, setting, runtime, gone.Contains);
 
         [Fact]
         public void TargetsFallFromSettingToMonitoredToRuntimeAndSkipUnpairedNumbers()
