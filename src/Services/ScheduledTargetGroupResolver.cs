@@ -83,13 +83,6 @@ public static partial class ScheduledTargetGroupResolver
         return result;
     }
 
-    /// <summary>是否像真实 QQ 群号（5~11 位纯数字）；官方 openid 是 32 位十六进制串，不会被误判。</summary>
-    public static bool LooksLikeRealGroupNumber(string? group)
-    {
-        var g = group?.Trim() ?? "";
-        return g.Length is >= 5 and <= 11 && g.All(char.IsAsciiDigit);
-    }
-
     private static bool TryAccept(
         TargetGroupResolution result,
         List<string> candidates,
@@ -104,8 +97,9 @@ public static partial class ScheduledTargetGroupResolver
             foreach (var group in candidates)
             {
                 // In official mode, entries recognised as real group numbers go into the rejected
-                // list, without duplicates, instead of the targets.
-                if (LooksLikeRealGroupNumber(group))
+                // list, without duplicates, instead of the targets. Same test as the caller's
+                // "not paired" warning, so a warned number is never sent to as an openid.
+                if (AppConfig.LooksLikeQqGroupNumber(group))
                 {
                     if (!result.RejectedLegacyGroupNumbers.Contains(group))
                         result.RejectedLegacyGroupNumbers.Add(group);
