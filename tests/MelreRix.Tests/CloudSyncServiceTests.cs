@@ -6,16 +6,7 @@ namespace MelreRix.Tests
 {
     public class CloudSyncServiceTests
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-
-        private static AppConfig ConfigFor(string token, string deviceId)
-        {
-            var cfg = AppConfig.Load();
-            cfg.UserToken = token;
-            cfg.DeviceId = deviceId;
-            cfg.CloudRevision = 0;
-            return cfg;
-        }
+        private static AppConfig ConfigFor(string token, string deviceId) => new AppConfig { UserToken = token, DeviceId = deviceId };
 
         [Fact]
         public async Task PushesAfterALocalSave()
@@ -30,13 +21,8 @@ namespace MelreRix.Tests
             cfg.Save();
 
             var api = new ApiService();
-            var deadline = DateTime.UtcNow + Wait;
             JObject? cloud = null;
-            while (DateTime.UtcNow < deadline && cloud?["TextReplyModel"]?.ToString() != model)
-            {
-                await Task.Delay(200);
-                cloud = (await api.GetCloudConfigAsync(token, "dev-a")).config;
-            }
+            await TestEnv.UntilAsync(async () => (cloud = (await api.GetCloudConfigAsync(token, "dev-a")).config)?["TextReplyModel"]?.ToString() == model);
             Assert.Equal(model, cloud?["TextReplyModel"]?.ToString());
             Assert.Null(cloud!["UserToken"]);   // login state never leaves the machine
         }
@@ -57,7 +43,7 @@ namespace MelreRix.Tests
             // As the program starts it: the first push is based on revision 0, which is stale.
             sync.Start(false);
 
-            await applied.Task.WaitAsync(Wait);
+            await applied.Task.WaitAsync(TestEnv.Wait);
             Assert.Equal("remote-model", cfg.TextReplyModel);
             Assert.Equal(saved.revision, cfg.CloudRevision);
         }
@@ -73,7 +59,7 @@ namespace MelreRix.Tests
 
             var (ok, _, _) = await new ApiService().LoginAsync(account, "pw", "dev-b");
             Assert.True(ok);
-            Assert.False(string.IsNullOrEmpty(await kicked.Task.WaitAsync(Wait)));
+            Assert.False(string.IsNullOrEmpty(await kicked.Task.WaitAsync(TestEnv.Wait)));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using MelreRix.Services;
 using Xunit;
 
@@ -22,14 +21,7 @@ namespace MelreRix.Tests
             Assert.Equal(MemeCaptionStage.WaitingImage, meme.GetStage("g1", "u1"));
 
             // A group image as the bot sees it: a URL on the QQ platform's media host.
-            var baseUrl = await TestEnv.StandInAsync();
-            using (var http = new HttpClient())
-                await http.PostAsync(baseUrl + "/_test/qq/apps", new StringContent("{\"appId\":\"meme-app\",\"clientSecret\":\"s\",\"name\":\"bot\"}", Encoding.UTF8, "application/json"));
-            var qq = new QQOfficialService(new AppConfig
-            {
-                QQOfficialAppId = "meme-app", QQOfficialAppSecret = "s",
-                QQOfficialTokenUrl = baseUrl + "/app/getAppAccessToken", QQOfficialApiBaseUrl = baseUrl
-            });
+            var qq = new QQOfficialService(await QQOfficialServiceTests.NewBotConfigAsync("meme-app"));
             var (ok, url, err) = await qq.UploadMarkdownImageAsync(Convert.FromBase64String(Png1x1), "image/png", "a.png");
             Assert.True(ok, err);
 

@@ -22,9 +22,7 @@ namespace MelreRix.Tests
 
             // The archive upload is fire-and-forget, so wait for it to land.
             var api = new ApiService();
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (DateTime.UtcNow < deadline && !((await api.GetMemoryArchivesAsync(token)).items?.Contains((session, summary)) ?? false))
-                await Task.Delay(100);
+            await TestEnv.UntilAsync(async () => (await api.GetMemoryArchivesAsync(token)).items?.Contains((session, summary)) ?? false);
 
             MemoryStore.SaveSummaryState(session, "", MemoryStore.GetMaxLogId(session));
             await MemoryService.RestoreFromServerAsync();

@@ -42,18 +42,8 @@ namespace MelreRix.Tests
             var bot = new Bot(cfg, official, monitor, new ConcurrentQueue<MonitorLog>(), appId);
             monitor.OnLogAdded += (_, l) => bot.Logs.Enqueue(l);
             monitor.OnStatsUpdated += (_, s) => bot.Stats = s;
-            await official.StartAsync().WaitAsync(QQOfficialServiceTests.Wait);
+            await official.StartAsync().WaitAsync(TestEnv.Wait);
             return bot;
-        }
-
-        private static async Task UntilAsync(Func<bool> done)
-        {
-            var end = DateTime.UtcNow + QQOfficialServiceTests.Wait;
-            while (!done())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException("monitor did not finish in time");
-                await Task.Delay(50);
-            }
         }
 
         [Fact]
@@ -80,16 +70,16 @@ namespace MelreRix.Tests
             // An admin's message and a message from a group outside the whitelist are not checked.
             await bot.SayAsync(g, "ADMIN1", "代开发票", role: "admin");
             await bot.SayAsync("B5801B5801B5801B5801B5801B5801BC", "U1", "代开发票");
-            await UntilAsync(() => bot.Logs.Any(l => l.Message.Contains("跳过所有检测")));
+            await TestEnv.UntilAsync(() => bot.Logs.Any(l => l.Message.Contains("跳过所有检测")));
 
             var first = await bot.SayAsync(g, "U1", "低价代开发票");
-            await UntilAsync(() => bot.Logs.Any(l => l.Message == "违规计数: 1/2"));
+            await TestEnv.UntilAsync(() => bot.Logs.Any(l => l.Message == "违规计数: 1/2"));
             Assert.Empty(bot.Sent("mute"));
 
             var second = await bot.SayAsync(g, "U1", "加微信 送福利");
-            await UntilAsync(() => Done() == 1);
+            await TestEnv.UntilAsync(() => Done() == 1);
             await bot.SayAsync(g, "U2", "[卡片消息] 群聊邀请：快来");
-            await UntilAsync(() => Done() == 2);
+            await TestEnv.UntilAsync(() => Done() == 2);
 
             Assert.Equal(new[] { first, second }, bot.Sent("recall").Select(r => r.Value<string>("id")));
             var mute = Assert.Single(bot.Sent("mute"));
@@ -117,9 +107,9 @@ namespace MelreRix.Tests
             const string g = "C5802C5802C5802C5802C5802C5802CD";
 
             await bot.SayAsync(g, "U1", "今天天气不错");
-            await UntilAsync(() => bot.Logs.Any(l => l.Message == "未检测到违规"));
+            await TestEnv.UntilAsync(() => bot.Logs.Any(l => l.Message == "未检测到违规"));
             var bad = await bot.SayAsync(g, "U2", "我要杀了你");
-            await UntilAsync(() => bot.Sent("message").Count == 1 && bot.Sent("recall").Count == 1);
+            await TestEnv.UntilAsync(() => bot.Sent("message").Count == 1 && bot.Sent("recall").Count == 1);
 
             Assert.Contains(bot.Logs, l => l.Message.StartsWith("OpenAI文字审核：违规概率 60%（阈值 50%） → 违规"));
             Assert.Equal(bad, bot.Sent("recall")[0].Value<string>("id"));
@@ -145,12 +135,12 @@ namespace MelreRix.Tests
             bool Reviewed() => bot.Logs.Any(l => l.Message.StartsWith("文字链接图片检测"));
 
             await bot.SayAsync(g, "U1", link);
-            await UntilAsync(() => bot.Logs.Count(l => l.Message == "未检测到违规") == 2);
+            await TestEnv.UntilAsync(() => bot.Logs.Count(l => l.Message == "未检测到违规") == 2);
             Assert.False(Reviewed());
 
             bot.Cfg.ImageMonitorUrlEnabled = true;
             await bot.SayAsync(g, "U1", link);
-            await UntilAsync(Reviewed);
+            await TestEnv.UntilAsync(Reviewed);
         }
 
         /// <summary>需要 OpenCV 原生库（linux-x64 运行库及其依赖 libgtk-3）；加载不了时跳过并说明原因。</summary>
@@ -182,7 +172,7 @@ namespace MelreRix.Tests
                 ["content_type"] = "image/png",
                 ["url"] = await TestEnv.StandInAsync() + "/download?file_info=" + Uri.EscapeDataString(fileInfo)
             }));
-            await UntilAsync(() => bot.Sent("recall").Count == 1);
+            await TestEnv.UntilAsync(() => bot.Sent("recall").Count == 1);
 
             Assert.Equal(msg, bot.Sent("recall")[0].Value<string>("id"));
             Assert.Contains(bot.Logs, l => l.Message.Contains("二维码识别成功: https://example.com/"));

@@ -7,8 +7,6 @@ namespace MelreRix.Tests
 {
     public class QQOfficialServiceTests
     {
-        internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-
         /// <summary>在替身平台登记应用，返回指向替身的配置。</summary>
         internal static async Task<AppConfig> NewBotConfigAsync(string appId)
         {
@@ -24,39 +22,35 @@ namespace MelreRix.Tests
             };
         }
 
-        /// <summary>启动机器人并推送一条群 @ 消息，返回收到的事件参数。</summary>
-        internal static async Task<(QQOfficialService svc, QQOfficialMessageEventArgs msg)> ConnectAndReceiveAsync(string appId, string groupId, string content = "hi")
+        /// <summary>启动机器人并推送一条群 @ 消息（extra 里的字段一并推送），返回收到的事件参数与平台回执。</summary>
+        internal static async Task<(QQOfficialService svc, QQOfficialMessageEventArgs msg, JObject pushed)> ConnectAndReceiveAsync(
+            string appId, string groupId, string content = "hi", JObject? extra = null)
         {
             var svc = new QQOfficialService(await NewBotConfigAsync(appId));
             var got = new TaskCompletionSource<QQOfficialMessageEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             svc.OnMessage += (_, e) => got.TrySetResult(e);
-            await svc.StartAsync().WaitAsync(Wait);
-            await QqPlatform.PushAsync(new JObject
+            await svc.StartAsync().WaitAsync(TestEnv.Wait);
+            var push = new JObject
             {
                 ["app_id"] = appId, ["type"] = "group_at", ["group_openid"] = groupId,
                 ["user_openid"] = "U" + appId, ["nick"] = "小明", ["content"] = content
-            });
-            return (svc, await got.Task.WaitAsync(Wait));
+            };
+            push.Merge(extra);
+            var pushed = await QqPlatform.PushAsync(push);
+            return (svc, await got.Task.WaitAsync(TestEnv.Wait), pushed);
         }
 
         [Fact]
         public async Task Connects_and_raises_OnMessage_for_a_group_at_message()
         {
-            var svc = new QQOfficialService(await NewBotConfigAsync("5101"));
-            var got = new TaskCompletionSource<QQOfficialMessageEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-            svc.OnMessage += (_, e) => got.TrySetResult(e);
-            await svc.StartAsync().WaitAsync(Wait);
-
-            var pushed = await QqPlatform.PushAsync(new JObject
+            var (_, e, pushed) = await ConnectAndReceiveAsync("5101", "G5101", " 你好", new JObject
             {
-                ["app_id"] = "5101", ["type"] = "group_at", ["group_openid"] = "G5101", ["user_openid"] = "U5101",
-                ["nick"] = "小明", ["role"] = "admin", ["content"] = " 你好",
+                ["role"] = "admin",
                 ["attachments"] = new JArray(new JObject
                 {
                     ["content_type"] = "image/png", ["url"] = "multimedia.nt.qq.com/a.png", ["width"] = 64, ["height"] = 32, ["size"] = 900
                 })
             });
-            var e = await got.Task.WaitAsync(Wait);
 
             Assert.Equal(1, pushed.Value<int>("delivered"));
             Assert.False(e.IsPrivate);
@@ -75,7 +69,7 @@ namespace MelreRix.Tests
         [Fact]
         public async Task Resumes_after_a_dropped_socket_and_gets_the_events_sent_meanwhile()
         {
-            var (svc, _) = await ConnectAndReceiveAsync("5102", "G5102");
+            var (svc, _, _) = await ConnectAndReceiveAsync("5102", "G5102");
             var joined = new TaskCompletionSource<QQOfficialMemberEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             var resumed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             svc.OnGroupMemberJoin += (_, e) => joined.TrySetResult(e);
@@ -86,11 +80,11 @@ namespace MelreRix.Tests
             {
                 ["app_id"] = "5102", ["type"] = "member_add", ["group_openid"] = "G5102", ["user_openid"] = "NEW1"
             });
-            var e = await joined.Task.WaitAsync(Wait);
+            var e = await joined.Task.WaitAsync(TestEnv.Wait);
 
             Assert.Equal(0, pushed.Value<int>("delivered"));
             Assert.Equal(("G5102", "NEW1"), (e.GroupId, e.UserId));
-            await resumed.Task.WaitAsync(Wait);
+            await resumed.Task.WaitAsync(TestEnv.Wait);
         }
 
         [Fact]
@@ -102,7 +96,7 @@ namespace MelreRix.Tests
             var errors = new List<string>();
             svc.OnError += (_, m) => errors.Add(m);
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => svc.StartAsync().WaitAsync(Wait));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => svc.StartAsync().WaitAsync(TestEnv.Wait));
 
             Assert.Contains(errors, m => m.Contains("100016"));
         }

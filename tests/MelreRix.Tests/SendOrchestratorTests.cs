@@ -17,7 +17,7 @@ namespace MelreRix.Tests
         [Fact]
         public async Task Passive_text_replies_carry_msg_id_and_a_new_msg_seq_up_to_five()
         {
-            var (svc, msg) = await ConnectAndReceiveAsync("5201", "G5201");
+            var (svc, msg, _) = await ConnectAndReceiveAsync("5201", "G5201");
             var sender = new SendOrchestrator(new AppConfig(), svc);
 
             for (int i = 1; i <= 5; i++)
@@ -37,7 +37,7 @@ namespace MelreRix.Tests
         [Fact]
         public async Task Image_is_uploaded_first_and_sent_by_its_file_info()
         {
-            var (svc, msg) = await ConnectAndReceiveAsync("5202", "G5202");
+            var (svc, msg, _) = await ConnectAndReceiveAsync("5202", "G5202");
             var png = Path.Combine(TestEnv.ConfigHome, "dot.png");
             File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0x0D });
 
@@ -54,7 +54,7 @@ namespace MelreRix.Tests
         [Fact]
         public async Task Card_goes_out_as_markdown_with_its_keyboard()
         {
-            var (svc, msg) = await ConnectAndReceiveAsync("5203", "G5203");
+            var (svc, msg, _) = await ConnectAndReceiveAsync("5203", "G5203");
             var page = new CardPage { Title = "签到成功", Blocks = { new KvBlock("积分", "+10") } };
             var keyboard = CardKeyboard.Of(new CardButton("再签一次", "/签到", primary: true));
 

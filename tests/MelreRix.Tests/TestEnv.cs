@@ -14,6 +14,9 @@ namespace MelreRix.Tests
         private static Task<string>? _standIn;
         private static readonly object Gate = new();
 
+        /// <summary>测试里等待异步结果的统一上限。</summary>
+        public static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
         [ModuleInitializer]
         internal static void Init()
         {
@@ -39,5 +42,18 @@ namespace MelreRix.Tests
             var (_, baseUrl) = await StandIns.StandInHost.StartAsync();
             return baseUrl;
         }
+
+        /// <summary>轮询直到条件成立；超过 Wait 抛 TimeoutException。</summary>
+        public static async Task UntilAsync(Func<Task<bool>> done)
+        {
+            var end = DateTime.UtcNow + Wait;
+            while (!await done())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("condition not met in time");
+                await Task.Delay(50);
+            }
+        }
+
+        public static Task UntilAsync(Func<bool> done) => UntilAsync(() => Task.FromResult(done()));
     }
 }
