@@ -9,6 +9,7 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
+using static StandIns.StandInHost;
 
 namespace StandIns
 {
@@ -73,14 +74,6 @@ namespace StandIns
             }
         }
 
-        private static IResult Reply(int code, string msg, JToken? data = null, JObject? extra = null)
-        {
-            var json = new JObject { ["code"] = code, ["msg"] = msg };
-            if (data != null) json["data"] = data;
-            if (extra != null) json.Merge(extra);
-            return Results.Text(json.ToString(Newtonsoft.Json.Formatting.None), "application/json; charset=utf-8");
-        }
-
         private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
         private static Account? ByToken(string? token, out string user)
@@ -92,7 +85,7 @@ namespace StandIns
         /// <summary>登录：首次登录即注册（记下密码），此后密码必须一致；登录的设备接管账号，旧设备下次心跳被顶下线。</summary>
         private static async Task<IResult> Login(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             string user = body["account"]?.ToString().Trim() ?? "", password = body["password"]?.ToString() ?? "";
             string device = body["device_id"]?.ToString() ?? "";
             if (user.Length == 0 || password.Length == 0) return Reply(1, "账号和密码不能为空");
@@ -112,7 +105,7 @@ namespace StandIns
         /// <summary>云端配置：get / save / clear / heartbeat / push_log。409 = 账号无效、被其他设备顶下线或保存时的修订号过期。</summary>
         private static async Task<IResult> Config(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             string device = body["device_id"]?.ToString() ?? "";
             lock (Gate)
             {
@@ -154,7 +147,7 @@ namespace StandIns
         /// <summary>长期记忆档案：put 按 session_key 覆盖写入，get_all 列出该账号全部档案。</summary>
         private static async Task<IResult> Memory(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             lock (Gate)
             {
                 var acc = ByToken(body["token"]?.ToString(), out _);
@@ -177,7 +170,7 @@ namespace StandIns
         /// <summary>会员校验：替身不发放会员，始终拒绝（显式非零 code 且 is_vip=0）。</summary>
         private static async Task<IResult> CheckMembership(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             lock (Gate)
             {
                 if (ByToken(body["token"]?.ToString(), out _) == null) return Reply(401, "登录已失效，请重新登录");
@@ -188,7 +181,7 @@ namespace StandIns
         /// <summary>发送邮箱验证码：同一邮箱 60 秒内只发一次，10 分钟内有效。没有邮件服务，验证码写到控制台。</summary>
         private static async Task<IResult> SendVerify(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             string email = body["email"]?.ToString().Trim() ?? "", type = body["type"]?.ToString() ?? "register";
             if (!System.Text.RegularExpressions.Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) return Reply(1, "邮箱格式不正确");
             lock (Gate)
@@ -206,7 +199,7 @@ namespace StandIns
         /// <summary>创建订单（token 模式或 用户名+邮箱+验证码 模式）。订单一律待支付。</summary>
         private static async Task<IResult> Payment(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             string plan = body["plan"]?.ToString() ?? "";
             lock (Gate)
             {
@@ -249,7 +242,7 @@ namespace StandIns
         /// <summary>查询订单：状态放在顶层 status。</summary>
         private static async Task<IResult> PaymentQuery(HttpRequest request)
         {
-            var body = await AiProviders.ReadJsonAsync(request);
+            var body = await ReadJsonAsync(request) ?? new JObject();
             lock (Gate)
             {
                 if (ByToken(body["token"]?.ToString(), out var user) == null) return Reply(401, "登录已失效，请重新登录");

@@ -50,7 +50,7 @@ namespace StandIns
         private static async Task ChatAsync(HttpContext ctx)
         {
             if (!Authorized(ctx)) { await Unauthorized(ctx); return; }
-            var body = await ReadJsonAsync(ctx.Request);
+            var body = await StandInHost.ReadJsonAsync(ctx.Request) ?? new JObject();
             var messages = body["messages"] as JArray ?? new JArray();
             var last = messages.LastOrDefault() as JObject;
             var offered = (body["tools"] as JArray)?.Select(t => t["function"]?["name"]?.ToString()).ToHashSet() ?? new HashSet<string?>();
@@ -177,7 +177,7 @@ namespace StandIns
         private static async Task ImagesAsync(HttpContext ctx)
         {
             if (!Authorized(ctx)) { await Unauthorized(ctx); return; }
-            var body = await ReadJsonAsync(ctx.Request);
+            var body = await StandInHost.ReadJsonAsync(ctx.Request) ?? new JObject();
             string prompt = body["prompt"]?.ToString() ?? "";
             if (string.IsNullOrWhiteSpace(prompt))
             {
@@ -305,7 +305,7 @@ namespace StandIns
         private static async Task ModerateAsync(HttpContext ctx)
         {
             if (!Authorized(ctx)) { await Unauthorized(ctx); return; }
-            var body = await ReadJsonAsync(ctx.Request);
+            var body = await StandInHost.ReadJsonAsync(ctx.Request) ?? new JObject();
             var input = body["input"];
             // Image parts can't be looked at here, so an image counts by the text blocks its file carries.
             string text = input is JArray parts ? string.Join("\n", parts.Select(p => p.Type == JTokenType.String ? p.ToString() : p["text"]?.ToString() ?? ImageText(p))) : input?.ToString() ?? "";
@@ -364,7 +364,7 @@ namespace StandIns
 
         private static async Task SearchAsync(HttpContext ctx)
         {
-            var body = await ReadJsonAsync(ctx.Request);
+            var body = await StandInHost.ReadJsonAsync(ctx.Request) ?? new JObject();
             // A chat-shaped request (AIToolWebSearchModel set) carries the query as its user message.
             string query = (body["query"] ?? (body["messages"] as JArray)?.LastOrDefault()?["content"])?.ToString().Trim() ?? "";
             if (query.Length == 0)
@@ -473,15 +473,6 @@ namespace StandIns
             uint h = 2166136261;
             foreach (var b in Encoding.UTF8.GetBytes(s)) h = (h ^ b) * 16777619;
             return h;
-        }
-
-        /// <summary>读取请求体 JSON；空体或非对象给空对象。</summary>
-        internal static async Task<JObject> ReadJsonAsync(HttpRequest request)
-        {
-            using var reader = new StreamReader(request.Body, Encoding.UTF8);
-            var text = await reader.ReadToEndAsync();
-            try { return JObject.Parse(text); }
-            catch (JsonException) { return new JObject(); }
         }
 
         internal static Task WriteJsonAsync(HttpContext ctx, JObject json)

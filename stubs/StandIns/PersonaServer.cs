@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
+using static StandIns.StandInHost;
 
 namespace StandIns
 {
@@ -48,8 +49,5 @@ namespace StandIns
             book.Current = id;
             return book;
         }
-
-        private static IResult Reply(int code, string msg, JToken? data = null)
-            => Results.Content(new JObject { ["code"] = code, ["msg"] = msg, ["data"] = data }.ToString(Newtonsoft.Json.Formatting.None), "application/json");
     }
 }

@@ -111,7 +111,7 @@ namespace StandIns
 
             app.MapPost("/_test/qq/apps", async (HttpContext c) =>
             {
-                var b = await ReadJsonAsync(c) ?? new JObject();
+                var b = await StandInHost.ReadJsonAsync(c.Request) ?? new JObject();
                 RegisterApp(b.Value<string>("appId") ?? "", b.Value<string>("clientSecret") ?? "", b.Value<string>("name") ?? "");
                 return Results.Ok();
             });
@@ -250,7 +250,7 @@ namespace StandIns
 
         private static async Task<IResult> IssueToken(HttpContext c)
         {
-            var b = await ReadJsonAsync(c);
+            var b = await StandInHost.ReadJsonAsync(c.Request);
             string appId = b?.Value<string>("appId") ?? "", secret = b?.Value<string>("clientSecret") ?? "";
             lock (Gate)
             {
@@ -408,7 +408,7 @@ namespace StandIns
         {
             var appId = AppOfToken(c.Request.Headers.Authorization);
             if (appId == null) return Error(401, 11244, "token not exist or expire");
-            var b = await ReadJsonAsync(c);
+            var b = await StandInHost.ReadJsonAsync(c.Request);
             if (b == null) return Error(400, 40000000, "请求体不是有效的 JSON");
             string baseUrl = $"{c.Request.Scheme}://{c.Request.Host}/download";
             lock (Gate)
@@ -467,7 +467,7 @@ namespace StandIns
         {
             var appId = AppOfToken(c.Request.Headers.Authorization);
             if (appId == null) return Error(401, 11244, "token not exist or expire");
-            var b = await ReadJsonAsync(c);
+            var b = await StandInHost.ReadJsonAsync(c.Request);
             if (b == null) return Error(400, 40000000, "请求体不是有效的 JSON");
             lock (Gate)
             {
@@ -550,7 +550,7 @@ namespace StandIns
 
         private static async Task<IResult> ManageMemberAsync(HttpContext c, string g, string u, string action)
         {
-            var b = action == "mute" ? await ReadJsonAsync(c) : null;
+            var b = action == "mute" ? await StandInHost.ReadJsonAsync(c.Request) : null;
             return WithGroup(c, g, false, (appId, grp) =>
             {
                 if (!IsAdmin(grp.BotRole)) return Error(403, 40062003, "无操作权限");
@@ -572,7 +572,7 @@ namespace StandIns
 
         private static async Task<IResult> AnswerInviteAsync(HttpContext c, string g, string r)
         {
-            var b = await ReadJsonAsync(c);
+            var b = await StandInHost.ReadJsonAsync(c.Request);
             return WithGroup(c, g, true, (appId, grp) =>
             {
                 if (!grp.Invites.Remove(r, out var inviter)) return Error(404, 40440002, "申请不存在或已处理");
@@ -645,17 +645,6 @@ namespace StandIns
             if (b.Length >= 3 && b[0] == 0x47 && b[1] == 0x49 && b[2] == 0x46) return "image/gif";
             if (b.Length >= 12 && b[0] == 0x52 && b[1] == 0x49 && b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return "image/webp";
             return null;
-        }
-
-        private static async Task<JObject?> ReadJsonAsync(HttpContext c)
-        {
-            try
-            {
-                using var reader = new StreamReader(c.Request.Body, Encoding.UTF8);
-                var text = await reader.ReadToEndAsync();
-                return text.Trim().Length == 0 ? new JObject() : JObject.Parse(text);
-            }
-            catch (JsonException) { return null; }
         }
 
         private static IResult Json(JToken body, int status = 200)

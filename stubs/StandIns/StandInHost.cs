@@ -3,6 +3,9 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace StandIns
 {
@@ -29,6 +32,24 @@ namespace StandIns
             await app.StartAsync();
             var addr = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
             return (app, addr.TrimEnd('/'));
+        }
+
+        /// <summary>读取请求体 JSON 对象：空体给空对象，不是 JSON 对象时给 null。</summary>
+        internal static async Task<JObject?> ReadJsonAsync(HttpRequest request)
+        {
+            using var reader = new StreamReader(request.Body, System.Text.Encoding.UTF8);
+            var text = await reader.ReadToEndAsync();
+            try { return text.Trim().Length == 0 ? new JObject() : JObject.Parse(text); }
+            catch (JsonException) { return null; }
+        }
+
+        /// <summary>账号服务器的 {code, msg, data} 回复：data 为空时不写，extra 的字段并到顶层。</summary>
+        internal static IResult Reply(int code, string msg, JToken? data = null, JObject? extra = null)
+        {
+            var json = new JObject { ["code"] = code, ["msg"] = msg };
+            if (data != null) json["data"] = data;
+            if (extra != null) json.Merge(extra);
+            return Results.Text(json.ToString(Formatting.None), "application/json; charset=utf-8");
         }
     }
 }
