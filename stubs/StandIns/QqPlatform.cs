@@ -406,8 +406,7 @@ namespace StandIns
 
         private static async Task<IResult> PostMessageAsync(HttpContext c, string scope)
         {
-            var appId = AppOfToken(c.Request.Headers.Authorization);
-            if (appId == null) return Error(401, 11244, "token not exist or expire");
+            if (TokenRefusal(c, out var appId) is { } denied) return denied;
             var b = await StandInHost.ReadJsonAsync(c.Request);
             if (b == null) return Error(400, 40000000, "请求体不是有效的 JSON");
             string baseUrl = $"{c.Request.Scheme}://{c.Request.Host}/download";
@@ -465,15 +464,11 @@ namespace StandIns
 
         private static async Task<IResult> UploadAsync(HttpContext c, string scope)
         {
-            var appId = AppOfToken(c.Request.Headers.Authorization);
-            if (appId == null) return Error(401, 11244, "token not exist or expire");
+            if (TokenRefusal(c, out var appId) is { } denied) return denied;
             var b = await StandInHost.ReadJsonAsync(c.Request);
             if (b == null) return Error(400, 40000000, "请求体不是有效的 JSON");
             lock (Gate)
-            {
-                var refusal = scope == "markdown" ? null : CheckTarget(appId, scope);
-                if (refusal != null) return refusal;
-            }
+                if (scope != "markdown" && CheckTarget(appId, scope) is { } refusal) return refusal;
             int type = scope == "markdown" ? 1 : b.Value<int?>("file_type") ?? 0;
             if (type is < 1 or > 3) return Error(400, 850001, "file_type 不支持");
 
@@ -502,17 +497,16 @@ namespace StandIns
                 Expires = DateTime.UtcNow.AddSeconds(FileTtlSeconds)
             };
             var fileInfo = Convert.ToBase64String(RandomNumberGenerator.GetBytes(30));
-            lock (Gate) Files[fileInfo] = file;
             var upload = new JObject { ["file_type"] = type, ["bytes"] = data.Length, ["file_uuid"] = file.Uuid, ["file_info"] = fileInfo };
-            if (scope == "markdown")
-            {
-                var imageUrl = $"{c.Request.Scheme}://{c.Request.Host}/download?file_uuid={file.Uuid}";
-                lock (Gate) Record(appId, scope, "markdown_image", upload, file.Uuid);
-                return Json(new JObject { ["url"] = imageUrl });
-            }
-            var reply = new JObject { ["file_uuid"] = file.Uuid, ["file_info"] = fileInfo, ["ttl"] = FileTtlSeconds };
             lock (Gate)
             {
+                Files[fileInfo] = file;
+                if (scope == "markdown")
+                {
+                    Record(appId, scope, "markdown_image", upload, file.Uuid);
+                    return Json(new JObject { ["url"] = $"{c.Request.Scheme}://{c.Request.Host}/download?file_uuid={file.Uuid}" });
+                }
+                var reply = new JObject { ["file_uuid"] = file.Uuid, ["file_info"] = fileInfo, ["ttl"] = FileTtlSeconds };
                 Record(appId, scope, "upload", upload, file.Uuid);
                 // srv_send_msg=true sends the file at once as a proactive media message.
                 if (b.Value<bool?>("srv_send_msg") == true)
@@ -521,8 +515,8 @@ namespace StandIns
                     Record(appId, scope, "message", new JObject { ["msg_type"] = 7, ["media"] = new JObject { ["file_info"] = fileInfo } }, id);
                     reply["id"] = id;
                 }
+                return Json(reply);
             }
-            return Json(reply);
         }
 
         private static IResult Download(string? file_uuid, string? file_info)
@@ -587,32 +581,36 @@ namespace StandIns
 
         #region Helpers
 
+        /// <summary>按 Authorization 头认出应用；令牌无效或过期时给 401。</summary>
+        private static IResult? TokenRefusal(HttpContext c, out string appId)
+        {
+            // App ids are never empty (RegisterApp refuses them), so "" stands for "no app".
+            appId = AppOfToken(c.Request.Headers.Authorization) ?? "";
+            return appId.Length == 0 ? Error(401, 11244, "token not exist or expire") : null;
+        }
+
         private static IResult Authed(HttpContext c, Func<BotApp, IResult> then)
         {
-            var appId = AppOfToken(c.Request.Headers.Authorization);
-            if (appId == null) return Error(401, 11244, "token not exist or expire");
+            if (TokenRefusal(c, out var appId) is { } denied) return denied;
             lock (Gate) return then(Apps[appId]);
         }
 
         /// <summary>鉴权并取群；evenIfBotGone 为 false 时机器人已不在的群按「不在群」拒绝。</summary>
         private static IResult WithGroup(HttpContext c, string g, bool evenIfBotGone, Func<string, Group, IResult> then)
-            => Authed(c, app =>
-            {
-                if (!app.Groups.TryGetValue(g, out var grp)) return Error(404, 11255, "群不存在");
-                if (!grp.BotInGroup && !evenIfBotGone) return Error(403, 11256, "机器人不在群中");
-                return then(app.Id, grp);
-            });
+            => Authed(c, app => GroupRefusal(app, g, evenIfBotGone, out var grp) ?? then(app.Id, grp!));
+
+        /// <summary>取群；群不存在，或机器人已不在群而 evenIfBotGone 为 false 时给出拒绝。</summary>
+        private static IResult? GroupRefusal(BotApp app, string g, bool evenIfBotGone, out Group? grp)
+        {
+            if (!app.Groups.TryGetValue(g, out grp)) return Error(404, 11255, "群不存在");
+            return grp.BotInGroup || evenIfBotGone ? null : Error(403, 11256, "机器人不在群中");
+        }
 
         private static IResult? CheckTarget(string appId, string scope)
         {
             var app = Apps[appId];
             var id = scope[(scope.IndexOf(':') + 1)..];
-            if (scope.StartsWith("group:"))
-            {
-                if (!app.Groups.TryGetValue(id, out var grp)) return Error(404, 11255, "群不存在");
-                if (!grp.BotInGroup) return Error(403, 11256, "机器人不在群中");
-                return null;
-            }
+            if (scope.StartsWith("group:")) return GroupRefusal(app, id, false, out _);
             return app.Users.Contains(id) ? null : Error(404, 11257, "用户未与机器人建立会话");
         }
 
