@@ -21,11 +21,10 @@ namespace StandIns
             public string? ActiveDevice;
             public int Revision;
             public JObject? Config;
-            public readonly Dictionary<string, string> Logs = new();
             public readonly SortedDictionary<string, string> Memory = new();
         }
 
-        private sealed record Order(string No, string User, string Plan, double Amount, DateTime Created)
+        private sealed record Order(string No, string User, string Plan, double Amount)
         {
             public string Status { get; set; } = "pending";
         }
@@ -136,7 +135,6 @@ namespace StandIns
                         return Reply(0, "ok", new JObject { ["revision"] = acc.Revision, ["kicked"] = false });
                     case "push_log":
                         string tail = body["log_tail"]?.ToString() ?? "";
-                        acc.Logs[device] = tail;
                         return Reply(0, "ok", new JObject { ["lines"] = tail.Length == 0 ? 0 : tail.Split('\n').Length });
                     default:
                         return Reply(400, "未知操作");
@@ -222,7 +220,7 @@ namespace StandIns
                     Tokens[issued] = user;
                 }
                 if (!Plans.TryGetValue(plan, out var p)) return Reply(1, "套餐不存在");
-                var order = new Order($"SO{DateTime.Now:yyyyMMddHHmmss}{++_orderSeq:D4}", user, plan, p.Price, DateTime.Now);
+                var order = new Order($"SO{DateTime.Now:yyyyMMddHHmmss}{++_orderSeq:D4}", user, plan, p.Price);
                 Orders[order.No] = order;
                 string payUrl = $"{request.Scheme}://{request.Host}/api/pay.php?order_no={order.No}";
                 return Reply(0, "订单创建成功", new JObject { ["pay_url"] = payUrl, ["order_no"] = order.No, ["token"] = issued, ["amount"] = p.Price });

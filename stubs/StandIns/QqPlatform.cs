@@ -48,7 +48,6 @@ namespace StandIns
             public string BotRole = "member";
             public readonly Dictionary<string, (string Nick, string Role)> Members = new();
             public readonly Dictionary<string, string> Invites = new();   // request id → inviter
-            public readonly Dictionary<string, DateTime> MutedUntil = new();
         }
 
         private sealed class Session
@@ -558,7 +557,6 @@ namespace StandIns
                 }
                 if (!long.TryParse(b?["mute_seconds"]?.ToString(), out var seconds) || seconds < 0)
                     return Error(400, 40034008, "mute_seconds 无效");
-                grp.MutedUntil[u] = DateTime.UtcNow.AddSeconds(seconds);
                 Record(appId, "group:" + g, "mute", new JObject { ["member_openid"] = u, ["mute_seconds"] = seconds }, u);
                 return Json(new JObject());
             });
