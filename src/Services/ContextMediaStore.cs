@@ -104,11 +104,9 @@ namespace MelreRix.Services
             if (host.EndsWith("qq.com", StringComparison.OrdinalIgnoreCase) || host.EndsWith("qq.com.cn", StringComparison.OrdinalIgnoreCase))
                 req.Headers.TryAddWithoutValidation("Referer", "https://qun.qq.com/");
             // The QQ media host serves bot attachments only with the bot's token, as MonitorService does.
-            if ((host.Equals("multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase)
-                 || host.EndsWith(".multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase))
-                && QQOfficialService.ActiveInstance is { } official)
+            if (QQOfficialService.ActiveInstance is { } official)
             {
-                try { req.Headers.TryAddWithoutValidation("Authorization", "QQBot " + await official.GetAccessTokenAsync()); }
+                try { await official.AuthorizeMediaRequestAsync(req); }
                 catch { }
             }
             return req;

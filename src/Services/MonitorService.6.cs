@@ -89,18 +89,7 @@ namespace MelreRix.Services
                 {
                     try
                     {
-                        using var request = new HttpRequestMessage(HttpMethod.Get, urlValue);
-                        request.Headers.TryAddWithoutValidation("User-Agent", "QQ/8.9.90.13456 (Windows NT 10.0; Win64; x64)");
-                        request.Headers.TryAddWithoutValidation("Referer", "https://qun.qq.com/");
-
-                        var requestHost = request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.Host : "";
-                        if (requestHost.Equals("multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase)
-                            || requestHost.EndsWith(".multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase))
-                        {
-                            var accessToken = await _official.GetAccessTokenAsync();
-                            request.Headers.TryAddWithoutValidation("Authorization", $"QQBot {accessToken}");
-                        }
-
+                        using var request = await CreateQqMediaRequestAsync(urlValue);
                         using var response = await SharedHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                         var contentLength = response.Content.Headers.ContentLength;
                         var contentType = response.Content.Headers.ContentType?.MediaType ?? "未知";

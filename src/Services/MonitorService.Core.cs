@@ -371,13 +371,7 @@ public partial class MonitorService : IDisposable
         var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.TryAddWithoutValidation("User-Agent", "QQ/8.9.90.13456 (Windows NT 10.0; Win64; x64)");
         request.Headers.TryAddWithoutValidation("Referer", "https://qun.qq.com/");
-        var host = request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.Host : "";
-        if (host.Equals("multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase)
-            || host.EndsWith(".multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase))
-        {
-            var accessToken = await _official.GetAccessTokenAsync();
-            request.Headers.TryAddWithoutValidation("Authorization", $"QQBot {accessToken}");
-        }
+        await _official.AuthorizeMediaRequestAsync(request);
         return request;
     }
 

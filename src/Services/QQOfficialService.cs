@@ -188,6 +188,15 @@ namespace MelreRix.Services
             }
         }
 
+        /// <summary>QQ 富媒体域名（multimedia.nt.qq.com）的下载请求另带机器人令牌；其他域名不动。</summary>
+        public async Task AuthorizeMediaRequestAsync(HttpRequestMessage request)
+        {
+            var host = request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.Host : "";
+            if (host.Equals("multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase)
+                || host.EndsWith(".multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase))
+                request.Headers.TryAddWithoutValidation("Authorization", "QQBot " + await GetAccessTokenAsync());
+        }
+
         #endregion
 
         #region 网关
