@@ -276,7 +276,7 @@ namespace MelreRix
             if (attachWithFileInfo != null)
             {
                 // QQ 官方图床格式：https://multimedia.nt.qq.com/download?file_info=...&file_spec=0
-                var imageUrl = $"https://multimedia.nt.qq.com/download?file_info={Uri.EscapeDataString(attachWithFileInfo.FileInfo)}&file_spec=0";
+                var imageUrl = attachWithFileInfo.FileInfoDownloadUrl;
                 Debug.WriteLine($"[QQOfficial] ✅ 从 file_info 构建图床URL: {imageUrl}");
                 Debug.WriteLine($"[QQOfficial]    file_info: {attachWithFileInfo.FileInfo}");
                 return imageUrl;

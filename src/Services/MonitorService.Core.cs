@@ -132,7 +132,7 @@ public partial class MonitorService : IDisposable
         {
             var ct = a.ContentType ?? "";
             var url = !string.IsNullOrWhiteSpace(a.Url) ? a.Url
-                : !string.IsNullOrWhiteSpace(a.FileInfo) ? $"https://multimedia.nt.qq.com/download?file_info={Uri.EscapeDataString(a.FileInfo)}&file_spec=0" : "";
+                : !string.IsNullOrWhiteSpace(a.FileInfo) ? a.FileInfoDownloadUrl : "";
             var data = new JObject { ["url"] = url };
             if (ct.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                 e.Segments.Add(new MessageSegment { Type = "image", Data = data });

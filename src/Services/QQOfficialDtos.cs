@@ -47,6 +47,10 @@ public class QQOfficialAttachment
     /// <summary>群语音等 C2C 资源上传所需 file_info（client_msg 路由）</summary>
     public string FileInfo { get; set; } = "";
 
+    /// <summary>按 file_info 拼出的 QQ 富媒体下载地址（file_info 放在查询串里，需转义）</summary>
+    public string FileInfoDownloadUrl
+        => $"https://multimedia.nt.qq.com/download?file_info={Uri.EscapeDataString(FileInfo)}&file_spec=0";
+
     /// <summary>语音附件 ASR 提供的网络可访问 WAV 链接（优先转写此链接，直连原始 silk_v3 稳定性更差）</summary>
     public string VoiceWavUrl { get; set; } = "";
 
