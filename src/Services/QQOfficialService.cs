@@ -145,9 +145,16 @@ namespace MelreRix.Services
             }
         }
 
-        private void MarkIfGroupGone(string groupId, string err)
+        private void MarkIfGroupGone(string? groupId, string err)
         {
-            if (IsGroupGoneError(err)) _invalidGroups[groupId] = 0;
+            if (groupId != null && IsGroupGoneError(err)) _invalidGroups[groupId] = 0;
+        }
+
+        /// <summary>群内又有动静（消息、邀请入群）：撤销失效标记并登记该群。</summary>
+        private void MarkGroupAlive(string groupId)
+        {
+            _invalidGroups.TryRemove(groupId, out _);
+            RuntimeGroupRegistry.Register(groupId, "");
         }
 
         #endregion
@@ -442,8 +449,7 @@ namespace MelreRix.Services
                     break;
                 case "GROUP_ADD_ROBOT":
                     var groupId = Str(d, "group_openid", "group_id");
-                    _invalidGroups.TryRemove(groupId, out _);
-                    RuntimeGroupRegistry.Register(groupId, "");
+                    MarkGroupAlive(groupId);
                     Raise(OnGroupJoinRequest, new QQOfficialGroupRequestEventArgs
                     {
                         GroupId = groupId,
@@ -504,8 +510,7 @@ namespace MelreRix.Services
             if (!isPrivate && args.GroupId.Length > 0)
             {
                 // A message from the group proves the bot is still in it.
-                _invalidGroups.TryRemove(args.GroupId, out _);
-                RuntimeGroupRegistry.Register(args.GroupId, "");
+                MarkGroupAlive(args.GroupId);
                 if (d["mentions"] is JArray mentions)
                     foreach (var m in mentions.OfType<JObject>().Where(m => m.Value<bool?>("is_you") == true))
                         LearnBotOpenId(args.GroupId, Str(m, "member_openid", "id"));
@@ -532,8 +537,7 @@ namespace MelreRix.Services
         /// <summary>发群消息（POST /v2/groups/{group_openid}/messages）。</summary>
         public async Task<(bool ok, string err)> PostGroupMessageAsync(string groupOpenid, JObject body)
         {
-            var (ok, _, err) = await CallAsync(HttpMethod.Post, $"/v2/groups/{Esc(groupOpenid)}/messages", body);
-            if (!ok) MarkIfGroupGone(groupOpenid, err);
+            var (ok, _, err) = await CallAsync(HttpMethod.Post, $"/v2/groups/{Esc(groupOpenid)}/messages", body, groupOpenid);
             return (ok, err);
         }
 
@@ -545,18 +549,14 @@ namespace MelreRix.Services
         }
 
         /// <summary>上传群富媒体（1 图片 2 视频 3 语音），返回 file_info。</summary>
-        public async Task<(bool ok, string fileInfo, string err)> UploadGroupMediaAsync(string groupId, int fileType, string? url, string? fileDataBase64)
-        {
-            var r = await UploadMediaAsync($"/v2/groups/{Esc(groupId)}/files", fileType, url, fileDataBase64);
-            if (!r.ok) MarkIfGroupGone(groupId, r.err);
-            return r;
-        }
+        public Task<(bool ok, string fileInfo, string err)> UploadGroupMediaAsync(string groupId, int fileType, string? url, string? fileDataBase64)
+            => UploadMediaAsync($"/v2/groups/{Esc(groupId)}/files", fileType, url, fileDataBase64, groupId);
 
         /// <summary>上传私聊富媒体（1 图片 2 视频 3 语音），返回 file_info。</summary>
         public Task<(bool ok, string fileInfo, string err)> UploadUserMediaAsync(string userOpenid, int fileType, string? url, string? fileDataBase64)
             => UploadMediaAsync($"/v2/users/{Esc(userOpenid)}/files", fileType, url, fileDataBase64);
 
-        private async Task<(bool ok, string fileInfo, string err)> UploadMediaAsync(string path, int fileType, string? url, string? fileDataBase64)
+        private async Task<(bool ok, string fileInfo, string err)> UploadMediaAsync(string path, int fileType, string? url, string? fileDataBase64, string? groupId = null)
         {
             // srv_send_msg=false: upload only; the caller sends the file_info as msg_type 7.
             var body = new JObject { ["file_type"] = fileType, ["srv_send_msg"] = false };
@@ -564,7 +564,7 @@ namespace MelreRix.Services
             else if (!string.IsNullOrEmpty(url)) body["url"] = url;
             else return (false, "", "缺少 url 或 file_data");
 
-            var (ok, json, err) = await CallAsync(HttpMethod.Post, path, body);
+            var (ok, json, err) = await CallAsync(HttpMethod.Post, path, body, groupId);
             if (!ok) return (false, "", err);
             var fileInfo = (json as JObject)?.Value<string>("file_info") ?? "";
             return fileInfo.Length > 0 ? (true, fileInfo, "") : (false, "", "上传结果缺少 file_info");
@@ -612,8 +612,7 @@ namespace MelreRix.Services
 
         private async Task<(bool ok, string err)> ActAsync(HttpMethod method, string path, JObject? body, string groupId)
         {
-            var (ok, _, err) = await CallAsync(method, path, body);
-            if (!ok) MarkIfGroupGone(groupId, err);
+            var (ok, _, err) = await CallAsync(method, path, body, groupId);
             return (ok, err);
         }
 
@@ -628,12 +627,8 @@ namespace MelreRix.Services
         public async Task<JObject?> GetGroupMemberInfoAsync(string groupId, string userId)
         {
             // No public v2 endpoint is documented; GET on the group member resource is the plainest.
-            var (ok, json, err) = await CallAsync(HttpMethod.Get, $"/v2/groups/{Esc(groupId)}/members/{Esc(userId)}");
-            if (!ok)
-            {
-                MarkIfGroupGone(groupId, err);
-                return null;
-            }
+            var (ok, json, _) = await CallAsync(HttpMethod.Get, $"/v2/groups/{Esc(groupId)}/members/{Esc(userId)}", null, groupId);
+            if (!ok) return null;
             var info = json as JObject;
             var nick = info?.Value<string>("nickname");
             if (!string.IsNullOrWhiteSpace(nick)) MemberNicks[userId] = nick;
@@ -646,12 +641,8 @@ namespace MelreRix.Services
             if (!forceRefresh && RuntimeGroupRegistry.TryGetName(groupId, out var known) && known.Length > 0)
                 return known;
             // No public v2 endpoint is documented; GET on the group resource → {name}.
-            var (ok, json, err) = await CallAsync(HttpMethod.Get, $"/v2/groups/{Esc(groupId)}");
-            if (!ok)
-            {
-                MarkIfGroupGone(groupId, err);
-                return null;
-            }
+            var (ok, json, _) = await CallAsync(HttpMethod.Get, $"/v2/groups/{Esc(groupId)}", null, groupId);
+            if (!ok) return null;
             var name = (json as JObject)?.Value<string>("name") ?? "";
             if (name.Length == 0) return null;
             RuntimeGroupRegistry.Register(groupId, name);
@@ -688,8 +679,8 @@ namespace MelreRix.Services
             return BotGroupPermission.Unknown;
         }
 
-        /// <summary>调用 OpenAPI（Authorization: QQBot token）；401 时换新令牌重试一次。</summary>
-        private async Task<(bool ok, JToken? json, string err)> CallAsync(HttpMethod method, string path, JObject? body = null)
+        /// <summary>调用 OpenAPI（Authorization: QQBot token）；401 时换新令牌重试一次。给了 groupId 时，失败表明群已不在则标记该群失效。</summary>
+        private async Task<(bool ok, JToken? json, string err)> CallAsync(HttpMethod method, string path, JObject? body = null, string? groupId = null)
         {
             for (int attempt = 0; ; attempt++)
             {
@@ -714,11 +705,13 @@ namespace MelreRix.Services
                     }
                     var err = ErrorText(resp.StatusCode, json, text);
                     OnApiLog?.Invoke(this, $"[官方API] {method} {path} 失败: {err}");
+                    MarkIfGroupGone(groupId, err);
                     return (false, json, err);
                 }
                 catch (Exception ex)
                 {
                     OnApiLog?.Invoke(this, $"[官方API] {method} {path} 异常: {ex.Message}");
+                    MarkIfGroupGone(groupId, ex.Message);
                     return (false, null, ex.Message);
                 }
             }
