@@ -151,7 +151,7 @@ public static class MenuCatalog
     };
 
     /// <summary>功能总数（菜单卡片分母）</summary>
-    public const int TotalCount = 43;
+    public static int TotalCount => Categories.Sum(c => c.Features.Length);
 
     /// <summary>
     /// Exact, case-sensitive match; returns null when no category has that name.
