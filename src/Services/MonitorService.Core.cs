@@ -426,6 +426,8 @@ public partial class MonitorService : IDisposable
     /// </summary>
     private Task EnsureQrModelsAsync(string? groupId, string? userId)
     {
+        // Once the notice is out there is nothing left to do, so the files are not checked again.
+        if (Volatile.Read(ref _qrModelNoticeLogged) == 1) return Task.CompletedTask;
         var missing = QrModelFiles.Where(f =>
         {
             var p = Path.Combine(QrModelDirectory, f.LocalName);
