@@ -112,17 +112,23 @@ namespace MelreRix.Services
             return req;
         }
 
+        /// <summary>按字节魔数识别图片类型（PNG/JPEG/GIF/WebP）；无法识别返回 null。</summary>
+        public static (string mime, string ext)? DetectImageType(byte[] b)
+        {
+            if (b.Length >= 8 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47) return ("image/png", ".png");
+            if (b.Length >= 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF) return ("image/jpeg", ".jpg");
+            if (b.Length >= 6 && b[0] == 0x47 && b[1] == 0x49 && b[2] == 0x46) return ("image/gif", ".gif");
+            if (b.Length >= 12 && b[0] == 0x52 && b[1] == 0x49 && b[2] == 0x46 && b[3] == 0x46
+                && b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return ("image/webp", ".webp");
+            return null;
+        }
+
         /// <summary>按字节魔数、Content-Type、URL 后缀依次确定扩展名。</summary>
         private static string ExtensionOf(byte[] b, string? mime, Uri uri, string fallback)
         {
-            if (b.Length >= 4 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47) return ".png";
-            if (b.Length >= 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF) return ".jpg";
-            if (b.Length >= 3 && b[0] == 0x47 && b[1] == 0x49 && b[2] == 0x46) return ".gif";
-            if (b.Length >= 12 && b[0] == 0x52 && b[1] == 0x49 && b[2] == 0x46 && b[3] == 0x46)
-            {
-                if (b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return ".webp";
-                if (b[8] == 0x57 && b[9] == 0x41 && b[10] == 0x56 && b[11] == 0x45) return ".wav";
-            }
+            if (DetectImageType(b) is { } image) return image.ext;
+            if (b.Length >= 12 && b[0] == 0x52 && b[1] == 0x49 && b[2] == 0x46 && b[3] == 0x46
+                && b[8] == 0x57 && b[9] == 0x41 && b[10] == 0x56 && b[11] == 0x45) return ".wav";
             switch (mime?.ToLowerInvariant())
             {
                 case "video/mp4": return ".mp4";

@@ -233,7 +233,8 @@ namespace MelreRix.Services
                 return "";
             }
 
-            var (mime, ext) = DetectImageType(bytes);
+            // Bytes of no known image type are uploaded as PNG.
+            var (mime, ext) = ContextMediaStore.DetectImageType(bytes) ?? ("image/png", ".png");
             var (ok, fileInfo, err) = await _official.UploadMarkdownImageAsync(bytes, mime, "timer" + ext);
             if (!ok)
             {
@@ -243,21 +244,6 @@ namespace MelreRix.Services
 
             MdImageRefCache[url] = fileInfo;
             return fileInfo;
-        }
-
-        /// <summary>按字节魔数识别图片类型（无法识别时按 PNG 处理）。</summary>
-        private static (string mime, string ext) DetectImageType(byte[] bytes)
-        {
-            if (bytes.Length >= 8 && bytes[0] == 0x89 && bytes[1] == 0x50 && bytes[2] == 0x4E && bytes[3] == 0x47)
-                return ("image/png", ".png");
-            if (bytes.Length >= 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF)
-                return ("image/jpeg", ".jpg");
-            if (bytes.Length >= 6 && bytes[0] == 0x47 && bytes[1] == 0x49 && bytes[2] == 0x46)
-                return ("image/gif", ".gif");
-            if (bytes.Length >= 12 && bytes[0] == 0x52 && bytes[1] == 0x49 && bytes[2] == 0x46
-                && bytes[8] == 0x57 && bytes[9] == 0x45 && bytes[10] == 0x42 && bytes[11] == 0x50)
-                return ("image/webp", ".webp");
-            return ("image/png", ".png");
         }
 
         /// <summary>
