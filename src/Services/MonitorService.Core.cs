@@ -443,18 +443,8 @@ public partial class MonitorService : IDisposable
     }
 
     /// <summary>检测图片段中的二维码（requireGroupPromotion 时仅群推广二维码算命中）</summary>
-    private async Task<string?> TryDetectQrCodeAsync(MessageSegment seg, string groupId, string userId, bool requireGroupPromotion)
-    {
-        try
-        {
-            return await GetQrCodeFromMessage(seg, groupId, userId, requireGroupPromotion);
-        }
-        catch (Exception ex)
-        {
-            AddLog(LogType.Warning, "二维码检测异常: " + ex.Message, groupId, userId);
-            return null;
-        }
-    }
+    private Task<string?> TryDetectQrCodeAsync(MessageSegment seg, string groupId, string userId, bool requireGroupPromotion)
+        => GetQrCodeFromMessage(seg, groupId, userId, requireGroupPromotion);
 
     /// <summary>
     /// 二维码直接解码失败后的回退：OCR 读出图片中的网址，抓取目标图片再识别二维码（依赖 Windows OCR）
