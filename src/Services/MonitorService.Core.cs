@@ -382,16 +382,16 @@ public partial class MonitorService : IDisposable
         {
             using var request = await CreateQqMediaRequestAsync(url);
             using var response = await SharedHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            if (!response.IsSuccessStatusCode) return false;
-            await using (var fs = File.Create(path))
-                await response.Content.CopyToAsync(fs);
-            return new FileInfo(path).Length > 0;
+            if (response.IsSuccessStatusCode)
+            {
+                await using (var fs = File.Create(path))
+                    await response.Content.CopyToAsync(fs);
+                if (new FileInfo(path).Length > 0) return true;
+            }
         }
-        catch
-        {
-            try { File.Delete(path); } catch { }
-            return false;
-        }
+        catch { }
+        try { File.Delete(path); } catch { }
+        return false;
     }
 
     /// <summary>
@@ -408,7 +408,6 @@ public partial class MonitorService : IDisposable
         {
             var path = Path.Combine(tempDir, $"vid_{Guid.NewGuid()}.mp4");
             if (await DownloadOneUrlAsync(url!, path)) return path;
-            try { File.Delete(path); } catch { }
             AddLog(LogType.Warning, "QQ视频链接下载失败", groupId, userId);
         }
         return null;
