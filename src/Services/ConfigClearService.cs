@@ -50,8 +50,7 @@ namespace MelreRix.Services
             // AI 上下文媒体文件
             try
             {
-                var mediaDir = Path.Combine(Path.GetTempPath(), "MelreRix", "context_media");
-                if (Directory.Exists(mediaDir)) Directory.Delete(mediaDir, true);
+                if (Directory.Exists(ContextMediaStore.MediaDir)) Directory.Delete(ContextMediaStore.MediaDir, true);
                 // This is counted as cleared even when the folder did not exist. A failure here is
                 // not added to the failed list.
                 cleared.Add("上下文媒体缓存");
