@@ -132,7 +132,7 @@ public partial class MonitorService : IDisposable
         {
             var ct = a.ContentType ?? "";
             var url = !string.IsNullOrWhiteSpace(a.Url) ? a.Url
-                : !string.IsNullOrWhiteSpace(a.FileInfo) ? $"https://multimedia.nt.qq.com/download?file_info={Uri.EscapeDataString(a.FileInfo)}&file_spec=0" : "";
+                : !string.IsNullOrWhiteSpace(a.FileInfo) ? a.FileInfoDownloadUrl : "";
             var data = new JObject { ["url"] = url };
             if (ct.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                 e.Segments.Add(new MessageSegment { Type = "image", Data = data });
@@ -371,13 +371,7 @@ public partial class MonitorService : IDisposable
         var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.TryAddWithoutValidation("User-Agent", "QQ/8.9.90.13456 (Windows NT 10.0; Win64; x64)");
         request.Headers.TryAddWithoutValidation("Referer", "https://qun.qq.com/");
-        var host = request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.Host : "";
-        if (host.Equals("multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase)
-            || host.EndsWith(".multimedia.nt.qq.com", StringComparison.OrdinalIgnoreCase))
-        {
-            var accessToken = await _official.GetAccessTokenAsync();
-            request.Headers.TryAddWithoutValidation("Authorization", $"QQBot {accessToken}");
-        }
+        await _official.AuthorizeMediaRequestAsync(request);
         return request;
     }
 
@@ -388,16 +382,16 @@ public partial class MonitorService : IDisposable
         {
             using var request = await CreateQqMediaRequestAsync(url);
             using var response = await SharedHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            if (!response.IsSuccessStatusCode) return false;
-            await using (var fs = File.Create(path))
-                await response.Content.CopyToAsync(fs);
-            return new FileInfo(path).Length > 0;
+            if (response.IsSuccessStatusCode)
+            {
+                await using (var fs = File.Create(path))
+                    await response.Content.CopyToAsync(fs);
+                if (new FileInfo(path).Length > 0) return true;
+            }
         }
-        catch
-        {
-            try { File.Delete(path); } catch { }
-            return false;
-        }
+        catch { }
+        try { File.Delete(path); } catch { }
+        return false;
     }
 
     /// <summary>
@@ -414,7 +408,6 @@ public partial class MonitorService : IDisposable
         {
             var path = Path.Combine(tempDir, $"vid_{Guid.NewGuid()}.mp4");
             if (await DownloadOneUrlAsync(url!, path)) return path;
-            try { File.Delete(path); } catch { }
             AddLog(LogType.Warning, "QQ视频链接下载失败", groupId, userId);
         }
         return null;
@@ -432,6 +425,8 @@ public partial class MonitorService : IDisposable
     /// </summary>
     private Task EnsureQrModelsAsync(string? groupId, string? userId)
     {
+        // Once the notice is out there is nothing left to do, so the files are not checked again.
+        if (Volatile.Read(ref _qrModelNoticeLogged) == 1) return Task.CompletedTask;
         var missing = QrModelFiles.Where(f =>
         {
             var p = Path.Combine(QrModelDirectory, f.LocalName);
@@ -447,18 +442,8 @@ public partial class MonitorService : IDisposable
     }
 
     /// <summary>检测图片段中的二维码（requireGroupPromotion 时仅群推广二维码算命中）</summary>
-    private async Task<string?> TryDetectQrCodeAsync(MessageSegment seg, string groupId, string userId, bool requireGroupPromotion)
-    {
-        try
-        {
-            return await GetQrCodeFromMessage(seg, groupId, userId, requireGroupPromotion);
-        }
-        catch (Exception ex)
-        {
-            AddLog(LogType.Warning, "二维码检测异常: " + ex.Message, groupId, userId);
-            return null;
-        }
-    }
+    private Task<string?> TryDetectQrCodeAsync(MessageSegment seg, string groupId, string userId, bool requireGroupPromotion)
+        => GetQrCodeFromMessage(seg, groupId, userId, requireGroupPromotion);
 
     /// <summary>
     /// 二维码直接解码失败后的回退：OCR 读出图片中的网址，抓取目标图片再识别二维码（依赖 Windows OCR）
