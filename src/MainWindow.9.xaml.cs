@@ -143,28 +143,17 @@ namespace MelreRix
             return await ResolveScheduledTargetGroupsAsync(_config.TimerTargetGroups, "定时消息");
         }
 
-        /// <summary>
-        /// 判断群是否在监控白名单里。白名单条目可以是已配对的 QQ 群号，也可以是 32 位群 openid。
-        /// 白名单为空或没有任何可识别的条目时不限制（全部监控）。
-        /// </summary>
+        /// <summary>判断群是否在监控白名单里（规则见 AppConfig.IsGroupMonitored）；白名单无可识别条目时在日志里提醒一次。</summary>
         private bool IsGroupMonitored(string groupId)
         {
-            var list = _config.MonitoredGroups;
-            if (list == null || list.Count == 0) return true;
-
-            // 白名单里没有任何*可识别*的群时按全部监控处理
-            bool anyValid = list.Any(g => AppConfig.LooksLikeGroupOpenId(g) || _config.IsMappedGroupNumber(g));
-            if (!anyValid)
+            bool monitored = _config.IsGroupMonitored(groupId, out var whitelistIgnored);
+            // 白名单里没有任何*可识别*的群时按全部监控处理，只提醒一次
+            if (whitelistIgnored && !_monitorWhitelistWarned)
             {
-                if (!_monitorWhitelistWarned)
-                {
-                    _monitorWhitelistWarned = true;
-                    AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = "监控群白名单里没有可识别的群：QQ 群号需先在「配群号」里配对（或直接填 32 位群ID），已临时按监控全部群处理", Timestamp = DateTime.Now });
-                }
-                return true;
+                _monitorWhitelistWarned = true;
+                AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = "监控群白名单里没有可识别的群：QQ 群号需先在「配群号」里配对（或直接填 32 位群ID），已临时按监控全部群处理", Timestamp = DateTime.Now });
             }
-
-            return list.Any(g => _config.GroupMatches(g, groupId));
+            return monitored;
         }
 
         /// <summary>从多行欢迎词配置里取出适用于本群的那一行。行格式：「群ID：欢迎词」或「群号：欢迎词」；无冒号的行作为全局兜底。</summary>

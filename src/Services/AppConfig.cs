@@ -1446,6 +1446,17 @@ namespace MelreRix.Services
             return string.Equals(ResolveGroupId(configured), target, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// 群是否在监控白名单里。条目可以是已配对的 QQ 群号或 32 位群 openid；白名单为空或没有任何可识别的条目时
+        /// 监控全部群，后一种情况 whitelistIgnored 为 true（供调用方提醒）。
+        /// </summary>
+        public bool IsGroupMonitored(string groupId, out bool whitelistIgnored)
+        {
+            var list = MonitoredGroups ?? new List<string>();
+            whitelistIgnored = list.Count > 0 && !list.Any(g => LooksLikeGroupOpenId(g) || IsMappedGroupNumber(g));
+            return list.Count == 0 || whitelistIgnored || list.Any(g => GroupMatches(g, groupId));
+        }
+
         /// <summary>把文本里的群 openid 换成群备注（没有备注时换成已配对的群号），用于日志显示与上传。</summary>
         public string ReplaceGroupIdsWithAlias(string? text)
         {

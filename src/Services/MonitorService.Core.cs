@@ -99,12 +99,7 @@ public partial class MonitorService : IDisposable
     /// <summary>
     /// 监控白名单：为空或没有任何可识别的群（已配对群号 / 群 openid）时监控全部群
     /// </summary>
-    private bool IsMonitoredGroup(string groupId)
-    {
-        var list = _config.MonitoredGroups;
-        if (list == null || !list.Any(g => AppConfig.LooksLikeGroupOpenId(g) || _config.IsMappedGroupNumber(g))) return true;
-        return list.Any(g => _config.GroupMatches(g, groupId));
-    }
+    private bool IsMonitoredGroup(string groupId) => _config.IsGroupMonitored(groupId, out _);
 
     /// <summary>
     /// 官方消息 → 检测用消息：文字为 text 段，附件按类型为 image/video/voice 段，其余元素原样成段
