@@ -22,8 +22,9 @@ public partial class MainWindow : Window
         var msgId = args.MessageId;
         var raw = args.Content ?? "";
         var msg = CleanCqCodes(raw).Trim();
+        var monitored = IsGroupMonitored(groupId);
 
-        if (IsGroupMonitored(groupId))
+        if (monitored)
         {
             _lastGroupMessageTime[groupId] = DateTime.Now;
             if (_config.MessageStatsEnabled) RecordMessageStat(groupId, userId);
@@ -65,25 +66,25 @@ public partial class MainWindow : Window
 
         if (_config.MessageStatsEnabled && TryParseStatsCommand(msg, out var topN)
             && await HandleMessageStatsAsync(groupId, topN, msgId, isTimerReport: false)) return;
-        if (_config.EssenceManagerEnabled && msg == Word(_config.EssenceReportCommand, "精华日报") && IsGroupMonitored(groupId))
+        if (_config.EssenceManagerEnabled && msg == Word(_config.EssenceReportCommand, "精华日报") && monitored)
         {
             await PublishDailyEssenceReportAsync(groupId, userId, msgId);
             return;
         }
-        if (_config.MemeCaptionEnabled && IsGroupMonitored(groupId) && await HandleMemeCaptionAsync(args)) return;
+        if (_config.MemeCaptionEnabled && monitored && await HandleMemeCaptionAsync(args)) return;
         // The handler applies the per-group override (AIImageGroupSettings) over the global switch itself.
-        if (IsGroupMonitored(groupId) && await HandleTextToImageCommandAsync(args)) return;
+        if (monitored && await HandleTextToImageCommandAsync(args)) return;
         // The duel fires on any message containing its word and 问一问 on any keyword inside a message,
         // so both come after the explicit commands and running sessions above, which they would swallow.
         if (_config.RobberyEnabled && msg.Contains(_config.TriggerRobbery) && await HandleRobberyAsync(groupId, userId, args, msgId)) return;
-        if (_config.WenYiWenEnabled && IsGroupMonitored(groupId) && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
+        if (_config.WenYiWenEnabled && monitored && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
 
         // Images and videos go into the AI context (and sticker learning) before the reply, which
         // then skips re-adding the same message.
         await HandleGroupAIMessage(args);
         // Gallery stickers matched on the member's own words; not awaited, so its random delay
         // does not hold back the AI reply (which may add its own sticker matched on the reply).
-        if (_config.StickerReplyEnabled && _config.StickerMatchUserMessage && IsGroupMonitored(groupId) && msg.Length > 0)
+        if (_config.StickerReplyEnabled && _config.StickerMatchUserMessage && monitored && msg.Length > 0)
             _ = TrySendStickerReplyAsync(groupId, userId, msg, msgId);
 
         if (!_config.AIReplyEnabled || msg.Length == 0 || _config.IsInAIReplyQuietHours(DateTime.Now) || IsAIReplyBlockedUser(userId, args.NickName)) return;
