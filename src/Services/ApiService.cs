@@ -18,7 +18,7 @@ namespace MelreRix.Services
         private readonly HttpClient _httpClient;
         // Read once per process from the AccountApiBaseUrl setting, so a run can point every account
         // call at another server (e.g. the local stand-in); blank keeps the real address.
-        private static readonly string BaseUrl = AppConfig.Load().AccountApiBaseUrl is { Length: > 0 } url ? url.TrimEnd('/') : "https://www.cloud-service.example/api";
+        private static readonly string BaseUrl = AppConfig.Load().AccountApiBase;
 
         // ========== 共享单例 HttpClient ==========
         // HttpClient 本身是线程安全的，进程内复用同一实例，避免每次调用都新建连接池。

@@ -113,7 +113,8 @@ namespace MelreRix.Services
 
         // —— 账号 / 云同步 / 服务地址 ——
         /// <summary>账号与云同步服务地址</summary>
-        public string AccountApiBaseUrl { get; set; } = "https://www.cloud-service.example/api";
+        public string AccountApiBaseUrl { get; set; } = DefaultAccountApiBaseUrl;
+        private const string DefaultAccountApiBaseUrl = "https://www.cloud-service.example/api";
         /// <summary>云端配置修订号</summary>
         public int CloudRevision { get; set; }
         /// <summary>本机设备 ID（云同步识别本机）</summary>
@@ -1174,6 +1175,8 @@ namespace MelreRix.Services
         [JsonIgnore] public string TriggerBankQuery => Word(BankQueryTriggerWord, "小金库");
         /// <summary>切磋的触发词（留空回退「切磋」）</summary>
         [JsonIgnore] public string TriggerRobbery => Word(RobberyTriggerWord, "切磋");
+        /// <summary>账号服务器地址（去掉末尾「/」；留空回退默认地址），ApiService 与 PersonaService 共用</summary>
+        [JsonIgnore] public string AccountApiBase => Word(AccountApiBaseUrl, DefaultAccountApiBaseUrl).TrimEnd('/');
 
         private static string Word(string? configured, string fallback) =>
             string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();

@@ -98,14 +98,12 @@ namespace MelreRix.Services
         /// <summary>POST {账号服务器}/persona.php {action:list, token}，code 0 时返回 data，否则 null。</summary>
         private static async Task<JObject?> RequestListAsync(AppConfig config)
         {
-            // Same address rule as ApiService: the AccountApiBaseUrl setting, else the default server.
-            var baseUrl = config.AccountApiBaseUrl is { Length: > 0 } url ? url.Trim().TrimEnd('/') : "https://www.cloud-service.example/api";
             if (string.IsNullOrWhiteSpace(config.UserToken)) return null;
             try
             {
                 var payload = new JObject { ["action"] = "list", ["token"] = config.UserToken };
                 using var content = new StringContent(payload.ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json");
-                using var response = await Http.PostAsync($"{baseUrl}/persona.php", content);
+                using var response = await Http.PostAsync($"{config.AccountApiBase}/persona.php", content);
                 var json = JObject.Parse(await response.Content.ReadAsStringAsync());
                 return json["code"]?.Value<int>() == 0 ? json["data"] as JObject : null;
             }
