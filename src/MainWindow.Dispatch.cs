@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         {
             if (IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
         }
-        if (_config.CheckInEnabled && msg == Word(_config.CheckInTriggerWord, "签到")) { await HandleCheckInAsync(groupId, userId, msgId); return; }
+        if (_config.CheckInEnabled && msg == _config.TriggerCheckIn) { await HandleCheckInAsync(groupId, userId, msgId); return; }
         if (_config.BankEnabled)
         {
             if (msg == _config.TriggerBankDeposit && await HandleBankDepositAsync(groupId, userId, args, msgId)) return;
@@ -56,8 +56,8 @@ public partial class MainWindow : Window
         }
         if (msg.StartsWith("合并账号") && await HandleAccountMergeAsync(groupId, userId, args, msgId)) return;
         if (await HandleQQBindCommandAsync(args.NickName, userId, groupId, msg, msgId)) return;
-        if (_config.GroupWifeEnabled && msg == Word(_config.GroupWifeTriggerWord, "缘分") && await HandleGroupWifeAsync(groupId, userId, msgId)) return;
-        if (_config.GroupHandsomeEnabled && msg == Word(_config.GroupHandsomeTriggerWord, "男神") && await HandleGroupHandsomeAsync(groupId, userId, msgId)) return;
+        if (_config.GroupWifeEnabled && msg == _config.TriggerGroupWife && await HandleGroupWifeAsync(groupId, userId, msgId)) return;
+        if (_config.GroupHandsomeEnabled && msg == _config.TriggerGroupHandsome && await HandleGroupHandsomeAsync(groupId, userId, msgId)) return;
 
         if (await HandleGomokuMoveAsync(args)) return;
         if (IsGomokuEndCommand(msg) && await HandleGomokuEndAsync(args)) return;
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
 
         if (_config.MessageStatsEnabled && TryParseStatsCommand(msg, out var topN)
             && await HandleMessageStatsAsync(groupId, topN, msgId, isTimerReport: false)) return;
-        if (_config.EssenceManagerEnabled && msg == Word(_config.EssenceReportCommand, "精华日报") && monitored)
+        if (_config.EssenceManagerEnabled && msg == _config.TriggerEssenceReport && monitored)
         {
             await PublishDailyEssenceReportAsync(groupId, userId, msgId);
             return;
@@ -101,14 +101,11 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private static string Word(string? configured, string fallback)
-        => string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();
-
     /// <summary>解析「发言排行」指令：可带 +N 或 N 指定名次数，未指定时取默认条数。</summary>
     private bool TryParseStatsCommand(string msg, out int topN)
     {
         topN = Math.Max(1, _config.MessageStatsTopN);
-        var word = Word(_config.MessageStatsTriggerCommand, "发言排行");
+        var word = _config.TriggerMessageStats;
         if (!msg.StartsWith(word)) return false;
         var rest = msg[word.Length..].Trim().TrimStart('+', '＋').Trim();
         if (rest.Length == 0) return true;

@@ -1175,6 +1175,16 @@ namespace MelreRix.Services
         [JsonIgnore] public string TriggerBankQuery => Word(BankQueryTriggerWord, "小金库");
         /// <summary>切磋的触发词（留空回退「切磋」）</summary>
         [JsonIgnore] public string TriggerRobbery => Word(RobberyTriggerWord, "切磋");
+        /// <summary>签到的触发词（留空回退「签到」）</summary>
+        [JsonIgnore] public string TriggerCheckIn => Word(CheckInTriggerWord, "签到");
+        /// <summary>今日缘分的触发词（留空回退「缘分」）</summary>
+        [JsonIgnore] public string TriggerGroupWife => Word(GroupWifeTriggerWord, "缘分");
+        /// <summary>今日男神的触发词（留空回退「男神」）</summary>
+        [JsonIgnore] public string TriggerGroupHandsome => Word(GroupHandsomeTriggerWord, "男神");
+        /// <summary>精华日报的触发指令（留空回退「精华日报」）</summary>
+        [JsonIgnore] public string TriggerEssenceReport => Word(EssenceReportCommand, "精华日报");
+        /// <summary>发言排行的触发指令（留空回退「发言排行」）</summary>
+        [JsonIgnore] public string TriggerMessageStats => Word(MessageStatsTriggerCommand, "发言排行");
         /// <summary>账号服务器地址（去掉末尾「/」；留空回退默认地址），ApiService 与 PersonaService 共用</summary>
         [JsonIgnore] public string AccountApiBase => Word(AccountApiBaseUrl, DefaultAccountApiBaseUrl).TrimEnd('/');
 
