@@ -195,20 +195,17 @@ public partial class MainWindow : Window
         {
             var api = new ApiService();
             var (ok, isUser, remaining, _) = await api.CheckMembershipAsync(_config.UserToken);
-            if (ok && isUser)
-            {
-                VipDaysText.Text = "VIP " + ApiService.FormatRemaining(remaining);
-                VipBadge.Visibility = Visibility.Visible;
-                VipBadge.Background = FindResource("PrimaryBrush") as Brush;
-            }
-            else
-            {
-                VipDaysText.Text = "未开通VIP";
-                VipBadge.Visibility = Visibility.Visible;
-                VipBadge.Background = FindResource("TextMutedBrush") as Brush;
-            }
+            ShowVipBadge(ok && isUser, remaining);
         }
         catch { VipBadge.Visibility = Visibility.Collapsed; }
+    }
+
+    /// <summary>VIP 徽章：会员显示剩余时长（主题色），否则显示「未开通VIP」（灰色）。</summary>
+    private void ShowVipBadge(bool isUser, double remaining)
+    {
+        VipDaysText.Text = isUser ? "VIP " + ApiService.FormatRemaining(remaining) : "未开通VIP";
+        VipBadge.Visibility = Visibility.Visible;
+        VipBadge.Background = FindResource(isUser ? "PrimaryBrush" : "TextMutedBrush") as Brush;
     }
 
     private async Task LoadMainAnnouncementAsync()

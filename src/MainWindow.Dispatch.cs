@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             }
             _wasVipValid = false;
             _vipWarningShown = 0;
-            LoadVipStatusAsync();
+            ShowVipBadge(isVip, remaining);
             if (_botRunning || _isBotStarting)
             {
                 _config.MasterSwitch = false;
