@@ -183,7 +183,6 @@ public partial class MainWindow : Window
             if (!ok) return;
             if (isVip)
             {
-                _wasVipValid = true;
                 // 1 = under 3 days left, 2 = under 1 day; each level is announced once.
                 int level = remaining <= 1 ? 2 : remaining <= 3 ? 1 : 0;
                 if (level > _vipWarningShown)
@@ -191,14 +190,13 @@ public partial class MainWindow : Window
                 _vipWarningShown = level;
                 return;
             }
-            _wasVipValid = false;
             _vipWarningShown = 0;
             ShowVipBadge(isVip, remaining);
             if (_botRunning || _isBotStarting)
             {
                 _config.MasterSwitch = false;
                 _config.Save();
-                if (_botRunning) StopBotCore(); else RequestCancelBotStartup();
+                RequestCancelBotStartup();
                 var reason = string.IsNullOrEmpty(message) ? "会员已到期" : message;
                 AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = $"[会员] {reason}，Bot 已停止", Timestamp = DateTime.Now });
                 ToastService.Show($"{reason}，Bot 已停止", ToastType.Error);
