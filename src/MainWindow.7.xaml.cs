@@ -205,9 +205,7 @@ namespace MelreRix
             try { _aiReply?.Dispose(); } catch (Exception ex) { LogError(ex); }
 
             // 停止定时器
-            try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
-            try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
-            try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
+            StopRunTimers();
             try { StopEssenceReportTimer(); } catch (Exception ex) { LogError(ex); }
             try { StopStatsReportTimer(); } catch (Exception ex) { LogError(ex); }
 

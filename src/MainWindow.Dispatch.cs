@@ -155,12 +155,18 @@ public partial class MainWindow : Window
     {
         _botRunning = false;
         try { _qqOfficial.Stop(); } catch (Exception ex) { LogError(ex); }
-        try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
-        try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
-        try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
+        StopRunTimers();
         BotButton.Content = "启动 Bot";
         UpdateBotStatusVisual();
         AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
+    }
+
+    /// <summary>停掉运行期定时器（定时消息、整点报时、主动聊天）；各自单独兜底，一个失败不影响其余。</summary>
+    private void StopRunTimers()
+    {
+        try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
+        try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
+        try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
     }
 
     /// <summary>会员定时复检：每 10 分钟查一次，到期前提醒，会员失效时停止 Bot。</summary>
