@@ -270,8 +270,9 @@ namespace MelreRix
                 }
                 else if (_botRunning)
                 {
-                    StopBotCore();
+                    // Logged before stopping, while AddLogEntry still shows rows.
                     AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[远程] 控制台总开关关闭，已停止 Bot", Timestamp = DateTime.Now });
+                    StopBotCore();
                     ToastService.Show("控制台已停止 Bot", ToastType.Info);
                 }
                 return;

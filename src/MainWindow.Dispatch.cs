@@ -153,12 +153,13 @@ public partial class MainWindow : Window
     /// <summary>停止 Bot：断开官方通道，停掉运行期定时器，状态与界面复位。</summary>
     private void StopBotCore()
     {
+        // Logged before the flag drops: AddLogEntry shows rows only while the bot runs or starts.
+        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
         _botRunning = false;
         try { _qqOfficial.Stop(); } catch (Exception ex) { LogError(ex); }
         StopRunTimers();
         BotButton.Content = "启动 Bot";
         UpdateBotStatusVisual();
-        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
     }
 
     /// <summary>停掉运行期定时器（定时消息、整点报时、主动聊天）；各自单独兜底，一个失败不影响其余。</summary>
@@ -202,9 +203,10 @@ public partial class MainWindow : Window
             {
                 _config.MasterSwitch = false;
                 _config.Save();
-                RequestCancelBotStartup();
                 var reason = string.IsNullOrEmpty(message) ? "会员已到期" : message;
+                // Logged before stopping, while AddLogEntry still shows rows.
                 AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = $"[会员] {reason}，Bot 已停止", Timestamp = DateTime.Now });
+                RequestCancelBotStartup();
                 ToastService.Show($"{reason}，Bot 已停止", ToastType.Error);
             }
         }
