@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
@@ -9,8 +8,6 @@ namespace MelreRix
 {
     public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
         {
-            private static readonly HttpClient MediaSniffHttp = CreateMediaSniffHttp();
-
             private static readonly ConcurrentDictionary<string, byte> ScheduledGoneGroups = new ConcurrentDictionary<string, byte>();
 
             private static readonly Regex InlineTokenAll = new Regex(

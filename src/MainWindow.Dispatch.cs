@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
@@ -136,10 +135,6 @@ public partial class MainWindow : Window
     /// <summary>积分数据变动后刷新界面：主窗口不列出积分，只在日志里记下当前账户数。</summary>
     private void RefreshCoinList()
         => AddLogEntry(new MonitorLog { Type = LogType.Info, Message = $"[积分] 积分数据已更新（{_coinData.Coins.Count} 个账户）", Timestamp = DateTime.Now });
-
-    /// <summary>探测媒体类型用的 HttpClient：短超时，只读响应头。</summary>
-    private static HttpClient CreateMediaSniffHttp()
-        => new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
     /// <summary>构造函数里接好的服务事件：监控日志与统计、资源占用。</summary>
     private void SetupEventHandlers()
