@@ -54,8 +54,8 @@ public partial class MainWindow : Window
             QQOfficialService.ActiveInstance = _qqOfficial;
 
             _sender = new SendOrchestrator(_config, _qqOfficial);
-            _sender.OnSendLog += (_, msg) => Dispatcher.Invoke(() => AddLogEntry(new MonitorLog { Type = LogType.Info, Message = msg, Timestamp = DateTime.Now }));
-            _sender.OnBlocked += (_, reason) => Dispatcher.Invoke(() => AddLogEntry(new MonitorLog { Type = LogType.Error, Message = reason, Timestamp = DateTime.Now }));
+            _sender.OnSendLog += (_, msg) => AddLogEntry(new MonitorLog { Type = LogType.Info, Message = msg, Timestamp = DateTime.Now });
+            _sender.OnBlocked += (_, reason) => AddLogEntry(new MonitorLog { Type = LogType.Error, Message = reason, Timestamp = DateTime.Now });
 
             SetupOfficialBotHandlers();
 

@@ -139,10 +139,12 @@ public partial class MainWindow : Window
     /// <summary>构造函数里接好的服务事件：监控日志与统计、资源占用。</summary>
     private void SetupEventHandlers()
     {
-        _monitor.OnLogAdded += (_, log) => Dispatcher.Invoke(() => AddLogEntry(log));
+        // AddLogEntry marshals to the UI thread itself, and the resource monitor raises from a
+        // DispatcherTimer built on the UI thread; only the stats need the hop.
+        _monitor.OnLogAdded += (_, log) => AddLogEntry(log);
         _monitor.OnStatsUpdated += (_, stats) => Dispatcher.Invoke(() => UpdateStats(stats));
-        _resourceMonitor.OnResourceUpdated += (_, _) => Dispatcher.Invoke(() =>
-            StatResource.Text = $"{_resourceMonitor.CpuUsage:0}% / {_resourceMonitor.MemoryPercent:0}%");
+        _resourceMonitor.OnResourceUpdated += (_, _) =>
+            StatResource.Text = $"{_resourceMonitor.CpuUsage:0}% / {_resourceMonitor.MemoryPercent:0}%";
     }
 
     /// <summary>停止 Bot：断开官方通道，停掉运行期定时器，状态与界面复位。</summary>
