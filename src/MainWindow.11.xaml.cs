@@ -18,9 +18,7 @@ namespace MelreRix
         private void ControlHueSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isInitializing) return;
-            double val = e.NewValue;
-            ControlHueValue.Text = $"{(int)val}°";
-            _config.ControlHue = val;
+            _config.ControlHue = e.NewValue;
             _config.Save();
             UpdateControlColorTint();
         }
@@ -28,9 +26,7 @@ namespace MelreRix
         private void BgHueSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isInitializing) return;
-            double val = e.NewValue;
-            BgHueValue.Text = $"{(int)val}°";
-            _config.BgHue = val;
+            _config.BgHue = e.NewValue;
             _config.Save();
             UpdateBgColorTint();
         }
@@ -38,10 +34,7 @@ namespace MelreRix
         private void ControlSaturationSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isInitializing) return;
-            double val = e.NewValue;
-            string sign = val >= 0 ? "+" : "";
-            ControlSaturationValue.Text = $"{sign}{(int)val}%";
-            _config.ControlSaturation = val;
+            _config.ControlSaturation = e.NewValue;
             _config.Save();
             UpdateControlColorTint();
         }
@@ -49,10 +42,7 @@ namespace MelreRix
         private void BgSaturationSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isInitializing) return;
-            double val = e.NewValue;
-            string sign = val >= 0 ? "+" : "";
-            BgSaturationValue.Text = $"{sign}{(int)val}%";
-            _config.BgSaturation = val;
+            _config.BgSaturation = e.NewValue;
             _config.Save();
             UpdateBgColorTint();
         }
@@ -60,10 +50,7 @@ namespace MelreRix
         private void ControlLightnessSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isInitializing) return;
-            double val = e.NewValue;
-            string sign = val >= 0 ? "+" : "";
-            ControlLightnessValue.Text = $"{sign}{(int)val}%";
-            _config.ControlLightness = val;
+            _config.ControlLightness = e.NewValue;
             _config.Save();
             UpdateControlColorTint();
         }

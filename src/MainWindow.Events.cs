@@ -94,7 +94,6 @@ public partial class MainWindow : Window
         if (_isInitializing) return;
         // The slider runs in percent; 80 is stored as 0.8 opacity.
         double opacity = e.NewValue / 100.0;
-        ControlOpacityValue.Text = $"{(int)e.NewValue}%";
         _config.ControlOpacity = opacity;
         _config.Save();
         // The new value is always saved but is only applied while colour tint is enabled.
@@ -105,12 +104,7 @@ public partial class MainWindow : Window
     private void BgBrightnessSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (_isInitializing) return;
-        double brightness = e.NewValue;
-        // Positive values get an explicit "+", e.g. "+20%"; negative values already carry their
-        // own sign.
-        var sign = brightness >= 0 ? "+" : "";
-        BgBrightnessValue.Text = $"{sign}{(int)brightness}%";
-        _config.BackgroundBrightness = brightness;
+        _config.BackgroundBrightness = e.NewValue;
         _config.Save();
         UpdateBgColorTint();
     }
