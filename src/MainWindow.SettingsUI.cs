@@ -58,16 +58,7 @@ public partial class MainWindow : Window
         var end = ParseHm(endStr);
         // A missing or unparsable bound, or equal start and end, means no dark window at all, so
         // auto mode then always wants light.
-        if (start == null || end == null || start == end) return false;
-
-        var time = now.TimeOfDay;
-        // Start before end is a same-day window: 08:00-18:00 covers 08:00 up to but not including
-        // 18:00.
-        if (start < end)
-            return time >= start && time < end;
-        // Otherwise the window wraps midnight: 22:00-06:00 is dark at 23:30 and at 05:59, light at
-        // 06:00.
-        return time >= start || time < end;
+        return start != null && end != null && Services.AppConfig.InWindow(now.TimeOfDay, start.Value, end.Value);
     }
 
     private void EvaluateDarkModeAuto()

@@ -1563,12 +1563,17 @@ namespace MelreRix.Services
             {
                 var ends = part.Split(new[] { '-', '~', '～', '－', '—' }, StringSplitOptions.RemoveEmptyEntries);
                 if (ends.Length != 2 || !TryParseClock(ends[0], out var start) || !TryParseClock(ends[1], out var end)) continue;
-                if (start == end) continue;
-                bool inside = start < end ? now >= start && now < end : now >= start || now < end;
-                if (inside) return true;
+                if (InWindow(now, start, end)) return true;
             }
             return false;
         }
+
+        /// <summary>
+        /// 时刻 t 是否在 [start, end) 内：开始=结束视为无时段；开始早于结束为当天时段（08:00-18:00 不含 18:00），
+        /// 否则跨零点（22:00-06:00 含 23:30 与 05:59，不含 06:00）。
+        /// </summary>
+        public static bool InWindow(TimeSpan t, TimeSpan start, TimeSpan end) =>
+            start != end && (start < end ? t >= start && t < end : t >= start || t < end);
 
         private static bool TryParseClock(string s, out TimeSpan v)
         {
