@@ -1473,7 +1473,8 @@ namespace MelreRix.Services
         /// <summary>把文本里的群 openid 换成群备注（没有备注时换成已配对的群号），用于日志显示与上传。</summary>
         public string ReplaceGroupIdsWithAlias(string? text)
         {
-            if (string.IsNullOrEmpty(text)) return text ?? "";
+            // Called for every log entry: the group list is parsed only when the text holds an openid.
+            if (string.IsNullOrEmpty(text) || !OpenIdInTextRegex.IsMatch(text)) return text ?? "";
             var aliases = GroupAliases();
             return OpenIdInTextRegex.Replace(text, m =>
             {
