@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 
         if (msg == "菜单" || msg.StartsWith("菜单 "))
         {
-            if (_config.IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
+            if (IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
         }
         if (_config.CheckInEnabled && msg == _config.TriggerCheckIn) { await HandleCheckInAsync(groupId, userId, msgId); return; }
         if (_config.BankEnabled)
@@ -111,6 +111,18 @@ public partial class MainWindow : Window
         if (!int.TryParse(rest, out var n) || n <= 0) return false;
         topN = n;
         return true;
+    }
+
+    /// <summary>菜单开关按群覆盖：MenuGroupSettings 每行「群号|on」或「群号|off」，未配置的群跟随全局。</summary>
+    private bool IsMenuEnabledFor(string groupId)
+    {
+        foreach (var line in (_config.MenuGroupSettings ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var parts = line.Split('|', StringSplitOptions.TrimEntries);
+            if (parts.Length == 2 && _config.GroupMatches(parts[0], groupId))
+                return parts[1].Equals("on", StringComparison.OrdinalIgnoreCase);
+        }
+        return _config.MenuEnabled;
     }
 
     /// <summary>发言排行榜：指令与定时发送共用；定时发送时当日无记录的群静默跳过。</summary>

@@ -1546,13 +1546,6 @@ namespace MelreRix.Services
             return (size, count);
         }
 
-        /// <summary>菜单开关按群覆盖：MenuGroupSettings 每行「群号|on」或「群号|off」（恰好两段），未配置的群跟随全局。</summary>
-        public bool IsMenuEnabledFor(string? groupId)
-        {
-            var f = FindGroupLine(MenuGroupSettings, groupId, x => x.Length == 1);
-            return f != null ? f[0].Equals("on", StringComparison.OrdinalIgnoreCase) : MenuEnabled;
-        }
-
         /// <summary>
         /// 时段是否包含 t：「23-7」或「23:00-07:30」，多个用逗号分隔；开始晚于结束即跨零点，开始=结束视为无效。
         /// </summary>
