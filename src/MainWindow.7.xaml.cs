@@ -205,9 +205,7 @@ namespace MelreRix
             try { _aiReply?.Dispose(); } catch (Exception ex) { LogError(ex); }
 
             // 停止定时器
-            try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
-            try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
-            try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
+            StopRunTimers();
             try { StopEssenceReportTimer(); } catch (Exception ex) { LogError(ex); }
             try { StopStatsReportTimer(); } catch (Exception ex) { LogError(ex); }
 
@@ -272,8 +270,9 @@ namespace MelreRix
                 }
                 else if (_botRunning)
                 {
-                    StopBotCore();
+                    // Logged before stopping, while AddLogEntry still shows rows.
                     AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[远程] 控制台总开关关闭，已停止 Bot", Timestamp = DateTime.Now });
+                    StopBotCore();
                     ToastService.Show("控制台已停止 Bot", ToastType.Info);
                 }
                 return;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
@@ -22,8 +21,9 @@ public partial class MainWindow : Window
         var msgId = args.MessageId;
         var raw = args.Content ?? "";
         var msg = CleanCqCodes(raw).Trim();
+        var monitored = IsGroupMonitored(groupId);
 
-        if (IsGroupMonitored(groupId))
+        if (monitored)
         {
             _lastGroupMessageTime[groupId] = DateTime.Now;
             if (_config.MessageStatsEnabled) RecordMessageStat(groupId, userId);
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         {
             if (IsMenuEnabledFor(groupId)) { await HandleMenuAsync(groupId, userId, msgId, msg.Length > 2 ? msg[2..].Trim() : null); return; }
         }
-        if (_config.CheckInEnabled && msg == Word(_config.CheckInTriggerWord, "签到")) { await HandleCheckInAsync(groupId, userId, msgId); return; }
+        if (_config.CheckInEnabled && msg == _config.TriggerCheckIn) { await HandleCheckInAsync(groupId, userId, msgId); return; }
         if (_config.BankEnabled)
         {
             if (msg == _config.TriggerBankDeposit && await HandleBankDepositAsync(groupId, userId, args, msgId)) return;
@@ -55,8 +55,8 @@ public partial class MainWindow : Window
         }
         if (msg.StartsWith("合并账号") && await HandleAccountMergeAsync(groupId, userId, args, msgId)) return;
         if (await HandleQQBindCommandAsync(args.NickName, userId, groupId, msg, msgId)) return;
-        if (_config.GroupWifeEnabled && msg == Word(_config.GroupWifeTriggerWord, "缘分") && await HandleGroupWifeAsync(groupId, userId, msgId)) return;
-        if (_config.GroupHandsomeEnabled && msg == Word(_config.GroupHandsomeTriggerWord, "男神") && await HandleGroupHandsomeAsync(groupId, userId, msgId)) return;
+        if (_config.GroupWifeEnabled && msg == _config.TriggerGroupWife && await HandleGroupWifeAsync(groupId, userId, msgId)) return;
+        if (_config.GroupHandsomeEnabled && msg == _config.TriggerGroupHandsome && await HandleGroupHandsomeAsync(groupId, userId, msgId)) return;
 
         if (await HandleGomokuMoveAsync(args)) return;
         if (IsGomokuEndCommand(msg) && await HandleGomokuEndAsync(args)) return;
@@ -65,25 +65,25 @@ public partial class MainWindow : Window
 
         if (_config.MessageStatsEnabled && TryParseStatsCommand(msg, out var topN)
             && await HandleMessageStatsAsync(groupId, topN, msgId, isTimerReport: false)) return;
-        if (_config.EssenceManagerEnabled && msg == Word(_config.EssenceReportCommand, "精华日报") && IsGroupMonitored(groupId))
+        if (_config.EssenceManagerEnabled && msg == _config.TriggerEssenceReport && monitored)
         {
             await PublishDailyEssenceReportAsync(groupId, userId, msgId);
             return;
         }
-        if (_config.MemeCaptionEnabled && IsGroupMonitored(groupId) && await HandleMemeCaptionAsync(args)) return;
+        if (_config.MemeCaptionEnabled && monitored && await HandleMemeCaptionAsync(args)) return;
         // The handler applies the per-group override (AIImageGroupSettings) over the global switch itself.
-        if (IsGroupMonitored(groupId) && await HandleTextToImageCommandAsync(args)) return;
+        if (monitored && await HandleTextToImageCommandAsync(args)) return;
         // The duel fires on any message containing its word and 问一问 on any keyword inside a message,
         // so both come after the explicit commands and running sessions above, which they would swallow.
         if (_config.RobberyEnabled && msg.Contains(_config.TriggerRobbery) && await HandleRobberyAsync(groupId, userId, args, msgId)) return;
-        if (_config.WenYiWenEnabled && IsGroupMonitored(groupId) && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
+        if (_config.WenYiWenEnabled && monitored && await HandleWenYiWenAsync(groupId, userId, msg, msgId)) return;
 
         // Images and videos go into the AI context (and sticker learning) before the reply, which
         // then skips re-adding the same message.
         await HandleGroupAIMessage(args);
         // Gallery stickers matched on the member's own words; not awaited, so its random delay
         // does not hold back the AI reply (which may add its own sticker matched on the reply).
-        if (_config.StickerReplyEnabled && _config.StickerMatchUserMessage && IsGroupMonitored(groupId) && msg.Length > 0)
+        if (_config.StickerReplyEnabled && _config.StickerMatchUserMessage && monitored && msg.Length > 0)
             _ = TrySendStickerReplyAsync(groupId, userId, msg, msgId);
 
         if (!_config.AIReplyEnabled || msg.Length == 0 || _config.IsInAIReplyQuietHours(DateTime.Now) || IsAIReplyBlockedUser(userId, args.NickName)) return;
@@ -100,14 +100,11 @@ public partial class MainWindow : Window
         return false;
     }
 
-    private static string Word(string? configured, string fallback)
-        => string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();
-
     /// <summary>解析「发言排行」指令：可带 +N 或 N 指定名次数，未指定时取默认条数。</summary>
     private bool TryParseStatsCommand(string msg, out int topN)
     {
         topN = Math.Max(1, _config.MessageStatsTopN);
-        var word = Word(_config.MessageStatsTriggerCommand, "发言排行");
+        var word = _config.TriggerMessageStats;
         if (!msg.StartsWith(word)) return false;
         var rest = msg[word.Length..].Trim().TrimStart('+', '＋').Trim();
         if (rest.Length == 0) return true;
@@ -151,30 +148,35 @@ public partial class MainWindow : Window
     private void RefreshCoinList()
         => AddLogEntry(new MonitorLog { Type = LogType.Info, Message = $"[积分] 积分数据已更新（{_coinData.Coins.Count} 个账户）", Timestamp = DateTime.Now });
 
-    /// <summary>探测媒体类型用的 HttpClient：短超时，只读响应头。</summary>
-    private static HttpClient CreateMediaSniffHttp()
-        => new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-
     /// <summary>构造函数里接好的服务事件：监控日志与统计、资源占用。</summary>
     private void SetupEventHandlers()
     {
-        _monitor.OnLogAdded += (_, log) => Dispatcher.Invoke(() => AddLogEntry(log));
+        // AddLogEntry marshals to the UI thread itself, and the resource monitor raises from a
+        // DispatcherTimer built on the UI thread; only the stats need the hop.
+        _monitor.OnLogAdded += (_, log) => AddLogEntry(log);
         _monitor.OnStatsUpdated += (_, stats) => Dispatcher.Invoke(() => UpdateStats(stats));
-        _resourceMonitor.OnResourceUpdated += (_, _) => Dispatcher.Invoke(() =>
-            StatResource.Text = $"{_resourceMonitor.CpuUsage:0}% / {_resourceMonitor.MemoryPercent:0}%");
+        _resourceMonitor.OnResourceUpdated += (_, _) =>
+            StatResource.Text = $"{_resourceMonitor.CpuUsage:0}% / {_resourceMonitor.MemoryPercent:0}%";
     }
 
     /// <summary>停止 Bot：断开官方通道，停掉运行期定时器，状态与界面复位。</summary>
     private void StopBotCore()
     {
+        // Logged before the flag drops: AddLogEntry shows rows only while the bot runs or starts.
+        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
         _botRunning = false;
         try { _qqOfficial.Stop(); } catch (Exception ex) { LogError(ex); }
+        StopRunTimers();
+        BotButton.Content = "启动 Bot";
+        UpdateBotStatusVisual();
+    }
+
+    /// <summary>停掉运行期定时器（定时消息、整点报时、主动聊天）；各自单独兜底，一个失败不影响其余。</summary>
+    private void StopRunTimers()
+    {
         try { StopTimerSystem(); } catch (Exception ex) { LogError(ex); }
         try { StopHourlyChime(); } catch (Exception ex) { LogError(ex); }
         try { StopProactiveChatTimer(); } catch (Exception ex) { LogError(ex); }
-        BotButton.Content = "启动 Bot";
-        UpdateBotStatusVisual();
-        AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[Bot] 已停止", Timestamp = DateTime.Now });
     }
 
     /// <summary>会员定时复检：每 10 分钟查一次，到期前提醒，会员失效时停止 Bot。</summary>
@@ -197,7 +199,6 @@ public partial class MainWindow : Window
             if (!ok) return;
             if (isVip)
             {
-                _wasVipValid = true;
                 // 1 = under 3 days left, 2 = under 1 day; each level is announced once.
                 int level = remaining <= 1 ? 2 : remaining <= 3 ? 1 : 0;
                 if (level > _vipWarningShown)
@@ -205,16 +206,16 @@ public partial class MainWindow : Window
                 _vipWarningShown = level;
                 return;
             }
-            _wasVipValid = false;
             _vipWarningShown = 0;
-            LoadVipStatusAsync();
+            ShowVipBadge(isVip, remaining);
             if (_botRunning || _isBotStarting)
             {
                 _config.MasterSwitch = false;
                 _config.Save();
-                if (_botRunning) StopBotCore(); else RequestCancelBotStartup();
                 var reason = string.IsNullOrEmpty(message) ? "会员已到期" : message;
+                // Logged before stopping, while AddLogEntry still shows rows.
                 AddLogEntry(new MonitorLog { Type = LogType.Warning, Message = $"[会员] {reason}，Bot 已停止", Timestamp = DateTime.Now });
+                RequestCancelBotStartup();
                 ToastService.Show($"{reason}，Bot 已停止", ToastType.Error);
             }
         }

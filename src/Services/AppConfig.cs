@@ -113,7 +113,8 @@ namespace MelreRix.Services
 
         // —— 账号 / 云同步 / 服务地址 ——
         /// <summary>账号与云同步服务地址</summary>
-        public string AccountApiBaseUrl { get; set; } = "https://www.cloud-service.example/api";
+        public string AccountApiBaseUrl { get; set; } = DefaultAccountApiBaseUrl;
+        private const string DefaultAccountApiBaseUrl = "https://www.cloud-service.example/api";
         /// <summary>云端配置修订号</summary>
         public int CloudRevision { get; set; }
         /// <summary>本机设备 ID（云同步识别本机）</summary>
@@ -1174,6 +1175,18 @@ namespace MelreRix.Services
         [JsonIgnore] public string TriggerBankQuery => Word(BankQueryTriggerWord, "小金库");
         /// <summary>切磋的触发词（留空回退「切磋」）</summary>
         [JsonIgnore] public string TriggerRobbery => Word(RobberyTriggerWord, "切磋");
+        /// <summary>签到的触发词（留空回退「签到」）</summary>
+        [JsonIgnore] public string TriggerCheckIn => Word(CheckInTriggerWord, "签到");
+        /// <summary>今日缘分的触发词（留空回退「缘分」）</summary>
+        [JsonIgnore] public string TriggerGroupWife => Word(GroupWifeTriggerWord, "缘分");
+        /// <summary>今日男神的触发词（留空回退「男神」）</summary>
+        [JsonIgnore] public string TriggerGroupHandsome => Word(GroupHandsomeTriggerWord, "男神");
+        /// <summary>精华日报的触发指令（留空回退「精华日报」）</summary>
+        [JsonIgnore] public string TriggerEssenceReport => Word(EssenceReportCommand, "精华日报");
+        /// <summary>发言排行的触发指令（留空回退「发言排行」）</summary>
+        [JsonIgnore] public string TriggerMessageStats => Word(MessageStatsTriggerCommand, "发言排行");
+        /// <summary>账号服务器地址（去掉末尾「/」；留空回退默认地址），ApiService 与 PersonaService 共用</summary>
+        [JsonIgnore] public string AccountApiBase => Word(AccountApiBaseUrl, DefaultAccountApiBaseUrl).TrimEnd('/');
 
         private static string Word(string? configured, string fallback) =>
             string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim();
@@ -1446,10 +1459,22 @@ namespace MelreRix.Services
             return string.Equals(ResolveGroupId(configured), target, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// 群是否在监控白名单里。条目可以是已配对的 QQ 群号或 32 位群 openid；白名单为空或没有任何可识别的条目时
+        /// 监控全部群，后一种情况 whitelistIgnored 为 true（供调用方提醒）。
+        /// </summary>
+        public bool IsGroupMonitored(string groupId, out bool whitelistIgnored)
+        {
+            var list = MonitoredGroups ?? new List<string>();
+            whitelistIgnored = list.Count > 0 && !list.Any(g => LooksLikeGroupOpenId(g) || IsMappedGroupNumber(g));
+            return list.Count == 0 || whitelistIgnored || list.Any(g => GroupMatches(g, groupId));
+        }
+
         /// <summary>把文本里的群 openid 换成群备注（没有备注时换成已配对的群号），用于日志显示与上传。</summary>
         public string ReplaceGroupIdsWithAlias(string? text)
         {
-            if (string.IsNullOrEmpty(text)) return text ?? "";
+            // Called for every log entry: the group list is parsed only when the text holds an openid.
+            if (string.IsNullOrEmpty(text) || !OpenIdInTextRegex.IsMatch(text)) return text ?? "";
             var aliases = GroupAliases();
             return OpenIdInTextRegex.Replace(text, m =>
             {
@@ -1532,12 +1557,17 @@ namespace MelreRix.Services
             {
                 var ends = part.Split(new[] { '-', '~', '～', '－', '—' }, StringSplitOptions.RemoveEmptyEntries);
                 if (ends.Length != 2 || !TryParseClock(ends[0], out var start) || !TryParseClock(ends[1], out var end)) continue;
-                if (start == end) continue;
-                bool inside = start < end ? now >= start && now < end : now >= start || now < end;
-                if (inside) return true;
+                if (InWindow(now, start, end)) return true;
             }
             return false;
         }
+
+        /// <summary>
+        /// 时刻 t 是否在 [start, end) 内：开始=结束视为无时段；开始早于结束为当天时段（08:00-18:00 不含 18:00），
+        /// 否则跨零点（22:00-06:00 含 23:30 与 05:59，不含 06:00）。
+        /// </summary>
+        public static bool InWindow(TimeSpan t, TimeSpan start, TimeSpan end) =>
+            start != end && (start < end ? t >= start && t < end : t >= start || t < end);
 
         private static bool TryParseClock(string s, out TimeSpan v)
         {
