@@ -494,6 +494,7 @@ public partial class MainWindow : Window
                     Timestamp = DateTime.Now,
                     GroupId = args.GroupId
                 }));
+                await _config.ApplyReplyDelayAsync();
                 await SendAiTextReplyAsync(args.GroupId, args.UserId, result.Content, msgId: args.MessageId);
                 if (_config.AIContextMemoryEnabled && !string.IsNullOrWhiteSpace(args.GroupId) && !string.IsNullOrWhiteSpace(result.Content))
                 {
@@ -527,6 +528,7 @@ public partial class MainWindow : Window
                     // Stickers are sent only when the reply actually went out as text.
                     if (!await TryConvertTextReplyToVoiceAsync(args.GroupId, args.UserId, mentioned, voiceIntent, cleanMessage.Length, result.Content!, args.MessageId))
                     {
+                        await _config.ApplyReplyDelayAsync();
                         await SendAiTextReplyAsync(args.GroupId, args.UserId, result.Content!, ShouldAtUserWhenReplying(mentioned), args.MessageId);
                         if (_config.StickerReplyEnabled && _config.StickerMatchAiReply && !string.IsNullOrWhiteSpace(result.Content))
                             await TrySendStickerReplyAsync(args.GroupId, args.UserId, result.Content!, args.MessageId);
@@ -655,7 +657,7 @@ public partial class MainWindow : Window
             return;
         }
         var ctx = new SendContext { MsgId = msgId, GroupId = groupId, UserId = userId };
-        var (success, _) = await _sender.SendAsync(ctx, $"[CQ:at,qq={userId}] {cq}");
+        var (success, _) = await _sender.SendAsync(ctx, atUser ? $"[CQ:at,qq={userId}] {cq}" : cq);
         if (success)
         {
             _aiImageReplyCount++;

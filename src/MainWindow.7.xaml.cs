@@ -546,9 +546,29 @@ namespace MelreRix
             var win = new SettingsWindow(_config, _coinData, _cloudSync);
             win.ShowDialog();
             
-            // 设置保存后刷新 AI 服务配置（热更新，Bot 不重连）
-            // 若此前因 API Key 为空而从未创建实例，保存后要按"是否有配置"补建一次，
-            // 否则只有重启才能让 AI 回复通道生效。
+            RebuildAiReplyService();
+
+            // 保存定时消息设置后立即重排计划（设置窗口关闭后即时应用，无需重启 Bot）
+            RefreshTimerSystemSchedule("定时消息设置已更新");
+
+            // 精华管理定时播报配置热生效（关闭终止任务，若新设置需要则按当前状态重新拉起）
+            StopEssenceReportTimer();
+            if (_config.EssenceManagerEnabled && _config.EssenceDailyReportEnabled)
+                StartEssenceReportTimer();
+            // 群聊统计定时播报
+            StopStatsReportTimer();
+            if (_config.MessageStatsEnabled && _config.MessageStatsAutoSendEnabled)
+                StartStatsReportTimer();
+            // 重新加载审核服务，让下一次匹配拿到最新词库
+            _monitor?.ReloadModerationServices();
+
+            // 热更新生效反馈：让用户在日志区确认保存已被消费
+            AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[设置] 配置已保存，热更新生效（Bot 保持运行，未重连）", Timestamp = DateTime.Now });
+        }
+
+        /// <summary>设置保存后刷新 AI 服务配置（热更新，Bot 不重连）；若此前因 API Key 为空而从未创建实例，按"是否有配置"补建一次。</summary>
+        private void RebuildAiReplyService()
+        {
             if (_aiReply != null)
             {
                 // 延迟释放旧实例，避免正在处理请求的回调命中已释放的 HttpClient（ObjectDisposedException）
@@ -570,23 +590,6 @@ namespace MelreRix
             {
                 _aiReply = new AiReplyService(_config);
             }
-            
-            // 保存定时消息设置后立即重排计划（设置窗口关闭后即时应用，无需重启 Bot）
-            RefreshTimerSystemSchedule("定时消息设置已更新");
-
-            // 精华管理定时播报配置热生效（关闭终止任务，若新设置需要则按当前状态重新拉起）
-            StopEssenceReportTimer();
-            if (_config.EssenceManagerEnabled && _config.EssenceDailyReportEnabled)
-                StartEssenceReportTimer();
-            // 群聊统计定时播报
-            StopStatsReportTimer();
-            if (_config.MessageStatsEnabled && _config.MessageStatsAutoSendEnabled)
-                StartStatsReportTimer();
-            // 重新加载审核服务，让下一次匹配拿到最新词库
-            _monitor?.ReloadModerationServices();
-
-            // 热更新生效反馈：让用户在日志区确认保存已被消费
-            AddLogEntry(new MonitorLog { Type = LogType.Info, Message = "[设置] 配置已保存，热更新生效（Bot 保持运行，未重连）", Timestamp = DateTime.Now });
         }
         
         // 图片监控开关

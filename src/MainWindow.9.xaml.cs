@@ -344,9 +344,11 @@ namespace MelreRix
             var cancelCommand = (_config.TextToImageCancelCommand ?? "").Trim();
             if (cancelCommand.Length > 0 && string.Equals(rawMessage, cancelCommand, StringComparison.OrdinalIgnoreCase))
             {
-                if (_imageGenCancels.TryGetValue(stateKey, out var cts))
+                // A member still in the waiting stage (after 「文生图」 alone) has no job yet; ending the session cancels it.
+                bool wasWaiting = _textToImageSessions.TryRemove(stateKey, out _);
+                if (_imageGenCancels.TryGetValue(stateKey, out var cts) || wasWaiting)
                 {
-                    cts.Cancel();
+                    cts?.Cancel();
                     AddLogEntry(new MonitorLog { Type = LogType.Info, Message = $"[文生图] {userId} 已请求取消本次生图", Timestamp = DateTime.Now, GroupId = groupId, UserId = userId });
                 }
                 else await _sender.SendAsync(new SendContext { MsgId = args.MessageId, GroupId = groupId, UserId = userId }, $"[CQ:at,qq={userId}] 当前没有进行中的生图任务哦~");

@@ -100,13 +100,16 @@ public partial class MainWindow : Window
         return false;
     }
 
-    /// <summary>解析「发言排行」指令：可带 +N 或 N 指定名次数，未指定时取默认条数。</summary>
+    /// <summary>解析「发言排行」或「发言排行榜」指令：可带 +N 或 N 指定名次数，未指定时取默认条数。</summary>
     private bool TryParseStatsCommand(string msg, out int topN)
     {
         topN = Math.Max(1, _config.MessageStatsTopN);
         var word = _config.TriggerMessageStats;
         if (!msg.StartsWith(word)) return false;
-        var rest = msg[word.Length..].Trim().TrimStart('+', '＋').Trim();
+        var rest = msg[word.Length..];
+        // The feature's own name 「发言排行榜」 is the default word plus 「榜」.
+        if (rest.StartsWith('榜')) rest = rest[1..];
+        rest = rest.Trim().TrimStart('+', '＋').Trim();
         if (rest.Length == 0) return true;
         if (!int.TryParse(rest, out var n) || n <= 0) return false;
         topN = n;

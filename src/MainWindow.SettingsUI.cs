@@ -95,9 +95,24 @@ public partial class MainWindow : Window
         if (featureTag == null) return;
         var window = new FeatureSettingWindow(_config, featureTag) { Owner = this };
         window.ShowDialog();
-        // Only a saved timer dialog reschedules; cancelling leaves the existing schedule alone.
-        if (featureTag == "TimerSystem" && window.Saved)
+        // Only a saved dialog reschedules; cancelling leaves the existing schedule alone.
+        if (!window.Saved) return;
+        if (featureTag == "TimerSystem")
             RefreshTimerSystemSchedule("定时消息设置已保存");
+        else if (featureTag == "EssenceManager")
+        {
+            StopEssenceReportTimer();
+            if (_config.EssenceManagerEnabled && _config.EssenceDailyReportEnabled)
+                StartEssenceReportTimer();
+        }
+        else if (featureTag == "MessageStats")
+        {
+            StopStatsReportTimer();
+            if (_config.MessageStatsEnabled && _config.MessageStatsAutoSendEnabled)
+                StartStatsReportTimer();
+        }
+        // The 文生图 window holds image provider keys, which AiReplyService reads when it is built.
+        RebuildAiReplyService();
     }
 
     private void AiModerationSetting_Click(object sender, RoutedEventArgs e)
@@ -121,16 +136,8 @@ public partial class MainWindow : Window
         RefreshTogglesFromConfig();
         if (!string.IsNullOrEmpty(_config.StickerFolder))
             _stickerReply.SetFolder(_config.StickerFolder);
-        // 重建 AI 回复服务，旧实例延迟 60 秒后释放
-        if (_aiReply != null)
-        {
-            var oldReply = _aiReply;
-            Task.Run(async () =>
-            {
-                try { await Task.Delay(60000); oldReply.Dispose(); } catch { }
-            });
-            _aiReply = new Services.AiReplyService(_config);
-        }
+        // 重建 AI 回复服务（未曾创建时按已填的 Key 补建），旧实例延迟 60 秒后释放
+        RebuildAiReplyService();
         // Always stopped first so a changed setting never leaves two proactive timers running.
         StopProactiveChatTimer();
         if (_config.AIProactiveChatEnabled)

@@ -237,7 +237,7 @@ public partial class AiReplyService : IDisposable
                 customWeatherFormat: string.IsNullOrWhiteSpace(_config.AIToolWeatherFormat) ? "wttr" : _config.AIToolWeatherFormat.Trim());
             if (ok && !string.IsNullOrWhiteSpace(reply))
             {
-                var toolSafe = FilterLinks(reply!);
+                var toolSafe = ApplyLinkFilter(reply!);
                 if (!string.IsNullOrWhiteSpace(toolSafe))
                     return new AiReplyResult { Type = ReplyType.Text, Content = toolSafe, Success = true, Error = "" };
             }
@@ -288,7 +288,7 @@ public partial class AiReplyService : IDisposable
                     return new AiReplyResult { Type = ReplyType.Text, Content = "", Success = false, Error = error };
 
                 // 若含链接则换个提示词重试
-                string safe = FilterLinks(content ?? "");
+                string safe = ApplyLinkFilter(content ?? "");
                 // An empty result from FilterLinks counts as a blocked link, whether the model
                 // sent only a link or sent nothing at all. Either way it costs one retry.
                 if (string.IsNullOrWhiteSpace(safe))
@@ -714,7 +714,7 @@ public partial class AiReplyService : IDisposable
                     return new AiReplyResult { Type = ReplyType.Voice, Content = "", Success = false, Error = $"文字生成失败: {error}" };
 
                 // 过滤后若含链接则换个提示词重试，重试耗尽仍带链接才整体拦截。
-                string safeText = FilterLinks(contentResult ?? "");
+                string safeText = ApplyLinkFilter(contentResult ?? "");
                 if (string.IsNullOrWhiteSpace(safeText))
                     { if (!retryHints.Contains(LinkBanRetryHint)) retryHints.Add(LinkBanRetryHint); continue; }
                 if (PersonaGuardOn && DisclosesAiIdentity(safeText))
@@ -958,6 +958,9 @@ public partial class AiReplyService : IDisposable
         if (string.IsNullOrWhiteSpace(text)) return "";
         return LinkUrlRegex.IsMatch(text) ? "" : text.Trim();
     }
+
+    /// <summary>「过滤回复中的链接」开启时按 FilterLinks 拦截，关闭时原样返回（去首尾空白）。</summary>
+    private string ApplyLinkFilter(string text) => _config.AIReplyLinkFilterEnabled ? FilterLinks(text) : text.Trim();
 
     /// <summary>去除 Markdown 格式（标题/粗斜体/删除线/行内代码/代码块围栏/引用/列表符号/图片与链接语法），保留文字内容，让回复像真人聊天。</summary>
     public static string StripMarkdownFormatting(string text)

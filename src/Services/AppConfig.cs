@@ -1076,7 +1076,7 @@ namespace MelreRix.Services
         /// <summary>成功附加文案</summary>
         public string GroupHandsomeSuccessText { get; set; } = "";
         /// <summary>触发词（对外可见，默认低风险说法）</summary>
-        public string GroupHandsomeTriggerWord { get; set; } = "男神";
+        public string GroupHandsomeTriggerWord { get; set; } = "今日男神";
         /// <summary>每次消耗积分（0=免费，官方版强制0）</summary>
         public long GroupWifeCost { get; set; } = 0;
         /// <summary>今日缘分开关</summary>
@@ -1090,7 +1090,7 @@ namespace MelreRix.Services
         /// <summary>成功附加文案</summary>
         public string GroupWifeSuccessText { get; set; } = "";
         /// <summary>触发词（对外可见，默认低风险说法）</summary>
-        public string GroupWifeTriggerWord { get; set; } = "缘分";
+        public string GroupWifeTriggerWord { get; set; } = "今日缘分";
         /// <summary>疑似风控/接口异常时的兜底消息</summary>
         public string LikeMeFailText { get; set; } = "点赞暂时不可用，请稍后再试~";
         /// <summary>点赞失败时发送的提示（对方赞满/非好友受限）</summary>
@@ -1584,10 +1584,16 @@ namespace MelreRix.Services
         public bool IsInVoiceNightHours(DateTime t) => InTimeRanges(AIVoiceNightHours, t);
 
         /// <summary>发送语音回复前的随机延迟（VoiceReplyDelayMinSec~VoiceReplyDelayMaxSec 秒）。</summary>
-        public Task ApplyVoiceReplyDelayAsync()
+        public Task ApplyVoiceReplyDelayAsync() => RandomDelayAsync(VoiceReplyDelayMinSec, VoiceReplyDelayMaxSec);
+
+        /// <summary>发送 AI 文字回复前的随机延迟（ReplyDelayMinSec~ReplyDelayMaxSec 秒），模拟打字节奏。</summary>
+        public Task ApplyReplyDelayAsync() => RandomDelayAsync(ReplyDelayMinSec, ReplyDelayMaxSec);
+
+        /// <summary>在 min~max 秒之间随机取整数秒等待；max 不大于 0 时不等待。</summary>
+        private static Task RandomDelayAsync(int minSec, int maxSec)
         {
-            int min = Math.Max(0, VoiceReplyDelayMinSec);
-            int max = Math.Max(min, VoiceReplyDelayMaxSec);
+            int min = Math.Max(0, minSec);
+            int max = Math.Max(min, maxSec);
             if (max <= 0) return Task.CompletedTask;
             return Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(min, max + 1)));
         }

@@ -25,6 +25,23 @@ namespace MelreRix.Tests
         }
 
         [Fact]
+        public async Task GetReplyAsyncKeepsALinkOnlyWhileTheLinkFilterIsOff()
+        {
+            var baseUrl = await TestEnv.StandInAsync();
+            foreach (var filterOn in new[] { true, false })
+            {
+                using var ai = new AiReplyService(new AppConfig
+                {
+                    ZhipuAIApiKey = "test-key",
+                    AIApiBaseUrl = baseUrl + "/v1",
+                    AIReplyLinkFilterEnabled = filterOn
+                });
+                var reply = await ai.GetReplyAsync("去 example.com 看看", enableImage: false, enableVoice: false);
+                Assert.Equal(!filterOn, reply.Success && reply.Content.Contains("example.com"));
+            }
+        }
+
+        [Fact]
         public async Task SynthesizeVoiceAsyncReadsTheCleanedReplyAloud()
         {
             var baseUrl = await TestEnv.StandInAsync();
