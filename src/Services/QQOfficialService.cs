@@ -571,12 +571,13 @@ namespace MelreRix.Services
         }
 
         /// <summary>
-        /// 上传 Markdown 引用图，返回平台图片 URL（用于 ![img #Wpx #Hpx](url)）。
+        /// 上传 Markdown 引用图，返回平台图片引用 qqbot-media://{图片 id}（用于 ![img #Wpx #Hpx](引用)）。
         /// </summary>
         public async Task<(bool ok, string fileInfo, string err)> UploadMarkdownImageAsync(byte[] bytes, string mime, string fileName)
         {
             // The public API documents no endpoint for markdown image material; this uses the plainest
-            // one in line with the files endpoints: POST /v2/markdown/images {file_data, content_type, file_name} → {url}.
+            // one in line with the files endpoints: POST /v2/markdown/images {file_data, content_type, file_name}
+            // → {url: "qqbot-media://<id>"}, the reference SendOrchestrator embeds and its bare-link scan skips.
             var body = new JObject
             {
                 ["file_data"] = Convert.ToBase64String(bytes),

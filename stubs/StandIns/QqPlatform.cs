@@ -32,6 +32,8 @@ namespace StandIns
         private static readonly Dictionary<string, StoredFile> Files = new();
         private static readonly List<JObject> SentLog = new();
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+        // Markdown material images are referenced as qqbot-media://<file_uuid>.
+        private const string MediaScheme = "qqbot-media://";
         private static readonly Regex MdImage = new(@"!\[[^\]]*\]\((?<url>[^)\s]+)\)");
 
         private sealed class BotApp
@@ -408,7 +410,6 @@ namespace StandIns
             if (TokenRefusal(c, out var appId) is { } denied) return denied;
             var b = await StandInHost.ReadJsonAsync(c.Request);
             if (b == null) return Error(400, 40000000, "请求体不是有效的 JSON");
-            string baseUrl = $"{c.Request.Scheme}://{c.Request.Host}/download";
             lock (Gate)
             {
                 var refusal = CheckTarget(appId, scope);
@@ -422,8 +423,9 @@ namespace StandIns
                     case 2:
                         var md = b["markdown"]?.Value<string>("content") ?? "";
                         if (md.Trim().Length == 0) return Error(400, 40034002, "markdown.content 不能为空");
-                        // Markdown may only show images hosted by the platform.
-                        if (MdImage.Matches(md).Any(m => !m.Groups["url"].Value.StartsWith(baseUrl, StringComparison.Ordinal)))
+                        // Markdown may only show images uploaded as markdown material, by their qqbot-media:// reference.
+                        if (MdImage.Matches(md).Any(m => !m.Groups["url"].Value.StartsWith(MediaScheme, StringComparison.Ordinal)
+                                || !Files.Values.Any(f => f.Uuid == m.Groups["url"].Value[MediaScheme.Length..] && f.AppId == appId && f.Scope == "markdown")))
                             return Error(400, 50015911, "markdown 图片必须为平台图片");
                         break;
                     case 7:
@@ -503,7 +505,7 @@ namespace StandIns
                 if (scope == "markdown")
                 {
                     Record(appId, scope, "markdown_image", upload, file.Uuid);
-                    return Json(new JObject { ["url"] = $"{c.Request.Scheme}://{c.Request.Host}/download?file_uuid={file.Uuid}" });
+                    return Json(new JObject { ["url"] = MediaScheme + file.Uuid });
                 }
                 var reply = new JObject { ["file_uuid"] = file.Uuid, ["file_info"] = fileInfo, ["ttl"] = FileTtlSeconds };
                 Record(appId, scope, "upload", upload, file.Uuid);

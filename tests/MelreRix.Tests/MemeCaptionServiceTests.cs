@@ -22,8 +22,9 @@ namespace MelreRix.Tests
 
             // A group image as the bot sees it: a URL on the QQ platform's media host.
             var qq = new QQOfficialService(await QQOfficialServiceTests.NewBotConfigAsync("meme-app"));
-            var (ok, url, err) = await qq.UploadMarkdownImageAsync(Convert.FromBase64String(Png1x1), "image/png", "a.png");
+            var (ok, reference, err) = await qq.UploadMarkdownImageAsync(Convert.FromBase64String(Png1x1), "image/png", "a.png");
             Assert.True(ok, err);
+            var url = await TestEnv.StandInAsync() + "/download?file_uuid=" + reference["qqbot-media://".Length..];
 
             Assert.Equal((true, "请发文字"), await meme.SetImageAsync("g1", "u1", url));
             Assert.Equal(MemeCaptionStage.WaitingText, meme.GetStage("g1", "u1"));

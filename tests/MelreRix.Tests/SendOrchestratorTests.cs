@@ -52,6 +52,23 @@ namespace MelreRix.Tests
         }
 
         [Fact]
+        public async Task Markdown_image_is_embedded_by_its_platform_reference()
+        {
+            var (svc, msg, _) = await ConnectAndReceiveAsync("5204", "G5204");
+            var (ok, fileInfo, err) = await svc.UploadGroupMediaAsync(msg.GroupId, 1, null,
+                Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }));
+            Assert.True(ok, err);
+            var url = await TestEnv.StandInAsync() + "/download?file_info=" + Uri.EscapeDataString(fileInfo);
+
+            // A new user's config: the URL whitelist is empty.
+            var r = await new SendOrchestrator(new AppConfig(), svc).SendMarkdownWithImagesAsync(ReplyTo(msg), $"今日一图\n![猫]({url})");
+
+            Assert.True(r.Success, r.Error);
+            var body = Assert.Single(Sent("5204", "message"));
+            Assert.Matches(@"^今日一图\n!\[猫\]\(qqbot-media://\w+\)$", body["markdown"]!.Value<string>("content"));
+        }
+
+        [Fact]
         public async Task Card_goes_out_as_markdown_with_its_keyboard()
         {
             var (svc, msg, _) = await ConnectAndReceiveAsync("5203", "G5203");
