@@ -424,8 +424,7 @@ namespace StandIns
                         var md = b["markdown"]?.Value<string>("content") ?? "";
                         if (md.Trim().Length == 0) return Error(400, 40034002, "markdown.content 不能为空");
                         // Markdown may only show images uploaded as markdown material, by their qqbot-media:// reference.
-                        if (MdImage.Matches(md).Any(m => !m.Groups["url"].Value.StartsWith(MediaScheme, StringComparison.Ordinal)
-                                || !Files.Values.Any(f => f.Uuid == m.Groups["url"].Value[MediaScheme.Length..] && f.AppId == appId && f.Scope == "markdown")))
+                        if (MdImage.Matches(md).Any(m => !Files.Values.Any(f => m.Groups["url"].Value == MediaScheme + f.Uuid && f.AppId == appId && f.Scope == "markdown")))
                             return Error(400, 50015911, "markdown 图片必须为平台图片");
                         break;
                     case 7:
