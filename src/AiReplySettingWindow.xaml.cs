@@ -126,9 +126,10 @@ namespace MelreRix
             // 识别当前人格属于哪个预设；都不匹配时选中「自定义」
             int detectedPreset = DetectPersonalityPreset(_config.SystemPrompt);
             // This runs after PersonalityPromptBox.Text is set. SelectPreset may overwrite that
-            // text with the detected preset's full text. The "custom" choice (5) keeps the loaded
-            // text.
+            // text with the detected preset's full text, so the loaded text is put back right
+            // after. The "custom" choice (5) keeps the loaded text.
             SelectPreset(detectedPreset >= 0 ? detectedPreset : 5);
+            PersonalityPromptBox.Text = _config.SystemPrompt ?? GetDefaultPersonality();
 
             PersonaGuardCheck.IsChecked = _config.AIPersonaGuardEnabled;
             GroupExtraPromptsBox.Text = _config.AIGroupExtraPrompts ?? "";
