@@ -105,6 +105,9 @@ public partial class MainWindow : Window
 
     // ==================== 今日发言排行榜 ====================
 
+    /// <summary>排行榜卡片最多展示的名次数；文字版列出全部请求的名次。</summary>
+    private const int RankingCardMaxRows = 10;
+
     private async Task<bool> SendTodayMessageRankingAsync(string groupId, bool silentWhenEmpty, string msgId, int topN)
     {
         if (!IsGroupMonitored(groupId))
@@ -173,7 +176,7 @@ public partial class MainWindow : Window
             sb.AppendLine($"{medal} {name}{tag}  —  {row.Count} 条");
         }
 
-        var cardRows = shown.Take(JoinQuizAnswerGraceSeconds).ToList();
+        var cardRows = shown.Take(RankingCardMaxRows).ToList();
         var podium = new PodiumBlock();
         // The first three card rows go on the podium, with rank 1 highlighted. Any later rows
         // become list rows with an avatar letter.
