@@ -186,7 +186,8 @@ namespace MelreRix
             if (!ok && IsGroupGoneError(errMsg))
                 MarkScheduledGroupGone(groupId, "精华日报");
 
-            Dispatcher.Invoke(() => MarkGroupGoneLocally(groupId, "精华日报"));
+            if (!ok && IsGroupGoneError(errMsg))
+                Dispatcher.Invoke(() => MarkGroupGoneLocally(groupId, "精华日报"));
         }
     }
 }
