@@ -218,7 +218,7 @@ public partial class MainWindow
                 _coinData.Coins.AddOrUpdate(targetKey, 0L, (_, old) => Math.Max(0L, old - robbedAmount));
 
                 // 加自己积分
-                _coinData.Coins.AddOrUpdate(robberKey, 0L, (_, old) => old + robbedAmount);
+                _coinData.Coins.AddOrUpdate(robberKey, robbedAmount, (_, old) => old + robbedAmount);
                 _coinData.Save();
 
                 var successMsg = _config.RobberySuccessText
