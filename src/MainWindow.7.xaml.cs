@@ -218,6 +218,9 @@ namespace MelreRix
             try { _coinData.SaveNow(); } catch (Exception ex) { LogError(ex); }
         }
         
+        /// <summary>启动前的会员校验正在进行时为 true。</summary>
+        private bool _botMembershipChecking;
+
         private async void BotButton_Click(object sender, RoutedEventArgs e)
         {
             if (_botRunning)
@@ -241,7 +244,11 @@ namespace MelreRix
                     return;
                 }
                 // 启动前重新校验会员状态
+                // A second click while the check is awaited would start a second flow.
+                if (_botMembershipChecking) return;
+                _botMembershipChecking = true;
                 var (ok, active, _, reason) = await new ApiService().CheckMembershipAsync(_config.UserToken);
+                _botMembershipChecking = false;
                 if (!ok || !active)
                 {
                     ToastService.Show(
@@ -378,8 +385,7 @@ namespace MelreRix
                 if (_config.QQOfficialEnabled)
                 {
                     // An exception from StartAsync comes after _botRunning was set to true. The
-                    // catch below does not reset the flag; it only resets the button and the
-                    // status.
+                    // catch below resets the flag, the button and the status.
                     await _qqOfficial.StartAsync();
                     AddLogEntry(new MonitorLog
                     {
@@ -426,6 +432,7 @@ namespace MelreRix
                 // MasterSwitch is not rewritten because RequestCancelBotStartup's callers already
                 // saved it.
                 bool cancelled = ct.IsCancellationRequested;
+                _botRunning = false;
                 BotButton.Content = "启动 Bot";
                 UpdateBotStatusVisual();
                 if (cancelled)
