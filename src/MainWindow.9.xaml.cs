@@ -337,7 +337,7 @@ namespace MelreRix
             if (string.IsNullOrEmpty(groupId) || string.IsNullOrEmpty(userId)) return false;
 
             var stateKey = groupId + "_" + userId;
-            var rawMessage = CleanCqCodes(args.Content).Trim();
+            var rawMessage = CleanCqCodes(args.Content ?? "").Trim();
             if (string.IsNullOrWhiteSpace(rawMessage)) return false;
 
             // ── 取消生图指令 ──
