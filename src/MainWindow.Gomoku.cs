@@ -647,6 +647,13 @@ namespace MelreRix
             // can be either side here and its bank entry is adjusted like a player's.
             var loserId = state.IsPlayerBlack(winnerId) ? state.PlayerWhite : state.PlayerBlack;
 
+            // The game is removed before any payout or awaited send, so later moves no longer find
+            // this state and only the caller that removes it settles the bet.
+            if (!_gomokuStates.TryRemove(state.GroupId, out _))
+            {
+                return;
+            }
+
             // The loser's bank is floored at zero while the winner always gains the full bet, so
             // points can be created when the loser held less than the bet; an absent key is
             // created at 0 rather than going negative.
@@ -685,10 +692,6 @@ namespace MelreRix
             message = message.Replace("🎉", "").Replace("🎊", "").Replace("🏆", "")
                              .Replace("✨", "").Replace("🎈", "").Replace("🎆", "").TrimStart();
             await SendGomokuResultAsync(state, winnerName, loserName, message, $"{winnerName} 赢得 {state.Bet} 积分");
-
-            // The game is removed only after the result card is sent; until then the group still
-            // counts as busy and moves from either player still find this state.
-            _gomokuStates.TryRemove(state.GroupId, out _);
 
             Dispatcher.Invoke(() => AddLogEntry(new MonitorLog
             {
