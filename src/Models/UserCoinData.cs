@@ -72,7 +72,10 @@ namespace MelreRix.Models
                 // Exchange to 0 consumes the request before writing, so a Save during SaveNow sets
                 // it again and triggers a later write rather than being lost.
                 if (Interlocked.Exchange(ref _savePending, 0) == 1)
-                    SaveNow();
+                {
+                    // A failed write is dropped here; the next Save schedules a fresh attempt.
+                    try { SaveNow(); } catch { }
+                }
             }, null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -99,10 +102,12 @@ namespace MelreRix.Models
         /// </summary>
         public void Save()
         {
-            Interlocked.Exchange(ref _savePending, 1);
-            // Each call restarts the 2-second countdown, so continuous calls less than 2 seconds
-            // apart keep postponing the write; the catch covers a timer already disposed.
-            try { _debounceTimer.Change(2000, Timeout.Infinite); } catch { }
+            // Only the first call of a window arms the timer, so continuous calls cannot keep
+            // postponing the write; the catch covers a timer already disposed.
+            if (Interlocked.Exchange(ref _savePending, 1) == 0)
+            {
+                try { _debounceTimer.Change(2000, Timeout.Infinite); } catch { }
+            }
         }
 
         /// <summary>

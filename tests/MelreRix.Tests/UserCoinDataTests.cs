@@ -35,6 +35,11 @@ namespace MelreRix.Tests
             Assert.Equal("现昵称", back.Nicknames["union"]);
             Assert.Equal("2024-05-01", back.CheckInRecords["union"]);
             Assert.False(back.Coins.ContainsKey("open") || back.StreakDays.ContainsKey("open"));
+
+            // Saves closer together than the 2-second debounce still reach the disk within it.
+            data.Coins["union"] = 700;
+            for (int i = 0; i < 6; i++) { data.Save(); Thread.Sleep(500); }
+            Assert.Equal(700, UserCoinData.Load().Coins["union"]);
         }
     }
 }
