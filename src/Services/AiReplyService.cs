@@ -620,13 +620,13 @@ public partial class AiReplyService : IDisposable
         var (w, h) = ParseWxH(wxhSize);
         if (w <= 0 || h <= 0) return "1:1";
         // Worked ratios: 1792x1024 gives 1.75, which maps to 16:9. 1360x1024 gives about 1.33,
-        // which is above 1.15 and so also maps to 16:9. Only ratios from 1.05 up to just under
-        // 1.15 map to 4:3. 1024x1360 gives about 0.75, which maps to 9:16.
+        // which is below 1.55 and so maps to 4:3. Ratios from 1.05 up to just under 1.55 map to
+        // 4:3. 1024x1360 gives about 0.75, which maps to 3:4.
         double r = w / (double)h;
-        if (r >= 1.15) return "16:9";
+        if (r >= 1.55) return "16:9";
         if (r >= 1.05) return "4:3";
         if (r > 0.95) return "1:1";
-        if (r > 0.87) return "3:4";
+        if (r > 0.65) return "3:4";
         return "9:16";
     }
 
