@@ -54,7 +54,8 @@ public static class CardImageHelper
                 && File.Exists(url))
             {
                 using var fs = new MemoryStream(await File.ReadAllBytesAsync(url));
-                return Image.FromStream(fs);
+                using var img = Image.FromStream(fs);
+                return new Bitmap(img);
             }
 
             using (HttpClient http = new HttpClient())
@@ -64,8 +65,9 @@ public static class CardImageHelper
                 http.DefaultRequestHeaders.TryAddWithoutValidation("Referer", "https://qun.qq.com/");
                 byte[] bytes = await http.GetByteArrayAsync(url);
                 using (MemoryStream ms = new MemoryStream(bytes))
+                using (Image img = Image.FromStream(ms))
                 {
-                    return Image.FromStream(ms);
+                    return new Bitmap(img);
                 }
             }
         }
@@ -305,6 +307,7 @@ public static class CardImageHelper
             // Vertical: the same along each column.
             BoxAxis(tmp, buf, width, height, stride, radius, horizontal: false);
         }
+        bmp.Dispose();
 
         var result = new Bitmap(width, height);
         // The result is locked in the same 32-bpp ARGB format and the same size, so buf's stride
