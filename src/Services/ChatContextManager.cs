@@ -16,6 +16,8 @@ public static event Action<string, string, string>? MessageEvicted;
 
 static readonly ConcurrentDictionary<string, (string variantKey, List<string> frames)> _frameCache = new();
 
+static readonly object _frameLock = new();
+
 static ChatContextManager()
 {
     // Media left from earlier runs older than a day is removed when the class is first used.
@@ -94,19 +96,21 @@ public static List<string> GetVideoFrames(string videoPath, string mode, int cou
     string variantKey = $"{mode}|{count}|{intervalSeconds}";
     // A cached set is reused only when mode, count and interval all match; any other request
     // re-extracts and deletes the previous frames for that video.
-    if (_frameCache.TryGetValue(videoPath, out var hit) && hit.variantKey == variantKey)
-        return hit.frames.Where(File.Exists).ToList();
+    lock (_frameLock) {
+        if (_frameCache.TryGetValue(videoPath, out var hit) && hit.variantKey == variantKey)
+            return hit.frames.Where(File.Exists).ToList();
 
-    var frames = ExtractFramesCore(videoPath, mode, count, intervalSeconds);
-    if (_frameCache.TryRemove(videoPath, out var old)) {
-        foreach (var f in old.frames)
-            ContextMediaStore.DeleteOwned(f);
+        var frames = ExtractFramesCore(videoPath, mode, count, intervalSeconds);
+        if (_frameCache.TryRemove(videoPath, out var old)) {
+            foreach (var f in old.frames)
+                ContextMediaStore.DeleteOwned(f);
+        }
+        // Empty extractions are not cached, so a failed read is retried on the next call.
+        if (frames.Count > 0)
+            _frameCache[videoPath] = (variantKey, frames);
+
+        return frames;
     }
-    // Empty extractions are not cached, so a failed read is retried on the next call.
-    if (frames.Count > 0)
-        _frameCache[videoPath] = (variantKey, frames);
-
-    return frames;
 }
 
 static List<string> ExtractFramesCore(string videoPath, string mode, int count, int intervalSeconds) {
