@@ -22,8 +22,9 @@ namespace MelreRix.Services
         /// </summary>
         private int _tickInFlight;
         /// <summary>
-        /// Set while remote data is being applied or a push is running. Saves made then do not
-        /// schedule another push, which would echo the same data back.
+        /// Set while remote data is being applied or a push takes its snapshot or handles the
+        /// reply. Saves made then do not schedule another push, which would echo the same data
+        /// back.
         /// </summary>
         private bool _applyingRemote;
         private int _localSaveGeneration;
@@ -101,23 +102,24 @@ namespace MelreRix.Services
         public static string SanitizeForCloud(string message)
         {
             // Ordinal search is case-sensitive, so "ocr" in lower case does not match "OCR".
-            // Markers are checked in array order, and the first one found decides the result even
-            // if a different marker appears earlier in the text.
+            // All markers are checked, and the one found earliest in the text decides the result.
             var markers = new[]
             {
                 "原文: ", "原文：", "识别文字", "OCR", "识别结果",
                 "card=", "名片：", "名片: ", "消息内容", "回复内容", "发言内容"
             };
+            var idx = -1;
             foreach (var m in markers)
             {
-                var idx = message.IndexOf(m, StringComparison.Ordinal);
-                // For example, "发送成功 原文: 你好" becomes "发送成功 [内容已隐藏]". Everything from the marker on
-                // is dropped and the remaining text is trimmed on the right.
-                if (idx > 0) return message.Substring(0, idx).TrimEnd() + " [内容已隐藏]";
-                // A message that starts with a marker returns an empty string, and ObserveLog then
-                // drops the entry entirely.
-                if (idx == 0) return "";
+                var i = message.IndexOf(m, StringComparison.Ordinal);
+                if (i >= 0 && (idx < 0 || i < idx)) idx = i;
             }
+            // For example, "发送成功 原文: 你好" becomes "发送成功 [内容已隐藏]". Everything from the marker on
+            // is dropped and the remaining text is trimmed on the right.
+            if (idx > 0) return message.Substring(0, idx).TrimEnd() + " [内容已隐藏]";
+            // A message that starts with a marker returns an empty string, and ObserveLog then
+            // drops the entry entirely.
+            if (idx == 0) return "";
             return message;
         }
 
@@ -249,11 +251,13 @@ namespace MelreRix.Services
             try
             {
                 var config = _config.ToSyncableSnapshot();
+                _applyingRemote = false;
                 var (success, revision, conflict, remoteData, kicked) = await _api.SaveCloudConfigAsync(
                     _config.UserToken,
                     _config.DeviceId,
                     config,
                     _config.CloudRevision);
+                _applyingRemote = true;
 
                 if (kicked)
                 {

@@ -28,6 +28,13 @@ namespace MelreRix.Tests
         }
 
         [Fact]
+        public void LogTextIsCutAtTheEarliestMarker()
+        {
+            // 「回复内容」 stands first in the text, though 「原文: 」 comes first in the marker list.
+            Assert.Equal("[AI] 已回复 [内容已隐藏]", CloudSyncService.SanitizeForCloud("[AI] 已回复 回复内容: 你好 原文: 在吗"));
+        }
+
+        [Fact]
         public async Task AppliesANewerRemoteRevision()
         {
             var (_, token) = await AccountTestEnv.LoginAsync("dev-a");
