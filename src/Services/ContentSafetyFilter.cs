@@ -98,8 +98,12 @@ namespace MelreRix.Services
             var schemeIdx = url.IndexOf("://", StringComparison.Ordinal);
             if (schemeIdx < 0) return "";
             var rest = url.Substring(schemeIdx + 3);
-            var cutIdx = rest.IndexOfAny(new[] { '/', '?', '#', ':', '@' });
+            var cutIdx = rest.IndexOfAny(new[] { '/', '?', '#' });
             var host = cutIdx < 0 ? rest : rest.Substring(0, cutIdx);
+            var atIdx = host.LastIndexOf('@');
+            if (atIdx >= 0) host = host.Substring(atIdx + 1);
+            var portIdx = host.IndexOf(':');
+            if (portIdx >= 0) host = host.Substring(0, portIdx);
             return host.ToLowerInvariant();
         }
 
