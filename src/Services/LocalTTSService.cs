@@ -38,11 +38,11 @@ namespace MelreRix.Services
                 // API返回 JSON，"code":200 表示成功，"url" 字段为音频地址
                 if (!json.Contains("\"code\":200"))
                     return (false, Array.Empty<byte>(), "泡芙API返回错误: " + json.Substring(0, Math.Min(200, json.Length)));
-                // The URL is taken verbatim by regex. JSON escapes such as \/ are not unescaped.
+                // The URL is taken by regex, then JSON escapes such as \/ are unescaped.
                 var urlMatch = Regex.Match(json, @"""url"":""([^""]+)""");
                 if (!urlMatch.Success)
                     return (false, Array.Empty<byte>(), "泡芙API未返回音频URL: " + json.Substring(0, Math.Min(200, json.Length)));
-                var audioUrl = urlMatch.Groups[1].Value;
+                var audioUrl = JsonSerializer.Deserialize<string>("\"" + urlMatch.Groups[1].Value + "\"");
                 using var audioResponse = await _httpClient.GetAsync(audioUrl);
                 if (!audioResponse.IsSuccessStatusCode)
                     return (false, Array.Empty<byte>(), $"音频下载失败: HTTP {(int)audioResponse.StatusCode}");
