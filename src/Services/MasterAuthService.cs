@@ -36,9 +36,8 @@ namespace MelreRix.Services
                 if (string.IsNullOrEmpty(_code)) return false;
                 // An expired code is cleared here, so later attempts fail on the empty check.
                 if (DateTime.Now > _expiresAt) { _code = ""; return false; }
-                // Input is trimmed before an exact ordinal match. A wrong guess does not clear the
-                // code.
-                if (!string.Equals(code?.Trim(), _code, StringComparison.Ordinal)) return false;
+                // Input is trimmed before an exact ordinal match. A wrong guess clears the code.
+                if (!string.Equals(code?.Trim(), _code, StringComparison.Ordinal)) { _code = ""; return false; }
                 _code = "";  // 一次性，用完即弃
                 return true;
             }

@@ -7,15 +7,15 @@ namespace MelreRix.Tests
     public class MasterAuthServiceTests
     {
         [Fact]
-        public void CodeIsAcceptedOnceAndSurvivesWrongGuesses()
+        public void CodeIsAcceptedOnceAndAWrongGuessVoidsIt()
         {
             var code = MasterAuthService.IssueCode();
             Assert.Matches("^[1-9][0-9]{5}$", code);
-            var wrong = code == "123456" ? "654321" : "123456";
-
-            Assert.False(MasterAuthService.TryConsume(wrong));
-            Assert.False(MasterAuthService.TryConsume(null!));
             Assert.True(MasterAuthService.TryConsume(" " + code + " "));
+            Assert.False(MasterAuthService.TryConsume(code));
+
+            code = MasterAuthService.IssueCode();
+            Assert.False(MasterAuthService.TryConsume(code == "123456" ? "654321" : "123456"));
             Assert.False(MasterAuthService.TryConsume(code));
         }
 
