@@ -148,7 +148,7 @@ public static class MemoryService
             // 把更新后的摘要按 session 异步备份到服务器（失败也不影响本地）。
             _ = PushArchiveToServerAsync(session, newSummary);
         }
-        catch { }
+        catch { NoteSummaryFailure(session, oldSummary, logs); }
     }
 
     /// <summary>记录一次总结失败；连续 3 次则强制推进游标，防止游标永卡。</summary>
