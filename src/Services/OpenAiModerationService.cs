@@ -153,7 +153,7 @@ namespace MelreRix.Services
 
                 errors.Add($"[{TryGetHost(endpoint)}] {err}");
                 // 认证类错误：地址轮询也无法解决，直接终止（避免刷屏日志）
-                if (err.Contains("(401)") || err.Contains("(403)"))
+                if (err.Contains("(401)"))
                     return (false, null, summary, err);
             }
             // A single error is returned as is; with several, each is prefixed by its host and all
