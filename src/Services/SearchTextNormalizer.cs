@@ -86,8 +86,10 @@ public static class SearchTextNormalizer
         // Reverses UTF-8 read as GBK: re-encode to GBK bytes and decode those as UTF-8.
         if (GbkStrict != null && ContainsCjk(text))
         {
-            // Throws if the text holds characters GBK cannot encode.
-            var gbkBytes = GbkStrict.GetBytes(text);
+            // Text holding characters GBK cannot encode was not read as GBK, so it is kept as is.
+            byte[] gbkBytes;
+            try { gbkBytes = GbkStrict.GetBytes(text); }
+            catch (EncoderFallbackException) { return text; }
             var fixed2 = TryDecodeUtf8(gbkBytes);
             if (fixed2 != null && ClearlyBetter(fixed2, text))
                 return StripDirectionMarks(fixed2);

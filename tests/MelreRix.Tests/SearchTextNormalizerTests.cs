@@ -12,6 +12,8 @@ namespace MelreRix.Tests
             Assert.Equal("台湾电影《战争》2024 体验", SearchTextNormalizer.Normalize("臺灣電影《戰爭》2024 體驗"));
             Assert.Equal("", SearchTextNormalizer.Normalize(null));
             Assert.Equal("ㄅㄆ 電影", SearchTextNormalizer.Normalize("ㄅㄆ 電影"));
+            // Hangul is outside GBK, so the GBK repair is not tried.
+            Assert.Equal("韩国电影 한국 영화", SearchTextNormalizer.Normalize("韓國電影 한국 영화"));
         }
 
         [Fact]
