@@ -683,7 +683,8 @@ namespace MelreRix.Services
                 foreach (Match kv in CqKvRegex.Matches(m.Groups[2].Value))
                 {
                     string key = kv.Groups["key"].Value.Trim();
-                    string val = kv.Groups["val"].Value;
+                    string val = kv.Groups["val"].Value
+                        .Replace("&#44;", ",").Replace("&#91;", "[").Replace("&#93;", "]").Replace("&amp;", "&");
                     if (key.Equals("file", StringComparison.OrdinalIgnoreCase))
                         seg.File = val;
                     else if (key.Equals("url", StringComparison.OrdinalIgnoreCase))
