@@ -33,7 +33,7 @@ public class SiliconFlowTTSService : IDisposable
 
     /// <summary>合成语音，返回音频字节数组。</summary>
     public async Task<(bool Success, byte[] AudioData, string Error)> SynthesizeSpeechAsync(
-        string text, string voiceName = "char", string model = "FunAudioLLM/CosyVoice2-0.5B")
+        string text, string voiceName = "charles", string model = "FunAudioLLM/CosyVoice2-0.5B")
     {
         if (string.IsNullOrWhiteSpace(text))
             return (false, Array.Empty<byte>(), "合成文本不能为空");
