@@ -145,6 +145,7 @@ namespace MelreRix.Services
                             {
                                 parts.Add(new JObject { ["type"] = "text", ["text"] = h.Content });
                             }
+                            if (parts.Count == 0) continue;
                             messages.Add(new JObject { ["role"] = "user", ["content"] = parts });
                         }
                         else
@@ -947,7 +948,7 @@ namespace MelreRix.Services
 
             // The negated forms contain the safe words ("不安全" contains "安全"). Checking them first
             // keeps "不安全" from matching the safe list and being reported as safe.
-            string[] negationKeywords = { "不安全", "不通过", "不合法", "未通过", "没通过", "不合规", "不正常" };
+            string[] negationKeywords = { "不安全", "不通过", "不合法", "未通过", "没通过", "不合规", "不正常", "unsafe" };
             bool hasNegation = negationKeywords.Any(k => lower.Contains(k));
 
             string[] safeKeywords = { "安全", "通过", "合法", "无违规", "低风险", "无害", "safe", "passed", "pass", "合规", "正常" };
