@@ -294,19 +294,19 @@ public partial class MainWindow : Window
 
         string? baseSystemPrompt;
         bool useBuiltin = false;
-        var pid = _config.AIPersonaId;
+        var personaId = _config.AIPersonaId;
 
         // The built-in persona id sends a null base prompt with useBuiltin set, so ComposePrompt
         // supplies the text instead of SystemPrompt.
-        if (string.Equals(pid, "official_bridavex", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(personaId, "official_bridavex", StringComparison.OrdinalIgnoreCase))
         {
             useBuiltin = true;
             baseSystemPrompt = null;
         }
-        else if (!string.IsNullOrWhiteSpace(pid))
+        else if (!string.IsNullOrWhiteSpace(personaId))
         {
             // 优先取云端缓存，fallback 本地 SystemPrompt
-            baseSystemPrompt = MelreRix.Services.PersonaService.ResolvePrompt(pid, _config.AIPersonaCache)
+            baseSystemPrompt = MelreRix.Services.PersonaService.ResolvePrompt(personaId, _config.AIPersonaCache)
                                ?? _config.SystemPrompt;
         }
         else
@@ -690,8 +690,7 @@ public partial class MainWindow : Window
             }
             // 用 msg_id 走 orchestrator，图/语音/文一致
             var ctx = new SendContext { MsgId = msgId, GroupId = groupId, UserId = userId };
-            var (sent, _) = await _sender.SendAsync(ctx, recMsgBody);
-            var success = sent;
+            var (success, _) = await _sender.SendAsync(ctx, recMsgBody);
             _ = Task.Run(async () => { try { await Task.Delay(60000); if (File.Exists(tempPath)) File.Delete(tempPath); } catch { } });
 
             Dispatcher.Invoke(() => AddLogEntry(new MonitorLog

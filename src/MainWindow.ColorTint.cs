@@ -415,8 +415,7 @@ namespace MelreRix
                 ToastService.Show("监控群白名单为空或群号尚未配对，请先在「配群号」里配对", ToastType.Warning);
                 return;
             }
-            var sendResult = await _sender.SendAsync(new SendContext { GroupId = target }, "【泡芙Bot】测试消息 - 如果你看到这条说明发送成功！");
-            var (success, message) = sendResult;
+            var (success, message) = await _sender.SendAsync(new SendContext { GroupId = target }, "【泡芙Bot】测试消息 - 如果你看到这条说明发送成功！");
             if (success)
             {
                 ToastService.Show("Test message sent!", ToastType.Success);

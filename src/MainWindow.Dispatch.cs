@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             }
             // A join card waiting for the member's nickname goes out on their first message.
             if (_joinCardPending.TryRemove(groupId + "_" + userId, out var pendingCard))
-                await SendJoinCardAsync(groupId, userId, msgId, args.NickName, pendingCard.GroupId, pendingCard.UniqueId);
+                await SendJoinCardAsync(groupId, userId, msgId, args.NickName, pendingCard.OpUserId, pendingCard.JoinTimestamp);
         }
 
         // A member in the join quiz answers first; their messages reach nothing else until it ends.

@@ -364,16 +364,16 @@ namespace MelreRix
             DateTime? next = null;
             foreach (var time in times)
             {
-                var item = now.Date + time;
+                var slot = now.Date + time;
                 // The grace window only applies when includeRecent is set and the slot passed no
                 // more than one minute ago. Any other slot at or before now rolls to the same time
                 // tomorrow.
-                bool nowOrRecentPassed = item <= now && includeRecent && now - item <= TimeSpan.FromMinutes(1);
-                if (item <= now && !nowOrRecentPassed)
-                    item = item.AddDays(1);
+                bool nowOrRecentPassed = slot <= now && includeRecent && now - slot <= TimeSpan.FromMinutes(1);
+                if (slot <= now && !nowOrRecentPassed)
+                    slot = slot.AddDays(1);
 
-                if (next == null || item < next.Value)
-                    next = item;
+                if (next == null || slot < next.Value)
+                    next = slot;
             }
             return next;
         }

@@ -739,20 +739,20 @@ namespace MelreRix
             var matchNum = Regex.Match(cleaned, @"^(\d{1,2})\s*[-,，.． ]\s*(\d{1,2})$");
             if (matchNum.Success)
             {
-                if (!int.TryParse(matchNum.Groups[1].Value, out int xx) || !int.TryParse(matchNum.Groups[2].Value, out int yy))
+                if (!int.TryParse(matchNum.Groups[1].Value, out int parsedX) || !int.TryParse(matchNum.Groups[2].Value, out int parsedY))
                 {
                     return false;
                 }
 
-                xx--;
-                yy--;
-                if (xx < 0 || xx >= boardSize || yy < 0 || yy >= boardSize)
+                parsedX--;
+                parsedY--;
+                if (parsedX < 0 || parsedX >= boardSize || parsedY < 0 || parsedY >= boardSize)
                 {
                     return false;
                 }
 
-                x = xx;
-                y = yy;
+                x = parsedX;
+                y = parsedY;
                 return true;
             }
 
@@ -807,10 +807,10 @@ namespace MelreRix
             var board = new GobanBlock { Size = state.BoardSize };
             if (state.LastMove.HasValue)
             {
-                var lm = state.LastMove.Value;
+                var lastMove = state.LastMove.Value;
                 // The card uses column-first coordinates while the board is indexed [row, column],
                 // so the pair is swapped here and for every stone.
-                board.LastMove = (lm.y, lm.x); // 卡片图坐标 (x=列, y=行)
+                board.LastMove = (lastMove.y, lastMove.x); // 卡片图坐标 (x=列, y=行)
             }
             for (var x = 0; x < state.BoardSize; x++)
             {
@@ -877,9 +877,9 @@ namespace MelreRix
             _userOpsInFlight.TryRemove(key, out _);
         }
 
-        private SemaphoreSlim GetCoinLock(string userId)
+        private SemaphoreSlim GetCoinLock(string coinKey)
         {
-            return _coinUserLocks.GetOrAdd(userId, _ => new SemaphoreSlim(1, 1));
+            return _coinUserLocks.GetOrAdd(coinKey, _ => new SemaphoreSlim(1, 1));
         }
     }
 }

@@ -90,9 +90,9 @@ namespace MelreRix
             // the panel.
             while (_logEntries.Count > 500)
             {
-                var rm = _logEntries[0];
-                _selectedLogBorders.Remove(rm.Border);
-                LogPanel.Children.Remove(rm.Border);
+                var oldest = _logEntries[0];
+                _selectedLogBorders.Remove(oldest.Border);
+                LogPanel.Children.Remove(oldest.Border);
                 _logEntries.RemoveAt(0);
             }
             // 进度条保持在最底部，不被新日志顶走
@@ -220,11 +220,11 @@ namespace MelreRix
                 // from 0 to StartupBarChars+2, so the block slides fully off the right edge before
                 // wrapping. With StartupBarChars = 20, position 19 fills 1 cell and positions
                 // 20–22 fill 0 cells.
-                _startupSlidePos = (_startupSlidePos + 1) % (StartupBarChars + 3);
+                _startupSlidePos = (_startupSlidePos + 1) % (StartupBarChars + StartupSliderChars);
                 // Math.Max(0, …) keeps the count from going negative once the position passes the
                 // bar end. At position 21 with 20 cells, the raw value is 20−21 = −1, which is
                 // clamped to 0.
-                int filled = Math.Max(0, Math.Min(_startupSlidePos + 3, StartupBarChars) - Math.Max(_startupSlidePos, 0));
+                int filled = Math.Max(0, Math.Min(_startupSlidePos + StartupSliderChars, StartupBarChars) - Math.Max(_startupSlidePos, 0));
                 _startupFilledRun.Text = new string('█', filled);
                 _startupEmptyRun.Text = new string('░', StartupBarChars - filled);
             }
@@ -352,9 +352,9 @@ namespace MelreRix
             // On failure the bar freezes at the last percent reached instead of jumping to 100.
             _startupPercent = success ? 100 : _startupPercent;
             _startupLabel = message;
-            var lblClr = (FindResource(success ? "SuccessColor" : "DangerColor") as Color?) ??
+            var labelColor = (FindResource(success ? "SuccessColor" : "DangerColor") as Color?) ??
                          (success ? Color.FromRgb(46, 139, 87) : Color.FromRgb(220, 20, 60));
-            _startupLabelRun.Foreground = new SolidColorBrush(lblClr);
+            _startupLabelRun.Foreground = new SolidColorBrush(labelColor);
             _startupFilledRun.Text = new string('█', StartupBarChars * _startupPercent / 100);
             _startupEmptyRun.Text = new string('░', StartupBarChars - StartupBarChars * _startupPercent / 100);
             _startupPercentRun.Text = $" {_startupPercent}%";

@@ -519,10 +519,10 @@ namespace MelreRix
             {
                 // A join timestamp of zero or less means no event time was given, so the current
                 // local time is used instead.
-                var jt = joinTimestamp > 0
+                var joinTime = joinTimestamp > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(joinTimestamp).LocalDateTime
                     : DateTime.Now;
-                joinTimeStr = jt.ToString("yyyy-MM-dd HH:mm");
+                joinTimeStr = joinTime.ToString("yyyy-MM-dd HH:mm");
             }
 
             string userIdDisplay = "";
@@ -752,8 +752,6 @@ namespace MelreRix
             var cts = state.TimeoutCts;
             if (cts is null) return;
 
-            var graceSeconds = JoinQuizAnswerGraceSeconds;
-
             _ = Task.Run(async () =>
             {
                 try
@@ -762,7 +760,7 @@ namespace MelreRix
                     // right at the deadline can still be processed before the timeout failure is
                     // handled. Cancelling cts from the leave handler or from a pass ends this task
                     // without a failure.
-                    await Task.Delay(TimeSpan.FromSeconds(timeoutSeconds + graceSeconds), cts.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(timeoutSeconds + JoinQuizAnswerGraceSeconds), cts.Token);
                 }
                 catch (OperationCanceledException) { return; }
 

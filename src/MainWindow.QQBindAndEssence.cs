@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Collections.Concurrent;
-using DrawingGeometry = System.Windows.Media.Geometry;
 
 namespace MelreRix
 {
@@ -48,8 +47,8 @@ namespace MelreRix
                 return true;
             }
 
-            var oldCoins = _coinData.Coins.TryGetValue(qq, out var c) ? c : 0;
-            var oldBank = _coinData.BankBalance.TryGetValue(qq, out var b) ? b : 0;
+            var oldCoins = _coinData.Coins.TryGetValue(qq, out var qqCoins) ? qqCoins : 0;
+            var oldBank = _coinData.BankBalance.TryGetValue(qq, out var qqBank) ? qqBank : 0;
             if (oldCoins == 0 && oldBank == 0)
             {
                 await _sender.SendAsync(sendCtx,
@@ -101,18 +100,18 @@ namespace MelreRix
                 bool hasVideo = args.Attachments.Any(a => (a?.ContentType ?? "").StartsWith("video", StringComparison.OrdinalIgnoreCase));
                 if (hasImage || hasVideo)
                 {
-                    List<string> imgUrls = new List<string>();
+                    List<string> imagePaths = new List<string>();
                     foreach (var att in args.Attachments)
                     {
                         string url = att?.Url ?? "";
-                        string ct = att?.ContentType ?? "";
-                        if (ct.StartsWith("image", StringComparison.OrdinalIgnoreCase) && url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                        string contentType = att?.ContentType ?? "";
+                        if (contentType.StartsWith("image", StringComparison.OrdinalIgnoreCase) && url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                         {
                             var localPath = await ContextMediaStore.DownloadImageAsync(url);
                             if (localPath != null)
                             {
                                 if (_config.StickerLearnEnabled) StickerLearningService.Observe(args.GroupId, localPath);
-                                if (_config.AIContextIncludeImages) imgUrls.Add(localPath);
+                                if (_config.AIContextIncludeImages) imagePaths.Add(localPath);
                             }
                         }
                     }
@@ -125,14 +124,14 @@ namespace MelreRix
                     }
 
                     List<string> texts = new List<string>();
-                    string user_input = args.Content?.Trim() ?? "";
-                    if (!string.IsNullOrWhiteSpace(user_input)) texts.Add(user_input);
-                    if (hasImage && imgUrls.Count == 0) texts.Add("[图片]");
+                    string userInput = args.Content?.Trim() ?? "";
+                    if (!string.IsNullOrWhiteSpace(userInput)) texts.Add(userInput);
+                    if (hasImage && imagePaths.Count == 0) texts.Add("[图片]");
                     if (hasVideo && string.IsNullOrEmpty(videoPath)) texts.Add("[视频]");
                     string combined = string.Join(" ", texts);
                     if (!string.IsNullOrWhiteSpace(combined))
                     {
-                        ChatContextManager.Append(args.GroupId, "user", combined, imgUrls, videoPath);
+                        ChatContextManager.Append(args.GroupId, "user", combined, imagePaths, videoPath);
                         if (!string.IsNullOrEmpty(args.MessageId))
                         {
                             if (_aiContextRecordedMsgIds.Count > 1000) _aiContextRecordedMsgIds.Clear();
@@ -147,7 +146,7 @@ namespace MelreRix
         private async Task PublishDailyEssenceReportAsync(string groupId, string? atUserId, string msgId)
         {
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            List<(string UserId, string Nick, string Content, DateTime At)> entries;
+            List<(string UserId, string MsgId, string Content, DateTime At)> entries;
             lock (_essenceLock)
             {
                 if (_essenceDay != today) { _dailyEssences.Clear(); _essenceDay = today; }
@@ -157,10 +156,10 @@ namespace MelreRix
             var prefix = !string.IsNullOrEmpty(atUserId) ? $"[CQ:at,qq={atUserId}]\n" : "";
             if (entries.Count == 0)
             {
-                var (_e, emError) = await _sender.SendAsync(
+                var (sent, sendError) = await _sender.SendAsync(
                     new SendContext { MsgId = msgId, GroupId = groupId, UserId = atUserId ?? "" },
                     $"{prefix}今日（{today}）暂无精华消息~");
-                if (!_e && IsGroupGoneError(emError))
+                if (!sent && IsGroupGoneError(sendError))
                     MarkScheduledGroupGone(groupId, "精华日报");
                 return;
             }

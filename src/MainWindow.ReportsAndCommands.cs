@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
-using WmiProcessCounter = System.Diagnostics.PerformanceCounter;
 
 namespace MelreRix
 {
@@ -157,11 +156,11 @@ namespace MelreRix
         }
 
         /// <summary>从多行欢迎词配置里取出适用于本群的那一行。行格式：「群ID：欢迎词」或「群号：欢迎词」；无冒号的行作为全局兜底。</summary>
-        private string ResolveWelcomeMessage(string? groupId, string? config)
+        private string ResolveWelcomeMessage(string? groupId, string? welcomeSetting)
         {
-            if (string.IsNullOrEmpty(config)) return "";
+            if (string.IsNullOrEmpty(welcomeSetting)) return "";
             string? fallback = null;
-            foreach (var raw in config.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var raw in welcomeSetting.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var line = raw.Trim();
                 var sep = line.IndexOfAny(new[] { ':', '：' });
@@ -182,8 +181,8 @@ namespace MelreRix
         /// <summary>显示名取值链：运行时缓存（openid → 群昵称）→ 配置里的群别名 →「本群」兜底。</summary>
         private string ResolveGroupDisplayName(string? groupId)
         {
-            string? n;
-            var name = (RuntimeGroupRegistry.TryGetName(groupId, out n) && n.Length > 0) ? n : null;
+            string? cachedName;
+            var name = (RuntimeGroupRegistry.TryGetName(groupId, out cachedName) && cachedName.Length > 0) ? cachedName : null;
             if (name == null)
                 name = _config.TryGetGroupAlias(groupId) ?? "本群";
             return name;
@@ -274,7 +273,7 @@ namespace MelreRix
                 if (stage == MemeCaptionStage.WaitingImage)
                 {
                     // 期待用户发图片
-                    var imageUrl = ExtractImageUrlFromMessageAsync(args);
+                    var imageUrl = ExtractImageUrlFromMessage(args);
                     if (string.IsNullOrEmpty(imageUrl))
                     {
                         await _sender.SendAsync(new SendContext { MsgId = msgId, GroupId = groupId, UserId = userId }, $"[CQ:at,qq={userId}] 没有收到图片哦，请发送一张图片~");
@@ -386,7 +385,7 @@ namespace MelreRix
             if (_config.AIImageRefEnabled)
             {
                 // 提取消息里当前引用/夹带的图片 URL
-                referenceUrl = ExtractImageUrlFromMessageAsync(args);
+                referenceUrl = ExtractImageUrlFromMessage(args);
                 // 消息确实含图片但提取失败——提示用户并中止，避免静默退化成文生图
                 if (referenceUrl == null && MessageHasImage(args, out var imgDiag))
                 {
@@ -443,10 +442,10 @@ namespace MelreRix
             return false;
         }
 
-        private string? ExtractReferenceImageUrlAsync(QQOfficialMessageEventArgs args)
+        private string? ExtractReferenceImageUrl(QQOfficialMessageEventArgs args)
         {
             // 文生图输入侧参考图也走统一提取器
-            return ExtractImageUrlFromMessageAsync(args);
+            return ExtractImageUrlFromMessage(args);
         }
 
         private static (string Description, AiImageGenParams Params) StripInlineParams(string prompt)
@@ -479,22 +478,22 @@ namespace MelreRix
             if (t == "透明背景") { p.Background = "transparent"; return; }
             if (t == "不透明背景") { p.Background = "opaque"; return; }
             // 张数
-            var cm = Regex.Match(t, @"^([1-4一二三四])张$");
+            var countMatch = Regex.Match(t, @"^([1-4一二三四])张$");
             // Chinese numerals map to their values, and digits 1 to 4 go through int.Parse. The
             // regex limits the count to 1 to 4.
-            if (cm.Success) { p.Count = cm.Groups[1].Value switch { "一" => 1, "二" => 2, "三" => 3, "四" => 4, _ => int.Parse(cm.Groups[1].Value) }; return; }
+            if (countMatch.Success) { p.Count = countMatch.Groups[1].Value switch { "一" => 1, "二" => 2, "三" => 3, "四" => 4, _ => int.Parse(countMatch.Groups[1].Value) }; return; }
             // 比例
             var ratio = t.Replace('：', ':');
             if (ratio is "16:9" or "9:16" or "4:3" or "3:4" or "1:1") { p.Aspect = ratio; return; }
             // 清晰度，如 2k → 2K
-            var km = Regex.Match(t, @"^([1-4])k$");
-            if (km.Success) { p.ImageSize = km.Groups[1].Value + "K"; return; }
+            var resolutionMatch = Regex.Match(t, @"^([1-4])k$");
+            if (resolutionMatch.Success) { p.ImageSize = resolutionMatch.Groups[1].Value + "K"; return; }
             // ── name=value 形式的进阶参数 ──
-            var am = Regex.Match(t, @"^(品质|质量|quality|背景|background|步数|steps|引导|guidance|重绘|强度|strength)[=＝:：](.+)$");
-            if (am.Success)
+            var advancedMatch = Regex.Match(t, @"^(品质|质量|quality|背景|background|步数|steps|引导|guidance|重绘|强度|strength)[=＝:：](.+)$");
+            if (advancedMatch.Success)
             {
-                var key = am.Groups[1].Value.ToLowerInvariant();
-                var val = am.Groups[2].Value.Trim().ToLowerInvariant();
+                var key = advancedMatch.Groups[1].Value.ToLowerInvariant();
+                var val = advancedMatch.Groups[2].Value.Trim().ToLowerInvariant();
                 switch (key)
                 {
                     case "品质": case "质量": case "quality":

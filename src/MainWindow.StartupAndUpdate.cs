@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             _config = config;
 
             // 根 Grid 尺寸变化时重新计算圆角裁剪
-            ((FrameworkElement)RootGrid).SizeChanged += (_, _) => UpdateRootClip();
+            RootGrid.SizeChanged += (_, _) => UpdateRootClip();
 
             ToastService.Initialize(ToastContainer);
             InitTrayIcon();
@@ -334,8 +334,8 @@ public partial class MainWindow : Window
             using var method = classInstance.GetMethodParameters("Create");
             method["CommandLine"] = $"\"{exePath}\" {arguments}";
             using var result = classInstance.InvokeMethod("Create", method, null);
-            var rv = Convert.ToInt32(result?["returnValue"] ?? -1);
-            if (rv != 0) { note = $"Win32_Create 返回码 {rv}"; return null; }
+            var returnValue = Convert.ToInt32(result?["returnValue"] ?? -1);
+            if (returnValue != 0) { note = $"Win32_Create 返回码 {returnValue}"; return null; }
             wmiLaunched = true;
             var pid = Convert.ToInt32(result?["processId"] ?? 0);
             if (pid <= 0) { note = "已启动但未返回进程ID"; return null; }
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
     // 各用户的金币锁
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _coinUserLocks = new();
     private readonly object _essenceLock = new();
-    private readonly ConcurrentDictionary<string, List<(string User, string Content, string Time, DateTime Date)>> _dailyEssences = new();
+    private readonly ConcurrentDictionary<string, List<(string UserId, string MsgId, string Content, DateTime At)>> _dailyEssences = new();
     private string _essenceDay = DateTime.Now.ToString("yyyy-MM-dd");
 
     /// <summary>
@@ -604,7 +604,7 @@ public partial class MainWindow : Window
 
     // 进群选择题：群号 → 待答题状态
     private readonly ConcurrentDictionary<string, JoinQuizPendingState> _joinQuizPending = new();
-    private readonly ConcurrentDictionary<string, (DateTime At, string GroupId, long UniqueId)> _joinCardPending = new();
+    private readonly ConcurrentDictionary<string, (DateTime At, string OpUserId, long JoinTimestamp)> _joinCardPending = new();
     private readonly ConcurrentDictionary<string, DateTime> _recentJoinRequests = new();
 
     // 边框 → 颜色

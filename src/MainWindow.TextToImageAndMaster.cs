@@ -252,9 +252,9 @@ namespace MelreRix
         /// <summary>
         /// Lookup order matters: an attachment with a URL, then an attachment rebuilt from
         /// file_info, then message elements. The first usable URL wins and null means none was
-        /// found. Despite the name this is synchronous.
+        /// found.
         /// </summary>
-        private string? ExtractImageUrlFromMessageAsync(QQOfficialMessageEventArgs args)
+        private string? ExtractImageUrlFromMessage(QQOfficialMessageEventArgs args)
         {
             // 1. 从直接附件中提取 URL
             var attach = args.Attachments?.FirstOrDefault(a => 
@@ -292,23 +292,23 @@ namespace MelreRix
             }
             
             // 3. 从消息段数组中提取
-            var el = args.Elements;
-            if (el == null) return null;
-            foreach (var elem in el.OfType<JObject>())
+            var elements = args.Elements;
+            if (elements == null) return null;
+            foreach (var elem in elements.OfType<JObject>())
             {
                 string type = elem.Value<string>("type") ?? "";
-                var d = elem["data"] as JObject;
+                var data = elem["data"] as JObject;
                 
                 // 更宽泛的判断：只要类型包含 image，或者有图片相关的属性
                 bool isImg = type.Contains("image", StringComparison.OrdinalIgnoreCase) 
-                    || (d?.Value<string>("content_type")?.Contains("image", StringComparison.OrdinalIgnoreCase) ?? false)
+                    || (data?.Value<string>("content_type")?.Contains("image", StringComparison.OrdinalIgnoreCase) ?? false)
                     || (elem.Value<string>("content_type")?.Contains("image", StringComparison.OrdinalIgnoreCase) ?? false);
                 
                 // Image elements without a URL are skipped so that a later element can still
                 // supply one.
                 if (isImg)
                 {
-                    string? url = d?.Value<string>("url") ?? elem.Value<string>("url");
+                    string? url = data?.Value<string>("url") ?? elem.Value<string>("url");
                     if (!string.IsNullOrWhiteSpace(url)) 
                     {
                         Debug.WriteLine($"[QQOfficial] ✅ 从元素提取图片URL: {url}");
@@ -439,12 +439,12 @@ namespace MelreRix
             }
 
             // 清空AI对话记忆：主人始终可用，成员需开启失忆开关（AmnesiaEnabled）
-            var clearCommandsUpper = new[] { "清空记忆", "清空上下文" };
-            var clearCommandsProperUpper = new[] { "清除记忆", "清理记忆", "清除上下文", "清理上下文", "失忆", "重置记忆" };
+            var clearCommands = new[] { "清空记忆", "清空上下文" };
+            var nearMissClearCommands = new[] { "清除记忆", "清理记忆", "清除上下文", "清理上下文", "失忆", "重置记忆" };
             // Near-miss clear phrases are caught only to point the user at the correct wording.
             // They pass the permission check first, so non-members without permission get the
             // refusal instead.
-            if (clearCommandsUpper.Contains(msg) || clearCommandsProperUpper.Contains(msg))
+            if (clearCommands.Contains(msg) || nearMissClearCommands.Contains(msg))
             {
                 bool isMaster = IsMaster(userId);
                 if (!isMaster && !_config.AmnesiaEnabled)
@@ -452,7 +452,7 @@ namespace MelreRix
                     await _sender.SendAsync(ctx, $"[CQ:at,qq={userId}] ❌ 只有主人可以清空我的记忆哦~");
                     return true;
                 }
-                if (clearCommandsProperUpper.Contains(msg))
+                if (nearMissClearCommands.Contains(msg))
                 {
                     await _sender.SendAsync(ctx, $"[CQ:at,qq={userId}] 💡 你好像想清空我的记忆？正确指令是“清空记忆”，请重试~");
                     return true;

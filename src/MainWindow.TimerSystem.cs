@@ -33,7 +33,7 @@ namespace MelreRix
                 DispatcherTimer busyTimer = this._timerSystemTimer;
                 if (busyTimer != null)
                 {
-                    busyTimer.Interval = TimeSpan.FromSeconds((double)1);
+                    busyTimer.Interval = TimeSpan.FromSeconds(1);
                 }
                 return;
             }
@@ -81,7 +81,7 @@ namespace MelreRix
                 }
                 TimeSpan interval = nextTrigger.Value - DateTime.Now;
                 // A zero or negative gap becomes 1 ms so the timer still fires promptly.
-                timer.Interval = ((interval > TimeSpan.Zero) ? interval : TimeSpan.FromMilliseconds((double)1));
+                timer.Interval = ((interval > TimeSpan.Zero) ? interval : TimeSpan.FromMilliseconds(1));
                 this._timerSystemArmedFor = nextTrigger;
                 if (!this.IsTimerSystemScheduleCurrent(generation))
                 {
@@ -103,9 +103,7 @@ namespace MelreRix
                     Type = LogType.Info,
                     Message = "定时消息触发检查..."
                 });
-                ValueTuple<List<TimerMessageItem>, List<string>, bool> valueTuple = TimerMessageParser.Resolve(this._config);
-                List<TimerMessageItem> resolvedMessages = valueTuple.Item1;
-                List<string> resolveWarnings = valueTuple.Item2;
+                (List<TimerMessageItem> resolvedMessages, List<string> resolveWarnings, _) = TimerMessageParser.Resolve(this._config);
                 foreach (string warn in resolveWarnings)
                 {
                     this.AddLogEntry(new MonitorLog
@@ -208,12 +206,10 @@ namespace MelreRix
                                 Message = "定时消息「" + item.Time + "」正在向群 " + groupId + " 发送（markdown 内嵌图）",
                                 GroupId = groupId
                             });
-                            var sendResult = await this._sender.SendMarkdownWithImagesAsync(new SendContext
+                            var (ok, reason) = await this._sender.SendMarkdownWithImagesAsync(new SendContext
                             {
                                 GroupId = groupId
                             }, item.Content);
-                            bool ok = sendResult.Item1;
-                            string reason = sendResult.Item2;
                             if (!ok)
                             {
                                 // Releasing the key on failure lets a later tick that same day

@@ -33,7 +33,6 @@ using Microsoft.Win32;
 using MelreRix.Models;
 using Timer = System.Timers.Timer;
 using WpfListView = System.Windows.Controls.ListView;
-using FormsComboBox = System.Windows.Controls.ComboBox;
 
 namespace MelreRix
 {
@@ -62,7 +61,7 @@ namespace MelreRix
             }
 
             // 超过截止时间宽限期的答案直接丢弃
-            if (DateTime.Now > state.Deadline.AddSeconds(10))
+            if (DateTime.Now > state.Deadline.AddSeconds(JoinQuizAnswerGraceSeconds))
             {
                 base.Dispatcher.Invoke(() => AddLogEntry(new MonitorLog
                 {
@@ -101,7 +100,7 @@ namespace MelreRix
             // can never match everything. ExactMatch compares the trimmed reply case-sensitively;
             // otherwise the reply passes if it contains any answer, ignoring case, so "the answer
             // is Blue" passes for "blue".
-            if (System.Linq.Enumerable.Any((System.Collections.Generic.IEnumerable<string>)state.Answers.Where(a => !string.IsNullOrWhiteSpace(a)), (Func<string, bool>)(a => state.ExactMatch ? (trimmedAnswer == a) : trimmedAnswer.Contains(a, StringComparison.OrdinalIgnoreCase))))
+            if (System.Linq.Enumerable.Any(state.Answers.Where(a => !string.IsNullOrWhiteSpace(a)), a => state.ExactMatch ? (trimmedAnswer == a) : trimmedAnswer.Contains(a, StringComparison.OrdinalIgnoreCase)))
             {
                 bool removed = false;
                 // The removal is done under the per-user lock and only if the entry is still
@@ -196,8 +195,8 @@ namespace MelreRix
                 if (state.AttemptCount >= maxAttempts)
                 {
                     _joinQuizPending.TryRemove(stateKey, out _);
-                    string iCannotHelpYouText = _config.JoinQuizMaxAttemptsText ?? "连续多次验证失败，已被移出群聊。";
-                    await _sender.SendAsync(new MelreRix.Services.SendContext { MsgId = msgId, GroupId = state.GroupId, UserId = state.UserId }, $"[CQ:at,qq={state.UserId}] {iCannotHelpYouText}");
+                    string maxAttemptsText = _config.JoinQuizMaxAttemptsText ?? "连续多次验证失败，已被移出群聊。";
+                    await _sender.SendAsync(new MelreRix.Services.SendContext { MsgId = msgId, GroupId = state.GroupId, UserId = state.UserId }, $"[CQ:at,qq={state.UserId}] {maxAttemptsText}");
                     await _qqOfficial.KickGroupMemberAsync(state.GroupId, state.UserId);
                     base.Dispatcher.Invoke(() => AddLogEntry(new MonitorLog
                     {
