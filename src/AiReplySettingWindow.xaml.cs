@@ -246,10 +246,10 @@ namespace MelreRix
             // TextChanged can fire during InitializeComponent, before the later named elements
             // exist. The null checks skip that early call.
             if (AIProbGroupWarningText == null || AIVoiceProbGroupWarningText == null) return;
-            SetGroupIdWarning(AIProbGroupWarningText, FindQqGroupNumbers(AIProbGroupBox.Text));
-            SetGroupIdWarning(AIVoiceProbGroupWarningText, FindQqGroupNumbers(AIVoiceProbGroupBox.Text));
+            SetGroupIdWarning(AIProbGroupWarningText, FindUnpairedQqGroupNumbers(AIProbGroupBox.Text));
+            SetGroupIdWarning(AIVoiceProbGroupWarningText, FindUnpairedQqGroupNumbers(AIVoiceProbGroupBox.Text));
             if (GroupExtraPromptWarningText != null)
-                SetGroupIdWarning(GroupExtraPromptWarningText, FindQqGroupNumbers(GroupExtraPromptsBox.Text));
+                SetGroupIdWarning(GroupExtraPromptWarningText, FindUnpairedQqGroupNumbers(GroupExtraPromptsBox.Text));
         }
 
         private static void SetGroupIdWarning(TextBlock target, List<string> numbers)
@@ -270,7 +270,7 @@ namespace MelreRix
         }
 
         /// <summary>找出分群设置里填成纯数字 QQ 群号、但机器人并没有给它配对过昵称的行（群ID填错的排查）。</summary>
-        private List<string> FindQqGroupNumbers(string text)
+        private List<string> FindUnpairedQqGroupNumbers(string text)
         {
             var result = new List<string>();
             // Blank lines are dropped. Each ID is reported once, even if it is on several lines.
@@ -745,14 +745,14 @@ namespace MelreRix
         {
             // 保存前校验：填成纯数字群 ID 但还没配对（机器人没在那个群）的行会被静默跳过，
             // 表现就是「发言概率调了不管用」，这里直接弹窗提示，免得改了白改
-            var badLines = FindQqGroupNumbers(AIProbGroupBox.Text)
-                .Concat(FindQqGroupNumbers(AIVoiceProbGroupBox.Text))
-                .Concat(FindQqGroupNumbers(GroupExtraPromptsBox.Text))
+            var unpairedNumbers = FindUnpairedQqGroupNumbers(AIProbGroupBox.Text)
+                .Concat(FindUnpairedQqGroupNumbers(AIVoiceProbGroupBox.Text))
+                .Concat(FindUnpairedQqGroupNumbers(GroupExtraPromptsBox.Text))
                 .Distinct().ToList();
-            if (badLines.Count > 0)
+            if (unpairedNumbers.Count > 0)
             {
                 var answer = WpfMessageBox.Show(
-                    $"分群设置里有 {badLines.Count} 行填的是尚未配对的 QQ 群号：{string.Join("、", badLines)}\n\n" +
+                    $"分群设置里有 {unpairedNumbers.Count} 行填的是尚未配对的 QQ 群号：{string.Join("、", unpairedNumbers)}\n\n" +
                     "这些群号还没有对应到机器人发现的群，不会生效。\n" +
                     "请点「配群号」给对应群填上群号后再保存。\n\n" +
                     "仍然保存吗（无效行会原样保留）？",
@@ -763,7 +763,7 @@ namespace MelreRix
                 if (answer != MessageBoxResult.Yes)
                 {
                     // Focus goes to the first box, in page order, that still has an unpaired
-                    // numeric group ID. This repeats the test from FindQqGroupNumbers line by
+                    // numeric group ID. This repeats the test from FindUnpairedQqGroupNumbers line by
                     // line, so the two must stay in step. If neither the reply box nor the voice
                     // box matches, the extra-prompts box must be the one that triggered the
                     // warning.
@@ -1068,13 +1068,13 @@ namespace MelreRix
                 // error message.
                 var responseBody = await response.Content.ReadAsStringAsync();
                 sw.Stop();
-                var ms = $"{sw.ElapsedMilliseconds}ms";
+                var elapsed = $"{sw.ElapsedMilliseconds}ms";
                 if (!response.IsSuccessStatusCode)
-                    return (false, $"❌ {DescribeHttpError((int)response.StatusCode, responseBody)} · {ms}");
+                    return (false, $"❌ {DescribeHttpError((int)response.StatusCode, responseBody)} · {elapsed}");
 
                 var snippet = ExtractTestSnippet(responseBody, isModerations);
                 var extra = string.IsNullOrEmpty(snippet) ? "" : $" · {snippet}";
-                return (true, $"✅ 连接成功 · {ms}{extra}");
+                return (true, $"✅ 连接成功 · {elapsed}{extra}");
             }
             catch (System.Threading.Tasks.TaskCanceledException)
             {

@@ -41,7 +41,7 @@ public partial class FeatureSettingWindow
     private string? _lastPreviewPath;
 
     // 填群号辅助，字段名（指向 AppConfig）、字段标签、以及期望的行内字段数(non-trimmed line.Split('|')).Length
-    private static readonly (string Prop, string Label, int ParseFields, bool CommaSeparated)[] GroupIdFields =
+    private static readonly (string Prop, string Label, int MinFields, bool CommaSeparated)[] GroupIdFields =
     {
         ("AIImageGroupSettings", "文生图分群覆盖", 1, false),
         ("MenuGroupSettings", "菜单分群覆盖", 1, false),
@@ -981,7 +981,7 @@ public partial class FeatureSettingWindow
                 hits.Add((label, id));
         }
 
-        foreach (var (prop, label, parseFields, commaSeparated) in GroupIdFields)
+        foreach (var (prop, label, minFields, commaSeparated) in GroupIdFields)
         {
             if (!_editors.TryGetValue(prop, out var ed) || ed is not System.Windows.Controls.TextBox tb)
                 continue;
@@ -996,9 +996,9 @@ public partial class FeatureSettingWindow
                 foreach (var line in (tb.Text ?? "").Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // A line counts only when splitting on ASCII or full-width bars gives at least
-                    // ParseFields parts; ParseFields 0 admits every line. For example "a|b" splits
+                    // MinFields parts; MinFields 0 admits every line. For example "a|b" splits
                     // into 2 parts, so it is checked for 分群精华关键词 (2) but skipped for 入群答题题库 (3).
-                    if (line.Split(new[] { '|', '｜' }, StringSplitOptions.None).Length >= parseFields)
+                    if (line.Split(new[] { '|', '｜' }, StringSplitOptions.None).Length >= minFields)
                         Add(label, AppConfig.GetGroupSettingId(line));
                 }
             }
@@ -1039,9 +1039,9 @@ public partial class FeatureSettingWindow
                     break;
                 case SettingFieldType.Combo:
                     {
-                        var combo = ed as WrapPanel;
-                        if (combo == null || f.Options == null) break;
-                        var checkedBox = combo.Children.OfType<CheckBox>().FirstOrDefault(c => c.IsChecked == true);
+                        var comboPanel = ed as WrapPanel;
+                        if (comboPanel == null || f.Options == null) break;
+                        var checkedBox = comboPanel.Children.OfType<CheckBox>().FirstOrDefault(c => c.IsChecked == true);
                         if (checkedBox == null) break;
                         var valText = checkedBox.Tag?.ToString() ?? "";
                         if (typeof(AppConfig).GetProperty(f.Prop)?.PropertyType == typeof(int))

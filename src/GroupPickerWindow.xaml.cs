@@ -150,14 +150,14 @@ namespace MelreRix
             var officialForNames = QQOfficialService.ActiveInstance;
             if (officialForNames == null) return;
 
-            var namesToFetch = _groups
+            var idsToFetch = _groups
                 .Select(g => g.GroupId)
                 .Take(25)
                 .ToList();
-            if (namesToFetch.Count == 0) return;
+            if (idsToFetch.Count == 0) return;
 
             bool fetchedAny = false;
-            foreach (var id in namesToFetch)
+            foreach (var id in idsToFetch)
             {
                 var name = await officialForNames.FetchGroupNameAsync(id, forceRefresh: true);
                 if (!string.IsNullOrEmpty(name)) fetchedAny = true;
@@ -322,16 +322,16 @@ namespace MelreRix
                 rows[g.GroupId] = g.GroupName;
 
             // 以群号为键的旧条目：备注 → 群号列表
-            var numberToGroups = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            var numbersByRemark = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             // This builds a lookup from remark to the group numbers that carry it, taken only from
             // legacy rows whose key is a group number and that have a non-empty remark.
-            foreach (var (id, nm) in rows)
+            foreach (var (id, remark) in rows)
             {
                 if (AppConfig.LooksLikeGroupOpenId(id)) continue;
                 if (!AppConfig.LooksLikeQqGroupNumber(id)) continue;
-                if (nm.Length == 0) continue;
-                if (!numberToGroups.TryGetValue(nm, out var list))
-                    numberToGroups[nm] = list = new List<string>();
+                if (remark.Length == 0) continue;
+                if (!numbersByRemark.TryGetValue(remark, out var list))
+                    numbersByRemark[remark] = list = new List<string>();
                 list.Add(id);
             }
 
@@ -343,15 +343,15 @@ namespace MelreRix
                     continue;   // 已有群号：绝不再拿名字当群号
 
                 // 名字自带 "群号/备注" 别名结构 → 取群号+备注（分隔符 / 或 ／）
-                var aliasM = NumberAliasRegex.Match(g.GroupName);
-                if (aliasM.Success)
+                var aliasMatch = NumberAliasRegex.Match(g.GroupName);
+                if (aliasMatch.Success)
                 {
                     // For example, the name "123456/我的群" pairs the number 123456 and keeps "我的群"
                     // as the remark. `rows` is updated as well, so the cache rewrite below carries
                     // the new remark.
-                    config.SetGroupNumber(g.GroupId, aliasM.Groups[1].Value);
-                    takenNumbers.Add(aliasM.Groups[1].Value);
-                    g.GroupName = aliasM.Groups[2].Value.Trim();   // 剩余部分当备注
+                    config.SetGroupNumber(g.GroupId, aliasMatch.Groups[1].Value);
+                    takenNumbers.Add(aliasMatch.Groups[1].Value);
+                    g.GroupName = aliasMatch.Groups[2].Value.Trim();   // 剩余部分当备注
                     rows[g.GroupId] = g.GroupName;
                     changed = true;
                 }
@@ -366,12 +366,12 @@ namespace MelreRix
                 }
                 // 名字等于某条旧群号条目的备注 → 认领该群号（同名多个群或号已被占用则不迁）
                 else if (g.GroupName.Length > 0
-                    && numberToGroups.TryGetValue(g.GroupName, out var idsForNumber)
-                    && idsForNumber.Count == 1
-                    && !takenNumbers.Contains(idsForNumber[0]))
+                    && numbersByRemark.TryGetValue(g.GroupName, out var numbersForRemark)
+                    && numbersForRemark.Count == 1
+                    && !takenNumbers.Contains(numbersForRemark[0]))
                 {
-                    config.SetGroupNumber(g.GroupId, idsForNumber[0]);
-                    takenNumbers.Add(idsForNumber[0]);
+                    config.SetGroupNumber(g.GroupId, numbersForRemark[0]);
+                    takenNumbers.Add(numbersForRemark[0]);
                     changed = true;
                 }
             }
@@ -444,11 +444,11 @@ namespace MelreRix
 
                 var inner = new StackPanel();
                 var titleLine = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-                bool hasPair = _config.TryGetPairedNumber(g.GroupId, out var existNumber) && existNumber.Length > 0;
+                bool hasPair = _config.TryGetPairedNumber(g.GroupId, out var pairedNumber) && pairedNumber.Length > 0;
                 // When a group number is paired, it replaces the openid in the title. For example,
                 // "群A(123456)" is shown instead of "群A(<openid>)".
                 var titleText = hasPair
-                    ? (string.IsNullOrEmpty(g.GroupName) ? $"官方群({existNumber})" : $"{g.GroupName}({existNumber})")
+                    ? (string.IsNullOrEmpty(g.GroupName) ? $"官方群({pairedNumber})" : $"{g.GroupName}({pairedNumber})")
                     : (string.IsNullOrEmpty(g.GroupName) ? $"官方群 {g.GroupId}" : $"{g.GroupName}({g.GroupId})");
                 titleLine.Children.Add(new TextBlock
                 {
@@ -587,7 +587,7 @@ namespace MelreRix
                 // The loop iterates over a copy because name fetches and removals can change
                 // `_groups` while it awaits.
                 var snapshot = _groups.ToList();
-                var hasNoPermission = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var noPermissionIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int checkedCount = 0;
 
                 for (int i = 0; i < snapshot.Count; i++)
@@ -599,18 +599,18 @@ namespace MelreRix
                     // 只有明确拒绝才算没权限；
                     // 其它结果多半是限频/接口故障，不能因此删掉有权限的群
                     if (perm == QQOfficialService.BotGroupPermission.NotAllowed)
-                        hasNoPermission.Add(g.GroupId);
+                        noPermissionIds.Add(g.GroupId);
                 }
 
                 // 机器人已不在的群，直接从列表与缓存里去掉
                 int removed = 0;
-                if (hasNoPermission.Count > 0)
+                if (noPermissionIds.Count > 0)
                 {
-                    removed = _groups.RemoveAll(g => hasNoPermission.Contains(g.GroupId));
+                    removed = _groups.RemoveAll(g => noPermissionIds.Contains(g.GroupId));
                     // Removed groups are also purged from the runtime registry, the identity cache
                     // and the cached list, because BuildMergedGroupList would otherwise add them
                     // back.
-                    RemoveInvalidFromCache(hasNoPermission);
+                    RemoveInvalidFromCache(noPermissionIds);
                 }
 
                 if (official.BotStateUnavailable)
@@ -680,11 +680,11 @@ namespace MelreRix
                         return;
                     }
                     // 「群号/备注」→ 一次完成配对与备注
-                    var am = NumberAliasRegex.Match(typed);
-                    if (am != null && am.Success)
+                    var aliasMatch = NumberAliasRegex.Match(typed);
+                    if (aliasMatch != null && aliasMatch.Success)
                     {
-                        _config.SetGroupNumber(g.GroupId, am.Groups[1].Value);
-                        SaveAlias(g.GroupId, am.Groups[2].Value.Trim());
+                        _config.SetGroupNumber(g.GroupId, aliasMatch.Groups[1].Value);
+                        SaveAlias(g.GroupId, aliasMatch.Groups[2].Value.Trim());
                         _config.Save();
                         return;
                     }
@@ -773,8 +773,8 @@ namespace MelreRix
             _config.Save();
             // The in-memory row is updated only when the cache text changed. The Done handler's
             // RenderList then shows the new remark.
-            var gi = _groups.FirstOrDefault(x => x.GroupId == groupId);
-            if (gi != null) gi.GroupName = alias;
+            var group = _groups.FirstOrDefault(x => x.GroupId == groupId);
+            if (group != null) group.GroupName = alias;
         }
         #endregion
 

@@ -106,7 +106,7 @@ namespace MelreRix
 
             foreach (var m in filtered)
             {
-                var itemRow = new CheckBox
+                var check = new CheckBox
                 {
                     FontSize = 12,
                     Margin = new Thickness(0, 3, 0, 3),
@@ -122,12 +122,12 @@ namespace MelreRix
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
                 // Today's activity shows only the time; older activity also shows month and day.
-                var lastSeenLocal = m.lastSeen.Date == DateTime.Today
+                var lastSeenText = m.lastSeen.Date == DateTime.Today
                     ? m.lastSeen.ToString("HH:mm")
                     : m.lastSeen.ToString("MM-dd HH:mm");
                 var idText = new TextBlock
                 {
-                    Text = m.id + "（最近活跃 " + lastSeenLocal + "）",
+                    Text = m.id + "（最近活跃 " + lastSeenText + "）",
                     FontSize = 11,
                     Foreground = (Brush)FindResource("TextMutedBrush"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
@@ -138,8 +138,8 @@ namespace MelreRix
                 row.Children.Add(nick);
                 row.Children.Add(idText);
 
-                itemRow.Content = row;
-                MemberListPanel.Children.Add(itemRow);
+                check.Content = row;
+                MemberListPanel.Children.Add(check);
             }
         }
 
