@@ -173,7 +173,7 @@ public static class CardCanvas
                 float x = Pad + i % 2 * (colW + Pad);
                 float yy = y + i / 2 * 40;
                 string mark = on ? "✓" : "✕";
-                var mf = F(Radius, true);
+                var mf = F(24, true);
                 var ms = mg.MeasureString(mark, mf, int.MaxValue, Tight);
                 using (var mb = new SolidBrush(on ? c.Acc : c.Muted)) g.DrawString(mark, mf, mb, x, yy + (40 - ms.Height) / 2, Tight);
                 string nm = Ellipsis(mg, name, F(25), colW - 38);
@@ -188,7 +188,7 @@ public static class CardCanvas
 
     private static float Quote(Graphics? g, Graphics mg, CardPalette c, QuoteBlock b, float y)
     {
-        var font = F(Radius);
+        var font = F(24);
         var lines = Wrap(mg, b.Text, font, ContentW - 19);
         const float lh = 37.2f;
         float h = lines.Count * lh;
@@ -218,7 +218,7 @@ public static class CardCanvas
 
     private static float Muted(Graphics? g, Graphics mg, CardPalette c, MutedBlock b, float y)
     {
-        var font = F(Radius);
+        var font = F(24);
         var lines = Wrap(mg, b.Text, font, ContentW);
         const float lh = 36;
         if (g is not null)
@@ -288,7 +288,7 @@ public static class CardCanvas
         float x = Pad + numW;
         if (!string.IsNullOrEmpty(b.Unit))
         {
-            var uf = F(Radius);
+            var uf = F(24);
             var us = mg.MeasureString(b.Unit, uf, int.MaxValue, Tight);
             if (g is not null)
             {
@@ -308,15 +308,15 @@ public static class CardCanvas
 
     private static float BadgeLine(Graphics? g, Graphics mg, CardPalette c, BadgeLineBlock b, float y)
     {
-        var f = F(Radius, true);
+        var f = F(24, true);
         var pm = PillSize(mg, b.Badge, f);
         if (g is not null)
         {
             DrawPill(g, c, b.Badge, Pad, y, f);
             if (!string.IsNullOrEmpty(b.Tail))
             {
-                var ts = mg.MeasureString(b.Tail, F(Radius), int.MaxValue, Tight);
-                var tf = F(Radius);
+                var ts = mg.MeasureString(b.Tail, F(24), int.MaxValue, Tight);
+                var tf = F(24);
                 using var tb = new SolidBrush(c.Muted);
                 g.DrawString(b.Tail, tf, tb, Pad + pm.W + 12, y + (pm.H - ts.Height) / 2, Tight);
             }
@@ -343,7 +343,7 @@ public static class CardCanvas
 
     private static float Note(Graphics? g, Graphics mg, CardPalette c, NoteBlock b, float y)
     {
-        var f = F(Radius);
+        var f = F(24);
         var lines = Wrap(mg, b.Text, f, ContentW - 36);
         const float lh = 36;
         if (g is not null)
@@ -369,14 +369,14 @@ public static class CardCanvas
         foreach (var item in b.Items)
         {
             const float lh = 36;
-            var lines = Wrap(mg, item, F(Radius), ContentW - 56);
+            var lines = Wrap(mg, item, F(24), ContentW - 56);
             if (g is not null)
             {
                 using var db = new SolidBrush(c.Acc);
                 // The 7 px bullet is centred on the first line of each item only.
                 g.FillEllipse(db, Pad + 34.5f, y + lh / 2 - 3.5f, 7, 7);
                 using var br = new SolidBrush(c.Text);
-                DrawLines(g, lines, F(Radius), br, Pad + 56, y, lh);
+                DrawLines(g, lines, F(24), br, Pad + 56, y, lh);
             }
             y += lines.Count * lh + 6;
         }
@@ -397,14 +397,14 @@ public static class CardCanvas
 
         if (mid && g is not null)
         {
-            const float cx = W / 2, cq = 52;
-            float dx = cx - cq / 2, dy = y + (rowH - cq) / 2;
+            const float cx = W / 2, circleSize = 52;
+            float dx = cx - circleSize / 2, dy = y + (rowH - circleSize) / 2;
             using var lb = new SolidBrush(c.Acc);
-            g.FillEllipse(lb, dx, dy, cq, cq);
+            g.FillEllipse(lb, dx, dy, circleSize, circleSize);
             var lf = F(22, true);
             var ls = mg.MeasureString(b.Center, lf, int.MaxValue, Tight);
             using var lfb = new SolidBrush(c.White);
-            g.DrawString(b.Center, lf, lfb, dx + (cq - ls.Width) / 2, dy + (cq - ls.Height) / 2, Tight);
+            g.DrawString(b.Center, lf, lfb, dx + (circleSize - ls.Width) / 2, dy + (circleSize - ls.Height) / 2, Tight);
         }
 
         if (right)
@@ -437,7 +437,7 @@ public static class CardCanvas
 
                 if (g is not null)
                 {
-                    var nf = F(Radius, true);
+                    var nf = F(24, true);
                     string nm = Ellipsis(mg, name, nf, colW);
                     var ns = mg.MeasureString(nm, nf, int.MaxValue, Tight);
                     using var nb = new SolidBrush(c.Text);
@@ -453,11 +453,11 @@ public static class CardCanvas
                     using var path = TopRRect(px, pillY, colW, baseY - pillY, 12);
                     using var fb = new SolidBrush(first ? c.Acc : c.AccSoft);
                     g.FillPath(fb, path);
-                    string rank0 = rank.ToString();
-                    var rf = F(Pad, true);
-                    var rs = mg.MeasureString(rank0, rf, int.MaxValue, Tight);
+                    string rankText = rank.ToString();
+                    var rf = F(30, true);
+                    var rs = mg.MeasureString(rankText, rf, int.MaxValue, Tight);
                     using var rb = new SolidBrush(first ? c.White : c.Acc);
-                    g.DrawString(rank0, rf, rb, px + (colW - rs.Width) / 2, pillY + 8, Tight);
+                    g.DrawString(rankText, rf, rb, px + (colW - rs.Width) / 2, pillY + 8, Tight);
                 }
             }
             // The rows and footnote only move below the podium when it has entries. With none,
@@ -470,11 +470,11 @@ public static class CardCanvas
             const float rowH = 56;
             if (g is not null)
             {
-                string rs0 = rank.ToString();
+                string rankText = rank.ToString();
                 var rf = F(26, true);
-                var rs = mg.MeasureString(rs0, rf, int.MaxValue, Tight);
+                var rs = mg.MeasureString(rankText, rf, int.MaxValue, Tight);
                 using (var rb = new SolidBrush(c.Muted))
-                    g.DrawString(rs0, rf, rb, Pad, y + (rowH - rs.Height) / 2, Tight);
+                    g.DrawString(rankText, rf, rb, Pad, y + (rowH - rs.Height) / 2, Tight);
 
                 float ax = Pad + 44, ay = y + (rowH - 44) / 2;
                 using var ab = new SolidBrush(c.Soft);

@@ -232,7 +232,7 @@ public static class CardImageHelper
         return g;
     }
 
-    public static void ApplyRoundedCorners(Bitmap bmp, int width, int height, int radius = 28)
+    public static void ApplyRoundedCorners(Bitmap bmp, int width, int height, int radius = CardRadius)
     {
         // Fades the alpha of the corner pixels by how far they lie outside
         // a quarter circle of the given radius.
@@ -336,9 +336,9 @@ public static class CardImageHelper
             int baseOffset = line * lineStep;
             for (int pos = 0; pos < lineLen; pos++)
             {
-                int sum = 0;
-                int sumG = 0;
                 int sumB = 0;
+                int sumG = 0;
+                int sumR = 0;
                 int sumA = 0;
                 int count = 0;
 
@@ -348,9 +348,9 @@ public static class CardImageHelper
                     // edge pixel repeats. Every window still holds exactly 2r+1 samples. For r=2
                     // at pos 0, the taps are 0,0,0,1,2.
                     int offset = baseOffset + Math.Clamp(pos + k, 0, lineLen - 1) * pixelStep;
-                    sum += src[offset];
+                    sumB += src[offset];
                     sumG += src[offset + 1];
-                    sumB += src[offset + 2];
+                    sumR += src[offset + 2];
                     sumA += src[offset + 3];
                     count++;
                 }
@@ -360,9 +360,9 @@ public static class CardImageHelper
                 int outOffset = baseOffset + pos * pixelStep;
                 // Bytes are handled channel by channel in memory order. Channel sums of at most
                 // (2r+1)*255 fit easily in an int.
-                dst[outOffset] = (byte)(sum / count);
+                dst[outOffset] = (byte)(sumB / count);
                 dst[outOffset + 1] = (byte)(sumG / count);
-                dst[outOffset + 2] = (byte)(sumB / count);
+                dst[outOffset + 2] = (byte)(sumR / count);
                 dst[outOffset + 3] = (byte)(sumA / count);
             }
         }
@@ -574,9 +574,9 @@ public static class CardImageHelper
         // partly off the card.
         Glow(90, 60, 360, s.Glow1, 0.38f);
         Glow(width - 90, height - 50, 320, s.Glow2, 0.32f);
-        // An inset of 14 and a size reduced by CardRadius (28) leaves an even 14px margin on all
+        // An inset of 14 and a size reduced by 28 (2 x 14) leaves an even 14px margin on all
         // four sides.
-        using (var path = CreateRoundedRectPath(new Rectangle(14, 14, width - CardRadius, height - CardRadius), 22))
+        using (var path = CreateRoundedRectPath(new Rectangle(14, 14, width - 28, height - 28), 22))
         using (var ring = new Pen(Color.FromArgb(56, s.Ring), 1.5f))
             g.DrawPath(ring, path);
     }
