@@ -15,7 +15,7 @@ namespace MelreRix.Services
 {
     public partial class MonitorService : IDisposable
     {
-        private async Task ExecuteMonitorActionsAsync(string groupId, string userId, string? messageId, List<(string Foundation, string Type)> hits, long receivedUnix = 0)
+        private async Task ExecuteMonitorActionsAsync(string groupId, string userId, string? messageId, List<(string Key, string Label)> hits, long receivedUnix = 0)
         {
             if (hits.Count == 0) return;
 
@@ -32,31 +32,31 @@ namespace MelreRix.Services
             var muteTexts = new List<string>();
             var kickTexts = new List<string>();
 
-            foreach (var (foundation, vType) in hits)
+            foreach (var (key, label) in hits)
             {
-                bool ar = _config.GetMonitorAction(foundation, "Remind");
-                bool ae = _config.GetMonitorAction(foundation, "Recall");
-                bool ab = _config.GetMonitorAction(foundation, "Mute");
-                bool ak = _config.GetMonitorAction(foundation, "Kick");
-                AddLog(LogType.Info, $"动作配置[{vType}]: 提醒={ar} 撤回={ae} 禁言={ab} 踢出={ak}", groupId, userId);
+                bool remindOn = _config.GetMonitorAction(key, "Remind");
+                bool recallOn = _config.GetMonitorAction(key, "Recall");
+                bool muteOn = _config.GetMonitorAction(key, "Mute");
+                bool kickOn = _config.GetMonitorAction(key, "Kick");
+                AddLog(LogType.Info, $"动作配置[{label}]: 提醒={remindOn} 撤回={recallOn} 禁言={muteOn} 踢出={kickOn}", groupId, userId);
 
-                if (ar)
+                if (remindOn)
                 {
-                    string t = _config.GetMonitorText(foundation, "Remind");
+                    string t = _config.GetMonitorText(key, "Remind");
                     if (!string.IsNullOrWhiteSpace(t))
                         remindLines.Add("[CQ:at,qq=" + userId + "] " + t);
                 }
-                if (ae) wantRecall = true;
-                if (ab) wantMute = true;
-                if (ak) wantKick = true;
+                if (recallOn) wantRecall = true;
+                if (muteOn) wantMute = true;
+                if (kickOn) wantKick = true;
 
                 // Texts are collected for every enabled action, but each list is only posted after
                 // its action succeeds. A failed mute or kick therefore drops its text without a
                 // notice.
                 foreach (string act in new[] { "Recall", "Mute", "Kick" })
                 {
-                    if (!_config.GetMonitorAction(foundation, act)) continue;
-                    string t = _config.GetMonitorText(foundation, act);
+                    if (!_config.GetMonitorAction(key, act)) continue;
+                    string t = _config.GetMonitorText(key, act);
                     if (string.IsNullOrWhiteSpace(t)) continue;
                     if (act == "Recall") recallTexts.Add("[CQ:at,qq=" + userId + "] " + t);
                     else if (act == "Mute") muteTexts.Add("[CQ:at,qq=" + userId + "] " + t);
@@ -290,7 +290,7 @@ namespace MelreRix.Services
             => await TryDetectQrCodeAsync(seg, groupId, userId, requireGroupPromotion: false);
 
         /// <summary>带超时的二维码解码</summary>
-        private async Task<string?> DecodeQrCodeWithRetryAsync(string imagePath, string groupId, string userId)
+        private async Task<string?> DecodeQrCodeWithTimeoutAsync(string imagePath, string groupId, string userId)
         {
             // 设置超时：8秒，防止单图解码过久阻塞整批处理
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
@@ -404,11 +404,11 @@ namespace MelreRix.Services
                         // image is tried at 800 but not at 1200.
                         if (bgr.Width > target || bgr.Height > target)
                         {
-                            using var r = ResizeMat(bgr, target, target);
+                            using var resized = ResizeMat(bgr, target, target);
                             // ResizeMat may give null, and that size is then skipped.
-                            if (r is null) continue;
-                            var rr = det.DetectAndDecode(r, out _);
-                            if (rr.Length > 0 && !string.IsNullOrWhiteSpace(rr[0])) return rr[0];
+                            if (resized is null) continue;
+                            var resizedResults = det.DetectAndDecode(resized, out _);
+                            if (resizedResults.Length > 0 && !string.IsNullOrWhiteSpace(resizedResults[0])) return resizedResults[0];
                         }
                     }
                 }

@@ -125,15 +125,15 @@ public partial class MonitorService : IDisposable
 
         foreach (var a in args.Attachments ?? new List<QQOfficialAttachment>())
         {
-            var ct = a.ContentType ?? "";
+            var contentType = a.ContentType ?? "";
             var url = !string.IsNullOrWhiteSpace(a.Url) ? a.Url
                 : !string.IsNullOrWhiteSpace(a.FileInfo) ? a.FileInfoDownloadUrl : "";
             var data = new JObject { ["url"] = url };
-            if (ct.StartsWith("image", StringComparison.OrdinalIgnoreCase))
+            if (contentType.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                 e.Segments.Add(new MessageSegment { Type = "image", Data = data });
-            else if (ct.StartsWith("video", StringComparison.OrdinalIgnoreCase))
+            else if (contentType.StartsWith("video", StringComparison.OrdinalIgnoreCase))
                 e.Segments.Add(new MessageSegment { Type = "video", Data = data });
-            else if (ct.StartsWith("voice", StringComparison.OrdinalIgnoreCase) || ct.StartsWith("audio", StringComparison.OrdinalIgnoreCase))
+            else if (contentType.StartsWith("voice", StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("audio", StringComparison.OrdinalIgnoreCase))
             {
                 // wav_url is read first with ??, so it is only set when the platform gave one.
                 if (!string.IsNullOrWhiteSpace(a.VoiceWavUrl)) data["wav_url"] = a.VoiceWavUrl;
@@ -297,7 +297,7 @@ public partial class MonitorService : IDisposable
                     }
                     if (allQr || groupQr)
                     {
-                        var qr = await DecodeQrCodeWithRetryAsync(path, groupId, userId);
+                        var qr = await DecodeQrCodeWithTimeoutAsync(path, groupId, userId);
                         if (qr != null && allQr) return "二维码";
                         if (qr != null && IsGroupPromotionQrCode(qr)) return "群推广二维码";
                     }

@@ -143,9 +143,9 @@ namespace MelreRix.Services
                                         if (_config.ForwardImageMonitorEnabled)
                                         {
                                             checkedCount++;
-                                            var (NsfwResult, NsfwContext) = await CheckImageViolationAsync(
+                                            var (nsfwHit, _) = await CheckImageViolationAsync(
                                                 localPath, groupId, userId, $"{logPrefix}[{i}]图片检测", _config.ForwardImageRecallFactor);
-                                            if (NsfwResult)
+                                            if (nsfwHit)
                                             {
                                                 return "图片";
                                             }
@@ -184,8 +184,8 @@ namespace MelreRix.Services
                                                 Type = "image",
                                                 Data = new JObject { ["file"] = localPath }
                                             };
-                                            var anyCheck = await TryDetectAnyQrCodeAsync(qrSeg, groupId, userId);
-                                            if (anyCheck != null) return "二维码";
+                                            var anyQrResult = await TryDetectAnyQrCodeAsync(qrSeg, groupId, userId);
+                                            if (anyQrResult != null) return "二维码";
                                         }
                                     }
                                     finally
@@ -244,14 +244,14 @@ namespace MelreRix.Services
                     {
                         // The URL is taken from wav_url first, then url, then file. Only http(s)
                         // values go on to be downloaded.
-                        string? voiceDirUrl = segData?["wav_url"]?.ToString() ?? segData?["url"]?.ToString() ?? segData?["file"]?.ToString();
-                        if (!string.IsNullOrEmpty(voiceDirUrl) && voiceDirUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                        string? voiceUrl = segData?["wav_url"]?.ToString() ?? segData?["url"]?.ToString() ?? segData?["file"]?.ToString();
+                        if (!string.IsNullOrEmpty(voiceUrl) && voiceUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                         {
                             string voicePath = "";
                             bool isDownloadedTemp = false;
                             try
                             {
-                                var voiceBytes = await SharedHttp.GetByteArrayAsync(voiceDirUrl);
+                                var voiceBytes = await SharedHttp.GetByteArrayAsync(voiceUrl);
                                 var tempDir = Path.Combine(Path.GetTempPath(), "MelreRix", "voices");
                                 Directory.CreateDirectory(tempDir);
                                 // The random GUID name ("N" format) keeps concurrent checks from
@@ -263,7 +263,7 @@ namespace MelreRix.Services
                                 checkedCount++;
                                 var voiceResult = await CheckVoiceViolationAsync(voicePath, groupId, userId,
                                     $"{logPrefix}[{i}]语音检测", _config.ForwardVoiceRecallFactor);
-                                if (voiceResult.Item1)
+                                if (voiceResult.violated)
                                 {
                                     return "语音";
                                 }

@@ -213,7 +213,7 @@ public partial class MonitorService : IDisposable
 						}
 
 						stage = "识别目标图片二维码";
-						string? qrResult = await DecodeQrCodeWithRetryAsync(tempPath, groupId, userId);
+						string? qrResult = await DecodeQrCodeWithTimeoutAsync(tempPath, groupId, userId);
 						AddLog(LogType.Info, qrResult != null ? "二维码检测: OCR网址目标图片识别到二维码" : "二维码检测: OCR网址目标图片未识别到二维码", groupId, userId);
 						if (qrResult is not null)
 						{

@@ -40,19 +40,19 @@ namespace MelreRix.Services
             {
                 byte[]? imageData = null;
                 bool needCleanup = false;
-                string tempPath = "";
+                string imagePath = "";
 
                 // 1. 优先判断 file 字段是否为本地文件路径（不依赖 url 是否有值）
                 if (!string.IsNullOrEmpty(fileValue) && File.Exists(fileValue))
                 {
-                    tempPath = fileValue;
+                    imagePath = fileValue;
                     imageData = await File.ReadAllBytesAsync(fileValue);
                     AddLog(LogType.Info, $"二维码检测: 使用本地文件 {fileValue}, 大小={imageData!.Length}字节", groupId, userId);
                 }
                 // 2. 本地文件：url 字段可能直接是文件路径（OneBot 部分框架）
                 else if (!string.IsNullOrEmpty(urlValue) && File.Exists(urlValue))
                 {
-                    tempPath = urlValue;
+                    imagePath = urlValue;
                     imageData = await File.ReadAllBytesAsync(urlValue);
                     AddLog(LogType.Info, $"二维码检测: 使用URL本地路径 {urlValue}, 大小={imageData!.Length}字节", groupId, userId);
                 }
@@ -65,14 +65,14 @@ namespace MelreRix.Services
                         imageData = Convert.FromBase64String(b64);
                         var tempDir = Path.Combine(Path.GetTempPath(), "MelreRix");
                         Directory.CreateDirectory(tempDir);
-                        tempPath = Path.Combine(tempDir, $"qr_{Guid.NewGuid()}.jpg");
+                        imagePath = Path.Combine(tempDir, $"qr_{Guid.NewGuid()}.jpg");
                         try
                         {
-                            await File.WriteAllBytesAsync(tempPath, imageData!);
+                            await File.WriteAllBytesAsync(imagePath, imageData!);
                         }
                         catch
                         {
-                            try { File.Delete(tempPath); } catch { }
+                            try { File.Delete(imagePath); } catch { }
                             throw;
                         }
                         needCleanup = true;
@@ -115,14 +115,14 @@ namespace MelreRix.Services
 
                         var tempDir = Path.Combine(Path.GetTempPath(), "MelreRix");
                         Directory.CreateDirectory(tempDir);
-                        tempPath = Path.Combine(tempDir, $"qr_{Guid.NewGuid()}.jpg");
+                        imagePath = Path.Combine(tempDir, $"qr_{Guid.NewGuid()}.jpg");
                         try
                         {
-                            await File.WriteAllBytesAsync(tempPath, imageData!);
+                            await File.WriteAllBytesAsync(imagePath, imageData!);
                         }
                         catch
                         {
-                            try { File.Delete(tempPath); } catch { }
+                            try { File.Delete(imagePath); } catch { }
                             throw;
                         }
                         needCleanup = true;
@@ -143,7 +143,7 @@ namespace MelreRix.Services
                 }
 
                 // 解码本地文件（对 file 或下载的临时文件都执行）
-                if (string.IsNullOrEmpty(tempPath) || !File.Exists(tempPath))
+                if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath))
                 {
                     AddLog(LogType.Error, "二维码检测: 图片文件不存在", groupId, userId);
                     return null;
@@ -151,12 +151,12 @@ namespace MelreRix.Services
 
                 try
                 {
-                    var qrText = await DecodeQrCodeWithRetryAsync(tempPath, groupId, userId);
+                    var qrText = await DecodeQrCodeWithTimeoutAsync(imagePath, groupId, userId);
 
                     if (qrText == null)
                     {
                         // 二维码解码失败时，回退到 OCR 检测
-                        qrText = await DetectQrCodeFromOcrUrlsAsync(tempPath, groupId, userId);
+                        qrText = await DetectQrCodeFromOcrUrlsAsync(imagePath, groupId, userId);
                     }
 
                     if (qrText == null)
@@ -183,9 +183,9 @@ namespace MelreRix.Services
                 }
                 finally
                 {
-                    if (needCleanup && File.Exists(tempPath))
+                    if (needCleanup && File.Exists(imagePath))
                     {
-                        try { File.Delete(tempPath); } catch { }
+                        try { File.Delete(imagePath); } catch { }
                     }
                 }
             }

@@ -56,12 +56,12 @@ public partial class MonitorService : IDisposable
                 // Unsharp mask: 1.5*gray - 0.5*blurred boosts the edges of the QR modules.
                 Cv2.AddWeighted(gray, 1.5, blurred, -0.5, 0, sharp);
                 Dedup(sharp, ref candidates);
-                var otsu = new Mat();
-                Cv2.AdaptiveThreshold(gray, otsu, 255.0, AdaptiveThresholdTypes.MeanC, ThresholdTypes.Binary, blockSize: 11, c: 2);
-                Dedup(otsu, ref candidates);
-                var gaussTh = new Mat();
-                Cv2.AdaptiveThreshold(gray, gaussTh, 255.0, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.Binary, blockSize: 11, c: 2);
-                Dedup(gaussTh, ref candidates);
+                var adaptiveMean = new Mat();
+                Cv2.AdaptiveThreshold(gray, adaptiveMean, 255.0, AdaptiveThresholdTypes.MeanC, ThresholdTypes.Binary, blockSize: 11, c: 2);
+                Dedup(adaptiveMean, ref candidates);
+                var adaptiveGauss = new Mat();
+                Cv2.AdaptiveThreshold(gray, adaptiveGauss, 255.0, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.Binary, blockSize: 11, c: 2);
+                Dedup(adaptiveGauss, ref candidates);
                 var bin = new Mat();
                 // With the Otsu flag the threshold argument 0 is ignored, and the threshold is
                 // picked from the histogram.
@@ -71,16 +71,16 @@ public partial class MonitorService : IDisposable
                 Cv2.BitwiseNot(gray, inv);
                 Dedup(inv, ref candidates);
                 using var se3 = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(3, 3));
-                var erode = new Mat();
-                Cv2.MorphologyEx(gray, erode, MorphTypes.Close, se3);
-                Dedup(erode, ref candidates);
-                var dilate = new Mat();
-                Cv2.MorphologyEx(gray, dilate, MorphTypes.Open, se3);
-                Dedup(dilate, ref candidates);
+                var closed = new Mat();
+                Cv2.MorphologyEx(gray, closed, MorphTypes.Close, se3);
+                Dedup(closed, ref candidates);
+                var opened = new Mat();
+                Cv2.MorphologyEx(gray, opened, MorphTypes.Open, se3);
+                Dedup(opened, ref candidates);
                 using var se2 = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(2, 2));
-                var gradient = new Mat();
-                Cv2.MorphologyEx(gray, gradient, MorphTypes.Close, se2);
-                Dedup(gradient, ref candidates);
+                var closedSmall = new Mat();
+                Cv2.MorphologyEx(gray, closedSmall, MorphTypes.Close, se2);
+                Dedup(closedSmall, ref candidates);
                 using (var hsv = new Mat())
                 {
                     Cv2.CvtColor(src, hsv, ColorConversionCodes.BGR2HSV);
@@ -311,12 +311,12 @@ public partial class MonitorService : IDisposable
         var frame = new Mat();
         try
         {
-            foreach (var sec in framesToCheck)
+            foreach (var framePos in framesToCheck)
             {
                 // Seeking by frame index may land on a nearby keyframe depending on the backend.
                 // Frames that fail to read are skipped, so fewer paths than positions can come
                 // back.
-                cap.Set(VideoCaptureProperties.PosFrames, sec);
+                cap.Set(VideoCaptureProperties.PosFrames, framePos);
                 if (!cap.Read(frame) || frame.Empty()) continue;
                 // A GUID file name lets parallel checks share the one frames folder without
                 // collisions.
@@ -416,7 +416,7 @@ public partial class MonitorService : IDisposable
                         int no = Interlocked.Increment(ref frameNo);
                         try
                         {
-                            var decoded = await DecodeQrCodeWithRetryAsync(framePath, groupId, userId);
+                            var decoded = await DecodeQrCodeWithTimeoutAsync(framePath, groupId, userId);
                             if (string.IsNullOrWhiteSpace(decoded))
                                 return;
                             if (!requireGroupPromotion || IsGroupPromotionQrCode(decoded))

@@ -79,10 +79,9 @@ public partial class MonitorService : IDisposable
         if (_zhipuAi != null)
         {
             var model = ResolveModerationModel();
-            var prompt = customPrompt;
-            var usingCustom = !string.IsNullOrWhiteSpace(prompt);
+            var usingCustom = !string.IsNullOrWhiteSpace(customPrompt);
             AddLog(LogType.Info, $"AI文字审核请求：model={model}, BaseUrl={_config.ModerationBaseUrl ?? _config.AIApiBaseUrl}, 自定义提示词={usingCustom}");
-            var (ok, prob, debugText, rawResponse) = await _zhipuAi.ModerateTextWithDetailsAsync(text, model, prompt);
+            var (ok, prob, debugText, rawResponse) = await _zhipuAi.ModerateTextWithDetailsAsync(text, model, customPrompt);
             if (ok && prob.HasValue)
             {
                 var hit = ExceedsThreshold(prob, threshold);
@@ -284,10 +283,10 @@ public partial class MonitorService : IDisposable
 
         var allTextJoined = string.Join("\n", e.Segments.Where(s => s.Type == "text").Select(s => s.Data?["text"]?.ToString() ?? ""));
         if (string.IsNullOrWhiteSpace(allTextJoined)) allTextJoined = e.RawMessage;
-        var onebotMediaViolation = await CheckTextMediaUrlsAsync(allTextJoined, isForward: false, e.GroupId, e.UserId, linkSeenOnce);
-        if (onebotMediaViolation != null)
+        var linkMediaViolation = await CheckTextMediaUrlsAsync(allTextJoined, isForward: false, e.GroupId, e.UserId, linkSeenOnce);
+        if (linkMediaViolation != null)
         {
-            var kind = onebotMediaViolation switch
+            var kind = linkMediaViolation switch
             {
                 "图片" => "Image",
                 "视频" => "Video",
@@ -298,7 +297,7 @@ public partial class MonitorService : IDisposable
                 e.GroupId,
                 e.UserId,
                 ResolveMonitorMessageId(e),
-                new List<(string, string)> { (kind, onebotMediaViolation) },
+                new List<(string, string)> { (kind, linkMediaViolation) },
                 e.Time);
             return;
         }
@@ -379,7 +378,7 @@ public partial class MonitorService : IDisposable
                             try
                             {
                                 _stats.IncrementImageChecked();
-                                var (hit, judge) = await CheckImageViolationAsync(localPath, e.GroupId, e.UserId, "图片检测");
+                                var (hit, _) = await CheckImageViolationAsync(localPath, e.GroupId, e.UserId, "图片检测");
                                 if (hit)
                                 {
                                     imageViolated = true;
@@ -524,7 +523,7 @@ public partial class MonitorService : IDisposable
                         localPath = Path.Combine(tempDir, $"{Guid.NewGuid():N}.bin");
                         await File.WriteAllBytesAsync(localPath, bytes);
                         isDownloadedTemp = true;
-                        var (hit, judge) = await CheckVoiceViolationAsync(localPath, e.GroupId, e.UserId, "语音检测", _config.VoiceRecallFactor);
+                        var (hit, _) = await CheckVoiceViolationAsync(localPath, e.GroupId, e.UserId, "语音检测", _config.VoiceRecallFactor);
                         if (hit)
                         {
                             voiceViolated = true;
