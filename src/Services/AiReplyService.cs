@@ -20,7 +20,7 @@ public partial class AiReplyService : IDisposable
     private readonly SiliconFlowService? _siliconFlow;
     private readonly OpenAIImageService? _openaiImage;
     private readonly GeminiImageService? _geminiImage;
-    private readonly BridavexTTSService? _BridavexTts;
+    private readonly BridavexTTSService? _bridavexTts;
     private readonly AppConfig _config;
     private bool _disposed;
     private string _toolSvcKey = "";
@@ -80,7 +80,7 @@ public partial class AiReplyService : IDisposable
             _geminiImage = new GeminiImageService(config.AIImageGeminiApiKey, config.AIImageGeminiBaseUrl);
         }
 
-        _BridavexTts = new BridavexTTSService(config.EdgeTtsUrl);
+        _bridavexTts = new BridavexTTSService(config.EdgeTtsUrl);
     }
 
     /// <summary>纯文字问答：用调用方给出的 system prompt 直接请求文字模型（不带人设/记忆/工具，独立会话）。</summary>
@@ -262,7 +262,7 @@ public partial class AiReplyService : IDisposable
                              || curImages.Count > 0 || curFrames.Count > 0;
 
             // 带链接检测：回复若含链接 → 换个提示词重试；重试耗尽后仍带链接则被拦截。
-            int maxAttempts = 1 + Math.Clamp(GetLinkRetryCount(), 0, MaxRetryArtifactsCap);
+            int maxAttempts = 1 + Math.Clamp(GetLinkRetryCount(), 0, MaxRetryCount);
             var retryHints = new System.Collections.Generic.List<string>();
             for (int attempt = 0; attempt < maxAttempts; attempt++)
             {
@@ -586,17 +586,17 @@ public partial class AiReplyService : IDisposable
             // shapes.
             return $"{Math.Min(w, 3840)}x{Math.Min(h, 3840)}";
         }
-        var inlineTierU = (inlineImageSize ?? "").Trim().ToUpperInvariant();
-        if (inlineTierU == "4K" || inlineTierU == "2K")
+        var inlineTier = (inlineImageSize ?? "").Trim().ToUpperInvariant();
+        if (inlineTier == "4K" || inlineTier == "2K")
         {
             // 高清档位 → 按 4K/2K 预设映射到具体宽高；方向来自内联比例或内联宽高
-            bool? portraitT = inlineAspect?.Trim() switch { "16:9" or "4:3" => true, "9:16" or "3:4" => false, _ => null };
-            if (portraitT == null && !string.IsNullOrWhiteSpace(inlineWxh))
-            { var (w, h) = ParseWxH(inlineWxh); if (w > 0 && h > 0 && w != h) portraitT = w > h; }
-            return inlineTierU switch
+            bool? landscape = inlineAspect?.Trim() switch { "16:9" or "4:3" => true, "9:16" or "3:4" => false, _ => null };
+            if (landscape == null && !string.IsNullOrWhiteSpace(inlineWxh))
+            { var (w, h) = ParseWxH(inlineWxh); if (w > 0 && h > 0 && w != h) landscape = w > h; }
+            return inlineTier switch
             {
-                "4K" => portraitT == null ? "2816x2816" : (portraitT.Value ? "3840x2160" : "2160x3840"),
-                _ => portraitT == null ? "2048x2048" : (portraitT.Value ? "2048x1152" : "1152x2048")
+                "4K" => landscape == null ? "2816x2816" : (landscape.Value ? "3840x2160" : "2160x3840"),
+                _ => landscape == null ? "2048x2048" : (landscape.Value ? "2048x1152" : "1152x2048")
             };
         }
         if (!string.IsNullOrWhiteSpace(inlineAspect))
@@ -665,13 +665,13 @@ public partial class AiReplyService : IDisposable
 
     private async Task<AiReplyResult> HandleVoiceReplyAsync(string userMessage, string groupId, string systemPrompt)
     {
-        // _BridavexTts is always created in the constructor, so in practice only the missing chat
+        // _bridavexTts is always created in the constructor, so in practice only the missing chat
         // service triggers this branch.
-        if (_zhipuAi == null || _BridavexTts == null)
+        if (_zhipuAi == null || _bridavexTts == null)
         {
             var missing = new List<string>();
             if (_zhipuAi == null) missing.Add("智谱AI");
-            if (_BridavexTts == null) missing.Add("微软TTS");
+            if (_bridavexTts == null) missing.Add("微软TTS");
             return new AiReplyResult
             {
                 Type = ReplyType.Voice,
@@ -692,7 +692,7 @@ public partial class AiReplyService : IDisposable
             bool usedMedia = history.Any(m => (m.ImagePaths?.Count ?? 0) > 0 || (m.VideoFramePaths?.Count ?? 0) > 0)
                              || curImages.Count > 0 || curFrames.Count > 0;
 
-            int maxAttempts = 1 + Math.Clamp(GetLinkRetryCount(), 0, MaxRetryArtifactsCap);
+            int maxAttempts = 1 + Math.Clamp(GetLinkRetryCount(), 0, MaxRetryCount);
             var retryHints = new System.Collections.Generic.List<string>();
             string? textForVoice = null;
             // The loop ends early as soon as usable text is found. A text that becomes blank after
@@ -726,12 +726,11 @@ public partial class AiReplyService : IDisposable
             if (textForVoice == null)
                 return new AiReplyResult { Type = ReplyType.Voice, Content = "", Success = false,
                     Error = retryHints.Contains(PersonaBanRetryHint) ? "回复疑似出戏（重试后仍出现AI自述）已被拦截" : "回复包含链接已被拦截（重试后仍带链接）" };
-            string responseText = textForVoice;
 
             // 清理文本中的emoji和特殊符号
-            var sanitizedText = SanitizeTextForTTS(responseText);
+            var sanitizedText = SanitizeTextForTTS(textForVoice);
 
-            var (ttsSuccess, audioData, audioPath) = await _BridavexTts.SynthesizeSpeechAsync(sanitizedText,
+            var (ttsSuccess, audioData, audioPath) = await _bridavexTts.SynthesizeSpeechAsync(sanitizedText,
                 _config.BridavexTTSVoiceName, _config.BridavexTTSRate);
 
             return new AiReplyResult
@@ -758,7 +757,7 @@ public partial class AiReplyService : IDisposable
     }
 
     /// <summary>重试次数上限。</summary>
-    private const int MaxRetryArtifactsCap = 5;
+    private const int MaxRetryCount = 5;
 
     /// <summary>回复是否出戏（自述AI身份）：检测到成立的自我暴露（未被否定/质疑，如「我是人工智能」）即返回 true。
     /// 正则中「AI」为纯拉丁字母，用 RegexOptions.IgnoreCase 匹配（覆盖大小写）。</summary>
@@ -887,11 +886,11 @@ public partial class AiReplyService : IDisposable
     /// <summary>语音合成：先清理文本（去 emoji/括号动作），再合成。</summary>
     public async Task<(bool Success, byte[]? AudioData, string? Error)> SynthesizeVoiceAsync(string text)
     {
-        if (_BridavexTts == null) return (false, null, "微软TTS服务未配置");
+        if (_bridavexTts == null) return (false, null, "微软TTS服务未配置");
         try
         {
             string cleaned = SanitizeTextForTTS(text);
-            var (ok, data, err) = await _BridavexTts.SynthesizeSpeechAsync(cleaned,
+            var (ok, data, err) = await _bridavexTts.SynthesizeSpeechAsync(cleaned,
                 _config.BridavexTTSVoiceName, _config.BridavexTTSRate);
             return (ok, ok ? data : null, err);
         }
@@ -1002,7 +1001,7 @@ public partial class AiReplyService : IDisposable
                 _zhipuAi?.Dispose();
                 _toolAi?.Dispose();
                 _siliconFlow?.Dispose();
-                _BridavexTts?.Dispose();
+                _bridavexTts?.Dispose();
             }
             _disposed = true;
         }

@@ -116,7 +116,7 @@ namespace MelreRix.Services
         /// 保存配置。基于 base_revision 的乐观并发：冲突时返回云端 revision 与 config。
         /// 返回 (ok, revision, conflict, config, kicked)。
         /// </summary>
-        public async Task<(bool ok, int revision, bool kicked, JObject config, bool accountInvalid)> SaveCloudConfigAsync(string token, string deviceId, JObject config, int baseRevision)
+        public async Task<(bool ok, int revision, bool conflict, JObject config, bool kicked)> SaveCloudConfigAsync(string token, string deviceId, JObject config, int baseRevision)
         {
             // base_revision is the revision this device last saw. The server uses it for
             // optimistic concurrency, so callers must pass the revision from their last successful
@@ -135,10 +135,10 @@ namespace MelreRix.Services
             // Any other non-zero code, or success without data, is a plain failure with revision 0
             // and no config.
             if (code != 0 || data == null) return (false, 0, false, null, false);
-            int rev2 = data["revision"]?.Value<int>() ?? 0;
+            int savedRevision = data["revision"]?.Value<int>() ?? 0;
             // A successful save returns only the new revision. The caller should adopt it as its
             // next base_revision.
-            return (true, rev2, false, null, false);
+            return (true, savedRevision, false, null, false);
         }
 
         /// <summary>
@@ -192,11 +192,11 @@ namespace MelreRix.Services
                 if (result["data"] is JArray arr)
                     foreach (var item in arr)
                     {
-                        string sk = item["session_key"]?.ToString() ?? "";
-                        string sm = item["summary"]?.ToString() ?? "";
+                        string sessionKey = item["session_key"]?.ToString() ?? "";
+                        string summary = item["summary"]?.ToString() ?? "";
                         // Entries with a blank session_key are dropped because they cannot be
                         // matched to a local archive. An empty summary is kept as "".
-                        if (!string.IsNullOrWhiteSpace(sk)) list.Add((sk, sm));
+                        if (!string.IsNullOrWhiteSpace(sessionKey)) list.Add((sessionKey, summary));
                     }
                 return (true, list);
             }
@@ -232,7 +232,7 @@ namespace MelreRix.Services
             return (code == 0, false);
         }
 
-        // ========== 新增：账号系统API ==========
+        // ========== 账号系统API ==========
 
         /// <summary>
         /// 用户注册。
@@ -637,8 +637,8 @@ namespace MelreRix.Services
                         return (true, null, true);
                     if (!response.IsSuccessStatusCode)
                         return (false, null, false);
-                    var ctype = response.Content.Headers.ContentType?.MediaType ?? "";
-                    if (!ctype.StartsWith("image/"))
+                    var contentType = response.Content.Headers.ContentType?.MediaType ?? "";
+                    if (!contentType.StartsWith("image/"))
                         return (false, null, false); // 认证失败时后端返回文本而非图像
                     var data = await response.Content.ReadAsByteArrayAsync();
                     // An empty image body counts as a failure, even though its content type was

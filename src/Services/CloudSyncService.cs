@@ -319,10 +319,10 @@ namespace MelreRix.Services
 
                 // 升级触发戳记：时间戳增大即视为"后台触发了一次升级"。
                 // 超过 24 小时的陈旧戳记只记录不触发（防止戳记在云端留存期间被反复误判）。
-                var tokenUpdateTrigger = remote["UpdateTrigger"];
-                if (tokenUpdateTrigger != null && tokenUpdateTrigger.Type != JTokenType.Null)
+                var updateTrigger = remote["UpdateTrigger"];
+                if (updateTrigger != null && updateTrigger.Type != JTokenType.Null)
                 {
-                    var v = tokenUpdateTrigger.Value<long>();
+                    var v = updateTrigger.Value<long>();
                     if (v > _lastUpdateTrigger)
                     {
                         // A stamp older than 86400 s (24 h) still moves the baseline forward but

@@ -57,11 +57,10 @@ namespace MelreRix.Services
         }
 
         /// <summary>敏感词解析（可被测试验证）：custom 非空且移除空白行后非空则**仅**使用自定义
-        /// （一行一个、去空白行；不与默认词库混合），否则返回默认词库。
-        /// 解释：用户说"一行填一个词，或者完全替换"，所以自定义一启用就彻底取代默认。</summary>
+        /// （一行一个、去空白行；不与默认词库混合），否则返回默认词库。</summary>
         internal static IReadOnlyList<string> ParseWords(string? custom)
         {
-            var custom_list = new List<string>();
+            var customList = new List<string>();
             if (!string.IsNullOrWhiteSpace(custom))
             {
                 // Splitting only on '\n' is enough for Windows line endings, because Trim removes
@@ -69,17 +68,17 @@ namespace MelreRix.Services
                 foreach (var raw in custom.Split('\n'))
                 {
                     var t = raw.Trim();
-                    if (t.Length > 0) custom_list.Add(t);
+                    if (t.Length > 0) customList.Add(t);
                 }
             }
-            return custom_list.Count > 0 ? custom_list : (IReadOnlyList<string>)DefaultWords;
+            return customList.Count > 0 ? customList : (IReadOnlyList<string>)DefaultWords;
         }
 
         private bool IsWhitelisted(string host)
         {
-            var wl = _config.QQOfficialUrlWhitelist;
-            if (wl == null || wl.Count == 0) return false;
-            foreach (var raw in wl)
+            var whitelist = _config.QQOfficialUrlWhitelist;
+            if (whitelist == null || whitelist.Count == 0) return false;
+            foreach (var raw in whitelist)
             {
                 var d = raw?.Trim().ToLowerInvariant() ?? "";
                 if (d.Length == 0) continue;

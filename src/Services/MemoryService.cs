@@ -109,14 +109,14 @@ public static class MemoryService
             string text = reply.Trim();
             // Keeps only the span from the first '{' to the last '}', so text the model wraps
             // around the JSON, such as a code fence, is cut away.
-            int a = text.IndexOf('{');
-            int b = text.LastIndexOf('}');
-            if (a < 0 || b <= a)
+            int jsonStart = text.IndexOf('{');
+            int jsonEnd = text.LastIndexOf('}');
+            if (jsonStart < 0 || jsonEnd <= jsonStart)
             {
                 NoteSummaryFailure(session, oldSummary, logs);
                 return;
             }
-            text = text[a..(b + 1)];
+            text = text[jsonStart..(jsonEnd + 1)];
             var obj = JObject.Parse(text);
             string newSummary = obj["summary"]?.ToString()?.Trim() ?? "";
             if (string.IsNullOrWhiteSpace(newSummary))

@@ -258,15 +258,15 @@ namespace MelreRix.Services
                 var b64s = new System.Collections.Generic.List<string>();
                 foreach (var item in dataArr)
                 {
-                    var u = item?["url"]?.ToString() ?? "";
-                    var b = item?["b64_json"]?.ToString() ?? "";
+                    var url = item?["url"]?.ToString() ?? "";
+                    var b64 = item?["b64_json"]?.ToString() ?? "";
                     // An item holding both a URL and b64_json counts only as a URL, so each image
                     // lands in exactly one list and the two lists' indices do not match the
                     // response order.
-                    if (!string.IsNullOrWhiteSpace(u))
-                        urls.Add(u);
-                    else if (!string.IsNullOrWhiteSpace(b))
-                        b64s.Add(b);
+                    if (!string.IsNullOrWhiteSpace(url))
+                        urls.Add(url);
+                    else if (!string.IsNullOrWhiteSpace(b64))
+                        b64s.Add(b64);
                 }
 
                 // A non-empty array whose items carry neither field still counts as failure.

@@ -44,11 +44,11 @@ namespace MelreRix.Services
             {
                 // Extra addresses may be split by new lines, semicolons, or ASCII or full-width
                 // commas.
-                foreach (var u in extraBaseUrls.Split(new[] { '\r', '\n', ';', '，', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var extraUrl in extraBaseUrls.Split(new[] { '\r', '\n', ';', '，', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var e = NormalizeEndpoint(u);
-                    if (!list.Contains(e, StringComparer.OrdinalIgnoreCase))
-                        list.Add(e);
+                    var endpoint = NormalizeEndpoint(extraUrl);
+                    if (!list.Contains(endpoint, StringComparer.OrdinalIgnoreCase))
+                        list.Add(endpoint);
                 }
             }
             _endpoints = list.ToArray();

@@ -325,7 +325,7 @@ namespace MelreRix.Services
                         case 10: // Hello
                             int interval = frame["d"]?.Value<int?>("heartbeat_interval") ?? 41250;
                             var token = "QQBot " + await GetAccessTokenAsync();
-                            var hello = _sessionId.Length > 0
+                            var identifyOrResume = _sessionId.Length > 0
                                 ? new JObject
                                 {
                                     ["op"] = 6,
@@ -342,7 +342,7 @@ namespace MelreRix.Services
                                         ["properties"] = new JObject()
                                     }
                                 };
-                            await SendFrameAsync(ws, hello, ct);
+                            await SendFrameAsync(ws, identifyOrResume, ct);
                             _heartbeatAcked = true;
                             _ = HeartbeatLoopAsync(ws, interval, hbCts.Token);
                             break;

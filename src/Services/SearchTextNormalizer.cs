@@ -78,9 +78,9 @@ public static class SearchTextNormalizer
         // are decoded strictly as UTF-8.
         if (TryRecoverLatinBytes(text, out var bytes))
         {
-            var fixed1 = TryDecodeUtf8(bytes);
-            if (fixed1 != null && ClearlyBetter(fixed1, text))
-                return StripDirectionMarks(fixed1);
+            var latinFixed = TryDecodeUtf8(bytes);
+            if (latinFixed != null && ClearlyBetter(latinFixed, text))
+                return StripDirectionMarks(latinFixed);
         }
 
         // Reverses UTF-8 read as GBK: re-encode to GBK bytes and decode those as UTF-8.
@@ -90,9 +90,9 @@ public static class SearchTextNormalizer
             byte[] gbkBytes;
             try { gbkBytes = GbkStrict.GetBytes(text); }
             catch (EncoderFallbackException) { return text; }
-            var fixed2 = TryDecodeUtf8(gbkBytes);
-            if (fixed2 != null && ClearlyBetter(fixed2, text))
-                return StripDirectionMarks(fixed2);
+            var gbkFixed = TryDecodeUtf8(gbkBytes);
+            if (gbkFixed != null && ClearlyBetter(gbkFixed, text))
+                return StripDirectionMarks(gbkFixed);
         }
 
         return text;
@@ -100,15 +100,15 @@ public static class SearchTextNormalizer
 
     private static bool ClearlyBetter(string candidate, string original)
     {
-        var qa = QualityScore(candidate);
-        var qb = QualityScore(original);
+        var candidateScore = QualityScore(candidate);
+        var originalScore = QualityScore(original);
         // A candidate must beat the original by more than 0.15 per character, e.g. 0.9 versus 0.7
         // passes and 0.8 versus 0.7 does not.
-        if (qa > qb + 0.15)
+        if (candidateScore > originalScore + 0.15)
             return true;
         // Also accepts a fix that removes Bopomofo from low-scoring text, since Bopomofo then
         // suggests garbling rather than real content.
-        return ContainsBopomofo(original) && !ContainsBopomofo(candidate) && qb < 0.75 && qa > 0.35;
+        return ContainsBopomofo(original) && !ContainsBopomofo(candidate) && originalScore < 0.75 && candidateScore > 0.35;
     }
 
     private static bool TryRecoverLatinBytes(string text, out byte[] bytes)

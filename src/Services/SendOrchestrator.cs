@@ -14,7 +14,7 @@ using MelreRix.Models;
 namespace MelreRix.Services
 {
     /// <summary>
-    /// QQ 官方消息「统一发送编排层」（迁移方案 §3.2.4）。
+    /// QQ 官方消息「统一发送编排层」。
     ///
     /// 统一处理被动/主动消息差异、内容安全过滤、CQMSG 媒体片段解析与多图顺序投递、
     /// 被动 msg_seq 独立生成（上限 5）。适配器（OneBot/C#/官方）通过独立端口调用本编排，
@@ -433,7 +433,7 @@ namespace MelreRix.Services
                 if (string.Equals(qq, "all", StringComparison.OrdinalIgnoreCase)) return "";
                 if (ctx.IsPrivate)
                 {
-                    if (!IdentityCacheService.Instance.TryGetNick("_c2c_", qq, out var nick)
+                    if (!IdentityCacheService.Instance.TryGetNick(IdentityCacheService.C2CGroupKey, qq, out var nick)
                         && !IdentityCacheService.Instance.TryGetNickAny(qq, out nick))
                         return "";
                     return "@" + nick + " ";
@@ -520,7 +520,7 @@ namespace MelreRix.Services
 
         #endregion
 
-        #region 媒体发送（文档 §4.2：上传取 file_info + msg_type=7）
+        #region 媒体发送（上传取 file_info + msg_type=7）
 
         /// <summary>
         /// 处理媒体 CQ 段：本地路径读取为 base64 走 file_data；HTTP/HTTPS URL 先下载到本地再走 file_data，下载失败才以 url 直传。

@@ -179,10 +179,10 @@ namespace MelreRix.Services
 
             // The fourth tuple element is SummarizeSuggestion's Error field, which is always empty
             // on this path.
-            var (ok2, prob, detail, suggest) = SummarizeSuggestion(resp);
+            var (summaryOk, prob, detail, summaryError) = SummarizeSuggestion(resp);
 
-            return (ok2, prob,
-                $"{detail}（{(int)sw.Elapsed.TotalSeconds}秒）", suggest);
+            return (summaryOk, prob,
+                $"{detail}（{(int)sw.Elapsed.TotalSeconds}秒）", summaryError);
         }
 
         /// <summary>

@@ -39,8 +39,8 @@ namespace MelreRix.Services
                 string authUrl = BuildAuthUrl();
                 ws = new ClientWebSocket();
                 ws.Options.SetBuffer(65536, 65536);
-                using var connectTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                await ws.ConnectAsync(new Uri(authUrl), connectTimeoutCts.Token);
+                using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                await ws.ConnectAsync(new Uri(authUrl), timeoutCts.Token);
                 string textBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
                 string payload = new JObject
                 {
@@ -49,8 +49,8 @@ namespace MelreRix.Services
                     ["data"] = new JObject { ["text"] = textBase64, ["status"] = 2 }
                 }.ToString(Newtonsoft.Json.Formatting.None);
                 byte[] payloadBytes = Encoding.UTF8.GetBytes(payload);
-                await ws.SendAsync(new ArraySegment<byte>(payloadBytes), WebSocketMessageType.Text, true, connectTimeoutCts.Token);
-                var audioChunks = new System.Collections.Generic.List<byte>();
+                await ws.SendAsync(new ArraySegment<byte>(payloadBytes), WebSocketMessageType.Text, true, timeoutCts.Token);
+                var audioBytes = new System.Collections.Generic.List<byte>();
                 byte[] buffer = new byte[65536];
                 string? sid = null;
                 string? lastTextResponse = null;
@@ -63,9 +63,9 @@ namespace MelreRix.Services
                     // One token bounds connect, send and every receive together, so the 30-second
                     // limit covers the whole exchange, not each step; expiry surfaces as
                     // OperationCanceledException below.
-                    var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), connectTimeoutCts.Token);
+                    var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), timeoutCts.Token);
                     if (result.MessageType == WebSocketMessageType.Close) break;
-                    else if (result.MessageType == WebSocketMessageType.Binary) { binaryFrameCount++; byte[] chunk = new byte[result.Count]; Array.Copy(buffer, 0, chunk, 0, result.Count); audioChunks.AddRange(chunk); }
+                    else if (result.MessageType == WebSocketMessageType.Binary) { binaryFrameCount++; byte[] chunk = new byte[result.Count]; Array.Copy(buffer, 0, chunk, 0, result.Count); audioBytes.AddRange(chunk); }
                     else if (result.MessageType == WebSocketMessageType.Text)
                     {
                         textFrameCount++;
@@ -83,15 +83,15 @@ namespace MelreRix.Services
                             // code ends synthesis and discards audio already collected.
                             if (errorCode != "0" && !string.IsNullOrWhiteSpace(errorCode)) { string errorMessage = response["message"]?.ToString() ?? "未知错误"; return (false, System.Array.Empty<byte>(), $"TTS错误 [{errorCode}]: {errorMessage} | sid: {sid}"); }
                             var data = response["data"];
-                            if (data != null) { string? audioBase64 = data["audio"]?.ToString(); if (!string.IsNullOrEmpty(audioBase64)) { byte[] audioBytes = Convert.FromBase64String(audioBase64); audioChunks.AddRange(audioBytes); } }
+                            if (data != null) { string? audioBase64 = data["audio"]?.ToString(); if (!string.IsNullOrEmpty(audioBase64)) { audioBytes.AddRange(Convert.FromBase64String(audioBase64)); } }
                         }
                         catch (Exception) { }
                     }
                 }
                 // The first 200 characters of the last text frame are kept for diagnosis when no
                 // audio arrived.
-                if (audioChunks.Count == 0) { string debug = $"文本帧:{textFrameCount} 二进制帧:{binaryFrameCount} WS最终状态:{ws.State}"; if (!string.IsNullOrEmpty(lastTextResponse)) debug += $" | 最后响应: {lastTextResponse.Substring(0, Math.Min(200, lastTextResponse.Length))}"; return (false, System.Array.Empty<byte>(), $"TTS未返回音频数据 | sid: {sid} | {debug}"); }
-                return (true, audioChunks.ToArray(), "");
+                if (audioBytes.Count == 0) { string debug = $"文本帧:{textFrameCount} 二进制帧:{binaryFrameCount} WS最终状态:{ws.State}"; if (!string.IsNullOrEmpty(lastTextResponse)) debug += $" | 最后响应: {lastTextResponse.Substring(0, Math.Min(200, lastTextResponse.Length))}"; return (false, System.Array.Empty<byte>(), $"TTS未返回音频数据 | sid: {sid} | {debug}"); }
+                return (true, audioBytes.ToArray(), "");
             }
             catch (OperationCanceledException) { return (false, System.Array.Empty<byte>(), "语音合成请求超时（30秒）"); }
             catch (WebSocketException ex) { return (false, System.Array.Empty<byte>(), $"WebSocket连接失败: {ex.Message}"); }

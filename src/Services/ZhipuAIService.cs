@@ -276,8 +276,6 @@ namespace MelreRix.Services
             model = NormalizeModel(model);
 
             // 启用的工具集
-            bool weatherEnabled = enableWeather;
-            bool timeEnabled = enableTime;
             bool useCustomSearch = !string.IsNullOrWhiteSpace(customSearchUrl);
             // 联网工具为空：强制关闭 web_search（不调用官方接口）
             bool webSearchEnabled = enableWebSearch && useCustomSearch;
@@ -324,7 +322,7 @@ namespace MelreRix.Services
                         }
                     });
                 }
-                if (weatherEnabled)
+                if (enableWeather)
                 {
                     tools.Add(new JObject
                     {
@@ -345,7 +343,7 @@ namespace MelreRix.Services
                         }
                     });
                 }
-                if (timeEnabled)
+                if (enableTime)
                 {
                     tools.Add(new JObject
                     {
@@ -446,14 +444,14 @@ namespace MelreRix.Services
                             // The `when` guards stop the model from running a tool that was not
                             // offered in this call. Such a call falls to the default branch and
                             // gets an error string as its result instead.
-                            case "get_weather" when weatherEnabled:
+                            case "get_weather" when enableWeather:
                                 toolResult = await WeatherToolInvoker.ExecuteAsync(
                                     args, customWeatherUrl, customWeatherKey, customWeatherFormat);
                                 break;
                             case "web_search" when webSearchEnabled:
                                 toolResult = await WebSearchInvoker.ExecuteAsync(args, customSearchUrl, customSearchKey ?? "", customSearchModel);
                                 break;
-                            case "get_time" when timeEnabled:
+                            case "get_time" when enableTime:
                                 toolResult = TimeToolInvoker.Execute(args);
                                 break;
                             default:
@@ -644,14 +642,14 @@ namespace MelreRix.Services
 
             model = NormalizeModel(model);
 
-            string userPrompt = string.IsNullOrWhiteSpace(customPrompt)
+            string moderationPrompt = string.IsNullOrWhiteSpace(customPrompt)
                 ? "你是一个QQ群内容审核助手。请判断这条消息的违规概率（涉黄、暴力、血腥、违禁品、诈骗、广告刷屏等都算违规）。只回复一个 0 到 100 的整数，表示违规概率百分比，不要输出任何解释、JSON 或其他文字。"
                 : customPrompt.Trim();
             try
             {
                 var messages = new JArray
                 {
-                    new JObject { ["role"] = "system", ["content"] = userPrompt },
+                    new JObject { ["role"] = "system", ["content"] = moderationPrompt },
                     new JObject { ["role"] = "user", ["content"] = text }
                 };
 
@@ -932,8 +930,8 @@ namespace MelreRix.Services
             // Last resort: the first standalone 1-3 digit integer not followed by "%", "." or
             // another digit. Values over 100 are rejected rather than clamped, so "250" yields
             // null here.
-            var intger = System.Text.RegularExpressions.Regex.Match(cleaned, @"(?<![\d.])(\d{1,3})(?![\d.%])");
-            if (intger.Success && int.TryParse(intger.Groups[1].Value, out int n) && n <= 100)
+            var integerMatch = System.Text.RegularExpressions.Regex.Match(cleaned, @"(?<![\d.])(\d{1,3})(?![\d.%])");
+            if (integerMatch.Success && int.TryParse(integerMatch.Groups[1].Value, out int n) && n <= 100)
                 return n;
 
             return null;
