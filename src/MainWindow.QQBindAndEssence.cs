@@ -183,10 +183,10 @@ namespace MelreRix
                 new SendContext { MsgId = msgId, GroupId = groupId, UserId = atUserId ?? "" },
                 prefix + sb.ToString().TrimEnd());
             if (!ok && IsGroupGoneError(errMsg))
+            {
                 MarkScheduledGroupGone(groupId, "精华日报");
-
-            if (!ok && IsGroupGoneError(errMsg))
                 Dispatcher.Invoke(() => MarkGroupGoneLocally(groupId, "精华日报"));
+            }
         }
     }
 }
